@@ -1,0 +1,35 @@
+namespace Elravex.Utils
+{
+    /// <summary>
+    /// Screen classes ordered from the smallest resolution to the largest.
+    /// </summary>
+    public enum Resolutions
+    {
+        WVGA,
+        WXGA,
+        HD720p,
+        HD1080p
+    }
+
+    public enum SeekPolicy
+    {
+        SeekByPercent,
+        SeekBySeconds
+    }
+
+    public enum AppTheme
+    {
+        Dark,
+        Light
+    }
+
+    public enum AppType
+    {
+        None,
+        LanreLin,
+        LanreLinLite,
+        LanreLinPro,
+        ElravexVideo,
+        ElravexVideoPro
+    }
+}

@@ -1,0 +1,25 @@
+namespace Elravex.Common
+{
+    /// <summary>
+    /// 指定的最小可用空间
+    /// </summary>
+    public enum AvailableMinSpaceType
+    {
+        /// <summary>
+        /// 200MB
+        /// </summary>
+        SpaceType200M,
+        /// <summary>
+        /// 500MB
+        /// </summary>
+        SpaceType500M,
+        /// <summary>
+        /// 1GB
+        /// </summary>
+        SpaceType1G,
+        /// <summary>
+        /// 2GB
+        /// </summary>
+        SpaceType2G,
+    }
+}

@@ -1,0 +1,16 @@
+namespace Elravex.MediaEngine.Primitives
+{
+    /// <summary>
+    /// Decoder choice carried by a media source; software and hardware take the implicit values 0
+    /// and 1.
+    /// </summary>
+    public enum DecoderType
+    {
+        DECODE_SW,
+        DECODE_HW,
+        /// <summary>
+        /// Explicit -1 keeps "unknown" apart from the two real decoders, which start at 0.
+        /// </summary>
+        DECODE_UNKNOWN  = -1,
+    }
+}

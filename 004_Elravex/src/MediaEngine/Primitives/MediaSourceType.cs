@@ -1,0 +1,12 @@
+namespace Elravex.MediaEngine.Primitives
+{
+    /// <summary>
+    /// No explicit values: File is 0, Downloading 1, Url 2, so reordering members changes them.
+    /// </summary>
+    public enum MediaSourceType
+    {
+        File,
+        Downloading,
+        Url,
+    }
+}

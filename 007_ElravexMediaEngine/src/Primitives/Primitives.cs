@@ -1,0 +1,44 @@
+using System;
+
+namespace Elravex.MediaEngine.Primitives
+{
+    /// <summary>
+    /// Values are powers of two so states can be combined with bitwise OR; 2 and 64 are unused.
+    /// </summary>
+    [Flags]
+    public enum PlayerState
+    {
+        /// <summary>
+        /// The highest bit, so a failure can be combined with any other state.
+        /// </summary>
+        Failed = 65536,
+        Unloaded = 1,
+        Loaded = 4,
+        Opening = 8,
+        Opened = 16,
+        Started = 32,
+        Paused = 128,
+        Stoped = 256,
+        Closed = 512,
+    }
+
+    public enum PlayerErrorCode
+    {
+        Error_Success = 0,
+        Error_OpenFailed,
+        Error_MediaSourceError,
+        Error_AudioCodec,
+        Error_UnknownException
+    }
+
+    /// <summary>
+    /// Values are distinct bits, though the enum has no Flags attribute.
+    /// </summary>
+    public enum MediaPlayerType
+    {
+        PlayerType_Video = 0x001,
+        PlayerType_Music = 0x002,
+        PlayerType_Stream = 0x004,
+        PlayerType_UpnpRenderControl = 0x0008
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace Elravex.Model
+{
+    /// <summary>
+    /// Flags, so Video | Music (3) means both kinds.
+    /// </summary>
+    [Flags]
+    public enum MediaType : int
+    {
+        Video = 1,
+        Music = 2,
+    }
+}
