@@ -87,7 +87,7 @@ namespace Elravex.Utils
         private void CopyDbFileFromAssets()
         {
             //通过appxmanifest的content选项，来获取下面的目录和文件。
-            string assetsDb = @"Assets\Raw\" + DatabaseName;
+            string assetsDb = Path.Combine("Assets", "Raw", DatabaseName);
 
             try
             {

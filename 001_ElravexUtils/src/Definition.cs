@@ -30,6 +30,9 @@ namespace Elravex.Utils
         LanreLinLite,
         LanreLinPro,
         ElravexVideo,
-        ElravexVideoPro
+        ElravexVideoPro,
+
+        PhoneA = LanreLin,
+        PhoneC = ElravexVideo
     }
 }

@@ -6,7 +6,6 @@ using Windows.Storage;
 using System.IO;
 using Windows.ApplicationModel;
 using Windows.Storage.Search;
-using Elravex.Common.Log;
 using FileSystem;
 namespace Elravex.Utils
 {

@@ -1,0 +1,110 @@
+// Stand-in for Silverlight's System.Windows.Application: the running app, its unhandled-exception
+// event and the package's resource streams (files of the install folder, or resources embedded in
+// a loaded assembly).
+using System.IO;
+using System.Linq;
+using System.Windows.Resources;
+
+namespace System.Windows
+{
+    public class ApplicationUnhandledExceptionEventArgs : EventArgs
+    {
+        public ApplicationUnhandledExceptionEventArgs(Exception ex, bool handled)
+        {
+            ExceptionObject = ex;
+            Handled = handled;
+        }
+
+        public Exception ExceptionObject { get; set; }
+        public bool Handled { get; set; }
+    }
+
+    public class Application
+    {
+        public Application()
+        {
+            Current = this;
+        }
+
+        public static Application Current { get; private set; }
+
+        public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
+
+        internal static bool RaiseUnhandledException(Exception ex)
+        {
+            var app = Current;
+            if (app == null || app.UnhandledException == null)
+                return false;
+            var args = new ApplicationUnhandledExceptionEventArgs(ex, false);
+            app.UnhandledException(app, args);
+            return args.Handled;
+        }
+
+        /// <summary>
+        /// The install folder: where the program's files and its content files lie.
+        /// </summary>
+        internal static string InstallFolder
+        {
+            get { return AppContext.BaseDirectory; }
+        }
+
+        /// <summary>
+        /// Splits "/Assembly;component/Path" or "/Path" into the assembly name (or null) and the
+        /// path inside the package.
+        /// </summary>
+        internal static string PackagePath(Uri uri, out string assemblyName)
+        {
+            string path = Uri.UnescapeDataString(uri.OriginalString).Replace('\\', '/').TrimStart('/');
+            assemblyName = null;
+            int component = path.IndexOf(";component/", StringComparison.OrdinalIgnoreCase);
+            if (component >= 0)
+            {
+                assemblyName = path.Substring(0, component);
+                path = path.Substring(component + ";component/".Length);
+            }
+            return path;
+        }
+
+        public static StreamResourceInfo GetResourceStream(Uri uriResource)
+        {
+            string assemblyName;
+            string path = PackagePath(uriResource, out assemblyName);
+            string file = Path.Combine(InstallFolder, path);
+            if (File.Exists(file))
+                return new StreamResourceInfo(File.OpenRead(file), null);
+            var stream = OpenEmbedded(path);
+            return stream == null ? null : new StreamResourceInfo(stream, null);
+        }
+
+        /// <summary>
+        /// A resource embedded in a loaded assembly whose logical name ends with the path.
+        /// </summary>
+        internal static Stream OpenEmbedded(string path)
+        {
+            string wanted = "/" + path.TrimStart('/');
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+            {
+                var name = assembly.GetManifestResourceNames()
+                    .FirstOrDefault(n => ("/" + n.Replace('\\', '/')).EndsWith(wanted, StringComparison.OrdinalIgnoreCase));
+                if (name != null)
+                    return assembly.GetManifestResourceStream(name);
+            }
+            return null;
+        }
+    }
+}
+
+namespace System.Windows.Resources
+{
+    public class StreamResourceInfo
+    {
+        public StreamResourceInfo(Stream stream, string contentType)
+        {
+            Stream = stream;
+            ContentType = contentType;
+        }
+
+        public Stream Stream { get; private set; }
+        public string ContentType { get; private set; }
+    }
+}

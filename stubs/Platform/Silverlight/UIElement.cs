@@ -1,0 +1,236 @@
+// Stand-in for Silverlight's element tree (System.Windows, System.Windows.Controls,
+// System.Windows.Media): elements with names, visibility and children, controls with visual
+// states. Nothing is drawn.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Controls;
+
+namespace System.Windows
+{
+    public enum Visibility
+    {
+        Visible,
+        Collapsed
+    }
+
+    public class RoutedEventArgs : EventArgs
+    {
+        public object OriginalSource { get; set; }
+    }
+
+    public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
+
+    public abstract class UIElement : DependencyObject
+    {
+        public static readonly DependencyProperty VisibilityProperty =
+            DependencyProperty.Register("Visibility", typeof(Visibility), typeof(UIElement), new PropertyMetadata(Visibility.Visible));
+
+        public static readonly DependencyProperty OpacityProperty =
+            DependencyProperty.Register("Opacity", typeof(double), typeof(UIElement), new PropertyMetadata(1.0));
+
+        public Visibility Visibility
+        {
+            get { return (Visibility)GetValue(VisibilityProperty); }
+            set { SetValue(VisibilityProperty, value); }
+        }
+
+        public double Opacity
+        {
+            get { return (double)GetValue(OpacityProperty); }
+            set { SetValue(OpacityProperty, value); }
+        }
+
+        public bool IsHitTestVisible { get; set; } = true;
+
+        /// <summary>
+        /// The element's children in the visual tree, in order.
+        /// </summary>
+        internal virtual IList<DependencyObject> VisualChildren
+        {
+            get { return Array.Empty<DependencyObject>(); }
+        }
+    }
+
+    public class FrameworkElement : UIElement
+    {
+        public static readonly DependencyProperty DataContextProperty =
+            DependencyProperty.Register("DataContext", typeof(object), typeof(FrameworkElement), new PropertyMetadata(null));
+
+        public string Name { get; set; }
+        public object Tag { get; set; }
+        public double Width { get; set; } = double.NaN;
+        public double Height { get; set; } = double.NaN;
+        public DependencyObject Parent { get; internal set; }
+
+        public object DataContext
+        {
+            get { return GetValue(DataContextProperty); }
+            set { SetValue(DataContextProperty, value); }
+        }
+
+        public event RoutedEventHandler Loaded;
+        public event RoutedEventHandler Unloaded;
+
+        internal void RaiseLoaded()
+        {
+            if (Loaded != null)
+                Loaded(this, new RoutedEventArgs { OriginalSource = this });
+        }
+
+        internal void RaiseUnloaded()
+        {
+            if (Unloaded != null)
+                Unloaded(this, new RoutedEventArgs { OriginalSource = this });
+        }
+
+        /// <summary>
+        /// Finds a named element in this element's tree.
+        /// </summary>
+        public object FindName(string name)
+        {
+            if (Name == name)
+                return this;
+            foreach (var child in VisualChildren.OfType<FrameworkElement>())
+            {
+                var found = child.FindName(name);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+    }
+
+    public static class VisualStateManager
+    {
+        /// <summary>
+        /// Moves the control to the named state of whichever of its template root's groups holds
+        /// it; false when no group does.
+        /// </summary>
+        public static bool GoToState(Control control, string stateName, bool useTransitions)
+        {
+            var root = VisualTreeHelperRoot(control);
+            if (root == null)
+                return false;
+            foreach (VisualStateGroup group in GetVisualStateGroups(root))
+            {
+                var state = group.States.OfType<VisualState>().FirstOrDefault(s => s.Name == stateName);
+                if (state != null)
+                {
+                    group.CurrentState = state;
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        static FrameworkElement VisualTreeHelperRoot(Control control)
+        {
+            var children = control.VisualChildren;
+            return children.Count == 1 ? children[0] as FrameworkElement : null;
+        }
+
+        public static readonly DependencyProperty VisualStateGroupsProperty =
+            DependencyProperty.RegisterAttached("VisualStateGroups", typeof(IList), typeof(VisualStateManager), new PropertyMetadata(null));
+
+        public static IList GetVisualStateGroups(FrameworkElement obj)
+        {
+            var groups = (IList)obj.GetValue(VisualStateGroupsProperty);
+            if (groups == null)
+            {
+                groups = new List<VisualStateGroup>();
+                obj.SetValue(VisualStateGroupsProperty, groups);
+            }
+            return groups;
+        }
+    }
+
+    public class VisualStateGroup : DependencyObject
+    {
+        public string Name { get; set; }
+        public IList States { get; } = new List<VisualState>();
+        public VisualState CurrentState { get; internal set; }
+    }
+
+    public class VisualState : DependencyObject
+    {
+        public string Name { get; set; }
+    }
+}
+
+namespace System.Windows.Controls
+{
+    public class Control : FrameworkElement
+    {
+        public bool IsEnabled { get; set; } = true;
+    }
+}
+
+namespace System.Windows.Media
+{
+    public static class VisualTreeHelper
+    {
+        public static int GetChildrenCount(DependencyObject reference)
+        {
+            var element = reference as UIElement;
+            return element == null ? 0 : element.VisualChildren.Count;
+        }
+
+        public static DependencyObject GetChild(DependencyObject reference, int childIndex)
+        {
+            return ((UIElement)reference).VisualChildren[childIndex];
+        }
+    }
+}
+
+namespace System.Windows.Data
+{
+    using System.Globalization;
+
+    public interface IValueConverter
+    {
+        object Convert(object value, Type targetType, object parameter, CultureInfo culture);
+        object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture);
+    }
+}
+
+namespace System.ComponentModel
+{
+    using System.Windows;
+
+    public static class DesignerProperties
+    {
+        /// <summary>
+        /// No designer runs here.
+        /// </summary>
+        public static bool GetIsInDesignMode(DependencyObject element)
+        {
+            return false;
+        }
+    }
+}
+
+namespace System.Windows.Media.Animation
+{
+    /// <summary>
+    /// Animations run nowhere here: a storyboard only stands in the element tree.
+    /// </summary>
+    public sealed class Storyboard : DependencyObject
+    {
+    }
+}
+
+namespace System.Windows
+{
+    public struct Size
+    {
+        public Size(double width, double height)
+        {
+            Width = width;
+            Height = height;
+        }
+
+        public double Width { get; set; }
+        public double Height { get; set; }
+    }
+}
