@@ -19,7 +19,7 @@ namespace System.Windows
         public bool Handled { get; set; }
     }
 
-    public class Application
+    public partial class Application
     {
         public Application()
         {

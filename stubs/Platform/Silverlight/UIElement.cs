@@ -84,21 +84,35 @@ namespace System.Windows
                 Unloaded(this, new RoutedEventArgs { OriginalSource = this });
         }
 
+        public ResourceDictionary Resources { get; } = new ResourceDictionary();
+
         /// <summary>
-        /// Finds a named element in this element's tree.
+        /// The names registered by the XAML this element was loaded from, when it is such a root.
+        /// </summary>
+        internal Dictionary<string, object> NameScope { get; set; }
+
+        /// <summary>
+        /// Finds a named object: first in this element's own name scope, then in its subtree.
         /// </summary>
         public object FindName(string name)
         {
+            object found;
+            if (NameScope != null && NameScope.TryGetValue(name, out found))
+                return found;
             if (Name == name)
                 return this;
             foreach (var child in VisualChildren.OfType<FrameworkElement>())
             {
-                var found = child.FindName(name);
+                found = child.FindName(name);
                 if (found != null)
                     return found;
             }
             return null;
         }
+    }
+
+    public class ResourceDictionary : Dictionary<object, object>
+    {
     }
 
     public static class VisualStateManager
@@ -145,6 +159,7 @@ namespace System.Windows
         }
     }
 
+    [Markup.ContentProperty("States")]
     public class VisualStateGroup : DependencyObject
     {
         public string Name { get; set; }
@@ -152,9 +167,11 @@ namespace System.Windows
         public VisualState CurrentState { get; internal set; }
     }
 
+    [Markup.ContentProperty("Storyboard")]
     public class VisualState : DependencyObject
     {
         public string Name { get; set; }
+        public Media.Animation.Storyboard Storyboard { get; set; }
     }
 }
 
@@ -162,7 +179,47 @@ namespace System.Windows.Controls
 {
     public class Control : FrameworkElement
     {
+        FrameworkElement _templateRoot;
+
         public bool IsEnabled { get; set; } = true;
+
+        /// <summary>
+        /// The type whose style in a part's Themes/generic.xaml gives the control its template.
+        /// </summary>
+        protected object DefaultStyleKey { get; set; }
+
+        public ControlTemplate Template { get; set; }
+
+        internal override IList<DependencyObject> VisualChildren
+        {
+            get { return _templateRoot == null ? base.VisualChildren : new DependencyObject[] { _templateRoot }; }
+        }
+
+        /// <summary>
+        /// Builds the template (the control's own, else its default style's) once, then lets the
+        /// control find its parts.
+        /// </summary>
+        public bool ApplyTemplate()
+        {
+            if (_templateRoot != null)
+                return false;
+            var template = Template ?? Markup.XamlLoader.DefaultTemplate(DefaultStyleKey as Type);
+            if (template == null)
+                return false;
+            _templateRoot = template.Build(this);
+            _templateRoot.Parent = this;
+            OnApplyTemplate();
+            return true;
+        }
+
+        public virtual void OnApplyTemplate()
+        {
+        }
+
+        protected DependencyObject GetTemplateChild(string childName)
+        {
+            return _templateRoot == null ? null : _templateRoot.FindName(childName) as DependencyObject;
+        }
     }
 }
 

@@ -1,0 +1,191 @@
+// Stand-in for Silverlight's elements (System.Windows.Controls): panels, content controls, text
+// and images, holding what code and XAML give them. Nothing is laid out or drawn.
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Windows.Markup;
+using System.Windows.Media;
+
+namespace System.Windows.Controls
+{
+    /// <summary>
+    /// A panel's children: each one added gets the panel as its parent.
+    /// </summary>
+    public class UIElementCollection : Collection<UIElement>
+    {
+        readonly FrameworkElement _owner;
+
+        internal UIElementCollection(FrameworkElement owner)
+        {
+            _owner = owner;
+        }
+
+        protected override void InsertItem(int index, UIElement item)
+        {
+            base.InsertItem(index, item);
+            var element = item as FrameworkElement;
+            if (element != null)
+                element.Parent = _owner;
+        }
+
+        protected override void SetItem(int index, UIElement item)
+        {
+            base.SetItem(index, item);
+            var element = item as FrameworkElement;
+            if (element != null)
+                element.Parent = _owner;
+        }
+    }
+
+    [ContentProperty("Children")]
+    public abstract class Panel : FrameworkElement
+    {
+        protected Panel()
+        {
+            Children = new UIElementCollection(this);
+        }
+
+        public UIElementCollection Children { get; private set; }
+
+        internal override IList<DependencyObject> VisualChildren
+        {
+            get { return new List<DependencyObject>(Children); }
+        }
+    }
+
+    public class Grid : Panel
+    {
+    }
+
+    public class StackPanel : Panel
+    {
+    }
+
+    public class Canvas : Panel
+    {
+    }
+
+    [ContentProperty("Child")]
+    public class Border : FrameworkElement
+    {
+        UIElement _child;
+
+        public UIElement Child
+        {
+            get { return _child; }
+            set
+            {
+                _child = value;
+                var element = value as FrameworkElement;
+                if (element != null)
+                    element.Parent = this;
+            }
+        }
+
+        internal override IList<DependencyObject> VisualChildren
+        {
+            get { return _child == null ? base.VisualChildren : new DependencyObject[] { _child }; }
+        }
+    }
+
+    [ContentProperty("Content")]
+    public class ContentControl : Control
+    {
+        object _content;
+
+        public object Content
+        {
+            get { return _content; }
+            set
+            {
+                _content = value;
+                var element = value as FrameworkElement;
+                if (element != null)
+                    element.Parent = this;
+            }
+        }
+
+        internal override IList<DependencyObject> VisualChildren
+        {
+            get
+            {
+                var templated = base.VisualChildren;
+                if (templated.Count > 0 || !(_content is UIElement))
+                    return templated;
+                return new DependencyObject[] { (UIElement)_content };
+            }
+        }
+    }
+
+    [ContentProperty("Content")]
+    public class UserControl : Control
+    {
+        UIElement _content;
+
+        public UIElement Content
+        {
+            get { return _content; }
+            set
+            {
+                _content = value;
+                var element = value as FrameworkElement;
+                if (element != null)
+                    element.Parent = this;
+            }
+        }
+
+        internal override IList<DependencyObject> VisualChildren
+        {
+            get { return _content == null ? base.VisualChildren : new DependencyObject[] { _content }; }
+        }
+    }
+
+    [ContentProperty("Text")]
+    public class TextBlock : FrameworkElement
+    {
+        public string Text { get; set; } = string.Empty;
+    }
+
+    public class Image : FrameworkElement
+    {
+        public ImageSource Source { get; set; }
+    }
+
+    /// <summary>
+    /// XAML kept as written, built into elements when it is used.
+    /// </summary>
+    public abstract class FrameworkTemplate : DependencyObject
+    {
+        internal Xml.Linq.XElement Content { get; set; }
+
+        internal FrameworkElement Build(object eventRoot)
+        {
+            return Content == null ? null : XamlLoader.BuildTree(Content, eventRoot);
+        }
+    }
+
+    public class ControlTemplate : FrameworkTemplate
+    {
+    }
+
+    public class DataTemplate : FrameworkTemplate
+    {
+        public DependencyObject LoadContent()
+        {
+            return Build(null);
+        }
+    }
+}
+
+namespace System.Windows.Markup
+{
+    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
+    public sealed class ContentPropertyAttribute : Attribute
+    {
+        public ContentPropertyAttribute(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; private set; }
+    }
+}
