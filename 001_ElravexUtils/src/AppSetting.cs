@@ -77,6 +77,12 @@ namespace Elravex.Utils
 
         public string UpgradeUrl { get { return "http://upgrade.example/version"; } }
 
+        /// <summary>
+        /// The helper script that the video parser injects into each page; a run that serves
+        /// the script itself points this at its own host.
+        /// </summary>
+        public string VideoParserScriptUrl { get; set; } = "https://api.videoparser.example/js/wp_video.js";
+
         #region Versions
         public int CurrentDBVersion
         {

@@ -111,14 +111,14 @@ namespace Elravex.Net.Utils
                 throw new ArgumentNullException("callback");
             lock (_lockobj)
             {
-                // A cache hit calls back at once but still queues the task, so the page is parsed
-                // again and the callback fires a second time.
-                if (_memCache.ContainsKey(pageUrl))
+                // A cache hit calls back at once and queues nothing; an expired entry is no hit.
+                var item = _memCache.GetCache(pageUrl);
+                if (item != null)
                 {
                     Elravex.Utils.Singleton<Elravex.Utils.Log>.Instance.WriteLog("-- get parser result from cache {0}", pageUrl);
-                    var item = _memCache.GetCache(pageUrl);
                     if (callback != null)
                         callback.ParsedSuccess(item.SourceUrl, item.Title, item.VideoUrl, item.PageUrl, context);
+                    return;
                 }
 
                 // A task is the same only when callback, URL and context all match; a repeat moves

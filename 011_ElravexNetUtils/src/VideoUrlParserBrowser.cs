@@ -196,9 +196,9 @@ namespace Elravex.Net.Utils
                     string sourceUrl = values[0];
                     string pageUrl = values[1];
                     string title = values[2].Trim();
-                    // The first part is passed as both sourceUrl and pageUrl. The second part goes
-                    // into the videoUrl argument.
-                    this.VideoUrlParseSuccess(sourceUrl, title, pageUrl, sourceUrl);
+                    // The page goes in as sourceUrl and pageUrl and the video as videoUrl, in the
+                    // order of the DOM path.
+                    this.VideoUrlParseSuccess(pageUrl, title, sourceUrl, pageUrl);
                 }
             }
         }
@@ -229,7 +229,7 @@ namespace Elravex.Net.Utils
 
                         // The random query string defeats caching, so every page gets a fresh copy
                         // of the helper.
-                        this._browser.InvokeScript("eval", "var s=document.createElement('script');s.src='https://api.videoparser.example/js/wp_video.js?r=' + Math.random();document.body.appendChild(s);");
+                        this._browser.InvokeScript("eval", "var s=document.createElement('script');s.src='" + AppSetting.Instance.VideoParserScriptUrl + "?r=' + Math.random();document.body.appendChild(s);");
                         this._browser.InvokeScript("eval", "var __v='" + AppManifest.Version + "'");
 
                         if (this.VideoUrlParseTitleSuccess != null)

@@ -1,8 +1,7 @@
 namespace Elravex.Net.Utils
 {
     /// <summary>
-    /// VideoUrlParseSuccess arguments are positional, and the two raise sites fill them in
-    /// different orders.
+    /// VideoUrlParseSuccess arguments are positional; both raise sites fill them in one order.
     /// </summary>
     public delegate void VideoUrlParseSuccessEventHandler(
         string sourceUrl,
