@@ -14,7 +14,11 @@ namespace Elravex.Utils
     public enum SeekPolicy
     {
         SeekByPercent,
-        SeekBySeconds
+        SeekBySeconds,
+
+        Percent = SeekByPercent,
+        Rate = SeekByPercent,
+        ByRateAuto = SeekByPercent
     }
 
     public enum AppTheme

@@ -334,7 +334,7 @@ namespace Elravex.Utils
                     String temFileName = Path.Combine(
                         Singleton<FileManager>.Instance.TempFolder, DateTime.Now.Ticks + Path.GetExtension(subfile));
                     File.Copy(subfile, temFileName, true);
-                    subFilePath = temFileName.Replace('/', '\\');
+                    subFilePath = temFileName.Replace('/', Path.DirectorySeparatorChar);
                 }
                 catch (IOException e)
                 {
@@ -354,7 +354,7 @@ namespace Elravex.Utils
         /// </summary>
         /// <param name="source">视频源URL</param>
         /// <param name="sub">扩展名</param>
-        public static String GetSubTitleFullPath(Uri source, String sub)
+        public static String GetSubTitleFullPath(this Uri source, String sub)
         {
             if (String.IsNullOrEmpty(sub))
                 return String.Empty;
@@ -380,14 +380,14 @@ namespace Elravex.Utils
         /// <summary>
         /// 获取视频文件的完整路径
         /// </summary>
-        public static String GetVideoFileFullPath(Uri source)
+        public static String GetVideoFileFullPath(this Uri source)
         {
             if (source.IsFile)
             {
                 // 场景： 相对路径是"sample%20-%20hk.avi",则 source.AbsolutePath == “sample - hk.avi”，值为 "sample%20-%20hk.avi"
                 // source.OriginalString 值为 "/sample%20-%20hk.avi"
-                // local file, URL turns to '\' separated path
-                return Uri.UnescapeDataString(source.AbsolutePath).Replace('/', '\\');
+                // local file, URL turns to a path with the system's separator
+                return Uri.UnescapeDataString(source.AbsolutePath).Replace('/', Path.DirectorySeparatorChar);
             }
 
             String url = source.OriginalString;

@@ -1,8 +1,8 @@
 using Microsoft.Phone.Info;
 using Microsoft.Phone.Shell;
-using Elravex.MediaEngine.PlayList;
+using Elravex.MediaEngine;
+using static Elravex.MediaEngine.PlayList;
 using Elravex.Utils;
-using Elravex.Utils.Debug;
 using System;
 using System.Linq;
 using System.Threading;
@@ -22,7 +22,8 @@ namespace Elravex.BGAudioPlaybackAgent
             // ends after at most one more pass and sleep.
             while (_threadRunning)
             {
-                if (PlayListInfo.DBAction.NeedUpdate())
+                // A new agent process has no list yet: it loads the saved one.
+                if (PlayList == null || PlayListInfo.DBAction.NeedUpdate())
                 {
                     // The reload replaces the whole list under locker, so readers of PlayList
                     // should take the same lock; if loading throws, the previous list stays.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Media;
-using System.Runtime.InteropServices.WindowsRuntime;
 
 namespace Elravex.BGAudioStreamAgent
 {

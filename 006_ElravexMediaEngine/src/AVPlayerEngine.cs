@@ -10,7 +10,6 @@ using Elravex.Utils;
 using System;
 using System.Diagnostics;
 using System.Net;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,7 +17,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Utility;
 using Elravex.MediaEngine;
 using Elravex.Common;
 

@@ -53,6 +53,7 @@ namespace Elravex.MediaEngine
                 theVolume = theVolume > 1.0 ? 1 : theVolume;
                 Singleton<Log>.Instance.WriteLog("-- BGAudioEngine set volume {0}", theVolume);
                 _currentVolume = value;
+                BackgroundAudioPlayer.Instance.Volume = theVolume;
             }
         }
         private double _currentVolume = 1.0;

@@ -451,7 +451,8 @@ namespace Elravex.MediaEngine
         {
             // Background music keeps the single shared background engine. Other items reuse the
             // current engine when its type already fits, so a new engine is only created on a type
-            // change. Here any decoder other than AVEngine gets MediaElementPlayerEngine.
+            // change. As in CreateEngineBySource, any decoder other than MediaElement gets
+            // AVPlayerEngine.
             if (source.IsMusic && AppSetting.Instance.PlayBGEnable)
             {
                 if (!(Current is BGAudioEngine))
@@ -463,16 +464,16 @@ namespace Elravex.MediaEngine
             {
                 switch (source.Decoder)
                 {
-                    case DecoderType.AVEngine:
-                        if (!(Current is AVPlayerEngine))
-                        {
-                            Current = new AVPlayerEngine();
-                        }
-                        break;
-                    default:
+                    case DecoderType.MediaElement:
                         if (!(Current is MediaElementPlayerEngine))
                         {
                             Current = new MediaElementPlayerEngine();
+                        }
+                        break;
+                    default:
+                        if (!(Current is AVPlayerEngine))
+                        {
+                            Current = new AVPlayerEngine();
                         }
                         break;
                 }

@@ -3,7 +3,6 @@ namespace Elravex.MediaEngine
     using System;
     using System.IO;
     using System.IO.IsolatedStorage;
-    using System.Runtime.InteropServices.WindowsRuntime;
     using System.Text;
     using System.Threading.Tasks;
     using System.Windows;

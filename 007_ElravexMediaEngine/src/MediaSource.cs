@@ -84,8 +84,9 @@ namespace Elravex.MediaEngine
             set
             {
                 _source = value;
-                // Keeps the persisted string column in step with the Uri.
-                _sourceString = _source.ToString();
+                // Keeps the persisted string column in step with the Uri; a web item not yet
+                // parsed has none.
+                _sourceString = _source != null ? _source.ToString() : null;
             }
         }
 
@@ -248,7 +249,7 @@ namespace Elravex.MediaEngine
             if (!IsMusic)
                 return null;
 
-            var filePath = Utils.Utility.GetVideoFileFullPath(this.Source);
+            var filePath = Utility.GetVideoFileFullPath(this.Source);
 
             var track = new AudioTrack(
                             null,                         // Source
@@ -261,8 +262,16 @@ namespace Elravex.MediaEngine
             return track;
         }
 
+        /// <summary>
+        /// An item of the saved play list writes its row back, so a position saved on stop is
+        /// there when the list is loaded again.
+        /// </summary>
         public void NotifyMediaSourcePropertyChanged(string propertyName)
         {
+            if (Id != null)
+            {
+                DataBaseHelper.InstanceMainDb.Update(this);
+            }
         }
     }
 }

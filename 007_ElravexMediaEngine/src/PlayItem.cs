@@ -344,7 +344,7 @@ namespace Elravex.MediaEngine
         /// </summary>
         public AudioTrack ToTrack()
         {
-            var filePath = Utils.Utility.GetVideoFileFullPath(this.Source);
+            var filePath = Utility.GetVideoFileFullPath(this.Source);
 
             var track = new AudioTrack(
                             null,                         // Source

@@ -210,72 +210,47 @@ namespace  Elravex.MediaEngine
         }
 
         /// <summary>
-        /// Recurses until a music item or null. In circle, single or shuffle style GetNext never
-        /// returns null, so a list with no music never ends, and in single style a non-music
-        /// current item repeats forever.
+        /// Steps by the play style to the next music item. Null when stepping gives none, or when
+        /// a whole round of the list brings none (a list without music, or single style on a
+        /// non-music item).
         /// </summary>
         public IMediaSource GetNextMusic()
         {
-            var src =  GetNext();
-            if(src == null)
-            {
-                return null;
-            }
-
-            if(src.IsMusic)
-            {
-                return src;
-            }
-
-            return GetNextMusic();
+            return StepToKind(GetNext, true);
         }
 
         public IMediaSource GetNextVideo()
         {
-            var src = GetNext();
-            if (src == null)
-            {
-                return null;
-            }
-
-            if (!src.IsMusic)
-            {
-                return src;
-            }
-
-            return GetNextVideo();
+            return StepToKind(GetNext, false);
         }
 
         public IMediaSource GetPreviewMusic()
         {
-            var src = GetPreview();
-            if (src == null)
-            {
-                return null;
-            }
-
-            if (src.IsMusic)
-            {
-                return src;
-            }
-
-            return GetPreviewMusic();
+            return StepToKind(GetPreview, true);
         }
 
         public IMediaSource GetPreviewVideo()
         {
-            var src = GetPreview();
-            if (src == null)
+            return StepToKind(GetPreview, false);
+        }
+
+        private IMediaSource StepToKind(Func<IMediaSource> step, bool music)
+        {
+            for (int i = 0; i < _list.Count; i++)
             {
-                return null;
+                var src = step();
+                if (src == null)
+                {
+                    return null;
+                }
+
+                if (src.IsMusic == music)
+                {
+                    return src;
+                }
             }
 
-            if (!src.IsMusic)
-            {
-                return src;
-            }
-
-            return GetPreviewVideo();
+            return null;
         }
 
         public IMediaSource GetItem(int pos)

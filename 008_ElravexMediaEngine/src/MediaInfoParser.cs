@@ -259,7 +259,7 @@ namespace Elravex.MediaEngine
                         job.Source.MediaInfo = "<root></root>";
                         // Converts the URI path to a local Windows-style path for the native
                         // parser.
-                        string path = Uri.UnescapeDataString(job.Source.Source.AbsolutePath).Replace('/', '\\');
+                        string path = Uri.UnescapeDataString(job.Source.Source.AbsolutePath).Replace('/', Path.DirectorySeparatorChar);
                         MediaInfo nativeParser = new MediaInfo(path);
                         bool ret = false;
                         if (job.Source.SourceType == Elravex.MediaEngine.Primitives.MediaSourceType.Web)

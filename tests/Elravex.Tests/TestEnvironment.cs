@@ -1,6 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows;
+using Elravex.Utils.Extensions;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,6 +22,40 @@ namespace Elravex.Tests
             string root = Path.Combine(Path.GetTempPath(), "elravex-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
             Environment.SetEnvironmentVariable("PHONE_ROOT", root);
+            new Application();
+        }
+
+        /// <summary>
+        /// Runs the action on the UI thread, as the phone runs page code, and waits for it.
+        /// </summary>
+        internal static void OnUi(Action action)
+        {
+            Exception error = null;
+            Deployment.Current.Dispatcher.Invoke(() =>
+            {
+                try { action(); }
+                catch (Exception ex) { error = ex; }
+            });
+            if (error != null)
+                throw new Exception("On the UI thread: " + error.Message, error);
+        }
+
+        internal static T OnUi<T>(Func<T> func)
+        {
+            T result = default(T);
+            OnUi(() => { result = func(); });
+            return result;
+        }
+
+        internal static void WaitUntil(Func<bool> condition, string what, int seconds = 10)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!OnUi(condition))
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                    throw new TimeoutException("Waited " + seconds + " s for " + what);
+                Thread.Sleep(50);
+            }
         }
 
         internal static string NewFolder()

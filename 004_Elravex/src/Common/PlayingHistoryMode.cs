@@ -17,5 +17,8 @@ namespace Elravex.Common
         /// 只记录视频播放记录
         /// </summary>
         OnlyVideo,
+
+        NonContinue = None,
+        ContinueMedia = OnlyVideo,
     }
 }

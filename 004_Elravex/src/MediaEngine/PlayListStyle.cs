@@ -26,6 +26,12 @@ namespace Elravex.MediaEngine
         /// <summary>
         /// 随机
         /// </summary>
-        Random
+        Random,
+
+        Style_None = Single,
+        Style_Step = Sequence,
+        Style_Circle = Circle,
+        Style_Single = Repeat,
+        Style_Random = Random
     }
 }

@@ -20,6 +20,16 @@ namespace Elravex.MediaEngine.Primitives
         Paused = 128,
         Stoped = 256,
         Closed = 512,
+
+        Playing = Started,
+        Pause = Paused,
+        Stop = Stoped,
+        Stopped = Stoped,
+        PlayEnded = Stoped,
+        Error = Failed,
+        HWPlayerError = Failed,
+        ReadingHeader = Opening,
+        Buffering = Opening,
     }
 
     public enum PlayerErrorCode
@@ -28,7 +38,15 @@ namespace Elravex.MediaEngine.Primitives
         Error_OpenFailed,
         Error_MediaSourceError,
         Error_AudioCodec,
-        Error_UnknownException
+        Error_UnknownException,
+
+        NativeError = Error_OpenFailed,
+        UnsupportFormat = Error_MediaSourceError,
+        SourceFormatNotSupported = Error_MediaSourceError,
+        HWErrorMP3FileError = Error_MediaSourceError,
+        AudoCodecUnsupport = Error_AudioCodec,
+        NativeException = Error_UnknownException,
+        HWErrorUNKNOW = Error_UnknownException
     }
 
     /// <summary>

@@ -81,3 +81,100 @@ namespace Microsoft.Xna.Framework.GamerServices
         public static bool? SimulateTrialMode { get; set; }
     }
 }
+
+namespace Microsoft.Phone.Info
+{
+    using System;
+
+    public static class DeviceStatus
+    {
+        public static long ApplicationCurrentMemoryUsage
+        {
+            get { return Environment.WorkingSet; }
+        }
+
+        public static long ApplicationPeakMemoryUsage
+        {
+            get { return System.Diagnostics.Process.GetCurrentProcess().PeakWorkingSet64; }
+        }
+
+        public static long ApplicationMemoryUsageLimit
+        {
+            get { return GC.GetGCMemoryInfo().TotalAvailableMemoryBytes; }
+        }
+
+        public static long DeviceTotalMemory
+        {
+            get { return GC.GetGCMemoryInfo().TotalAvailableMemoryBytes; }
+        }
+    }
+}
+
+namespace Microsoft.Devices.Radio
+{
+    using System;
+
+    public enum RadioPowerMode
+    {
+        On,
+        Off
+    }
+
+    public class RadioDisabledException : Exception
+    {
+    }
+
+    /// <summary>
+    /// This machine has no FM radio: it is off, and stays off.
+    /// </summary>
+    public sealed class FMRadio
+    {
+        static readonly FMRadio _instance = new FMRadio();
+
+        public static FMRadio Instance { get { return _instance; } }
+
+        public RadioPowerMode PowerMode
+        {
+            get { return RadioPowerMode.Off; }
+            set
+            {
+                if (value == RadioPowerMode.On)
+                    throw new RadioDisabledException();
+            }
+        }
+    }
+}
+
+namespace Microsoft.Phone.Shell
+{
+    using System.Collections.Generic;
+
+    public class PhoneApplicationService
+    {
+        public PhoneApplicationService()
+        {
+            Current = this;
+        }
+
+        public static PhoneApplicationService Current { get; private set; } = new PhoneApplicationService();
+
+        /// <summary>
+        /// Kept while the app runs and when it is deactivated, lost when it is closed.
+        /// </summary>
+        public IDictionary<string, object> State { get; } = new Dictionary<string, object>();
+    }
+}
+
+namespace Microsoft.Phone.Controls
+{
+    public enum PageOrientation
+    {
+        None = 0,
+        Portrait = 1,
+        Landscape = 2,
+        PortraitUp = 5,
+        PortraitDown = 9,
+        LandscapeLeft = 18,
+        LandscapeRight = 34
+    }
+}

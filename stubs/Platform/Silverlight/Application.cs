@@ -3,6 +3,7 @@
 // a loaded assembly).
 using System.IO;
 using System.Linq;
+using System.Windows.Interop;
 using System.Windows.Resources;
 
 namespace System.Windows
@@ -27,6 +28,8 @@ namespace System.Windows
         }
 
         public static Application Current { get; private set; }
+
+        public SilverlightHost Host { get; } = new SilverlightHost();
 
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
 
@@ -91,6 +94,24 @@ namespace System.Windows
             }
             return null;
         }
+    }
+}
+
+namespace System.Windows.Interop
+{
+    public class SilverlightHost
+    {
+        public Content Content { get; } = new Content();
+    }
+
+    /// <summary>
+    /// The phone's screen: 480 by 800 logical pixels at 150 % (a 720p phone).
+    /// </summary>
+    public class Content
+    {
+        public double ActualWidth { get { return 480; } }
+        public double ActualHeight { get { return 800; } }
+        public int ScaleFactor { get { return 150; } }
     }
 }
 

@@ -54,6 +54,37 @@ namespace System.Windows.Controls
 
     public class Grid : Panel
     {
+        public static readonly DependencyProperty RowProperty =
+            DependencyProperty.RegisterAttached("Row", typeof(int), typeof(Grid), new PropertyMetadata(0));
+
+        public static int GetRow(FrameworkElement element)
+        {
+            return (int)element.GetValue(RowProperty);
+        }
+
+        public static void SetRow(FrameworkElement element, int value)
+        {
+            element.SetValue(RowProperty, value);
+        }
+    }
+
+    /// <summary>
+    /// The surface the native renderer drew on; here it only keeps what it is given.
+    /// </summary>
+    public class DrawingSurfaceBackgroundGrid : Grid
+    {
+        internal object ContentProvider { get; private set; }
+        internal object ManipulationHandler { get; private set; }
+
+        public void SetBackgroundContentProvider(object provider)
+        {
+            ContentProvider = provider;
+        }
+
+        public void SetBackgroundManipulationHandler(object manipulationHandler)
+        {
+            ManipulationHandler = manipulationHandler;
+        }
     }
 
     public class StackPanel : Panel
@@ -114,6 +145,21 @@ namespace System.Windows.Controls
                 return new DependencyObject[] { (UIElement)_content };
             }
         }
+    }
+
+    [ContentProperty("Content")]
+    public class ScrollViewer : ContentControl
+    {
+    }
+
+    public class ToggleButton : ContentControl
+    {
+        public bool? IsChecked { get; set; } = false;
+    }
+
+    public class RadioButton : ToggleButton
+    {
+        public string GroupName { get; set; }
     }
 
     [ContentProperty("Content")]

@@ -61,6 +61,7 @@ namespace System.Windows
         public object Tag { get; set; }
         public double Width { get; set; } = double.NaN;
         public double Height { get; set; } = double.NaN;
+        public double MaxHeight { get; set; } = double.PositiveInfinity;
         public DependencyObject Parent { get; internal set; }
 
         public object DataContext

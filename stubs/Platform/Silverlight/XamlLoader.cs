@@ -48,6 +48,21 @@ namespace System.Windows.Markup
         };
 
         /// <summary>
+        /// The class (x:Class) of the XAML an address names, if it is in the program.
+        /// </summary>
+        internal static Type ClassOf(Uri uri)
+        {
+            string assemblyName;
+            using (var stream = Application.OpenEmbedded(Application.PackagePath(uri, out assemblyName)))
+            {
+                if (stream == null)
+                    return null;
+                string name = (string)XDocument.Load(stream).Root.Attribute(XName.Get("Class", XamlNs));
+                return name == null ? null : AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
+            }
+        }
+
+        /// <summary>
         /// Fills the existing root object from its XAML; its names go to its own name scope.
         /// </summary>
         internal static void Load(XElement root, object component)

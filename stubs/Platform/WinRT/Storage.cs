@@ -24,6 +24,17 @@ namespace Platform
             }
         }
 
+        /// <summary>
+        /// A track's file: a relative address lies in the app's local folder, as the phone's
+        /// isolated storage.
+        /// </summary>
+        internal static string TrackPath(Uri source)
+        {
+            if (source.IsAbsoluteUri)
+                return source.IsFile ? source.LocalPath : source.AbsoluteUri;
+            return Path.Combine(Folder("Local"), source.OriginalString.Replace('\\', '/'));
+        }
+
         internal static string Folder(params string[] parts)
         {
             string path = Path.Combine(new[] { Root }.Concat(parts).ToArray());
@@ -119,6 +130,17 @@ namespace Windows.Storage
             return Task.FromResult(new StorageFolder(path));
         }
 
+        /// <summary>
+        /// A file of this folder, by name or by a path below it (either separator).
+        /// </summary>
+        public Task<StorageFile> GetFileAsync(string name)
+        {
+            string path = System.IO.Path.Combine(Path, name.Replace('\\', '/'));
+            if (!File.Exists(path))
+                return Task.FromException<StorageFile>(new FileNotFoundException("The file does not exist.", path));
+            return Task.FromResult(new StorageFile(path));
+        }
+
         public StorageFileQueryResult CreateFileQueryWithOptions(QueryOptions queryOptions)
         {
             return new StorageFileQueryResult(this, queryOptions);
@@ -134,6 +156,11 @@ namespace Windows.Storage
 
         public string Path { get; private set; }
         public string Name { get { return System.IO.Path.GetFileName(Path); } }
+
+        public Task<StorageFile> CopyAsync(StorageFolder destinationFolder)
+        {
+            return CopyAsync(destinationFolder, Name, NameCollisionOption.FailIfExists);
+        }
 
         public Task<StorageFile> CopyAsync(StorageFolder destinationFolder, string desiredNewName, NameCollisionOption option)
         {

@@ -12,5 +12,11 @@ namespace Elravex.MediaEngine.Primitives
         /// Explicit -1 keeps "unknown" apart from the two real decoders, which start at 0.
         /// </summary>
         DECODE_UNKNOWN  = -1,
+
+        Ffmpeg = DECODE_SW,
+        AVEngine = DECODE_SW,
+        VLCDecoder = DECODE_SW,
+        System = DECODE_HW,
+        MediaElement = DECODE_HW,
     }
 }

@@ -11,6 +11,7 @@ namespace Elravex.MediaEngine.Primitives
         Browser = 3,
         Broadcast = 4,
         Weibo = 5,
-        CloudStorage = 6
+        CloudStorage = 6,
+        Mms = 7
     }
 }

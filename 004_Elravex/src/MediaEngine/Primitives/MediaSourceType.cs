@@ -8,5 +8,10 @@ namespace Elravex.MediaEngine.Primitives
         File,
         Downloading,
         Url,
+        NetRadio,
+        PlayQueue,
+
+        Local = File,
+        Web = Url,
     }
 }
