@@ -22,17 +22,13 @@ namespace System.Windows.Controls
         protected override void InsertItem(int index, UIElement item)
         {
             base.InsertItem(index, item);
-            var element = item as FrameworkElement;
-            if (element != null)
-                element.Parent = _owner;
+            _owner.Adopt(item);
         }
 
         protected override void SetItem(int index, UIElement item)
         {
             base.SetItem(index, item);
-            var element = item as FrameworkElement;
-            if (element != null)
-                element.Parent = _owner;
+            _owner.Adopt(item);
         }
     }
 
@@ -106,9 +102,7 @@ namespace System.Windows.Controls
             set
             {
                 _child = value;
-                var element = value as FrameworkElement;
-                if (element != null)
-                    element.Parent = this;
+                Adopt(value);
             }
         }
 
@@ -129,9 +123,7 @@ namespace System.Windows.Controls
             set
             {
                 _content = value;
-                var element = value as FrameworkElement;
-                if (element != null)
-                    element.Parent = this;
+                Adopt(value);
             }
         }
 
@@ -147,7 +139,6 @@ namespace System.Windows.Controls
         }
     }
 
-    [ContentProperty("Content")]
     public class ScrollViewer : ContentControl
     {
     }
@@ -173,9 +164,7 @@ namespace System.Windows.Controls
             set
             {
                 _content = value;
-                var element = value as FrameworkElement;
-                if (element != null)
-                    element.Parent = this;
+                Adopt(value);
             }
         }
 

@@ -71,6 +71,16 @@ namespace System.Windows
         }
 
         public event RoutedEventHandler Loaded;
+
+        /// <summary>
+        /// Makes this element the parent of a child element it takes.
+        /// </summary>
+        internal void Adopt(object child)
+        {
+            var element = child as FrameworkElement;
+            if (element != null)
+                element.Parent = this;
+        }
         public event RoutedEventHandler Unloaded;
 
         internal void RaiseLoaded()
