@@ -29,10 +29,6 @@ namespace Microsoft.Phone.BackgroundAudio
 
     public class AudioTrack
     {
-        public AudioTrack()
-        {
-        }
-
         public AudioTrack(Uri source, string title, string artist, string album, Uri albumArt)
             : this(source, title, artist, album, albumArt, null, EnabledPlayerControls.All)
         {
@@ -57,14 +53,6 @@ namespace Microsoft.Phone.BackgroundAudio
         public string Tag { get; set; }
         public EnabledPlayerControls PlayerControls { get; set; }
         public TimeSpan Duration { get; set; }
-
-        public void BeginEdit()
-        {
-        }
-
-        public void EndEdit()
-        {
-        }
     }
 }
 

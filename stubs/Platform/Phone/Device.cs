@@ -9,7 +9,6 @@ namespace Microsoft.Phone.Storage
 {
     public sealed class ExternalStorageDevice
     {
-        public string RootFolderPath { get; internal set; }
     }
 
     public static class ExternalStorage
@@ -51,13 +50,8 @@ namespace Microsoft.Phone.Info
             {
                 case "DeviceName":
                     return Environment.MachineName;
-                case "DeviceManufacturer":
-                    return "Linux";
                 case "ApplicationWorkingSetLimit":
-                case "DeviceTotalMemory":
                     return GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
-                case "ApplicationCurrentMemoryUsage":
-                    return Environment.WorkingSet;
                 default:
                     throw new ArgumentOutOfRangeException("propertyName");
             }

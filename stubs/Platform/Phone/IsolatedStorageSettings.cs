@@ -53,28 +53,7 @@ namespace System.IO.IsolatedStorage
 
         public object this[string key]
         {
-            get { lock (_values) return _values[key]; }
             set { lock (_values) _values[key] = value; }
-        }
-
-        public ICollection<string> Keys
-        {
-            get { lock (_values) return new List<string>(_values.Keys); }
-        }
-
-        public int Count
-        {
-            get { lock (_values) return _values.Count; }
-        }
-
-        public void Add(string key, object value)
-        {
-            lock (_values) _values.Add(key, value);
-        }
-
-        public bool Contains(string key)
-        {
-            lock (_values) return _values.ContainsKey(key);
         }
 
         public bool Remove(string key)
@@ -95,11 +74,6 @@ namespace System.IO.IsolatedStorage
             }
             value = default(T);
             return false;
-        }
-
-        public void Clear()
-        {
-            lock (_values) _values.Clear();
         }
 
         public void Save()

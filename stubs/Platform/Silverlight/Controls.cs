@@ -204,10 +204,6 @@ namespace System.Windows.Controls
 
     public class DataTemplate : FrameworkTemplate
     {
-        public DependencyObject LoadContent()
-        {
-            return Build(null);
-        }
     }
 }
 

@@ -39,8 +39,6 @@ namespace System.Windows
 
     public class DependencyProperty
     {
-        public static readonly object UnsetValue = new object();
-
         DependencyProperty(string name, Type propertyType, Type ownerType, PropertyMetadata metadata)
         {
             Name = name;
@@ -65,11 +63,6 @@ namespace System.Windows
         {
             return new DependencyProperty(name, propertyType, ownerType, defaultMetadata);
         }
-
-        public PropertyMetadata GetMetadata(Type forType)
-        {
-            return Metadata;
-        }
     }
 
     public abstract class DependencyObject
@@ -89,27 +82,12 @@ namespace System.Windows
             return _values.TryGetValue(dp, out value) ? value : dp.Metadata.DefaultValue;
         }
 
-        public object ReadLocalValue(DependencyProperty dp)
-        {
-            object value;
-            return _values.TryGetValue(dp, out value) ? value : DependencyProperty.UnsetValue;
-        }
-
         public void SetValue(DependencyProperty dp, object value)
         {
             object old = GetValue(dp);
             _values[dp] = value;
             if (!Equals(old, value))
                 OnPropertyChanged(new DependencyPropertyChangedEventArgs(dp, old, value));
-        }
-
-        public void ClearValue(DependencyProperty dp)
-        {
-            object old = GetValue(dp);
-            _values.Remove(dp);
-            object now = GetValue(dp);
-            if (!Equals(old, now))
-                OnPropertyChanged(new DependencyPropertyChangedEventArgs(dp, old, now));
         }
 
         internal virtual void OnPropertyChanged(DependencyPropertyChangedEventArgs e)

@@ -84,10 +84,6 @@ namespace System.Windows.Media.Imaging
         }
 
         public int[] Pixels { get { return PixelData; } }
-
-        public void Invalidate()
-        {
-        }
     }
 
     public static class Extensions

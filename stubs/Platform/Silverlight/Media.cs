@@ -148,7 +148,6 @@ namespace System.Windows
         }
 
         public TimeSpan TimeSpan { get; private set; }
-        public bool HasTimeSpan { get { return true; } }
     }
 }
 

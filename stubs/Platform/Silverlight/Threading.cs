@@ -18,8 +18,7 @@ namespace System.Windows.Threading
         Thread _thread;
 
         /// <summary>
-        /// The one UI dispatcher. When no program made its own thread the UI thread (the launcher
-        /// does), a background thread is started to be it.
+        /// The one UI dispatcher, whose thread is started on first use.
         /// </summary>
         internal static Dispatcher UI
         {
@@ -37,29 +36,6 @@ namespace System.Windows.Threading
                     return _ui;
                 }
             }
-        }
-
-        /// <summary>
-        /// Makes the calling thread the UI thread and runs its queue until the program ends.
-        /// </summary>
-        public static void RunOnCurrentThread()
-        {
-            Dispatcher dispatcher;
-            lock (_gate)
-            {
-                if (_ui != null)
-                    throw new InvalidOperationException("The UI thread is already running.");
-                _ui = dispatcher = new Dispatcher { _thread = Thread.CurrentThread };
-            }
-            dispatcher.Run();
-        }
-
-        /// <summary>
-        /// Ends the loop started by RunOnCurrentThread once the work queued before runs.
-        /// </summary>
-        public void Shutdown()
-        {
-            _queue.CompleteAdding();
         }
 
         void Run()

@@ -26,22 +26,11 @@ namespace System.Windows
         public static readonly DependencyProperty VisibilityProperty =
             DependencyProperty.Register("Visibility", typeof(Visibility), typeof(UIElement), new PropertyMetadata(Visibility.Visible));
 
-        public static readonly DependencyProperty OpacityProperty =
-            DependencyProperty.Register("Opacity", typeof(double), typeof(UIElement), new PropertyMetadata(1.0));
-
         public Visibility Visibility
         {
             get { return (Visibility)GetValue(VisibilityProperty); }
             set { SetValue(VisibilityProperty, value); }
         }
-
-        public double Opacity
-        {
-            get { return (double)GetValue(OpacityProperty); }
-            set { SetValue(OpacityProperty, value); }
-        }
-
-        public bool IsHitTestVisible { get; set; } = true;
 
         /// <summary>
         /// The element's children in the visual tree, in order.
@@ -54,21 +43,9 @@ namespace System.Windows
 
     public class FrameworkElement : UIElement
     {
-        public static readonly DependencyProperty DataContextProperty =
-            DependencyProperty.Register("DataContext", typeof(object), typeof(FrameworkElement), new PropertyMetadata(null));
-
         public string Name { get; set; }
-        public object Tag { get; set; }
-        public double Width { get; set; } = double.NaN;
-        public double Height { get; set; } = double.NaN;
         public double MaxHeight { get; set; } = double.PositiveInfinity;
         public DependencyObject Parent { get; internal set; }
-
-        public object DataContext
-        {
-            get { return GetValue(DataContextProperty); }
-            set { SetValue(DataContextProperty, value); }
-        }
 
         public event RoutedEventHandler Loaded;
 
@@ -80,19 +57,6 @@ namespace System.Windows
             var element = child as FrameworkElement;
             if (element != null)
                 element.Parent = this;
-        }
-        public event RoutedEventHandler Unloaded;
-
-        internal void RaiseLoaded()
-        {
-            if (Loaded != null)
-                Loaded(this, new RoutedEventArgs { OriginalSource = this });
-        }
-
-        internal void RaiseUnloaded()
-        {
-            if (Unloaded != null)
-                Unloaded(this, new RoutedEventArgs { OriginalSource = this });
         }
 
         public ResourceDictionary Resources { get; } = new ResourceDictionary();
