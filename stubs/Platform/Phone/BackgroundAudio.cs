@@ -184,6 +184,7 @@ namespace Microsoft.Phone.BackgroundAudio
         MediaStreamSource _stream;
         TimeSpan _sampledTo;
         bool _streamEnded;
+        bool _ready;
 
         BackgroundAudioPlayer()
         {
@@ -212,6 +213,7 @@ namespace Microsoft.Phone.BackgroundAudio
                 {
                     CloseStream();
                     _track = value;
+                    _ready = false;
                     _clock.Pause();
                     _clock.Seek(TimeSpan.Zero);
                 }
@@ -253,7 +255,7 @@ namespace Microsoft.Phone.BackgroundAudio
                 return;
             lock (_lock)
             {
-                if (_track == null || _state == PlayState.Playing)
+                if (!_ready || _state == PlayState.Playing)
                     return;
                 _clock.Start();
             }
@@ -306,6 +308,7 @@ namespace Microsoft.Phone.BackgroundAudio
             {
                 CloseStream();
                 _track = null;
+                _ready = false;
                 _clock.Pause();
                 _clock.Seek(TimeSpan.Zero);
             }
@@ -390,8 +393,13 @@ namespace Microsoft.Phone.BackgroundAudio
 
         void Ready(AudioTrack track)
         {
-            if (_track == track)
-                SetState(PlayState.TrackReady);
+            lock (_lock)
+            {
+                if (_track != track)
+                    return;
+                _ready = true;
+            }
+            SetState(PlayState.TrackReady);
         }
 
         void Fail(AudioTrack track, Exception error)
