@@ -70,13 +70,6 @@ namespace Elravex.AVEngine
         public string SystemCharset { get; set; }
         public string SystemLanguage { get; set; }
         public bool UseCache { get; set; }
-        internal Direct3DBackground Background { get; private set; }
-        internal VideoStretch Stretch { get; private set; }
-        internal VideoOrientation Orientation { get; private set; }
-        internal float PanX { get; private set; }
-        internal float PanY { get; private set; }
-        internal bool SeekingMode { get; private set; }
-        internal double PreviewPosition { get; private set; }
         internal int AudioTrack { get; private set; } = 1;
         internal int InnerSubtitle { get; private set; } = -1;
 
@@ -91,7 +84,6 @@ namespace Elravex.AVEngine
 
         public void Bind(Direct3DBackground background)
         {
-            Background = background;
         }
 
         /// <summary>
@@ -113,7 +105,6 @@ namespace Elravex.AVEngine
                 _stepping = false;
                 Rebase(0);
                 _zoom = 1;
-                PanX = PanY = 0;
             }
             MediaProbe media = null;
             if (!_subtitleOnly)
@@ -199,7 +190,6 @@ namespace Elravex.AVEngine
                 _generation++;
                 StopTimer();
                 _state = State.Closed;
-                Background = null;
             }
         }
 
@@ -322,12 +312,10 @@ namespace Elravex.AVEngine
 
         public void SetVideoStretch(VideoStretch stretch)
         {
-            Stretch = stretch;
         }
 
         public void SetVideoOrientation(VideoOrientation orientation)
         {
-            Orientation = orientation;
         }
 
         public void VideoZoomStart(float maxScale)
@@ -343,15 +331,11 @@ namespace Elravex.AVEngine
         public float VideoZoomChange(float scale)
         {
             _zoom = scale <= 0 ? 1 : Math.Clamp(_zoomAtStart * scale, 1, _zoomMax);
-            if (_zoom == 1)
-                PanX = PanY = 0;
             return _zoom;
         }
 
         public void VideoPan(float deltaX, float deltaY)
         {
-            PanX += deltaX;
-            PanY += deltaY;
         }
 
         /// <summary>
@@ -380,12 +364,10 @@ namespace Elravex.AVEngine
 
         public void SetSeekingMode(int on)
         {
-            SeekingMode = on != 0;
         }
 
         public void SeekPreview(double sec, int backward)
         {
-            PreviewPosition = sec;
         }
 
         public void FrameStep(int backward)
