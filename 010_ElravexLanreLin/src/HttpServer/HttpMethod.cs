@@ -1,0 +1,12 @@
+namespace Elravex.HttpServer
+{
+    public enum HttpMethod
+    {
+        GET,
+        POST,
+        HEAD,
+        PUT,
+        DELETE,
+        OPTIONS
+    }
+}

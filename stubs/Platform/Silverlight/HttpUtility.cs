@@ -1,0 +1,21 @@
+// Stand-in for Silverlight's System.Net.HttpUtility (HTML and URL encoding), over .NET's WebUtility.
+namespace System.Net
+{
+    public static class HttpUtility
+    {
+        public static string HtmlEncode(string html)
+        {
+            return WebUtility.HtmlEncode(html);
+        }
+
+        public static string UrlEncode(string url)
+        {
+            return WebUtility.UrlEncode(url);
+        }
+
+        public static string UrlDecode(string url)
+        {
+            return WebUtility.UrlDecode(url);
+        }
+    }
+}
