@@ -14,7 +14,7 @@ namespace Elravex.LanreLin.ViewModels
             set 
             { 
                 _state = value;
-                NotifyPropertyChanged("TransferStatus");
+                NotifyPropertyChanged("State");
             }
         }
 

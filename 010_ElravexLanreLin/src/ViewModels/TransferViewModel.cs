@@ -141,30 +141,16 @@ namespace Elravex.LanreLin.ViewModels
                 }
                 else if (args.status == TransferStatus.TRS_SUCCESS)
                 {
-                    if (this.TransferLog.Count>0)
-                    {
-                        // Index 0 is the newest entry, and it is dropped even when it belongs to
-                        // another file.
-                        this.TransferLog.RemoveAt(0);                        
-                    }
                     Log(args.FileName, TransferStatus.TRS_SUCCESS);
                     speedTestEnd();
                 }
                 else if (args.status == TransferStatus.TRS_FAILED)
                 {
-                    if (this.TransferLog.Count > 0)
-                    {
-                        this.TransferLog.RemoveAt(0);
-                    }
                     Log(args.FileName, TransferStatus.TRS_FAILED);
                     speedTestEnd();
                 }
                 else if (args.status == TransferStatus.TRS_CANCEL)
                 {
-                    if (this.TransferLog.Count > 0)
-                    {
-                        this.TransferLog.RemoveAt(0);
-                    }
                     Log(args.FileName, TransferStatus.TRS_CANCEL);
                     speedTestEnd();
                 }

@@ -1,11 +1,9 @@
 using Elravex.HttpServer;
-using Elravex.LanreLin.localcloudutils;
 using Elravex.Utils;
 using System;
 using System.ComponentModel;
 using System.Net.Sockets;
 using Windows.Networking.Connectivity;
-using Windows.UI.Core;
 
 namespace Elravex.LanreLin.transfer
 {

@@ -315,7 +315,7 @@ namespace Elravex.LanreLin.transfer
                 }
             }
 
-            var resp = new HttpResponse(sock, responseCode, Utility.CONTENT_TYPES[0], responseBody, request.Version);
+            var resp = new HttpResponse(sock, responseCode, Elravex.HttpServer.Utility.CONTENT_TYPES[0], responseBody, request.Version);
             resp.Send();
             GC.Collect();
             lock (_lockObj)
@@ -591,7 +591,7 @@ namespace Elravex.LanreLin.transfer
             }
 
            
-            var resp = new HttpResponse(sock, responseCode, Utility.CONTENT_TYPES[0], responseBody, request.Version);
+            var resp = new HttpResponse(sock, responseCode, Elravex.HttpServer.Utility.CONTENT_TYPES[0], responseBody, request.Version);
             resp.Send();
             GC.Collect();
             lock (_lockObj)

@@ -11,7 +11,6 @@ using Elravex.HttpServer;
 using Elravex.Utils;
 using FileSystem;
 using System.Threading;
-using Elravex.Model.Utils;
 
 namespace Elravex.LanreLin.transfer
 {
