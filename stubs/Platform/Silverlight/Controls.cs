@@ -192,6 +192,11 @@ namespace System.Windows.Controls
     {
         internal Xml.Linq.XElement Content { get; set; }
 
+        /// <summary>
+        /// The root of the XAML the template was written in, whose methods its events call.
+        /// </summary>
+        internal object EventRoot { get; set; }
+
         internal FrameworkElement Build(object eventRoot)
         {
             return Content == null ? null : XamlLoader.BuildTree(Content, eventRoot);
@@ -204,6 +209,10 @@ namespace System.Windows.Controls
 
     public class DataTemplate : FrameworkTemplate
     {
+        public DependencyObject LoadContent()
+        {
+            return Build(EventRoot);
+        }
     }
 }
 

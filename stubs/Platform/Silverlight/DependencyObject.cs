@@ -82,6 +82,11 @@ namespace System.Windows
             return _values.TryGetValue(dp, out value) ? value : dp.Metadata.DefaultValue;
         }
 
+        internal bool HasLocalValue(DependencyProperty dp)
+        {
+            return _values.ContainsKey(dp);
+        }
+
         public void SetValue(DependencyProperty dp, object value)
         {
             object old = GetValue(dp);

@@ -47,6 +47,24 @@ namespace System.Windows
         public double MaxHeight { get; set; } = double.PositiveInfinity;
         public DependencyObject Parent { get; internal set; }
 
+        public static readonly DependencyProperty DataContextProperty =
+            DependencyProperty.Register("DataContext", typeof(object), typeof(FrameworkElement), new PropertyMetadata(null));
+
+        /// <summary>
+        /// The object the element's bindings read: its own, else its parent's.
+        /// </summary>
+        public object DataContext
+        {
+            get
+            {
+                if (HasLocalValue(DataContextProperty))
+                    return GetValue(DataContextProperty);
+                var parent = Parent as FrameworkElement;
+                return parent == null ? null : parent.DataContext;
+            }
+            set { SetValue(DataContextProperty, value); }
+        }
+
         public event RoutedEventHandler Loaded;
 
         /// <summary>

@@ -149,6 +149,7 @@ namespace System.Windows.Markup
             if (target is FrameworkTemplate)
             {
                 ((FrameworkTemplate)target).Content = element.Elements().FirstOrDefault();
+                ((FrameworkTemplate)target).EventRoot = eventRoot;
                 return;
             }
             if (target is Storyboard)
