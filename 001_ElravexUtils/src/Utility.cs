@@ -51,7 +51,7 @@ namespace Elravex.Utils
         /// "mp3". Returns empty when there is no extension or when Path.GetExtension throws on
         /// illegal path characters.
         /// </summary>
-        public static string GetExtension(string path)
+        public static string GetExtension(this string path)
         {
             string ext = null;
             try

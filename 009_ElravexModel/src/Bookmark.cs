@@ -28,6 +28,81 @@ namespace Elravex.Model
             };
         }
     }
+    /// <summary>
+    /// A saved page of the browser, a recommended site or a search engine (bookmark.db). History
+    /// rows have the same columns.
+    /// </summary>
+    public class Bookmark
+    {
+        [PrimaryKeyAttribute]
+        [AutoIncrementAttribute]
+        public int? Id { get; set; }
+
+        public string Name { get; set; }
+
+        public string Url { get; set; }
+
+        public BookmarkType Type { get; set; }
+
+        /// <summary>
+        /// Ticks of the last save or visit.
+        /// </summary>
+        public long UpdateTime { get; set; }
+
+        public static class DataBaseOperation
+        {
+            private const string CmdGetAllBookmarks = "select * from Bookmark where Id>0 and Type<>? order by UpdateTime desc";
+            private const string CmdGetAllRecommendations = "select * from Bookmark where Type=? order by Id";
+            private const string CmdGetBookmarkByUrl = "select * from Bookmark where Url=?";
+
+            public static IEnumerable<Bookmark> GetAllBookmarks()
+            {
+                return DataBaseHelper.InstanceBookmarkDb.Query<Bookmark>(CmdGetAllBookmarks, (int)BookmarkType.Recommend);
+            }
+
+            public static IEnumerable<Bookmark> GetAllRecommendations()
+            {
+                return DataBaseHelper.InstanceBookmarkDb.Query<Bookmark>(CmdGetAllRecommendations, (int)BookmarkType.Recommend);
+            }
+
+            /// <summary>
+            /// Returns false for a Url already saved and for a database error.
+            /// </summary>
+            public static bool InsertBookmark(Bookmark bookmark)
+            {
+                try
+                {
+                    if (GetBookmarkByUrl(bookmark.Url) != null)
+                        return false;
+                    DataBaseHelper.InstanceBookmarkDb.Insert(bookmark);
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+                return true;
+            }
+
+            public static Bookmark GetBookmarkByUrl(string url)
+            {
+                var list = DataBaseHelper.InstanceBookmarkDb.Query<Bookmark>(CmdGetBookmarkByUrl, url);
+                return list != null && list.Count > 0 ? list[0] : null;
+            }
+
+            public static bool DeleteBookmark(Bookmark bookmark)
+            {
+                try
+                {
+                    return DataBaseHelper.InstanceBookmarkDb.Delete(bookmark) > 0;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }
+        }
+    }
+
     public class History : Bookmark
     {
 

@@ -8,6 +8,8 @@ namespace Elravex.Model
         Webvideo = 1,
         Url = 2,
         Recommend = 3,
-        Searchengine = 4
+        Searchengine = 4,
+
+        WebBrowser = Url
     }
 }

@@ -48,5 +48,29 @@ namespace Elravex.Model
         WeiboAppBarForRepost,
         WeiboAppBarForComment,
 
+        /// <summary>
+        /// The names the pages use; each is also the x:Key of its bar in the page's resources.
+        /// </summary>
+        Index,
+        AllVideos,
+        VideoFolder,
+        AllMusics,
+        MusicFolder,
+        Folders,
+        History,
+        Others,
+        NetShareDevice,
+        Sort,
+        SelectionEnabled,
+        SortFolder,
+        SortFolderDefault,
+        VideoInFolderToNormal,
+        VideoInFolderToEditActive,
+        Weibo_Page_MainBody,
+        Weibo_Page_Video,
+        Weibo_Page_Video_SelectMode,
+        Weibo_Page_Comment,
+        Weibo_Page_Repost,
+
     }
 }

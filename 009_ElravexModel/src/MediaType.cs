@@ -10,5 +10,8 @@ namespace Elravex.Model
     {
         Video = 1,
         Music = 2,
+
+        Audio = Music,
+        All = Video | Music,
     }
 }

@@ -1,11 +1,16 @@
 // Stand-in for Silverlight's bitmaps (System.Windows.Media.Imaging) and the phone's JPEG extension
 // methods: pixels decoded and JPEG encoded with SkiaSharp.
 using System.IO;
+using System.Linq;
 using SkiaSharp;
 
 namespace System.Windows.Media
 {
     public abstract class ImageSource : DependencyObject
+    {
+    }
+
+    public abstract class Transform : DependencyObject
     {
     }
 }
@@ -81,6 +86,45 @@ namespace System.Windows.Media.Imaging
             PixelWidth = source.PixelWidth;
             PixelHeight = source.PixelHeight;
             PixelData = (int[])source.PixelData.Clone();
+        }
+
+        /// <summary>
+        /// A picture of the element, blank here: nothing is drawn. Its size is the element's
+        /// Width and Height, or else that of its largest part, an image being as large as its
+        /// source.
+        /// </summary>
+        public WriteableBitmap(UIElement element, Transform transform)
+            : this((int)SizeOf(element).Width, (int)SizeOf(element).Height)
+        {
+        }
+
+        static Size SizeOf(UIElement element)
+        {
+            var framework = element as FrameworkElement;
+            var image = element as Controls.Image;
+            var source = image == null ? null : image.Source as BitmapSource;
+            var size = source == null ? new Size(0, 0) : new Size(source.PixelWidth, source.PixelHeight);
+            foreach (var child in element.VisualChildren.OfType<UIElement>())
+            {
+                var part = SizeOf(child);
+                size = new Size(Math.Max(size.Width, part.Width), Math.Max(size.Height, part.Height));
+            }
+            if (framework != null && !double.IsNaN(framework.Width))
+                size.Width = framework.Width;
+            if (framework != null && !double.IsNaN(framework.Height))
+                size.Height = framework.Height;
+            return size;
+        }
+
+        /// <summary>
+        /// Draws the element into the bitmap: nothing, as nothing is drawn here.
+        /// </summary>
+        public void Render(UIElement element, Transform transform)
+        {
+        }
+
+        public void Invalidate()
+        {
         }
 
         public int[] Pixels { get { return PixelData; } }

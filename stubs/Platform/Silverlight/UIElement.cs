@@ -45,6 +45,8 @@ namespace System.Windows
     {
         public string Name { get; set; }
         public double MaxHeight { get; set; } = double.PositiveInfinity;
+        public double Width { get; set; } = double.NaN;
+        public double Height { get; set; } = double.NaN;
         public DependencyObject Parent { get; internal set; }
 
         public event RoutedEventHandler Loaded;
