@@ -10,6 +10,7 @@ using Elravex.HttpServer;
 using Elravex.Model;
 using Elravex.Model.Data;
 using Elravex.Utils;
+using Newtonsoft.Json;
 
 namespace Elravex.LanreLin.transfer
 {
@@ -34,8 +35,8 @@ namespace Elravex.LanreLin.transfer
         }
 
         /// <summary>
-        /// Claims any path containing the API prefix, even when no known operation matches, so such
-        /// requests get no response from later handlers.
+        /// Claims a path containing the API prefix when it names a known operation; any other is
+        /// left to the later handlers.
         /// </summary>
         public bool HandleRequest(HttpRequest request, Socket socket)
         {
@@ -45,7 +46,6 @@ namespace Elravex.LanreLin.transfer
 
             if (p.Contains(mHandlePath))
             {
-                handled = true;
                 Dictionary<string, string> urlVariables = request.UrlParameters;
                 if (urlVariables.ContainsKey(API_METHOD_KEY))
                 {
@@ -57,6 +57,7 @@ namespace Elravex.LanreLin.transfer
                     {
                         if (method.Equals(API_METHOD_DEL))
                         {
+                            handled = true;
                             DeleteFile(urlVariables["file"], request, socket);
                         }
                     }
@@ -66,6 +67,7 @@ namespace Elravex.LanreLin.transfer
                         {
                             if (method.Equals(API_METHOD_LIST))
                             {
+                                handled = true;
                                 ListAllFilesInFolder(urlVariables["folder"], request, socket);
                             }
                         }
@@ -110,9 +112,7 @@ namespace Elravex.LanreLin.transfer
                             res.Append(",");
                         }
 
-                        // Names are written unescaped, so a quote or backslash in a name yields
-                        // invalid JSON.
-                        res.AppendFormat("{{\"name\":\"{0}\"}}", p.Name);
+                        res.AppendFormat("{{\"name\":{0}}}", JsonConvert.ToString(p.Name));
                     }
                 }
             }
@@ -149,7 +149,7 @@ namespace Elravex.LanreLin.transfer
                                     res.Append(",");
                                 }
 
-                                res.AppendFormat("{{\"name\":\"{0}\"}}", files[i].Name);
+                                res.AppendFormat("{{\"name\":{0}}}", JsonConvert.ToString(files[i].Name));
                             }
                         }
                     }
@@ -192,7 +192,7 @@ namespace Elravex.LanreLin.transfer
                         // A leading slash is dropped so Path.Combine treats the name as relative
                         // to the root rather than replacing it.
                         string file = p.IndexOf('/') == 0 ? p.Substring(1) : p;
-                        file = file.Replace("/", "\\");
+                        file = file.Replace('/', Path.DirectorySeparatorChar);
                         if (!IsInsideRoot(file))
                         {
                             continue;
@@ -221,9 +221,9 @@ namespace Elravex.LanreLin.transfer
                         }
                         else
                         {
-                            // Taken from the client-supplied path rather than the combined one, so
+                            // Taken from the relative path rather than the combined one, so
                             // the reply path never exposes the absolute root.
-                            folderPath = Path.GetDirectoryName(p); // make sure there is not the full path
+                            folderPath = Path.GetDirectoryName(file); // make sure there is not the full path
                         }
                     }
                 }

@@ -152,6 +152,7 @@ namespace Elravex.LanreLin.transfer
                 {
                     _transferItem.Remove(filePath);
                 }
+                responseBody = "{\"success\": false}";
                 if (TransferEvent != null)
                 {
                     args.ex = new ArgumentException("file len is zero");
@@ -162,14 +163,14 @@ namespace Elravex.LanreLin.transfer
 
 
             EventWaitHandle wait = new EventWaitHandle(false, EventResetMode.AutoReset);
-            bool isFinish = true;
+            bool isFinish = contentLen > 0;
             try
             {
                 Singleton<Log>.Instance.WriteLog("open file {0} for upload",filePath);
 
                 if (localFs == null)
                 {
-                    localFs = System.IO.File.OpenWrite(filePath);
+                    localFs = System.IO.File.Create(filePath);
                 }
 
                
@@ -180,20 +181,21 @@ namespace Elravex.LanreLin.transfer
                     // asyn sock read.
 
                     byte[] bodyBytes = new byte[2 * 1024 * 1024];
-                    args2.SetBuffer(bodyBytes, 0, bodyBytes.Length);
+                    args2.SetBuffer(bodyBytes, 0, (int)Math.Min(bodyBytes.Length, bytesRemaining));
                     args2.Completed += (sender, completedArgs)=>
                         {
                             args2 = completedArgs;
                             wait.Set();
                         };
 
-                    if (!sock.ReceiveAsync(args2))
+                    // A receive that completes at once (false) has its data in args2 already.
+                    if (sock.ReceiveAsync(args2))
                     {
-                        // not async. it's sync....
-                        break;
+                        // Waits for the data, looking every SocketTimeOut for a cancel.
+                        while (!wait.WaitOne(SocketTimeOut) && _transferItem.Contains(filePath))
+                        {
+                        }
                     }
-
-                    wait.WaitOne(SocketTimeOut);
                     localFs.Write(args2.Buffer, 0, args2.BytesTransferred);
 
                     bytesRemaining -= args2.BytesTransferred;
@@ -399,11 +401,11 @@ namespace Elravex.LanreLin.transfer
             var typeString = request.Headers["Content-Type"];
             if (!String.IsNullOrEmpty(typeString))
             {
-                var arrBoundary = typeString.Split(new char[] { '=' });
-                if (arrBoundary.Length > 0)
+                var arrBoundary = typeString.Split(new char[] { '=' }, 2);
+                if (arrBoundary.Length > 1)
                 {
-                    var boundary = arrBoundary[0];
-                    tailLen = boundary.Length + "----".Length + "\r\n".Length;
+                    var boundary = arrBoundary[1].Trim('"');
+                    tailLen = boundary.Length + "----".Length + "\r\n\r\n".Length;
 
                 }
             }
@@ -427,6 +429,7 @@ namespace Elravex.LanreLin.transfer
                 {
                     _transferItem.Remove(filePath);
                 }
+                responseBody = "{\"success\": false}";
                 if (TransferEvent != null)
                 {
                     args.ex = new ArgumentException("file len is zero");
@@ -436,14 +439,14 @@ namespace Elravex.LanreLin.transfer
             }
 
             EventWaitHandle wait = new EventWaitHandle(false, EventResetMode.AutoReset);
-            bool isFinish = true;
+            bool isFinish = fileLen > 0;
             try
             {
                 Singleton<Log>.Instance.WriteLog("open file {0} for upload", filePath);
 
                 if (localFs == null)
                 {
-                    localFs = System.IO.File.OpenWrite(filePath);
+                    localFs = System.IO.File.Create(filePath);
                 }
 
 
@@ -454,20 +457,21 @@ namespace Elravex.LanreLin.transfer
                     // asyn sock read.
 
                     byte[] bodyBytes = new byte[2 * 1024 * 1024];
-                    args2.SetBuffer(bodyBytes, 0, bodyBytes.Length);
+                    args2.SetBuffer(bodyBytes, 0, (int)Math.Min(bodyBytes.Length, bytesRemaining));
                     args2.Completed += (sender, completedArgs) =>
                     {
                         args2 = completedArgs;
                         wait.Set();
                     };
 
-                    if (!sock.ReceiveAsync(args2))
+                    // A receive that completes at once (false) has its data in args2 already.
+                    if (sock.ReceiveAsync(args2))
                     {
-                        // not async. it's sync....
-                        break;
+                        // Waits for the data, looking every SocketTimeOut for a cancel.
+                        while (!wait.WaitOne(SocketTimeOut) && _transferItem.Contains(filePath))
+                        {
+                        }
                     }
-
-                    wait.WaitOne(SocketTimeOut);
                     localFs.Write(args2.Buffer, 0, args2.BytesTransferred);
 
                     bytesRemaining -= args2.BytesTransferred;
@@ -643,6 +647,10 @@ namespace Elravex.LanreLin.transfer
                 {
                     result = args.BytesTransferred;
                 }
+            }
+            else
+            {
+                result = args.BytesTransferred;
             }
             return result;
         }

@@ -23,7 +23,7 @@ namespace Elravex.LanreLin.transfer
             {
                 isHandled = true;
                 int pos = requestPath.IndexOf(mHandlePath);
-                String subPath = requestPath.Substring(pos + mHandlePath.Length).Replace("/", "\\");
+                String subPath = requestPath.Substring(pos + mHandlePath.Length).Replace('/', Path.DirectorySeparatorChar);
                 if (!isRelativeInsideRoot(subPath))
                 {
                     ResponseHelper.sendInternalErrorResp(request, socket, new ArgumentException("invalid path"));
