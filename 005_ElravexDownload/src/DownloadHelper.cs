@@ -1,6 +1,5 @@
 using Microsoft.Phone.Net.NetworkInformation;
 using Microsoft.Phone.Storage;
-using Microsoft.Phone.Tasks;
 using Elravex.AVEngine;
 using Elravex.Common;
 using Elravex.MediaEngine;
@@ -62,7 +61,7 @@ namespace Elravex.Download
 
         private WeakEventListener<DownloadHelper, object, NetworkNotificationEventArgs> _weakNetworkListener;
         /// <summary>
-        /// Lazily creates the shared instance under _dataLock. The constructor is public, so other
+        /// The shared instance, the one Singleton gives. The constructor is public, so other
         /// instances can still be created directly.
         /// </summary>
         public static DownloadHelper getInstance()
@@ -71,7 +70,7 @@ namespace Elravex.Download
             {
                 if (_instance == null)
                 {
-                    _instance = new DownloadHelper();
+                    _instance = Instance;
                 }
             }
             return _instance;

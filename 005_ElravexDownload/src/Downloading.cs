@@ -891,6 +891,12 @@ namespace Elravex.Download
         Stopped,
         Downloaded,
         Failed,
+
+        Completed = Downloaded,
+        /// <summary>
+        /// Running: pausing it needs no network.
+        /// </summary>
+        Ready = Downloading,
     }
 
     public enum DownloadOperation
@@ -901,6 +907,18 @@ namespace Elravex.Download
         UpdateProgress,
         Reset,
         Unknown,
+
+        /// <summary>
+        /// The names the listeners use for what is posted.
+        /// </summary>
+        DownloadingStatusUpdate = UpdateProgress,
+        Updated = UpdateProgress,
+        Delete = Remove,
+        Canceled = Remove,
+        Reload = Reset,
+        Started = Add,
+        Complete = Update,
+        Failed = Update,
     }
 
 

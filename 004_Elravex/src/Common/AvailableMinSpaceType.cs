@@ -21,5 +21,10 @@ namespace Elravex.Common
         /// 2GB
         /// </summary>
         SpaceType2G,
+
+        Space_2M = SpaceType200M,
+        Space_5M = SpaceType500M,
+        Space_1G = SpaceType1G,
+        Space_2G = SpaceType2G,
     }
 }

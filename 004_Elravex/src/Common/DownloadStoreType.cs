@@ -13,5 +13,7 @@ namespace Elravex.Common
         /// Isolated Storage
         /// </summary>
         IsolatedStorage,
+
+        ExternalStorage = SDCard,
     }
 }

@@ -7,8 +7,14 @@ using System.Threading.Tasks;
 
 namespace Microsoft.Phone.Storage
 {
+    public sealed class ExternalStorageFolder
+    {
+        public string Path { get; internal set; }
+    }
+
     public sealed class ExternalStorageDevice
     {
+        public ExternalStorageFolder RootFolder { get; internal set; }
     }
 
     public static class ExternalStorage

@@ -13,5 +13,6 @@ namespace Elravex.MediaEngine.Primitives
 
         Local = File,
         Web = Url,
+        Downloading_Video = Downloading,
     }
 }
