@@ -62,10 +62,10 @@ namespace Elravex.Model
             {
                 var sample = history.Sample;
                 // Paths under /Assets are app-relative. For example "/Assets/a/b.png" becomes
-                // "<install>\Assets\a\b.png".
+                // "<install>/Assets/a/b.png", with the system's separator.
                 if (sample.StartsWith(@"/Assets"))
                 {
-                    sample = sample.Substring(1).Replace("/", "\\");
+                    sample = sample.Substring(1).Replace('/', Path.DirectorySeparatorChar);
                     sample = Path.Combine(Singleton<FileManager>.Instance.InstallFolder.Path, sample);
                 }
                 if (File.Exists(sample) == false)

@@ -332,7 +332,7 @@ namespace Elravex.Model
         {
             if (_isCameraVideo == null)
                 _isCameraVideo =
-                    FullName.ToLower().StartsWith("C:\\Data\\Users\\Public\\Pictures\\Camera Roll\\".ToLower()) ||
+                    FullName.ToLower().StartsWith((FileManager.Instance.LocalCameraRoll.Path + Path.DirectorySeparatorChar).ToLower()) ||
                     FullName.ToLower().StartsWith("D:\\Pictures\\Camera Roll\\".ToLower());
  
             return _isCameraVideo.Value;

@@ -40,7 +40,7 @@ namespace Elravex.Model.Data
                 var existHistory = History.DataBaseOperation.GetHistoryByUrl(mark.Url);
                 if (existHistory != null)
                 {
-                    hl.Remove(existHistory);
+                    hl.Remove(hl.FirstOrDefault(h => h.Id == existHistory.Id));
                     existHistory.UpdateTime = DateTime.Now.Ticks;
                     History.DataBaseOperation.UpdateHistory(existHistory);
                 }
@@ -127,6 +127,7 @@ namespace Elravex.Model.Data
                 return insertCount;
             }
             IList<Bookmark> insertMarks = new List<Bookmark>();
+            var videoList = GetAllBookmarkList();
             foreach (var mark in marks)
             {
                 if (Bookmark.DataBaseOperation.InsertBookmark(mark))
@@ -136,7 +137,6 @@ namespace Elravex.Model.Data
                 }
             }
 
-            var videoList = GetAllBookmarkList();
             foreach (var ivf in insertMarks)
             {
                 // Inserting at index 0 leaves the last inserted bookmark at the top.
@@ -272,14 +272,14 @@ namespace Elravex.Model.Data
         #region History
         private static HistoryList _historyList;
         /// <summary>
-        /// Built once from videos with a PlayTime, newest first, and only from whatever the
-        /// snapshot holds at the time of the first call.
+        /// Built once from videos with a PlayTime, newest first; the first call loads the videos
+        /// if nothing has yet.
         /// </summary>
         public static HistoryList GetHistoryList()
         {
             if (_historyList == null)
             {
-                var video = GetAllVideoFileListForReadOnly();
+                var video = GetAllVideoFileList().ToList();
                 _historyList = new HistoryList(video.Where(a => a.PlayTime > 0).OrderByDescending(a=>a.PlayTime).ToList());
             }
             return _historyList;
@@ -330,6 +330,7 @@ namespace Elravex.Model.Data
             if (videos != null && videos.Count() > 0)
             {
                 IList<VideoFile> insertVideos = new List<VideoFile>();
+                var videoList = GetAllVideoFileList();
                 foreach (var ivf in videos)
                 {
                     if (VideoFile.DataBaseOperation.InsertVideoFile(ivf))
@@ -342,7 +343,6 @@ namespace Elravex.Model.Data
                         }
                     }
                 }
-                var videoList = GetAllVideoFileList();
                 videoList.AddRange(insertVideos);
                 // Must come before UpdateFolderInfo, which counts from the snapshot.
                 _allVideoFileListReadonly = GetAllVideoFileList().ToList();
@@ -760,7 +760,7 @@ namespace Elravex.Model.Data
             {
                 files.AddRange(await VideoFile.GetAllFilesFromDir(AppSetting.Instance.MediaRoot, true, 0));//手机文件
                 files.AddRange(await VideoFile.GetAllFilesFromDir("D:", true, 0));//存储卡
-                files.AddRange(await VideoFile.GetAllFilesFromDir("C:\\Data\\Users\\Public\\Pictures\\Camera Roll", true, 0));
+                files.AddRange(await VideoFile.GetAllFilesFromDir(Singleton<FileManager>.Instance.LocalCameraRoll.Path, true, 0));
             }
             else
             {
