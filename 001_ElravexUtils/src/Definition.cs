@@ -37,6 +37,8 @@ namespace Elravex.Utils
         ElravexVideoPro,
 
         PhoneA = LanreLin,
-        PhoneC = ElravexVideo
+        PhoneC = ElravexVideo,
+
+        Pro = LanreLinPro
     }
 }

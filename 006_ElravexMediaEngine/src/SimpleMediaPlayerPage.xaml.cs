@@ -25,7 +25,6 @@ namespace Elravex.MediaEngine
     using System.Threading.Tasks;
     using Microsoft.Devices;
     using Utils;
-    using Utils.Extensions;
     using Primitives;
     using Media = System.Windows.Media;
     using MediaEngine.Menu;
@@ -2152,6 +2151,7 @@ namespace Elravex.MediaEngine
 
             engine.BufferingProgressChanged -= playerEngine_BufferingProgressChanged;
             engine.PlayerStateChanged -= playerEngine_PlayerStateChanged;
+            engine.Engine_Failed -= playerEngine_Engine_Failed;
             engine.DurationChanged -= playerEngine_DurationChanged;
             engine.MediaPositionChanged -= playerEngine_MediaPositionChanged;
             engine.Engine_Started -= playerEngine_Engine_Started;

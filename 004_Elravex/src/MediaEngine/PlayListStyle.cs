@@ -32,6 +32,9 @@ namespace Elravex.MediaEngine
         Style_Step = Sequence,
         Style_Circle = Circle,
         Style_Single = Repeat,
-        Style_Random = Random
+        Style_Random = Random,
+
+        Cycle = Circle,
+        Shuffle = Random
     }
 }

@@ -61,11 +61,13 @@ namespace Elravex.MediaEngine.Controls
         /// </summary>
         private void onLockStateChanged(ScreenState newValue, ScreenState oldValue)
         {
+            var stateBefore = _visualStateGroup == null ? null : _visualStateGroup.CurrentState;
             this.GoToVisualState(newValue.ToString(), true);
 
-            // When the template has a state group, its CurrentStateChanged runs updateLockPanel;
-            // only without a group is the update done here, which keeps it from running twice.
-            if (_visualStateGroup == null)
+            // When the template's state group moves to a new state, its CurrentStateChanged runs
+            // updateLockPanel; otherwise (no group, or no state of that name, as for Captured, or
+            // the same state again, as from Captured back to Unlocked) the update is done here.
+            if (_visualStateGroup == null || _visualStateGroup.CurrentState == stateBefore)
             {
                 updateLockPanel();
             }

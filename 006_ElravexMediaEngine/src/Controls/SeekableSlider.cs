@@ -1,8 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
+using Elravex.Utils.Extensions;
 
 namespace Elravex.MediaEngine.Controls
 {
@@ -39,6 +39,21 @@ namespace Elravex.MediaEngine.Controls
             /// </summary>
             internal const string IsScrubbing = "IsScrubbing";
             internal const string IsNotScrubbing = "IsNotScrubbing";
+        }
+    }
+
+    /// <summary>
+    /// The timeline slider: its template shows whether the finger is dragging it.
+    /// </summary>
+    [TemplateVisualState(GroupName = TimelineVisualStates.GroupNames.ScrubbingStates, Name = TimelineVisualStates.ScrubbingStates.IsScrubbing)]
+    [TemplateVisualState(GroupName = TimelineVisualStates.GroupNames.ScrubbingStates, Name = TimelineVisualStates.ScrubbingStates.IsNotScrubbing)]
+    public class SeekableSlider : Slider
+    {
+        public SeekableSlider()
+        {
+            DefaultStyleKey = typeof(SeekableSlider);
+            ManipulationStarted += (s, e) => this.GoToVisualState(TimelineVisualStates.ScrubbingStates.IsScrubbing);
+            ManipulationCompleted += (s, e) => this.GoToVisualState(TimelineVisualStates.ScrubbingStates.IsNotScrubbing);
         }
     }
 }

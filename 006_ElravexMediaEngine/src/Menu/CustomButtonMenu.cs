@@ -1,8 +1,6 @@
 using Microsoft.Phone.Controls;
 using Elravex.MediaEngine.Controls;
-using Elravex.MediaEngine.Models;
 using System.Windows.Controls;
-using Utility.Data;
 
 namespace Elravex.MediaEngine.Menu
 {

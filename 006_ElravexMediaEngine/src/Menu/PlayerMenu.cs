@@ -109,9 +109,18 @@ namespace Elravex.MediaEngine.Menu
         }
         public WeakReference<PlayerMenu> Owner { get; set; }
         private static readonly string ContentElementName = "MenuContentRoot";
+        private bool _isSetUp;
 
         private void PlayerMenu_Loaded(object sender, RoutedEventArgs e)
         {
+            // A cached menu is loaded again each time it is shown; it is set up only the first
+            // time, so its root content and its button handlers are not added twice.
+            if (_isSetUp)
+            {
+                return;
+            }
+            _isSetUp = true;
+
             // Content is looked up only after load, so MenuContent is null until then and opening
             // or closing submenus before that does nothing.
             MenuContent = FindName(ContentElementName) as ContentControl;

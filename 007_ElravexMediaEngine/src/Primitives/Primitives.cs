@@ -30,6 +30,9 @@ namespace Elravex.MediaEngine.Primitives
         HWPlayerError = Failed,
         ReadingHeader = Opening,
         Buffering = Opening,
+
+        Default = Unloaded,
+        Init = Loaded,
     }
 
     public enum PlayerErrorCode
@@ -46,7 +49,11 @@ namespace Elravex.MediaEngine.Primitives
         HWErrorMP3FileError = Error_MediaSourceError,
         AudoCodecUnsupport = Error_AudioCodec,
         NativeException = Error_UnknownException,
-        HWErrorUNKNOW = Error_UnknownException
+        HWErrorUNKNOW = Error_UnknownException,
+
+        OpenFailed = Error_OpenFailed,
+        DecodeFailed = Error_MediaSourceError,
+        AudioCodecNotSupported = Error_AudioCodec
     }
 
     /// <summary>

@@ -156,6 +156,18 @@ namespace Microsoft.Phone.Shell
         /// Kept while the app runs and when it is deactivated, lost when it is closed.
         /// </summary>
         public IDictionary<string, object> State { get; } = new Dictionary<string, object>();
+
+        /// <summary>
+        /// Whether the screen may lock when the user leaves the phone alone; this machine has no
+        /// lock screen, so it is only kept.
+        /// </summary>
+        public IdleDetectionMode UserIdleDetectionMode { get; set; }
+    }
+
+    public enum IdleDetectionMode
+    {
+        Enabled,
+        Disabled
     }
 }
 

@@ -86,19 +86,44 @@ namespace Microsoft.Phone.Controls
 
     public class CustomMessageBox : System.Windows.Controls.ContentControl
     {
+        static int _shownCount;
+
+        /// <summary>
+        /// Whether any custom message box is on the screen.
+        /// </summary>
+        public static bool IsShown
+        {
+            get { return _shownCount > 0; }
+        }
+
         public string Title { get; set; }
         public string Caption { get; set; }
         public string Message { get; set; }
         public object LeftButtonContent { get; set; }
         public object RightButtonContent { get; set; }
         public bool IsFullScreen { get; set; }
+        public bool HideAppBar { get; set; } = true;
+        public bool IsOpened { get; private set; }
 
         public event EventHandler<DismissingEventArgs> Dismissing;
         public event EventHandler<DismissedEventArgs> Dismissed;
 
         public void Show()
         {
+            IsOpened = true;
+            _shownCount++;
+            SetLive(true);
             Platform.DialogHost.CustomMessageBoxShown(this);
+        }
+
+        public void Dismiss()
+        {
+            Dismiss(CustomMessageBoxResult.None);
+        }
+
+        public void Dismiss(CustomMessageBoxResult result, bool useTransitions)
+        {
+            Dismiss(result);
         }
 
         /// <summary>
@@ -111,6 +136,12 @@ namespace Microsoft.Phone.Controls
                 Dismissing(this, dismissing);
             if (dismissing.Cancel)
                 return;
+            if (IsOpened)
+            {
+                IsOpened = false;
+                _shownCount--;
+                SetLive(false);
+            }
             if (Dismissed != null)
                 Dismissed(this, new DismissedEventArgs(result));
         }

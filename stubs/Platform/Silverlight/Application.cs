@@ -31,6 +31,28 @@ namespace System.Windows
 
         public SilverlightHost Host { get; } = new SilverlightHost();
 
+        public ResourceDictionary Resources { get; } = new ResourceDictionary();
+
+        UIElement _rootVisual;
+
+        /// <summary>
+        /// The tree on the screen: its elements are loaded.
+        /// </summary>
+        public UIElement RootVisual
+        {
+            get { return _rootVisual; }
+            set
+            {
+                var old = _rootVisual as FrameworkElement;
+                if (old != null)
+                    old.SetLive(false);
+                _rootVisual = value;
+                var element = value as FrameworkElement;
+                if (element != null)
+                    element.SetLive(true);
+            }
+        }
+
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
 
         internal static bool RaiseUnhandledException(Exception ex)

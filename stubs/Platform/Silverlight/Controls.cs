@@ -1,6 +1,7 @@
 // Stand-in for Silverlight's elements (System.Windows.Controls): panels, content controls, text
 // and images, holding what code and XAML give them. Nothing is laid out or drawn.
 using System.Collections.Generic;
+using System.Linq;
 using System.Collections.ObjectModel;
 using System.Windows.Markup;
 using System.Windows.Media;
@@ -27,8 +28,22 @@ namespace System.Windows.Controls
 
         protected override void SetItem(int index, UIElement item)
         {
+            _owner.Release(this[index]);
             base.SetItem(index, item);
             _owner.Adopt(item);
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            _owner.Release(this[index]);
+            base.RemoveItem(index);
+        }
+
+        protected override void ClearItems()
+        {
+            foreach (var item in this)
+                _owner.Release(item);
+            base.ClearItems();
         }
     }
 
@@ -101,6 +116,7 @@ namespace System.Windows.Controls
             get { return _child; }
             set
             {
+                Release(_child);
                 _child = value;
                 Adopt(value);
             }
@@ -122,6 +138,7 @@ namespace System.Windows.Controls
             get { return _content; }
             set
             {
+                Release(_content);
                 _content = value;
                 Adopt(value);
             }
@@ -143,14 +160,99 @@ namespace System.Windows.Controls
     {
     }
 
-    public class ToggleButton : ContentControl
+    /// <summary>
+    /// Where a control's template shows the control's content.
+    /// </summary>
+    public class ContentPresenter : FrameworkElement
     {
-        public bool? IsChecked { get; set; } = false;
+        internal override IList<DependencyObject> VisualChildren
+        {
+            get
+            {
+                var parent = Parent;
+                while (parent is FrameworkElement && !(parent is ContentControl))
+                    parent = ((FrameworkElement)parent).Parent;
+                var content = parent == null ? null : ((ContentControl)parent).Content as UIElement;
+                return content == null ? base.VisualChildren : new DependencyObject[] { content };
+            }
+        }
     }
 
+    public class ToggleButton : Primitives.ButtonBase
+    {
+        public static readonly DependencyProperty IsCheckedProperty =
+            DependencyProperty.Register("IsChecked", typeof(bool?), typeof(ToggleButton), new PropertyMetadata(false, (d, e) => ((ToggleButton)d).OnIsCheckedChanged((bool?)e.NewValue)));
+
+        public bool? IsChecked
+        {
+            get { return (bool?)GetValue(IsCheckedProperty); }
+            set { SetValue(IsCheckedProperty, value); }
+        }
+
+        public event RoutedEventHandler Checked;
+        public event RoutedEventHandler Unchecked;
+
+        internal virtual void OnIsCheckedChanged(bool? isChecked)
+        {
+            var handler = isChecked == true ? Checked : isChecked == false ? Unchecked : null;
+            if (handler != null)
+                handler(this, new RoutedEventArgs { OriginalSource = this });
+        }
+
+        protected override void OnClick()
+        {
+            OnToggle();
+            base.OnClick();
+        }
+
+        protected internal virtual void OnToggle()
+        {
+            IsChecked = IsChecked != true;
+        }
+    }
+
+    /// <summary>
+    /// Checking one unchecks the others of its group: those with its GroupName under the same
+    /// root, or, without a name, those in the same panel.
+    /// </summary>
     public class RadioButton : ToggleButton
     {
         public string GroupName { get; set; }
+
+        internal override void OnIsCheckedChanged(bool? isChecked)
+        {
+            if (isChecked == true)
+            {
+                DependencyObject scope = Parent;
+                while (GroupName != null && scope is FrameworkElement && ((FrameworkElement)scope).Parent != null)
+                    scope = ((FrameworkElement)scope).Parent;
+                foreach (var other in Members(scope))
+                {
+                    if (other != this && other.GroupName == GroupName && (GroupName != null || other.Parent == Parent))
+                        other.IsChecked = false;
+                }
+            }
+            base.OnIsCheckedChanged(isChecked);
+        }
+
+        protected internal override void OnToggle()
+        {
+            IsChecked = true;
+        }
+
+        static IEnumerable<RadioButton> Members(DependencyObject scope)
+        {
+            var element = scope as UIElement;
+            if (element == null)
+                yield break;
+            foreach (var child in element.VisualChildren)
+            {
+                if (child is RadioButton)
+                    yield return (RadioButton)child;
+                foreach (var inner in Members(child))
+                    yield return inner;
+            }
+        }
     }
 
     [ContentProperty("Content")]
@@ -163,6 +265,7 @@ namespace System.Windows.Controls
             get { return _content; }
             set
             {
+                Release(_content);
                 _content = value;
                 Adopt(value);
             }

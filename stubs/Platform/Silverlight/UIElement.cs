@@ -32,6 +32,18 @@ namespace System.Windows
             set { SetValue(VisibilityProperty, value); }
         }
 
+        public double Opacity { get; set; } = 1;
+        public Media.Transform RenderTransform { get; set; }
+        public Media.Geometry Clip { get; set; }
+
+        public event EventHandler<Input.GestureEventArgs> Tap;
+        public event EventHandler<Input.GestureEventArgs> DoubleTap;
+        public event EventHandler<Input.ManipulationStartedEventArgs> ManipulationStarted;
+        public event EventHandler<Input.ManipulationDeltaEventArgs> ManipulationDelta;
+        public event EventHandler<Input.ManipulationCompletedEventArgs> ManipulationCompleted;
+        public event Input.MouseEventHandler MouseEnter;
+        public event Input.MouseEventHandler MouseLeave;
+
         /// <summary>
         /// The element's children in the visual tree, in order.
         /// </summary>
@@ -39,24 +51,193 @@ namespace System.Windows
         {
             get { return Array.Empty<DependencyObject>(); }
         }
+
+        /// <summary>
+        /// Nothing is laid out here.
+        /// </summary>
+        public void UpdateLayout()
+        {
+        }
+
+        /// <summary>
+        /// Every element fills the screen here, so no element is offset from another.
+        /// </summary>
+        public Media.GeneralTransform TransformToVisual(UIElement visual)
+        {
+            return new Media.TranslateTransform();
+        }
+
+        /// <summary>
+        /// A touch gesture on this element: its handlers hear it, then those of each element
+        /// above it, until one marks it handled.
+        /// </summary>
+        internal void RaiseGesture<T>(Func<UIElement, EventHandler<T>> handlers, T args) where T : RoutedEventArgs
+        {
+            if (args.OriginalSource == null)
+                args.OriginalSource = this;
+            for (var element = this; element != null; element = (element as FrameworkElement)?.Parent as UIElement)
+            {
+                element.OnGesture(args);
+                var handler = handlers(element);
+                if (handler != null)
+                    handler(element, args);
+                var handled = args as Input.IHandledEventArgs;
+                if (handled != null && handled.Handled)
+                    return;
+            }
+        }
+
+        internal static EventHandler<Input.GestureEventArgs> TapOf(UIElement e) { return e.Tap; }
+        internal static EventHandler<Input.GestureEventArgs> DoubleTapOf(UIElement e) { return e.DoubleTap; }
+        internal static EventHandler<Input.ManipulationStartedEventArgs> StartedOf(UIElement e) { return e.ManipulationStarted; }
+        internal static EventHandler<Input.ManipulationDeltaEventArgs> DeltaOf(UIElement e) { return e.ManipulationDelta; }
+        internal static EventHandler<Input.ManipulationCompletedEventArgs> CompletedOf(UIElement e) { return e.ManipulationCompleted; }
+
+        /// <summary>
+        /// What a control does itself with a gesture that reaches it, before its handlers.
+        /// </summary>
+        internal virtual void OnGesture(RoutedEventArgs e)
+        {
+        }
+    }
+
+    public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
+
+    public class SizeChangedEventArgs : RoutedEventArgs
+    {
+    }
+
+    public enum HorizontalAlignment
+    {
+        Left,
+        Center,
+        Right,
+        Stretch
+    }
+
+    public enum VerticalAlignment
+    {
+        Top,
+        Center,
+        Bottom,
+        Stretch
+    }
+
+    public struct Thickness
+    {
+        public double Left { get; set; }
+        public double Top { get; set; }
+        public double Right { get; set; }
+        public double Bottom { get; set; }
+    }
+
+    public class Style : DependencyObject
+    {
     }
 
     public class FrameworkElement : UIElement
     {
+        bool _isLive;
+        bool _loadedRaised;
+
         public string Name { get; set; }
+        public object Tag { get; set; }
+        public Style Style { get; set; }
+        public double Width { get; set; } = double.NaN;
+        public double Height { get; set; } = double.NaN;
         public double MaxHeight { get; set; } = double.PositiveInfinity;
+        public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
+        public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
+        public Thickness Margin { get; set; }
         public DependencyObject Parent { get; internal set; }
 
+        /// <summary>
+        /// Nothing is laid out: an element is as wide as it is set to be, else as its parent, and
+        /// the outermost fills the screen.
+        /// </summary>
+        public double ActualWidth
+        {
+            get
+            {
+                var parent = Parent as FrameworkElement;
+                return !double.IsNaN(Width) ? Width : parent != null ? parent.ActualWidth : Application.Current.Host.Content.ActualWidth;
+            }
+        }
+
+        public double ActualHeight
+        {
+            get
+            {
+                var parent = Parent as FrameworkElement;
+                return !double.IsNaN(Height) ? Height : parent != null ? parent.ActualHeight : Application.Current.Host.Content.ActualHeight;
+            }
+        }
+
         public event RoutedEventHandler Loaded;
+        public event RoutedEventHandler Unloaded;
+        public event SizeChangedEventHandler SizeChanged;
 
         /// <summary>
-        /// Makes this element the parent of a child element it takes.
+        /// Makes this element the parent of a child element it takes; the child is shown when this
+        /// element is.
         /// </summary>
         internal void Adopt(object child)
         {
             var element = child as FrameworkElement;
             if (element != null)
+            {
                 element.Parent = this;
+                if (_isLive)
+                    element.SetLive(true);
+            }
+        }
+
+        /// <summary>
+        /// Lets go of a child element it no longer holds.
+        /// </summary>
+        internal void Release(object child)
+        {
+            var element = child as FrameworkElement;
+            if (element != null && element.Parent == this)
+            {
+                element.Parent = null;
+                element.SetLive(false);
+            }
+        }
+
+        /// <summary>
+        /// The element enters the tree on screen (the root visual, an open popup or dialog): its
+        /// controls take their templates at once, and Loaded follows on the UI thread, parents
+        /// first; leaving it raises Unloaded.
+        /// </summary>
+        internal void SetLive(bool live)
+        {
+            if (_isLive == live)
+                return;
+            _isLive = live;
+            var control = this as Controls.Control;
+            if (live && control != null)
+                control.ApplyTemplate();
+            if (live)
+            {
+                Dispatcher.BeginInvoke(() =>
+                {
+                    if (_isLive && !_loadedRaised)
+                    {
+                        _loadedRaised = true;
+                        if (Loaded != null)
+                            Loaded(this, new RoutedEventArgs { OriginalSource = this });
+                    }
+                });
+            }
+            foreach (var child in VisualChildren.OfType<FrameworkElement>())
+                child.SetLive(live);
+            if (!live && _loadedRaised)
+            {
+                _loadedRaised = false;
+                if (Unloaded != null)
+                    Unloaded(this, new RoutedEventArgs { OriginalSource = this });
+            }
         }
 
         public ResourceDictionary Resources { get; } = new ResourceDictionary();
@@ -88,6 +269,18 @@ namespace System.Windows
 
     public class ResourceDictionary : Dictionary<object, object>
     {
+        /// <summary>
+        /// A key that is not there reads as null.
+        /// </summary>
+        public new object this[object key]
+        {
+            get
+            {
+                object value;
+                return TryGetValue(key, out value) ? value : null;
+            }
+            set { base[key] = value; }
+        }
     }
 
     public static class VisualStateManager
@@ -106,7 +299,7 @@ namespace System.Windows
                 var state = group.States.OfType<VisualState>().FirstOrDefault(s => s.Name == stateName);
                 if (state != null)
                 {
-                    group.CurrentState = state;
+                    group.GoTo(state, control);
                     return true;
                 }
             }
@@ -139,7 +332,43 @@ namespace System.Windows
     {
         public string Name { get; set; }
         public IList States { get; } = new List<VisualState>();
-        public VisualState CurrentState { get; internal set; }
+        public VisualState CurrentState { get; private set; }
+
+        public event EventHandler<VisualStateChangedEventArgs> CurrentStateChanged;
+
+        /// <summary>
+        /// Moves to the state; the change is told only when the state is a new one.
+        /// </summary>
+        internal void GoTo(VisualState state, Control control)
+        {
+            var old = CurrentState;
+            if (old == state)
+                return;
+            CurrentState = state;
+            if (CurrentStateChanged != null)
+                CurrentStateChanged(this, new VisualStateChangedEventArgs { OldState = old, NewState = state, Control = control });
+        }
+    }
+
+    public class VisualStateChangedEventArgs : EventArgs
+    {
+        public VisualState OldState { get; internal set; }
+        public VisualState NewState { get; internal set; }
+        public Control Control { get; internal set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class TemplatePartAttribute : Attribute
+    {
+        public string Name { get; set; }
+        public Type Type { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class TemplateVisualStateAttribute : Attribute
+    {
+        public string Name { get; set; }
+        public string GroupName { get; set; }
     }
 
     [Markup.ContentProperty("Storyboard")]
@@ -164,6 +393,34 @@ namespace System.Windows.Controls
         protected object DefaultStyleKey { get; set; }
 
         public ControlTemplate Template { get; set; }
+
+        /// <summary>
+        /// No keyboard here: focus is granted and changes nothing.
+        /// </summary>
+        public bool Focus()
+        {
+            return true;
+        }
+
+        protected virtual void OnMouseEnter(Input.MouseEventArgs e)
+        {
+        }
+
+        protected virtual void OnMouseLeave(Input.MouseEventArgs e)
+        {
+        }
+
+        protected virtual void OnMouseLeftButtonDown(Input.MouseButtonEventArgs e)
+        {
+        }
+
+        protected virtual void OnGotFocus(RoutedEventArgs e)
+        {
+        }
+
+        protected virtual void OnLostFocus(RoutedEventArgs e)
+        {
+        }
 
         internal override IList<DependencyObject> VisualChildren
         {
@@ -212,6 +469,12 @@ namespace System.Windows.Media
         {
             return ((UIElement)reference).VisualChildren[childIndex];
         }
+
+        public static DependencyObject GetParent(DependencyObject reference)
+        {
+            var element = reference as FrameworkElement;
+            return element == null ? null : element.Parent;
+        }
     }
 }
 
@@ -245,10 +508,41 @@ namespace System.ComponentModel
 namespace System.Windows.Media.Animation
 {
     /// <summary>
-    /// Animations run nowhere here: a storyboard only stands in the element tree.
+    /// Animations draw nothing here: a storyboard only keeps whether it runs.
     /// </summary>
     public sealed class Storyboard : DependencyObject
     {
+        bool _isActive;
+        bool _isPaused;
+
+        public void Begin()
+        {
+            _isActive = true;
+            _isPaused = false;
+        }
+
+        public void Pause()
+        {
+            _isPaused = _isActive;
+        }
+
+        public void Resume()
+        {
+            _isPaused = false;
+        }
+
+        public void Stop()
+        {
+            _isActive = false;
+        }
+
+        /// <summary>
+        /// Whether it runs now: begun, not paused, not stopped.
+        /// </summary>
+        internal bool IsRunning
+        {
+            get { return _isActive && !_isPaused; }
+        }
     }
 }
 

@@ -208,7 +208,12 @@ namespace System.Windows.Markup
                     value = getter.Invoke(null, new[] { target });
             }
             if (value == null && (property == null || !property.CanWrite))
+            {
+                var setter = owner == null ? null : owner.GetMethod("Set" + propertyName, BindingFlags.Public | BindingFlags.Static);
+                if (setter != null && child.Elements().Count() == 1)
+                    setter.Invoke(null, new[] { target, Build(child.Elements().First(), eventRoot, scope) });
                 return;
+            }
 
             var items = child.Elements().Select(e => new KeyValuePair<XAttribute, object>(e.Attribute(XName.Get("Key", XamlNs)), Build(e, eventRoot, scope))).ToList();
             if (value is IDictionary)

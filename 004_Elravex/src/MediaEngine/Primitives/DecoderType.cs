@@ -18,5 +18,10 @@ namespace Elravex.MediaEngine.Primitives
         VLCDecoder = DECODE_SW,
         System = DECODE_HW,
         MediaElement = DECODE_HW,
+
+        Software = DECODE_SW,
+        FfmpegDotNetCodec = DECODE_SW,
+        Hardware = DECODE_HW,
+        ILostInTranslationCodec = DECODE_HW,
     }
 }

@@ -12,6 +12,10 @@ namespace Elravex.MediaEngine.Primitives
         Broadcast = 4,
         Weibo = 5,
         CloudStorage = 6,
-        Mms = 7
+        Mms = 7,
+
+        UPNP = Upnp,
+        Online = Broadcast,
+        OneDrive = CloudStorage
     }
 }

@@ -13,5 +13,9 @@ namespace Elravex.MediaEngine.Primitives
 
         Local = File,
         Web = Url,
+
+        UriSource = File,
+        Network = Url,
+        Offline = Downloading,
     }
 }
