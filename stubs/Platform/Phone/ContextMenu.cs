@@ -4,21 +4,12 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 
 namespace Microsoft.Phone.Controls
 {
-    [ContentProperty("Items")]
-    public class ContextMenu : Control
+    public class ContextMenu : ItemsControl
     {
         bool _isOpen;
-
-        public ContextMenu()
-        {
-            Items = new UIElementCollection(this);
-        }
-
-        public UIElementCollection Items { get; private set; }
 
         /// <summary>
         /// The element the menu is attached to.

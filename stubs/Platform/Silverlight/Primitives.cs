@@ -43,10 +43,6 @@ namespace System.Windows
 
 namespace System.Windows.Media
 {
-    public abstract class Brush : DependencyObject
-    {
-    }
-
     /// <summary>
     /// A shape's outline, kept as the path markup it was given.
     /// </summary>
@@ -78,10 +74,6 @@ namespace System.Windows.Media
             var bottomRight = Transform(new Point(rect.X + rect.Width, rect.Y + rect.Height));
             return new Rect(Math.Min(topLeft.X, bottomRight.X), Math.Min(topLeft.Y, bottomRight.Y), Math.Abs(bottomRight.X - topLeft.X), Math.Abs(bottomRight.Y - topLeft.Y));
         }
-    }
-
-    public abstract class Transform : GeneralTransform
-    {
     }
 
     public class TranslateTransform : Transform
