@@ -10,7 +10,7 @@ namespace System.Windows.Media
     {
     }
 
-    public abstract class Transform : DependencyObject
+    public abstract class Transform : GeneralTransform
     {
     }
 }
