@@ -1,13 +1,8 @@
-// Stand-in for Silverlight's System.Net.HttpUtility (HTML and URL encoding), over .NET's WebUtility.
+// Stand-in for Silverlight's System.Net.HttpUtility, over .NET's WebUtility.
 namespace System.Net
 {
     public static class HttpUtility
     {
-        public static string HtmlEncode(string html)
-        {
-            return WebUtility.HtmlEncode(html);
-        }
-
         public static string UrlEncode(string url)
         {
             return WebUtility.UrlEncode(url);
@@ -16,6 +11,11 @@ namespace System.Net
         public static string UrlDecode(string url)
         {
             return WebUtility.UrlDecode(url);
+        }
+
+        public static string HtmlEncode(string html)
+        {
+            return WebUtility.HtmlEncode(html);
         }
     }
 }

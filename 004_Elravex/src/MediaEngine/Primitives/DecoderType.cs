@@ -20,5 +20,10 @@ namespace Elravex.MediaEngine.Primitives
         MediaElement = DECODE_HW,
         FFmpegDecoder = DECODE_SW,
         SOFT_DECODER = DECODE_SW,
+
+        Software = DECODE_SW,
+        FfmpegDotNetCodec = DECODE_SW,
+        Hardware = DECODE_HW,
+        ILostInTranslationCodec = DECODE_HW,
     }
 }

@@ -14,5 +14,8 @@ namespace Elravex.MediaEngine.Primitives
         Local = File,
         Web = Url,
         Downloading_Video = Downloading,
+        UriSource = File,
+        Network = Url,
+        Offline = Downloading,
     }
 }
