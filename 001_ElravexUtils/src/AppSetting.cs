@@ -83,6 +83,29 @@ namespace Elravex.Utils
         /// </summary>
         public string VideoParserScriptUrl { get; set; } = "https://api.videoparser.example/js/wp_video.js";
 
+        #region Weibo Open API addresses (a run that serves the API itself points these at its server)
+        public string WeiboApiUrl
+        {
+            get { return getConfig("WeiboApiUrl", "https://api.weibo.com/2/"); }
+            set { setConfig("WeiboApiUrl", value); }
+        }
+
+        public string WeiboUploadApiUrl
+        {
+            get { return getConfig("WeiboUploadApiUrl", "https://upload.api.weibo.com/2/"); }
+            set { setConfig("WeiboUploadApiUrl", value); }
+        }
+
+        /// <summary>
+        /// The sign-in control (WeiboSdk) reads it too, under the same key.
+        /// </summary>
+        public string WeiboOAuthUrl
+        {
+            get { return getConfig("WeiboOAuthUrl", "https://api.weibo.com/oauth2/"); }
+            set { setConfig("WeiboOAuthUrl", value); }
+        }
+        #endregion
+
         #region Versions
         public int CurrentDBVersion
         {

@@ -1,7 +1,8 @@
+using System;
+using System.Windows.Navigation;
 using Newtonsoft.Json;
 using Elravex.Social.Weibo.Base;
 using Elravex.Social.Weibo.Model;
-using Elravex.Social.Weibo.Data;
 
 namespace Elravex.Social.Weibo
 {
@@ -18,5 +19,126 @@ namespace Elravex.Social.Weibo
         public TwitterWeibo()
             : base(WeiboAccountType.Twitter)
         { }
+
+        public override void Bind(NavigationService navService, IWeiboBindCallback callback)
+        {
+            //不支持绑定
+            throw new NotImplementedException();
+        }
+
+        public override void RefreshToken()
+        {
+           //不支持
+            throw new NotImplementedException();
+        }
+
+
+        public override void GetUserInfo()
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void IsFollowedUser(ulong selfID, ulong userId, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void FollowUser(ulong userId, string screen_name, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void UnfollowUser(ulong userId, string screen_name, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void Post(string text, string picPath, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void Repost(string text, ulong weiboId, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void Favorite(ulong weiboId, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void RemoveFavorite(ulong weiboId, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void CommentTo(string text, ulong weiboId, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void ReplyComment(string text, ulong weiboId, ulong commentId, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void DeletePost(ulong weiboId, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void DeleteComment(ulong commentId, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void GetComments(int page, ulong weiboId, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void GetReposts(int page, ulong weiboId, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void GetUserInfo(ulong uid, string screen_name, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void GetWeiboVideoMessages(int page, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void GetWeiboVideoMessages(int page, ulong userId, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
+
+        public override void GetFavoriteWeiboVideoMessages(int page, IWeiboCallback callback, object context)
+        {
+            //不支持
+            throw new NotImplementedException();
+        }
     }
 }

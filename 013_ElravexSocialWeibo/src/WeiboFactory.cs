@@ -11,7 +11,16 @@ namespace Elravex.Social.Weibo
     {
         WxSceneChooseByUser = 0,
         WxSceneSession = 1,
-        WxSceneTimeline = 2
+        WxSceneTimeline = 2,
+
+        WXSceneSession = WxSceneSession,
+        WXSceneTimeline = WxSceneTimeline,
+        Session = WxSceneSession,
+        ShareToSession = WxSceneSession,
+        SingalMessage = WxSceneSession,
+        WXWebpage = WxSceneSession,
+        Timeline = WxSceneTimeline,
+        ShareToTimeLine = WxSceneTimeline
     }
 
     public class WeiboFactory

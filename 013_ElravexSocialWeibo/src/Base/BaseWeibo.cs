@@ -34,9 +34,20 @@ namespace Elravex.Social.Weibo.Base
             }
         }
 
+        /// <summary>
+        /// Starts the sign-in UI; an account it signs in is stored (BindSuccess), and the callback
+        /// hears whether the sign-in ended that way.
+        /// </summary>
         public virtual void Bind(IWeiboBinder binder, IWeiboBindCallback callback)
         {
-            
+            binder.BindComplete += (sender, account) =>
+            {
+                BindSuccess(account.AccessToken, account.RefreshToken, account.ExpiredTime, account.UserId);
+                callback.OnBindCompleted(true);
+            };
+            binder.BindFailed += (sender, ex) => callback.OnBindCompleted(false);
+            binder.BindCancel += (sender, e) => callback.OnBindCompleted(false);
+            binder.Bind();
         }
 
         public abstract void Bind(NavigationService navService, IWeiboBindCallback callback);

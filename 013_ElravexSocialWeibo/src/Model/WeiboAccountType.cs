@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using Newtonsoft.Json;
-using Elravex.Social.Weibo.Data;
 using Newtonsoft.Json.Serialization;
 
 namespace Elravex.Social.Weibo.Model
@@ -13,6 +12,8 @@ namespace Elravex.Social.Weibo.Model
         Sina = 1001,
         Tencent = 1002,
         Facebook = 1003,
-        Twitter = 1004
+        Twitter = 1004,
+
+        SinaWeibo = Sina
     }
 }

@@ -8,6 +8,9 @@ namespace Elravex.Social.Weibo.Model
         Post = 0,
         Repost = 1,
         Comment = 2,
-        Reply = 3
+        Reply = 3,
+
+        Repost_Comment = Comment,
+        CommentReply = Reply
     }
 }

@@ -8,6 +8,10 @@ namespace Elravex.Social.Weibo.Model
         None = 0,
         Parsing = 1,
         Failed = 2,
-        Ready = 3
+        Ready = 3,
+
+        Loading = Parsing,
+        ParseFail = Failed,
+        ParseSuccess = Ready
     }
 }
