@@ -82,7 +82,7 @@ namespace Elravex.Social.Weibo.Model
                 downloading.Status = progress.State;
                 downloading.Speed = progress.Speed;
                 downloading.Duration = progress.Duration;
-                downloading.FileSize = progress.FileSize;
+                downloading.FileSize = (long)progress.FileSize;
                 downloading.Progress = progress.Progress;
             }
         }
