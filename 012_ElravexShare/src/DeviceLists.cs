@@ -14,7 +14,9 @@ namespace Elravex.Share
     {
         UPNP_MEDIASERVER = 1,
         UPNP_RENDERSERVER = 2,
-        SAMBA_SERVER = 4
+        SAMBA_SERVER = 4,
+
+        MediaServer = UPNP_MEDIASERVER
     }
 
     public enum DeviceState
@@ -32,7 +34,12 @@ namespace Elravex.Share
     public enum DeviceContentType
     {
         CONTENT_TYPE_CONTAINER,
-        CONTENT_TYPE_ITEM
+        CONTENT_TYPE_ITEM,
+
+        DEVICE_CONTENT_FOLDER = CONTENT_TYPE_CONTAINER,
+        DEVICE_CONTENT_FILE = CONTENT_TYPE_ITEM,
+        Folder = CONTENT_TYPE_CONTAINER,
+        File = CONTENT_TYPE_ITEM
     }
 
     public interface INetShareDevice : IDevice

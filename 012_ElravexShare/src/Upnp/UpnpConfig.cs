@@ -11,11 +11,11 @@ namespace Elravex.Share.Upnp
             get
             {
                 String udn = AppSetting.Instance.DeviceUDN;
-                // A fresh GUID is generated on every read while no UDN is stored, so two reads can
-                // return different values.
+                // The first read makes a GUID and stores it, so every later read returns the same one.
                 if (String.IsNullOrEmpty(udn))
                 {
                     udn = Guid.NewGuid().ToString();
+                    AppSetting.Instance.DeviceUDN = udn;
                 }
                 return udn;
             }

@@ -1,7 +1,5 @@
 using System;
 using System.ComponentModel;
-using Elravex.Upnp.Common;
-using Elravex.Upnp.Common.AV;
 
 namespace Elravex.Share.Upnp
 {

@@ -61,8 +61,8 @@ namespace Elravex.Share.Upnp
             if (null != udc)
             {
                 // Object ids are only unique within one server, so the server UDN and title are
-                // compared as well; a null id or UDN here would throw.
-                return udc.ObejctId.Equals(this.ObejctId) && udc.ServerUDN.Equals(this.ServerUDN) && udc.Title.Equals(this.Title);
+                // compared as well; a null id or UDN here would throw, a null title matches a null one.
+                return udc.ObejctId.Equals(this.ObejctId) && udc.ServerUDN.Equals(this.ServerUDN) && string.Equals(udc.Title, this.Title);
             }
 
             return false;

@@ -210,10 +210,10 @@ namespace Elravex.Share.Upnp
             }
             catch (Exception)
             {
-                // Breaks only under a debugger; otherwise -1 is returned as the failed handle.
+                // Breaks only under a debugger; otherwise the handle of no control point is returned.
                 if (System.Diagnostics.Debugger.IsAttached)
                     System.Diagnostics.Debugger.Break();
-                return -1;
+                return UpnpControlPoint.UNKOWN_CONTROL_POINT;
             }
         }
 

@@ -70,7 +70,7 @@ namespace Elravex.AVEngine
                     if (colon > 0)
                         request.Headers.TryAddWithoutValidation(line.Substring(0, colon).Trim(), line.Substring(colon + 1).Trim());
                 }
-                request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(0, HttpHeadBytes - 1);
+                request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(0, null);
                 using (var response = Http.Send(request, HttpCompletionOption.ResponseHeadersRead))
                 {
                     response.EnsureSuccessStatusCode();

@@ -18,5 +18,7 @@ namespace Elravex.MediaEngine.Primitives
         VLCDecoder = DECODE_SW,
         System = DECODE_HW,
         MediaElement = DECODE_HW,
+
+        DECODER_LIBAV = DECODE_SW,
     }
 }

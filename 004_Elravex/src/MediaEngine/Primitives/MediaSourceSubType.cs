@@ -12,6 +12,8 @@ namespace Elravex.MediaEngine.Primitives
         Broadcast = 4,
         Weibo = 5,
         CloudStorage = 6,
-        Mms = 7
+        Mms = 7,
+
+        SOURCE_SUBTYPE_HTTP = Upnp
     }
 }

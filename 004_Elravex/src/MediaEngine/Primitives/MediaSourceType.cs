@@ -13,5 +13,7 @@ namespace Elravex.MediaEngine.Primitives
 
         Local = File,
         Web = Url,
+
+        SOURCE_TYPE_NETWORK = Url,
     }
 }
