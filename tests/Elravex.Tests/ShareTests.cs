@@ -6,7 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Threading;
+using System.Threading.Tasks;
 using Elravex.MediaEngine;
 using Elravex.MediaEngine.Common;
 using Elravex.MediaEngine.Interface;
@@ -65,7 +65,7 @@ namespace Elravex.Tests
         }
 
         [Fact]
-        public void UpnpManagerFindsAMediaServerBrowsesItAndAVideoOfItPlays()
+        public async Task UpnpManagerFindsAMediaServerBrowsesItAndAVideoOfItPlays()
         {
             string media = TestEnvironment.NewFolder();
             MediaFiles.Mp4(media, "one.mp4", 3);
@@ -78,7 +78,7 @@ namespace Elravex.Tests
             using (var server = new MiniDlna(media))
             {
                 name = server.Name;
-                manager.Start().Wait();
+                await manager.Start();
                 TestEnvironment.WaitUntil(() => Listed(manager, name) != null, "the server listed");
                 var root = ((MediaServer)TestEnvironment.OnUi(() => Listed(manager, name))).getContent(null);
                 TestEnvironment.WaitUntil(() => root.Child.Count == 3, "the root's three children");
@@ -106,20 +106,20 @@ namespace Elravex.Tests
                 Assert.Equal(3000, player.CurrentDuration.TotalMilliseconds);
                 TestEnvironment.OnUi(player.close);
 
-                manager.Stop().Wait();
+                await manager.Stop();
                 Assert.False(manager.ControlPointRunning);
                 Assert.Empty(manager.ControlPoint.ServerList);
-                manager.Start().Wait();
+                await manager.Start();
                 TestEnvironment.WaitUntil(() => Listed(manager, name) != null, "the server listed again");
                 Assert.Equal(ourUdn, manager.GetUDN());
             }
 
-            manager.Stop().Wait();
-            manager.Start().Wait();
-            Thread.Sleep(2500);
+            await manager.Stop();
+            await manager.Start();
+            await Task.Delay(2500);
             Assert.True(manager.ControlPointRunning);
             Assert.Null(TestEnvironment.OnUi(() => Listed(manager, name)));
-            manager.Stop().Wait();
+            await manager.Stop();
         }
 
         [Fact]
