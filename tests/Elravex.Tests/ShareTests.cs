@@ -71,6 +71,7 @@ namespace Elravex.Tests
             MediaFiles.Mp4(media, "one.mp4", 3);
             MediaFiles.Mp4(media, "two.mp4", 4);
             MediaFiles.Wav(Directory.CreateDirectory(Path.Combine(media, "Songs")).FullName, "song.wav", 2);
+            AppSetting.Instance.IsUpnpEnable = true;
             var manager = Singleton<UpnpManager>.Instance;
             string ourUdn = manager.GetUDN();
             string name;
