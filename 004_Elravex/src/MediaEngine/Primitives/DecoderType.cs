@@ -21,6 +21,11 @@ namespace Elravex.MediaEngine.Primitives
         FFmpegDecoder = DECODE_SW,
         SOFT_DECODER = DECODE_SW,
 
+        Software = DECODE_SW,
+        FfmpegDotNetCodec = DECODE_SW,
+        Hardware = DECODE_HW,
+        ILostInTranslationCodec = DECODE_HW,
+
         DECODER_LIBAV = DECODE_SW,
     }
 }

@@ -14,6 +14,10 @@ namespace Elravex.MediaEngine.Primitives
         CloudStorage = 6,
         Mms = 7,
 
+        UPNP = Upnp,
+        Online = Broadcast,
+        OneDrive = CloudStorage,
+
         SOURCE_SUBTYPE_HTTP = Upnp
     }
 }

@@ -13,6 +13,10 @@ namespace Elravex.MediaEngine.Primitives
 
         Local = File,
         Web = Url,
+        Downloading_Video = Downloading,
+        UriSource = File,
+        Network = Url,
+        Offline = Downloading,
 
         SOURCE_TYPE_NETWORK = Url,
     }
