@@ -25,5 +25,7 @@ namespace Elravex.MediaEngine.Primitives
         FfmpegDotNetCodec = DECODE_SW,
         Hardware = DECODE_HW,
         ILostInTranslationCodec = DECODE_HW,
+
+        DECODER_LIBAV = DECODE_SW,
     }
 }

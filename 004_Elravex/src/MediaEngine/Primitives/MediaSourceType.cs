@@ -17,5 +17,7 @@ namespace Elravex.MediaEngine.Primitives
         UriSource = File,
         Network = Url,
         Offline = Downloading,
+
+        SOURCE_TYPE_NETWORK = Url,
     }
 }
