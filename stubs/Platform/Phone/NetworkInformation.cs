@@ -95,7 +95,7 @@ namespace Microsoft.Phone.Net.NetworkInformation
                 .Where(t => t != NetworkInterfaceType.None);
         }
 
-        static NetworkInterfaceType Kind(SystemNet.NetworkInterfaceType type)
+        internal static NetworkInterfaceType Kind(SystemNet.NetworkInterfaceType type)
         {
             switch (type)
             {
