@@ -29,6 +29,11 @@ namespace System.Windows
 
         public static Application Current { get; private set; }
 
+        /// <summary>
+        /// The app's resources (App.xaml's): where a StaticResource is looked up last.
+        /// </summary>
+        public ResourceDictionary Resources { get; } = new ResourceDictionary();
+
         public SilverlightHost Host { get; } = new SilverlightHost();
 
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;

@@ -197,9 +197,14 @@ namespace System.Windows.Controls
         /// </summary>
         internal object EventRoot { get; set; }
 
+        /// <summary>
+        /// What was being built around the template, whose resources it can use.
+        /// </summary>
+        internal List<object> Ancestors { get; set; }
+
         internal FrameworkElement Build(object eventRoot)
         {
-            return Content == null ? null : XamlLoader.BuildTree(Content, eventRoot);
+            return Content == null ? null : XamlLoader.BuildTree(Content, eventRoot, Ancestors);
         }
     }
 

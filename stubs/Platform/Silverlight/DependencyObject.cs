@@ -7,6 +7,8 @@ namespace System.Windows
 {
     public delegate void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e);
 
+    public delegate void DependencyPropertyChangedEventHandler(object sender, DependencyPropertyChangedEventArgs e);
+
     public class PropertyMetadata
     {
         public PropertyMetadata(object defaultValue) : this(defaultValue, null) { }
@@ -91,9 +93,18 @@ namespace System.Windows
         {
             object old = GetValue(dp);
             _values[dp] = value;
-            if (!Equals(old, value))
-                OnPropertyChanged(new DependencyPropertyChangedEventArgs(dp, old, value));
+            if (Equals(old, value))
+                return;
+            var e = new DependencyPropertyChangedEventArgs(dp, old, value);
+            OnPropertyChanged(e);
+            if (ValueChanged != null)
+                ValueChanged(this, e);
         }
+
+        /// <summary>
+        /// Any property of this object changed: what bindings listen to.
+        /// </summary>
+        internal event EventHandler<DependencyPropertyChangedEventArgs> ValueChanged;
 
         internal virtual void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {

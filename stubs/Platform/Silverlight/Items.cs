@@ -179,6 +179,14 @@ namespace System.Windows.Controls
         object _selected;
         bool _selecting;
 
+        /// <summary>
+        /// Set by a selector that selects its first item once it has items and none is selected
+        /// (pivot, panorama, picker); with FirstSelectionTold unset, that first choice raises no
+        /// SelectionChanged.
+        /// </summary>
+        internal bool SelectsFirstItem;
+        internal bool FirstSelectionTold;
+
         public int SelectedIndex
         {
             get { return (int)GetValue(SelectedIndexProperty); }
@@ -197,7 +205,7 @@ namespace System.Windows.Controls
         /// Selects the item at the index (none when it is out of range), keeps SelectedIndex and
         /// SelectedItem in step, and tells of a change.
         /// </summary>
-        void Select(int index)
+        void Select(int index, bool quiet = false)
         {
             if (_selecting)
                 return;
@@ -219,7 +227,8 @@ namespace System.Windows.Controls
             var removed = _selected == null ? new object[0] : new[] { _selected };
             var added = item == null ? new object[0] : new[] { item };
             _selected = item;
-            OnSelectionChanged(new SelectionChangedEventArgs(removed, added));
+            if (!quiet)
+                OnSelectionChanged(new SelectionChangedEventArgs(removed, added));
         }
 
         protected virtual void OnSelectionChanged(SelectionChangedEventArgs e)
@@ -232,6 +241,8 @@ namespace System.Windows.Controls
         {
             base.OnItemsChanged(e);
             Select(Items.IndexOf(_selected));
+            if (SelectsFirstItem && SelectedIndex < 0 && Items.Count > 0)
+                Select(0, !FirstSelectionTold);
         }
     }
 

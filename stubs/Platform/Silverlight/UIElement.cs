@@ -41,7 +41,7 @@ namespace System.Windows
         }
     }
 
-    public class FrameworkElement : UIElement
+    public partial class FrameworkElement : UIElement
     {
         public string Name { get; set; }
         public double MaxHeight { get; set; } = double.PositiveInfinity;
@@ -62,7 +62,13 @@ namespace System.Windows
                 var parent = Parent as FrameworkElement;
                 return parent == null ? null : parent.DataContext;
             }
-            set { SetValue(DataContextProperty, value); }
+            set
+            {
+                object old = DataContext;
+                SetValue(DataContextProperty, value);
+                if (!ReferenceEquals(old, value))
+                    OnDataContextChanged();
+            }
         }
 
         public event RoutedEventHandler Loaded;
@@ -74,7 +80,10 @@ namespace System.Windows
         {
             var element = child as FrameworkElement;
             if (element != null)
+            {
                 element.Parent = this;
+                element.OnDataContextChanged();
+            }
         }
 
         public ResourceDictionary Resources { get; } = new ResourceDictionary();
@@ -200,7 +209,7 @@ namespace System.Windows.Controls
             if (template == null)
                 return false;
             _templateRoot = template.Build(this);
-            _templateRoot.Parent = this;
+            Adopt(_templateRoot);
             OnApplyTemplate();
             return true;
         }

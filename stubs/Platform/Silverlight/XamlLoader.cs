@@ -1,9 +1,11 @@
 // Stand-in for Silverlight's XAML parser (Application.LoadComponent): builds the elements a .xaml
 // describes. Types come from the element's xmlns; x:Name is registered in the root's name scope;
-// literal attribute values that convert to the property's type are set, others (bindings, styles,
-// resources by key, values no stand-in property takes) are left unevaluated; child elements go to
-// the content property; event attributes are wired to the root's method of that name. Templates
-// and storyboards are kept as XAML.
+// literal attribute values that convert to the property's type are set, {Binding …} becomes a
+// binding (Binding.cs) and {StaticResource key} the resource found up the tree of what is being
+// built, else in the app's resources; others (styles, values no stand-in property takes, resources
+// the phone's theme gave) are left unset; child elements go to the content property; event
+// attributes are wired to the root's method of that name. Templates and storyboards are kept as
+// XAML, with the resources they can see.
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
@@ -71,16 +73,37 @@ namespace System.Windows.Markup
             var element = component as FrameworkElement;
             if (element != null)
                 element.NameScope = scope;
-            Fill(root, component, component, scope);
+            WithAncestors(new List<object>(), () => Fill(root, component, component, scope));
+        }
+
+        /// <summary>
+        /// The objects being built, outermost first: where a StaticResource is looked up.
+        /// </summary>
+        [ThreadStatic]
+        static List<object> _ancestors;
+
+        static void WithAncestors(List<object> ancestors, Action build)
+        {
+            var outer = _ancestors;
+            _ancestors = ancestors;
+            try
+            {
+                build();
+            }
+            finally
+            {
+                _ancestors = outer;
+            }
         }
 
         /// <summary>
         /// Builds a template's tree, with a name scope of its own kept by its root.
         /// </summary>
-        internal static FrameworkElement BuildTree(XElement content, object eventRoot)
+        internal static FrameworkElement BuildTree(XElement content, object eventRoot, List<object> ancestors)
         {
             var scope = new Dictionary<string, object>();
-            var root = (FrameworkElement)Build(content, eventRoot, scope);
+            FrameworkElement root = null;
+            WithAncestors(new List<object>(ancestors ?? new List<object>()), () => root = (FrameworkElement)Build(content, eventRoot, scope));
             root.NameScope = scope;
             return root;
         }
@@ -150,20 +173,116 @@ namespace System.Windows.Markup
             {
                 ((FrameworkTemplate)target).Content = element.Elements().FirstOrDefault();
                 ((FrameworkTemplate)target).EventRoot = eventRoot;
+                ((FrameworkTemplate)target).Ancestors = new List<object>(_ancestors);
                 return;
             }
             if (target is Storyboard)
                 return;
 
-            foreach (var child in element.Elements())
+            _ancestors.Add(target);
+            try
             {
-                if (child.Name.LocalName.Contains("."))
-                    SetPropertyElement(child, target, type, eventRoot, scope);
-                else
-                    AddContent(element, target, type, child.Attribute(XName.Get("Key", XamlNs)), Build(child, eventRoot, scope));
+                foreach (var child in element.Elements())
+                {
+                    if (child.Name.LocalName.Contains("."))
+                        SetPropertyElement(child, target, type, eventRoot, scope);
+                    else
+                        AddContent(element, target, type, KeyOf(child), Build(child, eventRoot, scope));
+                }
+            }
+            finally
+            {
+                _ancestors.RemoveAt(_ancestors.Count - 1);
             }
             if (!element.HasElements && !string.IsNullOrWhiteSpace(element.Value))
                 AddContent(element, target, type, null, element.Value.Trim());
+        }
+
+        /// <summary>
+        /// A resource's key: its x:Key, else its x:Name.
+        /// </summary>
+        static string KeyOf(XElement element)
+        {
+            return (string)element.Attribute(XName.Get("Key", XamlNs)) ?? (string)element.Attribute(XName.Get("Name", XamlNs));
+        }
+
+        /// <summary>
+        /// The value of {StaticResource key} or {Binding …} (a Binding), or false when the text is
+        /// no such markup or the resource is not found.
+        /// </summary>
+        static bool TryMarkup(XElement context, string text, out object value)
+        {
+            value = null;
+            text = text.Trim();
+            if (!text.StartsWith("{", StringComparison.Ordinal) || !text.EndsWith("}", StringComparison.Ordinal))
+                return false;
+            text = text.Substring(1, text.Length - 2).Trim();
+            int space = text.IndexOf(' ');
+            string kind = space < 0 ? text : text.Substring(0, space);
+            string arguments = space < 0 ? "" : text.Substring(space + 1);
+            if (kind == "StaticResource")
+                return TryFindResource(arguments.Trim(), out value);
+            if (kind != "Binding")
+                return false;
+            var binding = new Data.Binding();
+            foreach (var argument in SplitArguments(arguments))
+            {
+                int equals = argument.IndexOf('=');
+                string name = equals < 0 ? "Path" : argument.Substring(0, equals).Trim();
+                string text2 = equals < 0 ? argument : argument.Substring(equals + 1).Trim();
+                object resolved;
+                if (!TryMarkup(context, text2, out resolved))
+                    resolved = text2;
+                if (name == "Path")
+                    binding.Path = new PropertyPath(text2);
+                else if (name == "Mode")
+                    binding.Mode = (Data.BindingMode)Enum.Parse(typeof(Data.BindingMode), text2);
+                else if (name == "Source")
+                    binding.Source = resolved;
+                else if (name == "Converter")
+                    binding.Converter = resolved as Data.IValueConverter;
+                else if (name == "ConverterParameter")
+                    binding.ConverterParameter = resolved;
+            }
+            value = binding;
+            return true;
+        }
+
+        /// <summary>
+        /// Splits "a, b={c, d}" at the commas outside braces.
+        /// </summary>
+        static IEnumerable<string> SplitArguments(string text)
+        {
+            int depth = 0, start = 0;
+            for (int i = 0; i <= text.Length; i++)
+            {
+                if (i == text.Length || (text[i] == ',' && depth == 0))
+                {
+                    string part = text.Substring(start, i - start).Trim();
+                    if (part.Length > 0)
+                        yield return part;
+                    start = i + 1;
+                }
+                else if (text[i] == '{')
+                    depth++;
+                else if (text[i] == '}')
+                    depth--;
+            }
+        }
+
+        static bool TryFindResource(string key, out object value)
+        {
+            for (int i = _ancestors.Count - 1; i >= 0; i--)
+            {
+                var ancestor = _ancestors[i];
+                var dictionary = ancestor as ResourceDictionary
+                    ?? (ancestor is FrameworkElement ? ((FrameworkElement)ancestor).Resources : null)
+                    ?? (ancestor is Application ? ((Application)ancestor).Resources : null);
+                if (dictionary != null && dictionary.TryGetValue(key, out value))
+                    return true;
+            }
+            value = null;
+            return Application.Current != null && Application.Current.Resources.TryGetValue(key, out value);
         }
 
         static void SetAttribute(XElement element, object target, Type type, string name, string value, object eventRoot)
@@ -189,7 +308,17 @@ namespace System.Windows.Markup
             }
             var property = type.GetProperty(name);
             object result;
-            if (property != null && property.CanWrite && TryConvert(value, property.PropertyType, out result))
+            if (property == null || !property.CanWrite)
+                return;
+            if (TryMarkup(element, value, out result))
+            {
+                var binding = result as Data.Binding;
+                if (binding != null && target is DependencyObject)
+                    Data.BindingOperations.SetBinding((DependencyObject)target, property, binding);
+                else if (binding == null && (result == null || property.PropertyType.IsInstanceOfType(result)))
+                    property.SetValue(target, result);
+            }
+            else if (TryConvert(value, property.PropertyType, out result))
                 property.SetValue(target, result);
         }
 
@@ -211,13 +340,25 @@ namespace System.Windows.Markup
             if (value == null && (property == null || !property.CanWrite))
                 return;
 
-            var items = child.Elements().Select(e => new KeyValuePair<XAttribute, object>(e.Attribute(XName.Get("Key", XamlNs)), Build(e, eventRoot, scope))).ToList();
-            if (value is IDictionary)
+            var items = new List<KeyValuePair<string, object>>();
+            _ancestors.Add(value);
+            try
             {
-                foreach (var item in items)
-                    ((IDictionary)value)[item.Key != null ? item.Key.Value : NameOf(item.Value)] = item.Value;
+                foreach (var e in child.Elements())
+                {
+                    var item = new KeyValuePair<string, object>(KeyOf(e), Build(e, eventRoot, scope));
+                    items.Add(item);
+                    if (value is IDictionary)
+                        ((IDictionary)value)[item.Key ?? NameOf(item.Value)] = item.Value;
+                }
             }
-            else if (value is IList && !(value is string))
+            finally
+            {
+                _ancestors.RemoveAt(_ancestors.Count - 1);
+            }
+            if (value is IDictionary)
+                return;
+            if (value is IList && !(value is string))
             {
                 foreach (var item in items)
                     ((IList)value).Add(item.Value);
@@ -238,13 +379,13 @@ namespace System.Windows.Markup
             return element != null && element.Name != null ? (object)element.Name : value.GetType();
         }
 
-        static void AddContent(XElement element, object target, Type type, XAttribute key, object value)
+        static void AddContent(XElement element, object target, Type type, string key, object value)
         {
             var attribute = type.GetCustomAttributes(typeof(ContentPropertyAttribute), true).OfType<ContentPropertyAttribute>().FirstOrDefault();
             if (attribute == null)
             {
                 if (target is IDictionary)
-                    ((IDictionary)target)[key != null ? key.Value : NameOf(value)] = value;
+                    ((IDictionary)target)[key ?? NameOf(value)] = value;
                 else if (target is IList)
                     ((IList)target).Add(value);
                 else
@@ -259,7 +400,7 @@ namespace System.Windows.Markup
                 property.SetValue(target, value);
         }
 
-        static bool TryConvert(string text, Type type, out object value)
+        internal static bool TryConvert(string text, Type type, out object value)
         {
             value = null;
             if (text.StartsWith("{", StringComparison.Ordinal))
