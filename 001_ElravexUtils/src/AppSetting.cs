@@ -78,10 +78,14 @@ namespace Elravex.Utils
         public string UpgradeUrl { get { return "http://upgrade.example/version"; } }
 
         /// <summary>
-        /// The helper script that the video parser injects into each page; a run that serves
-        /// the script itself points this at its own host.
+        /// The helper script that the video parser injects into each page; stored, so the
+        /// servers' start (stubs/Servers) or a test points it at its own host.
         /// </summary>
-        public string VideoParserScriptUrl { get; set; } = "https://api.videoparser.example/js/wp_video.js";
+        public string VideoParserScriptUrl
+        {
+            get { return getConfig("VideoParserScriptUrl", "https://api.videoparser.example/js/wp_video.js"); }
+            set { setConfig("VideoParserScriptUrl", value); }
+        }
 
         #region Versions
         public int CurrentDBVersion

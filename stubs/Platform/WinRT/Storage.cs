@@ -1,7 +1,8 @@
 // Stand-in for the phone's storage (Windows.Storage, Windows.Storage.Search,
-// Windows.ApplicationModel): the app's folders as directories of this machine. The phone's own
-// storage lies under $PHONE_ROOT (default ~/.local/share/Elravex.LanreLin): Local is the app's
-// local folder, Pictures/Camera Roll the camera roll; the install folder is the program's folder.
+// Windows.ApplicationModel, Windows.Phone.Storage.SharedAccess): the app's folders as directories
+// of this machine, and the files other apps hand over. The phone's own storage lies under
+// $PHONE_ROOT (default ~/.local/share/Elravex.LanreLin): Local is the app's local folder,
+// Pictures/Camera Roll the camera roll; the install folder is the program's folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -147,7 +148,11 @@ namespace Windows.Storage
         }
     }
 
-    public sealed class StorageFile : IStorageItem
+    public interface IStorageFile : IStorageItem
+    {
+    }
+
+    public sealed class StorageFile : IStorageFile
     {
         internal StorageFile(string path)
         {
@@ -229,6 +234,49 @@ namespace Windows.ApplicationModel
         public StorageFolder InstalledLocation
         {
             get { return new StorageFolder(AppContext.BaseDirectory); }
+        }
+    }
+}
+
+namespace Windows.Phone.Storage.SharedAccess
+{
+    using Windows.Storage;
+
+    /// <summary>
+    /// The files handed over to the app (a file opened with it), each under a token; the
+    /// launcher's "open" hands one over.
+    /// </summary>
+    public static class SharedStorageAccessManager
+    {
+        static readonly Dictionary<string, string> _files = new Dictionary<string, string>();
+
+        internal static string AddFile(string path)
+        {
+            string token = Guid.NewGuid().ToString();
+            lock (_files)
+                _files[token] = Path.GetFullPath(path);
+            return token;
+        }
+
+        static string FileOf(string fileId)
+        {
+            lock (_files)
+            {
+                string path;
+                if (!_files.TryGetValue(fileId, out path))
+                    throw new FileNotFoundException("No file was handed over under " + fileId);
+                return path;
+            }
+        }
+
+        public static string GetSharedFileName(string fileId)
+        {
+            return Path.GetFileName(FileOf(fileId));
+        }
+
+        public static Task<StorageFile> CopySharedFileAsync(StorageFolder destinationFolder, string desiredNewName, NameCollisionOption option, string fileId)
+        {
+            return new StorageFile(FileOf(fileId)).CopyAsync(destinationFolder, desiredNewName, option);
         }
     }
 }

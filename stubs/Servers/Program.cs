@@ -1,0 +1,30 @@
+// The start of the server replacements (dotnet run --project stubs/Servers): starts each on
+// 127.0.0.1, points the phone's settings (under the same PHONE_ROOT) at them as a user would set
+// them, so a launcher run after it reaches them, and waits until stopped (Ctrl+C).
+using System;
+using System.Threading.Tasks;
+using Elravex.Utils;
+
+namespace Elravex.Servers
+{
+    public static class Program
+    {
+        public static async Task Main()
+        {
+            await using (var videoParser = await VideoParserHost.StartAsync())
+            {
+                AppSetting.Instance.VideoParserScriptUrl = videoParser.ScriptUrl;
+                Console.WriteLine("video parser helper host: " + videoParser.ScriptUrl);
+
+                Console.WriteLine("The phone's settings point at these servers. Ctrl+C stops them.");
+                var stopped = new TaskCompletionSource();
+                Console.CancelKeyPress += (sender, e) =>
+                {
+                    e.Cancel = true;
+                    stopped.TrySetResult();
+                };
+                await stopped.Task;
+            }
+        }
+    }
+}
