@@ -1,7 +1,8 @@
 // The start of the server replacements (dotnet run --project stubs/Servers): starts each on
 // 127.0.0.1, points the phone's settings (under the same PHONE_ROOT) at them as a user would set
-// them, so a launcher run after it reaches them, and waits until stopped (Ctrl+C).
+// them, so a launcher run after it reaches them, and waits until stopped (Ctrl+C or SIGTERM).
 using System;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Elravex.Utils;
 
@@ -18,12 +19,9 @@ namespace Elravex.Servers
 
                 Console.WriteLine("The phone's settings point at these servers. Ctrl+C stops them.");
                 var stopped = new TaskCompletionSource();
-                Console.CancelKeyPress += (sender, e) =>
-                {
-                    e.Cancel = true;
-                    stopped.TrySetResult();
-                };
-                await stopped.Task;
+                using (PosixSignalRegistration.Create(PosixSignal.SIGINT, context => { context.Cancel = true; stopped.TrySetResult(); }))
+                using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stopped.TrySetResult(); }))
+                    await stopped.Task;
             }
         }
     }
