@@ -156,6 +156,56 @@ namespace Microsoft.Phone.Shell
         /// Kept while the app runs and when it is deactivated, lost when it is closed.
         /// </summary>
         public IDictionary<string, object> State { get; } = new Dictionary<string, object>();
+
+        /// <summary>
+        /// The app's life as the phone's host (the launcher) moves it: started, sent away,
+        /// brought back, closed.
+        /// </summary>
+        public event EventHandler<LaunchingEventArgs> Launching;
+        public event EventHandler<ActivatedEventArgs> Activated;
+        public event EventHandler<DeactivatedEventArgs> Deactivated;
+        public event EventHandler<ClosingEventArgs> Closing;
+
+        internal void RaiseLaunching()
+        {
+            if (Launching != null)
+                Launching(this, new LaunchingEventArgs());
+        }
+
+        internal void RaiseActivated(bool isApplicationInstancePreserved)
+        {
+            if (Activated != null)
+                Activated(this, new ActivatedEventArgs { IsApplicationInstancePreserved = isApplicationInstancePreserved });
+        }
+
+        internal void RaiseDeactivated()
+        {
+            if (Deactivated != null)
+                Deactivated(this, new DeactivatedEventArgs());
+        }
+
+        internal void RaiseClosing()
+        {
+            if (Closing != null)
+                Closing(this, new ClosingEventArgs());
+        }
+    }
+
+    public class LaunchingEventArgs : EventArgs
+    {
+    }
+
+    public class ActivatedEventArgs : EventArgs
+    {
+        public bool IsApplicationInstancePreserved { get; internal set; }
+    }
+
+    public class DeactivatedEventArgs : EventArgs
+    {
+    }
+
+    public class ClosingEventArgs : EventArgs
+    {
     }
 }
 

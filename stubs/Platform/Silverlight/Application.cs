@@ -34,6 +34,23 @@ namespace System.Windows
         /// </summary>
         public ResourceDictionary Resources { get; } = new ResourceDictionary();
 
+        /// <summary>
+        /// The services App.xaml names, that live as long as the app (the phone's
+        /// PhoneApplicationService).
+        /// </summary>
+        public Collections.IList ApplicationLifetimeObjects { get; } = new Collections.Generic.List<object>();
+
+        /// <summary>
+        /// The app ends at once (no Closing); the phone's host (the launcher) hears it.
+        /// </summary>
+        public void Terminate()
+        {
+            if (Terminated != null)
+                Terminated(this, EventArgs.Empty);
+        }
+
+        internal event EventHandler Terminated;
+
         public SilverlightHost Host { get; } = new SilverlightHost();
 
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
