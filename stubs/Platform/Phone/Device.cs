@@ -141,6 +141,7 @@ namespace Microsoft.Devices.Radio
 
 namespace Microsoft.Phone.Shell
 {
+    using System;
     using System.Collections.Generic;
 
     public class PhoneApplicationService
