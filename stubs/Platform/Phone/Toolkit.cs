@@ -316,7 +316,7 @@ namespace Microsoft.Phone.Controls
             FirstSelectionTold = true;
         }
 
-        internal bool IsOpen { get; private set; }
+        internal bool IsOpen { get; set; }
 
         public bool Open()
         {
