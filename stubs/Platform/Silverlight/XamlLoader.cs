@@ -337,8 +337,7 @@ namespace System.Windows.Markup
                 if (getter != null)
                     value = getter.Invoke(null, new[] { target });
             }
-            var attachedSetter = property == null && owner != null ? owner.GetMethod("Set" + propertyName, BindingFlags.Public | BindingFlags.Static) : null;
-            if (value == null && (property == null || !property.CanWrite) && attachedSetter == null)
+            if (value == null && (property == null || !property.CanWrite))
                 return;
 
             var items = new List<KeyValuePair<string, object>>();
@@ -366,8 +365,6 @@ namespace System.Windows.Markup
             }
             else if (property != null && property.CanWrite && items.Count == 1 && property.PropertyType.IsInstanceOfType(items[0].Value))
                 property.SetValue(target, items[0].Value);
-            else if (attachedSetter != null && items.Count == 1 && attachedSetter.GetParameters()[1].ParameterType.IsInstanceOfType(items[0].Value))
-                attachedSetter.Invoke(null, new[] { target, items[0].Value });
             else if (property != null && property.CanWrite && items.Count == 0)
             {
                 object converted;
