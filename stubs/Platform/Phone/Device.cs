@@ -7,8 +7,14 @@ using System.Threading.Tasks;
 
 namespace Microsoft.Phone.Storage
 {
+    public sealed class ExternalStorageFolder
+    {
+        public string Path { get; internal set; }
+    }
+
     public sealed class ExternalStorageDevice
     {
+        public ExternalStorageFolder RootFolder { get; internal set; }
     }
 
     public static class ExternalStorage
@@ -159,6 +165,12 @@ namespace Microsoft.Phone.Shell
         public IDictionary<string, object> State { get; } = new Dictionary<string, object>();
 
         /// <summary>
+        /// Whether the screen may lock when the user leaves the phone alone; this machine has no
+        /// lock screen, so it is only kept.
+        /// </summary>
+        public IdleDetectionMode UserIdleDetectionMode { get; set; }
+
+        /// <summary>
         /// The app's life as the phone's host (the launcher) moves it: started, sent away,
         /// brought back, closed.
         /// </summary>
@@ -207,6 +219,12 @@ namespace Microsoft.Phone.Shell
 
     public class ClosingEventArgs : EventArgs
     {
+    }
+
+    public enum IdleDetectionMode
+    {
+        Enabled,
+        Disabled
     }
 }
 

@@ -30,11 +30,6 @@ namespace System.Windows
         public static Application Current { get; private set; }
 
         /// <summary>
-        /// The app's resources (App.xaml's): where a StaticResource is looked up last.
-        /// </summary>
-        public ResourceDictionary Resources { get; } = new ResourceDictionary();
-
-        /// <summary>
         /// The services App.xaml names, that live as long as the app (the phone's
         /// PhoneApplicationService).
         /// </summary>
@@ -52,6 +47,28 @@ namespace System.Windows
         internal event EventHandler Terminated;
 
         public SilverlightHost Host { get; } = new SilverlightHost();
+
+        public ResourceDictionary Resources { get; } = new ResourceDictionary();
+
+        UIElement _rootVisual;
+
+        /// <summary>
+        /// The tree on the screen: its elements are loaded.
+        /// </summary>
+        public UIElement RootVisual
+        {
+            get { return _rootVisual; }
+            set
+            {
+                var old = _rootVisual as FrameworkElement;
+                if (old != null)
+                    old.SetLive(false);
+                _rootVisual = value;
+                var element = value as FrameworkElement;
+                if (element != null)
+                    element.SetLive(true);
+            }
+        }
 
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
 

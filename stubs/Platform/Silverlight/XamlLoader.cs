@@ -338,7 +338,12 @@ namespace System.Windows.Markup
                     value = getter.Invoke(null, new[] { target });
             }
             if (value == null && (property == null || !property.CanWrite))
+            {
+                var setter = owner == null ? null : owner.GetMethod("Set" + propertyName, BindingFlags.Public | BindingFlags.Static);
+                if (setter != null && child.Elements().Count() == 1)
+                    setter.Invoke(null, new[] { target, Build(child.Elements().First(), eventRoot, scope) });
                 return;
+            }
 
             var items = new List<KeyValuePair<string, object>>();
             _ancestors.Add(value);

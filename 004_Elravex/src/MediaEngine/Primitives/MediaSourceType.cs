@@ -13,5 +13,9 @@ namespace Elravex.MediaEngine.Primitives
 
         Local = File,
         Web = Url,
+        Downloading_Video = Downloading,
+        UriSource = File,
+        Network = Url,
+        Offline = Downloading,
     }
 }
