@@ -75,7 +75,12 @@ namespace Microsoft.Phone.Controls
         {
             element.SetValue(ContextMenuProperty, value);
             if (value != null)
+            {
                 value.Owner = element;
+                var owner = element as FrameworkElement;
+                if (owner != null)
+                    owner.Adopt(value);
+            }
         }
     }
 }

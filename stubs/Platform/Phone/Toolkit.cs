@@ -371,5 +371,15 @@ namespace Microsoft.Phone.Controls
         {
             IsChecked = IsChecked != true;
         }
+
+        internal override void OnGesture(RoutedEventArgs e)
+        {
+            var tap = e as System.Windows.Input.GestureEventArgs;
+            if (tap != null && !tap.Pressed && IsEnabled)
+            {
+                tap.Pressed = true;
+                Toggle();
+            }
+        }
     }
 }

@@ -317,6 +317,33 @@ namespace System.Windows.Controls
         }
 
         /// <summary>
+        /// The user leaves the app for the outside (app://external/): the page and the Navigated
+        /// handlers hear it, as on the phone.
+        /// </summary>
+        internal void Deactivate()
+        {
+            var args = new NavigationEventArgs(new Uri("app://external/"), null, NavigationMode.New);
+            var page = Content as Page;
+            if (page != null)
+                page.NavigatedFrom(args);
+            if (Navigated != null)
+                Navigated(NavigationService, args);
+        }
+
+        /// <summary>
+        /// The user comes back to the app: its page is shown again, as after going back to it.
+        /// </summary>
+        internal void Activate()
+        {
+            var args = new NavigationEventArgs(CurrentSource, Content, NavigationMode.Back);
+            if (Navigated != null)
+                Navigated(NavigationService, args);
+            var page = Content as Page;
+            if (page != null)
+                page.NavigatedTo(args);
+        }
+
+        /// <summary>
         /// The decoded name=value pairs after the address's '?'.
         /// </summary>
         static IDictionary<string, string> QueryString(Uri uri)

@@ -317,17 +317,19 @@ namespace System.Windows.Controls
 
     public class TextBox : Control
     {
-        string _text = string.Empty;
+        public static readonly DependencyProperty TextProperty =
+            DependencyProperty.Register("Text", typeof(string), typeof(TextBox), new PropertyMetadata(string.Empty, (d, e) => ((TextBox)d).OnTextChanged()));
 
         public string Text
         {
-            get { return _text; }
-            set
-            {
-                _text = value ?? string.Empty;
-                if (TextChanged != null)
-                    TextChanged(this, new TextChangedEventArgs { OriginalSource = this });
-            }
+            get { return (string)GetValue(TextProperty); }
+            set { SetValue(TextProperty, value ?? string.Empty); }
+        }
+
+        void OnTextChanged()
+        {
+            if (TextChanged != null)
+                TextChanged(this, new TextChangedEventArgs { OriginalSource = this });
         }
 
         public int SelectionStart { get; set; }

@@ -37,6 +37,7 @@ namespace System.Windows
         public Media.Geometry Clip { get; set; }
 
         public event EventHandler<Input.GestureEventArgs> Tap;
+        public event EventHandler<Input.GestureEventArgs> Hold;
         public event EventHandler<Input.GestureEventArgs> DoubleTap;
         public event EventHandler<Input.ManipulationStartedEventArgs> ManipulationStarted;
         public event EventHandler<Input.ManipulationDeltaEventArgs> ManipulationDelta;
@@ -88,6 +89,7 @@ namespace System.Windows
         }
 
         internal static EventHandler<Input.GestureEventArgs> TapOf(UIElement e) { return e.Tap; }
+        internal static EventHandler<Input.GestureEventArgs> HoldOf(UIElement e) { return e.Hold; }
         internal static EventHandler<Input.GestureEventArgs> DoubleTapOf(UIElement e) { return e.DoubleTap; }
         internal static EventHandler<Input.ManipulationStartedEventArgs> StartedOf(UIElement e) { return e.ManipulationStarted; }
         internal static EventHandler<Input.ManipulationDeltaEventArgs> DeltaOf(UIElement e) { return e.ManipulationDelta; }
