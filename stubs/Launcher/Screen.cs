@@ -21,6 +21,8 @@ namespace Elravex.Launcher
             var page = frame.Content as UIElement;
             if (page != null)
                 Walk(page, 1, text);
+            foreach (var menu in Shown(page).Select(ContextMenuService.GetContextMenu).Where(m => m != null && m.IsOpen))
+                text.AppendLine("  context menu: " + string.Join(" | ", menu.Items.OfType<MenuItem>().Select(i => ItemText(i.Header))));
             var phonePage = frame.Content as PhoneApplicationPage;
             var bar = phonePage == null ? null : phonePage.ApplicationBar;
             if (bar != null && bar.IsVisible && bar.Buttons.Count + bar.MenuItems.Count > 0)
@@ -47,10 +49,8 @@ namespace Elravex.Launcher
                 text.Append(' ', depth * 2).AppendLine(string.IsNullOrEmpty(name) ? line : name + ": " + line);
                 depth++;
             }
-            var menu = ContextMenuService.GetContextMenu(element);
-            if (menu != null && menu.IsOpen)
-                text.Append(' ', depth * 2).AppendLine("context menu: " + string.Join(" | ", menu.Items.OfType<MenuItem>().Select(i => i.Header)));
-
+            if (element is ListPicker && !IsList(element))
+                return;
             if (IsList(element))
             {
                 var items = Items(element);
@@ -95,7 +95,7 @@ namespace Elravex.Launcher
             {
                 string title = ItemText(selector is Pivot ? ((Pivot)selector).Title : ((Panorama)selector).Title);
                 var headers = selector.Items.Select((item, i) => (i == selector.SelectedIndex ? "*" : "") + "[" + i + "] " + ItemText(Header(item)));
-                return (selector is Pivot ? "pivot " : "panorama ") + title + ": " + string.Join(" | ", headers);
+                return (selector is Pivot ? "pivot" : "panorama") + (title.Length > 0 ? " " + title : "") + ": " + string.Join(" | ", headers);
             }
             var content = element as ContentControl;
             if (content != null && content.Content is string)
