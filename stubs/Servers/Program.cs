@@ -12,10 +12,15 @@ namespace Elravex.Servers
     {
         public static async Task Main()
         {
-            await using (var videoParser = await VideoParserHost.StartAsync())
+            await using (var videoParser = await VideoParserHost.StartAsync(WeiboServer.PagesFolder))
+            await using (var weibo = await WeiboServer.StartAsync(videoParser.Address))
             {
                 AppSetting.Instance.VideoParserScriptUrl = videoParser.ScriptUrl;
                 Console.WriteLine("video parser helper host: " + videoParser.ScriptUrl);
+                AppSetting.Instance.WeiboApiUrl = weibo.ApiUrl;
+                AppSetting.Instance.WeiboUploadApiUrl = weibo.UploadApiUrl;
+                AppSetting.Instance.WeiboOAuthUrl = weibo.OAuthUrl;
+                Console.WriteLine("Weibo Open API: " + weibo.ApiUrl + ", " + weibo.UploadApiUrl + ", " + weibo.OAuthUrl);
 
                 Console.WriteLine("The phone's settings point at these servers. Ctrl+C stops them.");
                 var stopped = new TaskCompletionSource();
