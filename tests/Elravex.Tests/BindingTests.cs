@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Input;
 using System.Xml.Linq;
 using Microsoft.Phone.Controls;
 using Xunit;
@@ -126,7 +127,7 @@ namespace Elravex.Tests
                 var toggle = (ToggleSwitch)Load(model).FindName("Switch");
                 Assert.False(toggle.IsChecked);
 
-                toggle.Toggle();
+                toggle.RaiseGesture(UIElement.TapOf, new GestureEventArgs());
                 Assert.True(model.Enabled);
                 model.Enabled = false;
                 Assert.False(toggle.IsChecked);

@@ -341,45 +341,10 @@ namespace Microsoft.Phone.Controls
     }
 
     /// <summary>
-    /// A tap switches it, raising Checked or Unchecked.
+    /// A switch: a tap turns it on or off, raising Checked or Unchecked (as the toggle button it
+    /// is here).
     /// </summary>
-    public class ToggleSwitch : ContentControl
+    public class ToggleSwitch : ToggleButton
     {
-        public static readonly DependencyProperty IsCheckedProperty =
-            DependencyProperty.Register("IsChecked", typeof(bool?), typeof(ToggleSwitch), new PropertyMetadata(false, (d, e) => ((ToggleSwitch)d).OnIsCheckedChanged((bool?)e.NewValue)));
-
-        public bool? IsChecked
-        {
-            get { return (bool?)GetValue(IsCheckedProperty); }
-            set { SetValue(IsCheckedProperty, value); }
-        }
-
-        public event RoutedEventHandler Checked;
-        public event RoutedEventHandler Unchecked;
-
-        void OnIsCheckedChanged(bool? isChecked)
-        {
-            var handler = isChecked == true ? Checked : isChecked == false ? Unchecked : null;
-            if (handler != null)
-                handler(this, new RoutedEventArgs { OriginalSource = this });
-        }
-
-        /// <summary>
-        /// The user's tap.
-        /// </summary>
-        internal void Toggle()
-        {
-            IsChecked = IsChecked != true;
-        }
-
-        internal override void OnGesture(RoutedEventArgs e)
-        {
-            var tap = e as System.Windows.Input.GestureEventArgs;
-            if (tap != null && !tap.Pressed && IsEnabled)
-            {
-                tap.Pressed = true;
-                Toggle();
-            }
-        }
     }
 }
