@@ -169,8 +169,6 @@ namespace System.Windows.Data
             object source = ParentBinding.Source ?? (element == null ? null : element.DataContext);
             if (!force && _evaluated && ReferenceEquals(source, _source))
                 return;
-            if (_evaluated && ParentBinding.Mode == BindingMode.OneTime)
-                return;
             _source = source;
             _evaluated = true;
             StopListening();
@@ -189,7 +187,8 @@ namespace System.Windows.Data
                     value = null;
                     break;
                 }
-                Listen(value, parts[i]);
+                if (ParentBinding.Mode != BindingMode.OneTime)
+                    Listen(value, parts[i]);
                 if (i == parts.Length - 1)
                 {
                     _leaf = value;
