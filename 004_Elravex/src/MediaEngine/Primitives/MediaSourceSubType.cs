@@ -16,6 +16,8 @@ namespace Elravex.MediaEngine.Primitives
 
         UPNP = Upnp,
         Online = Broadcast,
-        OneDrive = CloudStorage
+        OneDrive = CloudStorage,
+
+        SOURCE_SUBTYPE_HTTP = Upnp
     }
 }
