@@ -147,6 +147,7 @@ namespace Microsoft.Devices.Radio
 
 namespace Microsoft.Phone.Shell
 {
+    using System;
     using System.Collections.Generic;
 
     public class PhoneApplicationService
@@ -168,6 +169,56 @@ namespace Microsoft.Phone.Shell
         /// lock screen, so it is only kept.
         /// </summary>
         public IdleDetectionMode UserIdleDetectionMode { get; set; }
+
+        /// <summary>
+        /// The app's life as the phone's host (the launcher) moves it: started, sent away,
+        /// brought back, closed.
+        /// </summary>
+        public event EventHandler<LaunchingEventArgs> Launching;
+        public event EventHandler<ActivatedEventArgs> Activated;
+        public event EventHandler<DeactivatedEventArgs> Deactivated;
+        public event EventHandler<ClosingEventArgs> Closing;
+
+        internal void RaiseLaunching()
+        {
+            if (Launching != null)
+                Launching(this, new LaunchingEventArgs());
+        }
+
+        internal void RaiseActivated(bool isApplicationInstancePreserved)
+        {
+            if (Activated != null)
+                Activated(this, new ActivatedEventArgs { IsApplicationInstancePreserved = isApplicationInstancePreserved });
+        }
+
+        internal void RaiseDeactivated()
+        {
+            if (Deactivated != null)
+                Deactivated(this, new DeactivatedEventArgs());
+        }
+
+        internal void RaiseClosing()
+        {
+            if (Closing != null)
+                Closing(this, new ClosingEventArgs());
+        }
+    }
+
+    public class LaunchingEventArgs : EventArgs
+    {
+    }
+
+    public class ActivatedEventArgs : EventArgs
+    {
+        public bool IsApplicationInstancePreserved { get; internal set; }
+    }
+
+    public class DeactivatedEventArgs : EventArgs
+    {
+    }
+
+    public class ClosingEventArgs : EventArgs
+    {
     }
 
     public enum IdleDetectionMode

@@ -37,6 +37,7 @@ namespace System.Windows
         public Media.Geometry Clip { get; set; }
 
         public event EventHandler<Input.GestureEventArgs> Tap;
+        public event EventHandler<Input.GestureEventArgs> Hold;
         public event EventHandler<Input.GestureEventArgs> DoubleTap;
         public event EventHandler<Input.ManipulationStartedEventArgs> ManipulationStarted;
         public event EventHandler<Input.ManipulationDeltaEventArgs> ManipulationDelta;
@@ -88,6 +89,7 @@ namespace System.Windows
         }
 
         internal static EventHandler<Input.GestureEventArgs> TapOf(UIElement e) { return e.Tap; }
+        internal static EventHandler<Input.GestureEventArgs> HoldOf(UIElement e) { return e.Hold; }
         internal static EventHandler<Input.GestureEventArgs> DoubleTapOf(UIElement e) { return e.DoubleTap; }
         internal static EventHandler<Input.ManipulationStartedEventArgs> StartedOf(UIElement e) { return e.ManipulationStarted; }
         internal static EventHandler<Input.ManipulationDeltaEventArgs> DeltaOf(UIElement e) { return e.ManipulationDelta; }
@@ -135,7 +137,7 @@ namespace System.Windows
     {
     }
 
-    public class FrameworkElement : UIElement
+    public partial class FrameworkElement : UIElement
     {
         bool _isLive;
         bool _loadedRaised;
@@ -188,7 +190,13 @@ namespace System.Windows
                 var parent = Parent as FrameworkElement;
                 return parent == null ? null : parent.DataContext;
             }
-            set { SetValue(DataContextProperty, value); }
+            set
+            {
+                object old = DataContext;
+                SetValue(DataContextProperty, value);
+                if (!ReferenceEquals(old, value))
+                    OnDataContextChanged();
+            }
         }
 
         public event RoutedEventHandler Loaded;
@@ -205,6 +213,7 @@ namespace System.Windows
             if (element != null)
             {
                 element.Parent = this;
+                element.OnDataContextChanged();
                 if (_isLive)
                     element.SetLive(true);
             }
@@ -457,7 +466,7 @@ namespace System.Windows.Controls
             if (template == null)
                 return false;
             _templateRoot = template.Build(this);
-            _templateRoot.Parent = this;
+            Adopt(_templateRoot);
             OnApplyTemplate();
             return true;
         }
