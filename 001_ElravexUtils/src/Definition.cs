@@ -39,6 +39,10 @@ namespace Elravex.Utils
         PhoneA = LanreLin,
         PhoneC = ElravexVideo,
 
-        Pro = LanreLinPro
+        Pro = LanreLinPro,
+
+        Application = LanreLin,
+        Free = LanreLin,
+        Pro2 = ElravexVideoPro
     }
 }

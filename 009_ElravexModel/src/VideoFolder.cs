@@ -95,6 +95,14 @@ namespace Elravex.Model
         }
 
         /// <summary>
+        /// Files can be moved into the folders the app writes: the media root and its directories.
+        /// </summary>
+        public bool CanEditVideos()
+        {
+            return !IsCameraFolder() && !IsSDCardFolder();
+        }
+
+        /// <summary>
         /// The directory a file moved into this folder goes to.
         /// </summary>
         public string GetPhysicalPath()

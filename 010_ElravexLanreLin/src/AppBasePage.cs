@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Resources;
 using Microsoft.Phone.Controls;
-using Microsoft.Phone.Controls.Primitives;
 using Microsoft.Phone.Shell;
 using Microsoft.Phone.Info;
 using Elravex.LanreLin.Resources;
@@ -11,7 +10,6 @@ using System.Linq;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Windows.Markup;
-using Microsoft.Xna.Framework.Media;
 using System.Windows.Media.Animation;
 
 using Elravex.Utils;
@@ -125,7 +123,7 @@ namespace Elravex.LanreLin
         /// 本地化sender
         /// </summary>
         /// <param name="applicationBar"></param>
-        protected void Localize(IApplicationBar applicationBar, string[] buttonStrings, string[] menuItemStrings)
+        protected void Localize(IApplicationBar applicationBar, string[] buttonStrings, string[] menuItemStrings = null)
         {
             if (applicationBar == null)
                 return;
@@ -222,7 +220,7 @@ namespace Elravex.LanreLin
         /// 
         /// <param name="millisecond">Time,320-4000</param>
         /// </summary>
-        public void ShowToast(string msg, int millisecond)
+        public void ShowToast(string msg, int millisecond = 2000)
         {
             ToastPrompt tp = new ToastPrompt();
             tp.Message = msg;

@@ -10,8 +10,6 @@ using Microsoft.Phone.Shell;
 using Microsoft.Phone.Controls;
 using Elravex.LanreLin.Resources;
 using Elravex.LanreLin.ViewModels;
-using Elravex.LanreLin.Utilities;
-using Elravex.LanreLin.MediaEngine;
 using Elravex.Model;
 using Elravex.Utils;
 using Elravex.Model.Data;
@@ -19,8 +17,6 @@ using Elravex.MediaEngine.Interface;
 using Elravex.LanreLin.Controls;
 using Elravex.Social.Weibo;
 using Elravex.LanreLin.Extensions;
-using Windows.UI.StartScreen;
-using Windows.UI.Popups;
 using Elravex.MediaEngine;
 
 namespace Elravex.LanreLin

@@ -7,7 +7,6 @@ using Elravex.MediaEngine;
 using Elravex.MediaEngine.Interface;
 using Elravex.Model;
 using Elravex.Model.Base;
-using Elravex.Model.Common;
 using Elravex.Model.Data;
 using Elravex.LanreLin.Extensions;
 using Elravex.LanreLin.Resources;
@@ -32,7 +31,6 @@ using System.Windows.Navigation;
 using System.Windows.Threading;
 using Windows.ApplicationModel;
 using Windows.Storage;
-using Windows.Storage.Streams;
 using System.IO;
 using GestureEventArgs = System.Windows.Input.GestureEventArgs;
 

@@ -4,7 +4,6 @@ namespace Elravex.LanreLin
     using Microsoft.Phone.Controls;
     using Elravex.LanreLin.Controls;
     using Elravex.Utils;
-    using Elravex.Utils.Service;
     using System;
     using System.ComponentModel;
     using System.Diagnostics;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
@@ -353,7 +352,7 @@ namespace Elravex.LanreLin
                             media.ShareToWeiChat(Social.Weibo.ReqType.WXWebpage);
                             break;
                         case 3:
-                            media.ShareToWeiChat();
+                            media.ShareToWeiChat(Social.Weibo.ReqType.Timeline);
                             break;
                         default:
                             break;

@@ -55,7 +55,7 @@ namespace Elravex.Launcher
             _out = output;
             Platform.DialogHost.MessageBox = ShowMessageBox;
             Platform.DialogHost.CustomMessageBoxShown = box => { lock (_gate) _dialog = box; };
-            Platform.DialogHost.Toast = text => Say("toast: " + text);
+            Platform.DialogHost.Toast = text => { if (!string.IsNullOrEmpty(text)) Say("toast: " + text); };
             Platform.TaskHost.TaskShown = text => Say("task: " + text);
         }
 

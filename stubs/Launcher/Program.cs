@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Microsoft.Phone.Controls;
+using Elravex.LanreLin;
 
 namespace Elravex.Launcher
 {
@@ -30,8 +31,8 @@ namespace Elravex.Launcher
         /// </summary>
         static PhoneApplicationFrame CreateApp()
         {
-            // Once App.xaml.cs is in the build: new App(); return App.RootFrame;
-            throw new InvalidOperationException("App (010_ElravexLanreLin/src/App.xaml.cs) is not in the build yet.");
+            new App();
+            return App.RootFrame;
         }
     }
 }

@@ -15,5 +15,8 @@ namespace Elravex.Common
         IsolatedStorage,
 
         ExternalStorage = SDCard,
+
+        External = SDCard,
+        Local = IsolatedStorage,
     }
 }

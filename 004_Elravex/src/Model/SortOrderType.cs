@@ -12,6 +12,20 @@ namespace Elravex.Model
         //创建时间
         OrderByCreationTime,
         //最近播放
-        OrderByLastPlayTime
+        OrderByLastPlayTime,
+
+        Size = OrderByFileSize,
+        Name = OrderByFileName,
+        Length = OrderByTimeLong,
+        Date = OrderByCreationTime,
+        PlayTime = OrderByLastPlayTime,
+
+        NAME = OrderByFileName,
+
+        size = OrderByFileSize,
+        el = OrderByFileName,
+        duration = OrderByTimeLong,
+        date = OrderByCreationTime,
+        play = OrderByLastPlayTime
     };
 }

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Phone.Controls;
 using Elravex.MediaEngine.Interface;
-using Elravex.LanreLin.Adapters;
 using Elravex.Model;
 using Elravex.Share;
 using Elravex.Utils;

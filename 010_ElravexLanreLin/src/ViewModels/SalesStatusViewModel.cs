@@ -1,6 +1,4 @@
 using System.Windows;
-using Microsoft.Phone.Data.Linq;
-using Microsoft.Phone.Data.Linq.Mapping;
 using System.IO.IsolatedStorage;
 
 namespace Elravex.LanreLin.ViewModels

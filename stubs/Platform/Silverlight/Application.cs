@@ -141,6 +141,15 @@ namespace System.Windows.Interop
     public class SilverlightHost
     {
         public Content Content { get; } = new Content();
+        public Settings Settings { get; } = new Settings();
+    }
+
+    /// <summary>
+    /// Debugging aids of the host: only kept.
+    /// </summary>
+    public class Settings
+    {
+        public bool EnableFrameRateCounter { get; set; }
     }
 
     /// <summary>

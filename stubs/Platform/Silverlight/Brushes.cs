@@ -29,6 +29,10 @@ namespace System.Windows.Media
 
     public class SolidColorBrush : Brush
     {
+        public SolidColorBrush()
+        {
+        }
+
         public SolidColorBrush(Color color)
         {
             Color = color;

@@ -281,6 +281,8 @@ namespace System.Windows.Controls
     public class TextBlock : FrameworkElement
     {
         public string Text { get; set; } = string.Empty;
+        public Media.Brush Foreground { get; set; }
+        public double FontSize { get; set; }
     }
 
     public class Image : FrameworkElement

@@ -37,6 +37,18 @@ namespace System.Windows.Input
         bool Handled { get; }
     }
 
+    public enum Key
+    {
+        Enter = 3
+    }
+
+    public class KeyEventArgs : RoutedEventArgs
+    {
+        public Key Key { get; internal set; }
+    }
+
+    public delegate void KeyEventHandler(object sender, KeyEventArgs e);
+
     public class GestureEventArgs : RoutedEventArgs, IHandledEventArgs
     {
         internal Point Position { get; set; }

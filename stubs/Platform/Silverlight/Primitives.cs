@@ -334,6 +334,15 @@ namespace System.Windows.Controls
 
         public int SelectionStart { get; set; }
 
+        /// <summary>
+        /// How many characters the keyboard lets the user type; 0 for no limit.
+        /// </summary>
+        public int MaxLength { get; set; }
+
+        public void SelectAll()
+        {
+        }
+
         public event TextChangedEventHandler TextChanged;
     }
 }

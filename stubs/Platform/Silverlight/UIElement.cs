@@ -42,6 +42,8 @@ namespace System.Windows
         public event EventHandler<Input.ManipulationStartedEventArgs> ManipulationStarted;
         public event EventHandler<Input.ManipulationDeltaEventArgs> ManipulationDelta;
         public event EventHandler<Input.ManipulationCompletedEventArgs> ManipulationCompleted;
+        public event Input.KeyEventHandler KeyUp;
+        public event RoutedEventHandler GotFocus;
         public event Input.MouseEventHandler MouseEnter;
         public event Input.MouseEventHandler MouseLeave;
 
@@ -127,6 +129,19 @@ namespace System.Windows
 
     public struct Thickness
     {
+        public Thickness(double uniformLength)
+            : this(uniformLength, uniformLength, uniformLength, uniformLength)
+        {
+        }
+
+        public Thickness(double left, double top, double right, double bottom)
+        {
+            Left = left;
+            Top = top;
+            Right = right;
+            Bottom = bottom;
+        }
+
         public double Left { get; set; }
         public double Top { get; set; }
         public double Right { get; set; }
@@ -135,6 +150,12 @@ namespace System.Windows
 
     public class Style : DependencyObject
     {
+    }
+
+    public enum FlowDirection
+    {
+        LeftToRight,
+        RightToLeft
     }
 
     public partial class FrameworkElement : UIElement
@@ -151,6 +172,8 @@ namespace System.Windows
         public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
         public Thickness Margin { get; set; }
+        public Markup.XmlLanguage Language { get; set; }
+        public FlowDirection FlowDirection { get; set; }
         public DependencyObject Parent { get; internal set; }
 
         /// <summary>

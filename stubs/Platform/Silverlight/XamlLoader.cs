@@ -425,6 +425,11 @@ namespace System.Windows.Markup
                     value = TimeSpan.Parse(text, CultureInfo.InvariantCulture);
                 else if (type == typeof(Uri))
                     value = new Uri(text, UriKind.RelativeOrAbsolute);
+                else if (type == typeof(Color) && text.StartsWith("#", StringComparison.Ordinal) && text.Length == 9)
+                {
+                    uint argb = Convert.ToUInt32(text.Substring(1), 16);
+                    value = Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
+                }
                 else if (type.IsAssignableFrom(typeof(BitmapImage)))
                     value = new BitmapImage(new Uri(text, UriKind.RelativeOrAbsolute));
                 else
@@ -471,6 +476,30 @@ namespace System.Windows.Markup
                 }
             }
             return null;
+        }
+    }
+
+    public static class XamlReader
+    {
+        /// <summary>
+        /// The object a piece of XAML describes.
+        /// </summary>
+        public static object Load(string xaml)
+        {
+            return XamlLoader.BuildTree(XDocument.Parse(xaml).Root, null, null);
+        }
+    }
+
+    /// <summary>
+    /// A language tag that elements carry (their text is not shaped here).
+    /// </summary>
+    public class XmlLanguage
+    {
+        public string IetfLanguageTag { get; private set; }
+
+        public static XmlLanguage GetLanguage(string ietfLanguageTag)
+        {
+            return new XmlLanguage { IetfLanguageTag = ietfLanguageTag };
         }
     }
 

@@ -134,6 +134,14 @@ namespace Windows.Storage
         /// <summary>
         /// A file of this folder, by name or by a path below it (either separator).
         /// </summary>
+        public Task<StorageFolder> GetFolderAsync(string name)
+        {
+            string path = System.IO.Path.Combine(Path, name.Replace('\\', '/'));
+            if (!Directory.Exists(path))
+                return Task.FromException<StorageFolder>(new FileNotFoundException("The folder does not exist.", path));
+            return Task.FromResult(new StorageFolder(path));
+        }
+
         public Task<StorageFile> GetFileAsync(string name)
         {
             string path = System.IO.Path.Combine(Path, name.Replace('\\', '/'));

@@ -17,6 +17,9 @@ namespace Elravex.MediaEngine.Primitives
         UPNP = Upnp,
         Online = Broadcast,
         OneDrive = CloudStorage,
+        BaiduPanWebview = CloudStorage,
+        HeiPan = CloudStorage,
+        TVBox = CloudStorage,
 
         SOURCE_SUBTYPE_HTTP = Upnp
     }
