@@ -49,8 +49,18 @@ namespace Elravex.Model
         [Column("Id")]
         public int? Id { get; set; }
 
+        private string _fileName;
+
         [Column("FileName")]
-        public string FileName { get; set; }
+        public string FileName
+        {
+            get { return _fileName; }
+            set
+            {
+                _fileName = value;
+                NotifyPropertyChanged("FileName");
+            }
+        }
 
         [Column("FullName")]
         public virtual string FullName

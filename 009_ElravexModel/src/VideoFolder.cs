@@ -41,6 +41,8 @@ namespace Elravex.Model
             {
                 _path = value;
                 Name = NickName = System.IO.Path.GetFileName(value);
+                if (PropertyChanged != null)
+                    PropertyChanged(this, new PropertyChangedEventArgs("NickName"));
             }
         }
 

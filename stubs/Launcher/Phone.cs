@@ -19,7 +19,7 @@ namespace Elravex.Launcher
 {
     public sealed class Phone
     {
-        public const string Help = "tap NAME [ITEM], hold NAME ITEM, menu TEXT, type NAME TEXT, pick NAME ITEM, bar TEXT, answer TEXT, back, open FILE, link URI, deactivate, activate, wait SECONDS, quit";
+        public const string Help = "tap NAME [ITEM], hold NAME ITEM, menu TEXT, type [NAME] TEXT, pick NAME ITEM, bar TEXT, answer TEXT, back, open FILE, link URI, deactivate, activate, wait SECONDS, quit";
 
         /// <summary>
         /// A message box on the screen; the UI thread waits for its answer, as on the phone.
@@ -57,6 +57,7 @@ namespace Elravex.Launcher
             Platform.DialogHost.CustomMessageBoxShown = box => { lock (_gate) _dialog = box; };
             Platform.DialogHost.Toast = text => { if (!string.IsNullOrEmpty(text)) Say("toast: " + text); };
             Platform.TaskHost.TaskShown = text => Say("task: " + text);
+            UmengSDK.UmengAnalytics.Reported = text => Say("statistics: " + text);
         }
 
         public bool IsClosed
@@ -115,7 +116,7 @@ namespace Elravex.Launcher
             int space = line.IndexOf(' ');
             string command = (space < 0 ? line : line.Substring(0, space)).ToLowerInvariant();
             string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
-            if (_box != null && command != "answer" && command != "back")
+            if ((_box != null || (_dialog != null && command != "type")) && command != "answer" && command != "back")
                 throw new CommandException("a message box waits for its answer");
             if (_deactivated && command != "activate" && command != "wait" && command != "quit")
                 throw new CommandException("the app is in the background: activate it first");
@@ -155,6 +156,8 @@ namespace Elravex.Launcher
                 Touch(Container(target, item), UIElement.TapOf);
             if (multi == null || multi.IsSelectionEnabled)
                 Select(target, item);
+            if (target is ListPicker)
+                ((ListPicker)target).IsOpen = false;
         }
 
         /// <summary>
@@ -193,13 +196,18 @@ namespace Elravex.Launcher
             item.RaiseGesture(UIElement.TapOf, new GestureEventArgs());
         }
 
+        /// <summary>
+        /// Types into a text box: the one named, or the one of the message box on the screen.
+        /// The keyboard stops at the box's MaxLength.
+        /// </summary>
         void Type(string args)
         {
             int space = args.IndexOf(' ');
-            var box = Find(space < 0 ? args : args.Substring(0, space)) as TextBox;
+            var box = _dialog != null ? _dialog.Content as TextBox : Find(space < 0 ? args : args.Substring(0, space)) as TextBox;
             if (box == null)
                 throw new CommandException("no text box " + args);
-            box.Text = space < 0 ? "" : args.Substring(space + 1);
+            string text = _dialog != null ? args : space < 0 ? "" : args.Substring(space + 1);
+            box.Text = box.MaxLength > 0 && text.Length > box.MaxLength ? text.Substring(0, box.MaxLength) : text;
         }
 
         void Pick(string args)
@@ -398,6 +406,11 @@ namespace Elravex.Launcher
                 _dialog = null;
             }
             OnUi(() => dialog.Dismiss(result));
+            lock (_gate)
+            {
+                if (dialog.IsOpened && _dialog == null)
+                    _dialog = dialog;
+            }
         }
 
         #endregion
@@ -437,7 +450,8 @@ namespace Elravex.Launcher
                     _out.WriteLine("  message box: " + _box.Text + (_box.Button == MessageBoxButton.OKCancel ? "  [ok | cancel]" : "  [ok]"));
                 var dialog = _dialog;
                 if (dialog != null)
-                    _out.WriteLine("  message box: " + dialog.Caption + ": " + dialog.Message + "  [" + Screen.ItemText(dialog.LeftButtonContent) + " | " + Screen.ItemText(dialog.RightButtonContent) + "]");
+                    _out.WriteLine("  message box: " + dialog.Caption + ": " + dialog.Message + (dialog.Content is TextBox ? "  text box \"" + ((TextBox)dialog.Content).Text + "\"" : "")
+                        + "  [" + Screen.ItemText(dialog.LeftButtonContent) + " | " + Screen.ItemText(dialog.RightButtonContent) + "]");
                 _out.Flush();
             }
         }

@@ -39,7 +39,7 @@ namespace Elravex.Launcher
         static void Walk(DependencyObject node, int depth, StringBuilder text)
         {
             var element = node as UIElement;
-            if (element == null || element.Visibility == Visibility.Collapsed)
+            if (element == null || IsHidden(element))
                 return;
             string line = Describe(element);
             var name = (element as FrameworkElement)?.Name;
@@ -156,7 +156,7 @@ namespace Elravex.Launcher
         /// </summary>
         internal static IEnumerable<UIElement> Shown(UIElement root)
         {
-            if (root == null || root.Visibility == Visibility.Collapsed)
+            if (root == null || IsHidden(root))
                 yield break;
             yield return root;
             var selector = root as Selector;
@@ -166,6 +166,14 @@ namespace Elravex.Launcher
                 foreach (var inner in Shown(child))
                     yield return inner;
             }
+        }
+
+        /// <summary>
+        /// Collapsed, unless it is an open picker: that shows its items on a page of their own.
+        /// </summary>
+        static bool IsHidden(UIElement element)
+        {
+            return element.Visibility == Visibility.Collapsed && !(element is ListPicker && ((ListPicker)element).IsOpen);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
-// Stand-in for the Umeng analytics SDK (UmengSDK), a phone-only analytics service: events are
-// written to the console's error stream; no online parameters are ever returned.
+// Stand-in for the Umeng analytics SDK (UmengSDK), a phone-only analytics service: events go to
+// whatever watches the phone (the launcher prints them) and, when debugging, to the console's
+// error stream; no online parameters are ever returned.
 using System;
 using System.Collections.Generic;
 
@@ -68,8 +69,15 @@ namespace UmengSDK
                 handler(-1, new OnlineParamEventArgs { IsUpdate = false });
         }
 
+        /// <summary>
+        /// What the service would receive, one report a line.
+        /// </summary>
+        internal static Action<string> Reported;
+
         static void Report(string line)
         {
+            if (Reported != null)
+                Reported(line);
             if (IsDebug)
                 Console.Error.WriteLine("[umeng] " + line);
         }

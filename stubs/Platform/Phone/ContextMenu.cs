@@ -37,6 +37,16 @@ namespace Microsoft.Phone.Controls
         {
             IsOpen = true;
         }
+
+        /// <summary>
+        /// The menu lies over the page, not inside its owner: a tap on it goes no further.
+        /// </summary>
+        internal override void OnGesture(RoutedEventArgs e)
+        {
+            var tap = e as GestureEventArgs;
+            if (tap != null)
+                tap.Handled = true;
+        }
     }
 
     public class MenuItem : ContentControl

@@ -291,6 +291,11 @@ namespace System.Windows.Controls
     /// <summary>
     /// A drag along the slider moves its value to where the finger is.
     /// </summary>
+    public class ProgressBar : RangeBase
+    {
+        public bool IsIndeterminate { get; set; }
+    }
+
     public class Slider : RangeBase
     {
         internal override void OnGesture(RoutedEventArgs e)
