@@ -394,7 +394,7 @@ namespace Elravex.LanreLin
 
                                         if (isChanged)
                                         {
-                                            dbhelper.ExecuteNonQuery("update VideoFile set FolderName=?, IsMusic=? where Id=?", videofile.FolderName, true, videofile.Id.Value);
+                                            dbhelper.ExecuteNonQuery("update VideoFile set FolderName=?, IsMusic=? where Id=?", videofile.FolderName, videofile.IsMusic, videofile.Id.Value);
                                         }
                                     }
 
