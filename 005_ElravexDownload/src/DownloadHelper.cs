@@ -319,9 +319,9 @@ namespace Elravex.Download
                         var d = Downloading.DatabaseOperation.GetDownloadingByReferrer(referrerUrl);
                         if (d != null)
                         {
-                            Singleton<DownloadFailHandler>.Instance.QueueFailDownloading((int) d.Id);
                             d.FailedCount = FAILEDCOUNTNEVERREACH;
                             Downloading.DatabaseOperation.Update(d);
+                            Singleton<DownloadFailHandler>.Instance.QueueFailDownloading((int) d.Id);
                         }
                     }
 
@@ -586,9 +586,9 @@ curDix.FailedCount++;
             var fails = Downloading.DatabaseOperation.GetDownloadingByFailedCount(FAILEDCOUNTTOREPARSER);
             foreach (var f in fails)
             {
-                Singleton<DownloadFailHandler>.Instance.QueueFailDownloading((int)f.Id);
                 f.FailedCount = FAILEDCOUNTNEVERREACH;
                 Downloading.DatabaseOperation.Update(f);
+                Singleton<DownloadFailHandler>.Instance.QueueFailDownloading((int)f.Id);
             }
 
             // Fills every free slot. The loop ends when GetNextDownloading returns null.
@@ -602,13 +602,16 @@ curDix.FailedCount++;
 
                 catcherId = StartCatcherDownloading(downloading.VideoUrl, Downloading.GetM3u8Folder(downloading.Id), downloading.ReferrerUrl);
                 // Only -1 counts as a failure here. Any other value, including -2, is treated as a
-                // started transfer.
+                // started transfer. A failure ends this pass and queues the next, which hands a
+                // row at its third failure to the re-parse above before picking again.
                 if (catcherId == -1)
                 {
                     downloading.Status = DownloadStatus.Failed;
                     downloading.FailedCount++;
                     Downloading.DatabaseOperation.Update(downloading);
                     NotifyDownloadChanged(downloading, DownloadOperation.Update);
+                    DownloadNext();
+                    break;
                 }
                 else
                 {
@@ -666,8 +669,7 @@ curDix.FailedCount++;
                     _currentState.Clear();
 
                     // CloseCatcher also sets CacheManager to null. StartCatcherDownloading creates
-                    // a new one, but StopCatcherDownloading calls CacheManager.IsOpen with no null
-                    // check.
+                    // a new one.
                     CloseCatcher();
                 }
                 // The database rows are marked stopped even when nothing was running in memory.
@@ -868,7 +870,7 @@ curDix.FailedCount++;
         /// </summary>
         public void CloseCatcher()
         {
-            if (CacheManager.IsOpen())
+            if (CacheManager != null && CacheManager.IsOpen())
             {
                 if (_currentDownloadingArray != null && _currentDownloadingArray.Count > 0)
                 {
@@ -952,7 +954,7 @@ curDix.FailedCount++;
 
         public void StopCatcherDownloading(int catcherId)
         {
-            if (CacheManager.IsOpen())
+            if (CacheManager != null && CacheManager.IsOpen())
             {
                 CacheManager.StopDownloading(catcherId);
             }
@@ -1093,6 +1095,7 @@ curDix.FailedCount++;
                                         if (downloading.FailedCount >= MAXRETRYCOUNT)
                                         {
                                             downloading.Status = DownloadStatus.Failed;
+                                            Downloading.DatabaseOperation.Update(downloading);
                                             StopCatcherDownloading(catchId);
 
                                             if (_currentCatcher.ContainsKey(downloadId))
@@ -1251,11 +1254,11 @@ curDix.FailedCount++;
 
                 if (AppSetting.Instance.MinCacheStoreSize == AvailableMinSpaceType.Space_2M)
                 {
-                    return availableSpace > 2*1024*1024;
+                    return availableSpace > 200 * 1024 * 1024;
                 }
                 else if (AppSetting.Instance.MinCacheStoreSize == AvailableMinSpaceType.Space_5M)
                 {
-                    return availableSpace > 5 * 1024 * 1024;
+                    return availableSpace > 500 * 1024 * 1024;
                 }
                 else if (AppSetting.Instance.MinCacheStoreSize == AvailableMinSpaceType.Space_1G)
                 {
@@ -1276,16 +1279,14 @@ curDix.FailedCount++;
                 var device = t.Result.FirstOrDefault();
                 if (device != null)
                 {
-                    // Free space is read from the fixed D:\ path rather than from the device that
-                    // was found.
-                    var availableSpace = FileSystem.NativeFileSystem.GetDiskInfo(@"D:\").FreeBytesAvailable;
+                    var availableSpace = FileSystem.NativeFileSystem.GetDiskInfo(device.RootFolder.Path).FreeBytesAvailable;
                     if (AppSetting.Instance.MinCacheStoreSize == AvailableMinSpaceType.Space_2M)
                     {
-                        return availableSpace > 2*1024*1024;
+                        return availableSpace > 200 * 1024 * 1024;
                     }
                     else if (AppSetting.Instance.MinCacheStoreSize == AvailableMinSpaceType.Space_5M)
                     {
-                        return availableSpace > 5 * 1024 * 1024;
+                        return availableSpace > 500 * 1024 * 1024;
                     }
                     else if (AppSetting.Instance.MinCacheStoreSize == AvailableMinSpaceType.Space_1G)
                     {

@@ -232,9 +232,8 @@ namespace Elravex.Download
             public static bool StartAll()
             {
                 bool bRet = true;
-                // Only rows with Type 0 are affected. Finished rows keep their status and every
-                // other row becomes Pending.
-                string strSql = string.Format("update Downloading set Status={0} where Status!={1} and Status!={2} and [Type]=0",
+                // Finished rows keep their status and every other row becomes Pending.
+                string strSql = string.Format("update Downloading set Status={0} where Status!={1} and Status!={2}",
                     (int)DownloadStatus.Pending, (int)DownloadStatus.Downloaded,(int)DownloadStatus.Pending);
                 DataBaseHelper objDataBase = DataBaseHelper.InstanceMainDb;
                 try
@@ -252,9 +251,9 @@ namespace Elravex.Download
             public static bool StopAll()
             {
                 bool bRet = true;
-                // Only Pending or Downloading rows with Type 0 are stopped. Failed and finished
-                // rows keep their status.
-                string strSql = string.Format("update Downloading set Status={0} where (Status={1} or Status={2}) and [Type]=0",
+                // Only Pending or Downloading rows are stopped. Failed and finished rows keep
+                // their status.
+                string strSql = string.Format("update Downloading set Status={0} where (Status={1} or Status={2})",
                     (int)DownloadStatus.Stopped, (int)DownloadStatus.Pending, (int)DownloadStatus.Downloading);
                 DataBaseHelper objDataBase = DataBaseHelper.InstanceMainDb;
                 try
@@ -379,7 +378,7 @@ namespace Elravex.Download
                     oList = objDataBase.Query<Downloading>(strSql);
                     if (status == DownloadStatus.Downloaded)
                     {
-                        oList.OrderBy(d => d.FileName);
+                        oList = oList.OrderBy(d => d.FileName).ToList();
                     }
                 }
                 catch (Exception)

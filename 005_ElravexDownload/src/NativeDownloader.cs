@@ -128,7 +128,12 @@ namespace Elravex.AVEngine
             try
             {
                 Directory.CreateDirectory(folder);
-                using (var response = Send(http, uri, headers, 0, token))
+                string name = Path.GetFileName(Uri.UnescapeDataString(uri.AbsolutePath));
+                if (string.IsNullOrEmpty(name) || name == PlayListName)
+                    name = "0" + Path.GetExtension(name);
+                string part = Path.Combine(folder, name + ".part");
+                long have = File.Exists(part) ? new FileInfo(part).Length : 0;
+                using (var response = Send(http, uri, headers, have, token))
                 {
                     string type = response.Content.Headers.ContentType == null ? string.Empty : response.Content.Headers.ContentType.MediaType;
                     if (uri.AbsolutePath.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase) || type.IndexOf("mpegurl", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -138,7 +143,7 @@ namespace Elravex.AVEngine
                     }
                     else
                     {
-                        FetchFile(http, uri, response, folder, headers, transfer);
+                        FetchFile(response, folder, name, have, transfer);
                     }
                 }
                 transfer.Progress = 100;
@@ -168,33 +173,21 @@ namespace Elravex.AVEngine
         }
 
         /// <summary>
-        /// A plain file: what an earlier transfer left (name.part) is asked for no more.
+        /// A plain file, into name.part until it is whole: when the server answers the part
+        /// asked for (have bytes on), what an earlier transfer left is kept.
         /// </summary>
-        static void FetchFile(HttpClient http, Uri uri, HttpResponseMessage response, string folder, string headers, Transfer transfer)
+        static void FetchFile(HttpResponseMessage response, string folder, string name, long have, Transfer transfer)
         {
-            string name = Path.GetFileName(Uri.UnescapeDataString(uri.AbsolutePath));
-            if (string.IsNullOrEmpty(name) || name == PlayListName)
-                name = "0" + Path.GetExtension(name);
             string path = Path.Combine(folder, name);
-            string part = path + ".part";
-            long have = File.Exists(part) ? new FileInfo(part).Length : 0;
-            if (have > 0)
+            bool resumed = response.StatusCode == System.Net.HttpStatusCode.PartialContent;
+            long total = (response.Content.Headers.ContentLength ?? 0) + (resumed ? have : 0);
+            transfer.Bytes = resumed ? have : 0;
+            using (var body = response.Content.ReadAsStream(transfer.Cancel.Token))
+            using (var file = new FileStream(path + ".part", resumed ? FileMode.Append : FileMode.Create))
             {
-                response.Dispose();
-                response = Send(http, uri, headers, have, transfer.Cancel.Token);
+                Copy(body, file, transfer, total > 0 ? n => (int)(n * 99 / total) : (Func<long, int>)null);
             }
-            using (response)
-            {
-                bool resumed = response.StatusCode == System.Net.HttpStatusCode.PartialContent;
-                long total = (response.Content.Headers.ContentLength ?? 0) + (resumed ? have : 0);
-                transfer.Bytes = resumed ? have : 0;
-                using (var body = response.Content.ReadAsStream(transfer.Cancel.Token))
-                using (var file = new FileStream(part, resumed ? FileMode.Append : FileMode.Create))
-                {
-                    Copy(body, file, transfer, total > 0 ? n => (int)(n * 99 / total) : (Func<long, int>)null);
-                }
-            }
-            File.Move(part, path, true);
+            File.Move(path + ".part", path, true);
             var info = new MediaInfo(path);
             if (info.Open())
             {

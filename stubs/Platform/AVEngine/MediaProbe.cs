@@ -1,6 +1,7 @@
 // Stand-in for the demuxer side of the native Elravex.AVEngine: what a media file's container
-// headers tell without decoding (MP4/MOV, WAV, MP3), read from a local file or from the head
-// of an http(s) resource. Used by AVPlayer, MediaInfo and AudioStream.
+// headers tell without decoding (MP4/MOV, WAV, MP3; an HLS play list's length from its
+// entries), read from a local file or from the head of an http(s) resource. Used by AVPlayer,
+// MediaInfo and AudioStream.
 using System;
 using System.IO;
 using System.Net.Http;
@@ -105,6 +106,18 @@ namespace Elravex.AVEngine
             {
                 p.Format = "wav";
                 ReadWav(s, total, p);
+                return p;
+            }
+            else if (head.Length >= 7 && Ascii(head, 0, 7) == "#EXTM3U")
+            {
+                p.Format = "hls";
+                p.HasVideo = p.HasAudio = true;
+                s.Position = 0;
+                foreach (string line in new StreamReader(s).ReadToEnd().Split('\n'))
+                {
+                    if (line.StartsWith("#EXTINF:"))
+                        p.Duration += double.Parse(line.Substring(8).Split(',')[0], System.Globalization.CultureInfo.InvariantCulture);
+                }
                 return p;
             }
             else if ((head.Length >= 3 && Ascii(head, 0, 3) == "ID3") || ext == "mp3" || ext == "mp2" || ext == "mpa")

@@ -1,5 +1,5 @@
 // Stand-ins for the phone's device services: SD cards (Microsoft.Phone.Storage; this machine has
-// none), the device's identity (Windows.Phone.System.Analytics, Microsoft.Phone.Info) and the
+// none, and only a test's own call puts one in), the device's identity (Windows.Phone.System.Analytics, Microsoft.Phone.Info) and the
 // store's licence (Microsoft.Xna.Framework.GamerServices.Guide, which answers trial).
 using System.Collections.Generic;
 using System.IO;
@@ -19,9 +19,22 @@ namespace Microsoft.Phone.Storage
 
     public static class ExternalStorage
     {
+        static ExternalStorageDevice _card;
+
+        /// <summary>
+        /// A test's own call: a card whose root is the given folder is put in; null takes it out.
+        /// </summary>
+        internal static void InsertCard(string rootPath)
+        {
+            _card = rootPath == null ? null : new ExternalStorageDevice { RootFolder = new ExternalStorageFolder { Path = rootPath } };
+        }
+
         public static Task<IEnumerable<ExternalStorageDevice>> GetExternalStorageDevicesAsync()
         {
-            return Task.FromResult<IEnumerable<ExternalStorageDevice>>(new List<ExternalStorageDevice>());
+            var cards = new List<ExternalStorageDevice>();
+            if (_card != null)
+                cards.Add(_card);
+            return Task.FromResult<IEnumerable<ExternalStorageDevice>>(cards);
         }
     }
 }
