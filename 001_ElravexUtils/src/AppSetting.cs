@@ -78,10 +78,37 @@ namespace Elravex.Utils
         public string UpgradeUrl { get { return "http://upgrade.example/version"; } }
 
         /// <summary>
-        /// The helper script that the video parser injects into each page; a run that serves
-        /// the script itself points this at its own host.
+        /// The helper script that the video parser injects into each page; stored, so the
+        /// servers' start (stubs/Servers) or a test points it at its own host.
         /// </summary>
-        public string VideoParserScriptUrl { get; set; } = "https://api.videoparser.example/js/wp_video.js";
+        public string VideoParserScriptUrl
+        {
+            get { return getConfig("VideoParserScriptUrl", "https://api.videoparser.example/js/wp_video.js"); }
+            set { setConfig("VideoParserScriptUrl", value); }
+        }
+
+        #region Weibo Open API addresses (a run that serves the API itself points these at its server)
+        public string WeiboApiUrl
+        {
+            get { return getConfig("WeiboApiUrl", "https://api.weibo.com/2/"); }
+            set { setConfig("WeiboApiUrl", value); }
+        }
+
+        public string WeiboUploadApiUrl
+        {
+            get { return getConfig("WeiboUploadApiUrl", "https://upload.api.weibo.com/2/"); }
+            set { setConfig("WeiboUploadApiUrl", value); }
+        }
+
+        /// <summary>
+        /// The sign-in control (WeiboSdk) reads it too, under the same key.
+        /// </summary>
+        public string WeiboOAuthUrl
+        {
+            get { return getConfig("WeiboOAuthUrl", "https://api.weibo.com/oauth2/"); }
+            set { setConfig("WeiboOAuthUrl", value); }
+        }
+        #endregion
 
         #region Versions
         public int CurrentDBVersion

@@ -29,7 +29,46 @@ namespace System.Windows
 
         public static Application Current { get; private set; }
 
+        /// <summary>
+        /// The services App.xaml names, that live as long as the app (the phone's
+        /// PhoneApplicationService).
+        /// </summary>
+        public Collections.IList ApplicationLifetimeObjects { get; } = new Collections.Generic.List<object>();
+
+        /// <summary>
+        /// The app ends at once (no Closing); the phone's host (the launcher) hears it.
+        /// </summary>
+        public void Terminate()
+        {
+            if (Terminated != null)
+                Terminated(this, EventArgs.Empty);
+        }
+
+        internal event EventHandler Terminated;
+
         public SilverlightHost Host { get; } = new SilverlightHost();
+
+        public ResourceDictionary Resources { get; } = new ResourceDictionary();
+
+        UIElement _rootVisual;
+
+        /// <summary>
+        /// The tree on the screen: its elements are loaded.
+        /// </summary>
+        public UIElement RootVisual
+        {
+            get { return _rootVisual; }
+            set
+            {
+                var old = _rootVisual as FrameworkElement;
+                if (old != null)
+                    old.SetLive(false);
+                _rootVisual = value;
+                var element = value as FrameworkElement;
+                if (element != null)
+                    element.SetLive(true);
+            }
+        }
 
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
 
