@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Elravex.Common;
 using Elravex.Download;
-using Elravex.LanreLin.Resources;
 using Elravex.MediaEngine;
 using Elravex.MediaEngine.Interface;
 using Elravex.MediaEngine.Primitives;
@@ -122,7 +121,6 @@ namespace Elravex.Tests
         public DownloadTests()
         {
             DataBaseHelper.checkDB();
-            Utility.ResourceManager = AppResources.ResourceManager;
             foreach (var left in Downloading.DatabaseOperation.GetDownloading())
                 DownloadHelper.Instance.Cancel(left.Id.Value);
         }

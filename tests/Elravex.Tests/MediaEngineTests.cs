@@ -158,7 +158,7 @@ namespace Elravex.Tests
                 Platform.DialogHost.CustomMessageBoxShown = shown;
             }
 
-            Assert.Equal(new[] { "srt", "WithoutSubtitle" }, offered);
+            Assert.Equal(new[] { "srt", Utility.GetResourcesString("WithoutSubtitle") }, offered);
             Assert.Equal("srt", item.Sub);
             Assert.Equal(new[] { "Hello", "World" }, lines.Select(l => l.Item1));
             Assert.InRange(lines[1].Item2 - lines[0].Item2, 1.0, 2.0);

@@ -4,6 +4,8 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
+using Elravex.LanreLin.Resources;
+using Elravex.Utils;
 using Elravex.Utils.Extensions;
 using Xunit;
 
@@ -23,6 +25,7 @@ namespace Elravex.Tests
             Directory.CreateDirectory(root);
             Environment.SetEnvironmentVariable("PHONE_ROOT", root);
             new Application();
+            Utility.ResourceManager = AppResources.ResourceManager;
         }
 
         /// <summary>
