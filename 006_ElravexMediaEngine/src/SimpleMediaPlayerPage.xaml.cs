@@ -970,6 +970,7 @@ namespace Elravex.MediaEngine
             if (engineMgr.Current != null)
             {
                 if (engineMgr.Current.CurrentState == PlayerState.Stopped
+                    || engineMgr.Current.CurrentState == PlayerState.Paused
                     || engineMgr.Current.CurrentState == PlayerState.Opened
                     || engineMgr.Current.CurrentState == PlayerState.Init)
                 {

@@ -11,12 +11,17 @@ namespace Elravex.Tests
     /// </summary>
     static class MediaFiles
     {
-        internal static string Mp4(string folder, string name, int seconds)
+        /// <summary>
+        /// A video, with a sound track of each codec named ("mp4a", "ac-3", "dtsc").
+        /// </summary>
+        internal static string Mp4(string folder, string name, int seconds, params string[] soundTracks)
         {
             var mvhd = Box("mvhd", new byte[12], BE(1000), BE(seconds * 1000), new byte[80]);
             var tkhd = Box("tkhd", new byte[76], BE(640 << 16), BE(360 << 16));
             var hdlr = Box("hdlr", new byte[8], Encoding.ASCII.GetBytes("vide"), new byte[13]);
-            var moov = Box("moov", mvhd, Box("trak", tkhd, Box("mdia", hdlr)));
+            var sound = soundTracks.Select(codec => Box("trak", Box("mdia", Box("hdlr", new byte[8], Encoding.ASCII.GetBytes("soun"), new byte[13]),
+                Box("minf", Box("stbl", Box("stsd", new byte[8], Box(codec, new byte[28]))))))).ToArray();
+            var moov = Box("moov", new[] { mvhd, Box("trak", tkhd, Box("mdia", hdlr)) }.Concat(sound).ToArray());
             return Write(folder, name, Box("ftyp", Encoding.ASCII.GetBytes("isom"), new byte[4]), moov);
         }
 

@@ -52,7 +52,7 @@ namespace Elravex.MediaEngine.Primitives
         HWErrorUNKNOW = Error_UnknownException,
 
         OpenFailed = Error_OpenFailed,
-        DecodeFailed = Error_MediaSourceError,
+        DecodeFailed = Error_UnknownException,
         AudioCodecNotSupported = Error_AudioCodec
     }
 

@@ -89,8 +89,9 @@ namespace Elravex.AVEngine
         /// <summary>
         /// Returns once the source is open (the caller runs it on a worker and plays when it
         /// returns); raises 306 with the length in whole seconds, or 305 when the file can't be
-        /// read or the request fails. The subtitle file, when given, is read for its cues. The
-        /// player is left paused at startSec.
+        /// read or the request fails, then 312 with 0 when the sound is AC3 or DTS and the player
+        /// may not decode it. The subtitle file, when given, is read for its cues. The player is
+        /// left paused at startSec.
         /// </summary>
         public void SetUrl(string path, long startSec, string subPath, string httpHeaders)
         {
@@ -136,6 +137,8 @@ namespace Elravex.AVEngine
                 if (MediaProbe.IsHttp(path))
                     Raise(308, 100);
                 Raise(306, (int)media.Duration);
+                if ((media.AudioCodec == "ac-3" && !CanPlayAC3) || (media.AudioCodec == "dtsc" && !CanPlayDTS))
+                    Raise(312, 0);
             }
             CheckClock();
         }
@@ -271,14 +274,15 @@ namespace Elravex.AVEngine
         }
 
         /// <summary>
-        /// {"audiotracks":[{"index":1,"language":"und"}],"current":1}: one track when the file has sound.
+        /// {"audiotracks":[{"index":1,"language":"und"}],"current":1}: each sound track of an MP4,
+        /// else one track when the file has sound.
         /// </summary>
         public string GetAudioTracks()
         {
             var media = _media;
             var tracks = new List<object>();
-            if (media != null && media.HasAudio)
-                tracks.Add(new { index = 1, language = "und" });
+            for (int i = 1; media != null && media.HasAudio && i <= Math.Max(1, media.AudioTracks); i++)
+                tracks.Add(new { index = i, language = "und" });
             return JsonConvert.SerializeObject(new { audiotracks = tracks, current = GetCurrentAudioTrack() });
         }
 

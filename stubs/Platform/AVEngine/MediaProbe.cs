@@ -33,6 +33,8 @@ namespace Elravex.AVEngine
         public int SampleRate;
         public int Channels;
         public int Bitrate; // kbit/s
+        public string AudioCodec; // an MP4 sound track's sample entry ("mp4a", "ac-3", "dtsc")
+        public int AudioTracks; // an MP4's sound tracks
 
         public static bool IsHttp(string path)
         {
@@ -162,7 +164,8 @@ namespace Elravex.AVEngine
 
         /// <summary>
         /// Walks moov: mvhd gives timescale and duration, each trak's tkhd its width and height
-        /// (16.16 fixed point), and its mdia/hdlr whether it is video ("vide") or sound ("soun").
+        /// (16.16 fixed point), its mdia/hdlr whether it is video ("vide") or sound ("soun"), and
+        /// a sound track's stsd its codec.
         /// </summary>
         static void ReadBoxes(byte[] b, int start, int end, MediaProbe p, int[] track)
         {
@@ -198,9 +201,16 @@ namespace Elravex.AVEngine
                             p.Height = t[2];
                         }
                         p.HasAudio |= t[0] == 2;
+                        p.AudioTracks += t[0] == 2 ? 1 : 0;
                         break;
                     case "mdia":
+                    case "minf":
+                    case "stbl":
                         ReadBoxes(b, body, bodyEnd, p, track);
+                        break;
+                    case "stsd":
+                        if (track != null && track[0] == 2 && body + 16 <= bodyEnd)
+                            p.AudioCodec = Ascii(b, body + 12, 4);
                         break;
                     case "tkhd":
                         int wh = body + (version == 1 ? 88 : 76);

@@ -290,7 +290,8 @@ namespace System.Windows.Markup
             int dot = name.IndexOf('.');
             if (dot > 0)
             {
-                var owner = ResolveType(XName.Get(name.Substring(0, dot), element.Name.NamespaceName));
+                string ownerNamespace = element.Attributes().First(a => a.Name.LocalName == name).Name.NamespaceName;
+                var owner = ResolveType(XName.Get(name.Substring(0, dot), ownerNamespace.Length > 0 ? ownerNamespace : element.Name.NamespaceName));
                 var setter = owner == null ? null : owner.GetMethod("Set" + name.Substring(dot + 1), BindingFlags.Public | BindingFlags.Static);
                 object converted;
                 if (setter != null && TryConvert(value, setter.GetParameters()[1].ParameterType, out converted))
