@@ -17,5 +17,16 @@ namespace Elravex.MediaEngine.Menu
         {
             OpenSubMenu(MenuIdentify.Menu_Id_AutoClose);
         }
+
+        /// <summary>
+        /// The capture screen takes the whole page, so the menus close before it opens.
+        /// </summary>
+        private void CaptureButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (MenuService != null)
+            {
+                MenuService.CloseAllMenu();
+            }
+        }
     }
 }

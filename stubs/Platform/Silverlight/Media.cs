@@ -169,7 +169,8 @@ namespace System.Windows.Controls
 
     /// <summary>
     /// Plays its Source without decoding: opening reads the duration from the file's headers
-    /// (or fails), and the position then moves with time to the end.
+    /// (or fails), and the position then moves with time to the end. With AutoPlay it goes from
+    /// opening through buffering to playing, as the phone's does; without, it stops when opened.
     /// </summary>
     public class MediaElement : FrameworkElement
     {
@@ -236,7 +237,7 @@ namespace System.Windows.Controls
                         return;
                     }
                     NaturalDuration = new Duration(TimeSpan.FromSeconds(t.Result.Duration));
-                    SetState(MediaElementState.Stopped);
+                    SetState(AutoPlay ? MediaElementState.Buffering : MediaElementState.Stopped);
                     if (MediaOpened != null)
                         MediaOpened(this, new RoutedEventArgs { OriginalSource = this });
                     if (AutoPlay)
