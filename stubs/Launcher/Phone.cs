@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Windows.Phone.Storage.SharedAccess;
@@ -19,7 +20,7 @@ namespace Elravex.Launcher
 {
     public sealed class Phone
     {
-        public const string Help = "tap NAME [ITEM], hold NAME ITEM, menu TEXT, type NAME TEXT, pick NAME ITEM, bar TEXT, answer TEXT, back, open FILE, link URI, deactivate, activate, wait SECONDS, quit";
+        public const string Help = "tap NAME [ITEM], hold NAME ITEM, menu TEXT, drag NAME [ITEM] X Y DX DY, type NAME TEXT, pick NAME ITEM, bar TEXT, answer TEXT, back, open FILE, link URI, deactivate, activate, wait SECONDS, quit";
 
         /// <summary>
         /// A message box on the screen; the UI thread waits for its answer, as on the phone.
@@ -54,7 +55,12 @@ namespace Elravex.Launcher
         {
             _out = output;
             Platform.DialogHost.MessageBox = ShowMessageBox;
-            Platform.DialogHost.CustomMessageBoxShown = box => { lock (_gate) _dialog = box; };
+            Platform.DialogHost.CustomMessageBoxShown = box =>
+            {
+                lock (_gate)
+                    _dialog = box;
+                box.Dismissed += (sender, e) => { lock (_gate) if (_dialog == box) _dialog = null; };
+            };
             Platform.DialogHost.Toast = text => { if (!string.IsNullOrEmpty(text)) Say("toast: " + text); };
             Platform.TaskHost.TaskShown = text => Say("task: " + text);
         }
@@ -124,6 +130,7 @@ namespace Elravex.Launcher
                 case "tap": OnUi(() => Tap(rest)); break;
                 case "hold": OnUi(() => Hold(rest)); break;
                 case "menu": OnUi(() => ChooseMenuItem(rest)); break;
+                case "drag": OnUi(() => Drag(rest)); break;
                 case "type": OnUi(() => Type(rest)); break;
                 case "pick": OnUi(() => Pick(rest)); break;
                 case "bar": OnUi(() => ClickBar(rest)); break;
@@ -183,14 +190,39 @@ namespace Elravex.Launcher
             }
         }
 
+        /// <summary>
+        /// The context menu open on the page: the one held open, else one the app opened.
+        /// </summary>
+        ContextMenu OpenMenu()
+        {
+            return _menu != null && _menu.IsOpen ? _menu
+                : Screen.Shown(_frame.Content as UIElement).Select(ContextMenuService.GetContextMenu).FirstOrDefault(m => m != null && m.IsOpen);
+        }
+
         void ChooseMenuItem(string text)
         {
-            if (_menu == null || !_menu.IsOpen)
+            _menu = OpenMenu();
+            if (_menu == null)
                 throw new CommandException("no context menu is open");
             var item = _menu.Items.OfType<MenuItem>().FirstOrDefault(i => Matches(Screen.ItemText(i.Header), text));
             if (item == null)
                 throw new CommandException("the menu has no \"" + text + "\"");
             item.RaiseGesture(UIElement.TapOf, new GestureEventArgs());
+        }
+
+        /// <summary>
+        /// A finger put on the element (or a list's item) at X Y of the screen, moved by DX DY and
+        /// lifted.
+        /// </summary>
+        void Drag(string args)
+        {
+            var parts = args.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var numbers = parts.Skip(parts.Length - 4).Select(p => double.TryParse(p, NumberStyles.Float, CultureInfo.InvariantCulture, out double n) ? n : double.NaN).ToArray();
+            if (parts.Length < 5 || numbers.Any(double.IsNaN))
+                throw new CommandException("drag NAME [ITEM] X Y DX DY");
+            int item;
+            var target = Find(string.Join(" ", parts.Take(parts.Length - 4)), out item);
+            Platform.Touch.Drag(item < 0 ? target : Container(target, item), numbers[0], numbers[1], numbers[2], numbers[3]);
         }
 
         void Type(string args)
@@ -270,8 +302,8 @@ namespace Elravex.Launcher
             bool stays = true;
             OnUi(() =>
             {
-                if (_menu != null && _menu.IsOpen)
-                    _menu.IsOpen = false;
+                if (OpenMenu() != null)
+                    OpenMenu().IsOpen = false;
                 else if (OpenPicker() != null)
                     OpenPicker().IsOpen = false;
                 else
@@ -430,14 +462,18 @@ namespace Elravex.Launcher
             var tiles = ShellTile.ActiveTiles.ToList();
             for (; _tilesShown < tiles.Count; _tilesShown++)
                 Say("tile pinned: " + tiles[_tilesShown].NavigationUri.OriginalString + " \"" + tiles[_tilesShown].Data?.Title + "\"");
+            var dialog = _dialog;
+            string dialogContent = "";
+            if (dialog != null && _box == null)
+                OnUi(() => dialogContent = Screen.Render(dialog.Content as UIElement, 2));
             lock (_out)
             {
                 _out.Write(screen ?? "");
                 if (_box != null)
                     _out.WriteLine("  message box: " + _box.Text + (_box.Button == MessageBoxButton.OKCancel ? "  [ok | cancel]" : "  [ok]"));
-                var dialog = _dialog;
                 if (dialog != null)
                     _out.WriteLine("  message box: " + dialog.Caption + ": " + dialog.Message + "  [" + Screen.ItemText(dialog.LeftButtonContent) + " | " + Screen.ItemText(dialog.RightButtonContent) + "]");
+                _out.Write(dialogContent);
                 _out.Flush();
             }
         }
@@ -489,15 +525,17 @@ namespace Elravex.Launcher
         }
 
         /// <summary>
-        /// An element of the page (or of an open picker or menu) by its name, else by the text
-        /// it shows.
+        /// An element of the open dialog, of the open popups (the latest first), or of the page
+        /// (or of an open picker or menu) by its name, else by the text it shows.
         /// </summary>
         UIElement Find(string name)
         {
-            var page = _frame.Content as FrameworkElement;
-            var found = page == null ? null : page.FindName(name) as UIElement;
-            return found ?? Screen.Shown(page).FirstOrDefault(e => (e as FrameworkElement)?.Name == name)
-                ?? Screen.Shown(page).FirstOrDefault(e => Describe(e) != null && Matches(Describe(e), name))
+            var roots = new[] { _dialog }.Concat(VisualTreeHelper.GetOpenPopups().Reverse().Select(p => p.Child as FrameworkElement))
+                .Concat(new[] { _frame.Content as FrameworkElement }).Where(r => r != null).ToList();
+            var found = roots.Select(r => r.FindName(name) as UIElement).FirstOrDefault(e => e != null);
+            var shown = roots.SelectMany(r => Screen.Shown(r)).ToList();
+            return found ?? shown.FirstOrDefault(e => (e as FrameworkElement)?.Name == name)
+                ?? shown.FirstOrDefault(e => Describe(e) != null && Matches(Describe(e), name))
                 ?? throw new CommandException("nothing on the page is called or shows \"" + name + "\"");
         }
 

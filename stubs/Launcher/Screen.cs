@@ -1,6 +1,6 @@
 // Part of the launcher: the phone's screen as text — the page's address, what its elements show
 // (named ones by name), each list's items as their templates show them, the selected pivot or
-// panorama item, open pickers and context menus, and the app bar.
+// panorama item, open pickers, popups and context menus, and the app bar.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,6 +21,8 @@ namespace Elravex.Launcher
             var page = frame.Content as UIElement;
             if (page != null)
                 Walk(page, 1, text);
+            foreach (var popup in System.Windows.Media.VisualTreeHelper.GetOpenPopups())
+                text.AppendLine("  popup:").Append(Render(popup.Child, 2));
             foreach (var menu in Shown(page).Select(ContextMenuService.GetContextMenu).Where(m => m != null && m.IsOpen))
                 text.AppendLine("  context menu: " + string.Join(" | ", menu.Items.OfType<MenuItem>().Select(i => ItemText(i.Header))));
             var phonePage = frame.Content as PhoneApplicationPage;
@@ -28,6 +30,16 @@ namespace Elravex.Launcher
             if (bar != null && bar.IsVisible && bar.Buttons.Count + bar.MenuItems.Count > 0)
                 text.AppendLine("  app bar: " + string.Join(" | ", bar.Buttons.Cast<ApplicationBarMenuItem>().Select(BarText))
                     + (bar.MenuItems.Count > 0 ? "  menu: " + string.Join(" | ", bar.MenuItems.Cast<ApplicationBarMenuItem>().Select(BarText)) : ""));
+            return text.ToString();
+        }
+
+        /// <summary>
+        /// What an element shows, as the screen's lines at that depth.
+        /// </summary>
+        internal static string Render(UIElement element, int depth)
+        {
+            var text = new StringBuilder();
+            Walk(element, depth, text);
             return text.ToString();
         }
 

@@ -78,7 +78,8 @@ namespace Elravex.MediaEngine.Menu
         }
 
         /// <summary>
-        /// Closes the top menu, showing the one below it; closing the last closes them all.
+        /// Closes the top menu with the sub-menus open in it, showing the menu below it; closing
+        /// the last closes them all.
         /// </summary>
         public void CloseTopMenu()
         {
@@ -87,7 +88,12 @@ namespace Elravex.MediaEngine.Menu
                 return;
             }
 
-            var menu = _menus.Pop();
+            var menu = _menus.Peek();
+            while (menu.HasSubMenu)
+            {
+                menu.CloseTopSubMenu();
+            }
+            _menus.Pop();
             OnTopMenuClosed(new PlayerMenuActionEventArgs { Menu = menu, ButtonType = PlayerButtonType.Button_Unknown });
             if (_menus.Count > 0)
             {

@@ -224,6 +224,8 @@ namespace System.Windows.Controls.Primitives
     [Markup.ContentProperty("Child")]
     public class Popup : FrameworkElement
     {
+        internal static readonly Collections.Generic.List<Popup> OpenPopups = new Collections.Generic.List<Popup>();
+
         UIElement _child;
         bool _isOpen;
 
@@ -250,6 +252,10 @@ namespace System.Windows.Controls.Primitives
                 if (_isOpen == value)
                     return;
                 _isOpen = value;
+                if (value)
+                    OpenPopups.Add(this);
+                else
+                    OpenPopups.Remove(this);
                 var child = _child as FrameworkElement;
                 if (child != null)
                     child.SetLive(value);

@@ -520,6 +520,14 @@ namespace System.Windows.Media
             return ((UIElement)reference).VisualChildren[childIndex];
         }
 
+        /// <summary>
+        /// The popups open over the app, the latest last.
+        /// </summary>
+        public static Collections.Generic.IEnumerable<Controls.Primitives.Popup> GetOpenPopups()
+        {
+            return Controls.Primitives.Popup.OpenPopups.ToList();
+        }
+
         public static DependencyObject GetParent(DependencyObject reference)
         {
             var element = reference as FrameworkElement;
