@@ -25,16 +25,16 @@ namespace Elravex.Tests
     /// The download queue through DownloadHelper, as the downloads page drives it, against files
     /// served on 127.0.0.1. Its status check runs every 2 s, as on the phone.
     /// </summary>
-    public class DownloadTests
+    public class DownloadTests : IDisposable
     {
         /// <summary>
         /// Serves a folder, and under /slow/ its files in small pieces with pauses, answering a
-        /// Range request from where it asks; the Range headers asked for are kept.
+        /// Range request from where it asks; each such request is kept as "name range".
         /// </summary>
         sealed class FileServer : IAsyncDisposable
         {
             public readonly string Folder = TestEnvironment.NewFolder();
-            public readonly List<string> Ranges = new List<string>();
+            readonly List<string> _asked = new List<string>();
             WebApplication _app;
 
             public static async Task<FileServer> StartAsync()
@@ -50,6 +50,12 @@ namespace Elravex.Tests
                 return server;
             }
 
+            public string[] Asked()
+            {
+                lock (_asked)
+                    return _asked.ToArray();
+            }
+
             public string Url(string path)
             {
                 return _app.Urls.First() + "/" + path;
@@ -59,8 +65,8 @@ namespace Elravex.Tests
             {
                 byte[] bytes = File.ReadAllBytes(Path.Combine(Folder, name));
                 string range = context.Request.Headers.Range.ToString();
-                lock (Ranges)
-                    Ranges.Add(range);
+                lock (_asked)
+                    _asked.Add(name + " " + range);
                 int from = range.StartsWith("bytes=") ? int.Parse(range.Substring(6).TrimEnd('-')) : 0;
                 if (from > 0)
                 {
@@ -125,6 +131,14 @@ namespace Elravex.Tests
             Utility.ResourceManager = AppResources.ResourceManager;
             foreach (var left in Downloading.DatabaseOperation.GetDownloading())
                 DownloadHelper.Instance.Cancel(left.Id.Value);
+        }
+
+        /// <summary>
+        /// The strings are the app's as App sets them; the other tests run without.
+        /// </summary>
+        public void Dispose()
+        {
+            Utility.ResourceManager = null;
         }
 
         static byte[] Clip(string folder, string name, int padding)
@@ -204,7 +218,7 @@ namespace Elravex.Tests
                 byte[] big = Clip(server.Folder, "big.mp4", 500000);
                 Clip(server.Folder, "small.mp4", 1000);
                 var slow = Queue(server, "slow/big.mp4", "Big");
-                var small = Queue(server, "small.mp4", "Small");
+                var small = Queue(server, "slow/small.mp4", "Small");
                 string part = Path.Combine(Downloading.GetM3u8Folder(slow.Id), "big.mp4.part");
                 TestEnvironment.WaitUntil(() => File.Exists(part) && new FileInfo(part).Length > 0, "the first bytes of Big");
 
@@ -217,13 +231,13 @@ namespace Elravex.Tests
 
                 WaitFor(small, DownloadStatus.Downloaded);
                 DownloadHelper.Instance.Redownload(small.Id.Value);
-                TestEnvironment.WaitUntil(() => Row(small).Status != DownloadStatus.Downloaded, "Small again");
+                TestEnvironment.WaitUntil(() => server.Asked().Count(r => r == "small.mp4 ") == 2, "Small asked for again");
                 WaitFor(small, DownloadStatus.Downloaded);
                 Assert.Equal(new[] { "1.m3u8", "small.mp4" }, Files(small));
 
                 DownloadHelper.Instance.ToggleStatus(slow.Id.Value);
                 WaitFor(slow, DownloadStatus.Downloaded);
-                Assert.Equal(new[] { "", "bytes=" + stoppedAt + "-" }, server.Ranges.Distinct());
+                Assert.Equal(new[] { "big.mp4 ", "big.mp4 bytes=" + stoppedAt + "-" }, server.Asked().Where(r => r.StartsWith("big")));
                 Assert.Equal(big, File.ReadAllBytes(Path.Combine(Downloading.GetM3u8Folder(slow.Id), "big.mp4")));
                 TestEnvironment.WaitUntil(() => notices.Has("Update Big Stopped 0") && notices.Has("Update Big Pending 0") && notices.Has("DownloadingStatusUpdate"), "the notices");
 
@@ -273,7 +287,7 @@ namespace Elravex.Tests
                     var clip = Queue(server, "slow/clip.mp4", "Clip");
                     await Task.Delay(500);
                     Assert.Equal(DownloadStatus.Pending, Row(clip).Status);
-                    Assert.Empty(server.Ranges);
+                    Assert.Empty(server.Asked());
 
                     DeviceNetworkInformation.SimulateLinks(null);
                     WaitFor(clip, DownloadStatus.Downloaded);
