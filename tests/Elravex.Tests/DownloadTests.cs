@@ -24,7 +24,7 @@ namespace Elravex.Tests
     /// The download queue through DownloadHelper, as the downloads page drives it, against files
     /// served on 127.0.0.1. Its status check runs every 2 s, as on the phone.
     /// </summary>
-    public class DownloadTests : IDisposable
+    public class DownloadTests
     {
         /// <summary>
         /// Serves a folder, and under /slow/ its files in small pieces with pauses, answering a
@@ -129,14 +129,6 @@ namespace Elravex.Tests
             DataBaseHelper.checkDB();
             foreach (var left in Downloading.DatabaseOperation.GetDownloading())
                 DownloadHelper.Instance.Cancel(left.Id.Value);
-        }
-
-        /// <summary>
-        /// The strings are the app's as App sets them; the other tests run without.
-        /// </summary>
-        public void Dispose()
-        {
-            Utility.ResourceManager = null;
         }
 
         static byte[] Clip(string folder, string name, int padding)
