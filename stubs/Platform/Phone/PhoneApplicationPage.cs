@@ -34,7 +34,6 @@ namespace Microsoft.Phone.Controls
 
     public class ObscuredEventArgs : EventArgs
     {
-        public bool IsLocked { get; internal set; }
     }
 
     public class PhoneApplicationPage : Page

@@ -566,40 +566,21 @@ namespace System.ComponentModel
 namespace System.Windows.Media.Animation
 {
     /// <summary>
-    /// Animations draw nothing here: a storyboard only keeps whether it runs.
+    /// Animations draw nothing here: a storyboard stands in the element tree, and beginning,
+    /// pausing or resuming it changes nothing on the screen.
     /// </summary>
     public sealed class Storyboard : DependencyObject
     {
-        bool _isActive;
-        bool _isPaused;
-
         public void Begin()
         {
-            _isActive = true;
-            _isPaused = false;
         }
 
         public void Pause()
         {
-            _isPaused = _isActive;
         }
 
         public void Resume()
         {
-            _isPaused = false;
-        }
-
-        public void Stop()
-        {
-            _isActive = false;
-        }
-
-        /// <summary>
-        /// Whether it runs now: begun, not paused, not stopped.
-        /// </summary>
-        internal bool IsRunning
-        {
-            get { return _isActive && !_isPaused; }
         }
     }
 }
