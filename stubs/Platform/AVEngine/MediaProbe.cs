@@ -1,6 +1,7 @@
 // Stand-in for the demuxer side of the native Elravex.AVEngine: what a media file's container
-// headers tell without decoding (MP4/MOV, WAV, MP3), read from a local file or from the head
-// of an http(s) resource. Used by AVPlayer, MediaInfo and AudioStream.
+// headers tell without decoding (MP4/MOV, WAV, MP3; an HLS play list's length from its
+// entries), read from a local file or from the head of an http(s) resource. Used by AVPlayer,
+// MediaInfo and AudioStream.
 using System;
 using System.IO;
 using System.Net.Http;
@@ -32,6 +33,8 @@ namespace Elravex.AVEngine
         public int SampleRate;
         public int Channels;
         public int Bitrate; // kbit/s
+        public string AudioCodec; // an MP4 sound track's sample entry ("mp4a", "ac-3", "dtsc")
+        public int AudioTracks; // an MP4's sound tracks
 
         public static bool IsHttp(string path)
         {
@@ -107,6 +110,18 @@ namespace Elravex.AVEngine
                 ReadWav(s, total, p);
                 return p;
             }
+            else if (head.Length >= 7 && Ascii(head, 0, 7) == "#EXTM3U")
+            {
+                p.Format = "hls";
+                p.HasVideo = p.HasAudio = true;
+                s.Position = 0;
+                foreach (string line in new StreamReader(s).ReadToEnd().Split('\n'))
+                {
+                    if (line.StartsWith("#EXTINF:"))
+                        p.Duration += double.Parse(line.Substring(8).Split(',')[0], System.Globalization.CultureInfo.InvariantCulture);
+                }
+                return p;
+            }
             else if ((head.Length >= 3 && Ascii(head, 0, 3) == "ID3") || ext == "mp3" || ext == "mp2" || ext == "mpa")
             {
                 if (ReadMp3(s, total, p))
@@ -149,7 +164,8 @@ namespace Elravex.AVEngine
 
         /// <summary>
         /// Walks moov: mvhd gives timescale and duration, each trak's tkhd its width and height
-        /// (16.16 fixed point), and its mdia/hdlr whether it is video ("vide") or sound ("soun").
+        /// (16.16 fixed point), its mdia/hdlr whether it is video ("vide") or sound ("soun"), and
+        /// a sound track's stsd its codec.
         /// </summary>
         static void ReadBoxes(byte[] b, int start, int end, MediaProbe p, int[] track)
         {
@@ -185,9 +201,16 @@ namespace Elravex.AVEngine
                             p.Height = t[2];
                         }
                         p.HasAudio |= t[0] == 2;
+                        p.AudioTracks += t[0] == 2 ? 1 : 0;
                         break;
                     case "mdia":
+                    case "minf":
+                    case "stbl":
                         ReadBoxes(b, body, bodyEnd, p, track);
+                        break;
+                    case "stsd":
+                        if (track != null && track[0] == 2 && body + 16 <= bodyEnd)
+                            p.AudioCodec = Ascii(b, body + 12, 4);
                         break;
                     case "tkhd":
                         int wh = body + (version == 1 ? 88 : 76);
