@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Elravex.Common;
 using Elravex.Download;
@@ -154,6 +156,21 @@ namespace Elravex.Tests
             TestEnvironment.WaitUntil(() => Row(item) != null && Row(item).Status == status, item.FileName + " " + status, seconds);
         }
 
+        /// <summary>
+        /// Waits until the helper's work queue has run what is on it, and what that put on it in
+        /// turn: a pass an earlier test's last finished download queued, say.
+        /// </summary>
+        static void Settle()
+        {
+            var queue = (SerializeOperation)typeof(DownloadHelper).GetField("_workQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(DownloadHelper.Instance);
+            for (int i = 0; i < 2; i++)
+            {
+                var done = new ManualResetEventSlim();
+                queue.DispatchAction(done.Set);
+                Assert.True(done.Wait(20000), "the download queue runs");
+            }
+        }
+
         static string[] Files(Downloading item)
         {
             return Directory.GetFiles(Downloading.GetM3u8Folder(item.Id)).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray();
@@ -214,16 +231,19 @@ namespace Elravex.Tests
 
                 DownloadHelper.Instance.ToggleStatus(slow.Id.Value);
                 WaitFor(slow, DownloadStatus.Stopped);
-                long stoppedAt = new FileInfo(part).Length;
-                await Task.Delay(400);
-                Assert.Equal(stoppedAt, new FileInfo(part).Length);
-                Assert.True(stoppedAt < big.Length);
 
                 WaitFor(small, DownloadStatus.Downloaded);
                 DownloadHelper.Instance.Redownload(small.Id.Value);
                 TestEnvironment.WaitUntil(() => server.Asked().Count(r => r == "small.mp4 ") == 2, "Small asked for again");
                 WaitFor(small, DownloadStatus.Downloaded);
                 Assert.Equal(new[] { "1.m3u8", "small.mp4" }, Files(small));
+
+                // The row says Stopped before the transfer is stopped; the helper's queue runs the
+                // re-download after the pause, so the transfer has stopped by now.
+                long stoppedAt = new FileInfo(part).Length;
+                await Task.Delay(400);
+                Assert.Equal(stoppedAt, new FileInfo(part).Length);
+                Assert.True(stoppedAt < big.Length);
 
                 DownloadHelper.Instance.ToggleStatus(slow.Id.Value);
                 WaitFor(slow, DownloadStatus.Downloaded);
@@ -274,6 +294,7 @@ namespace Elravex.Tests
                 DeviceNetworkInformation.SimulateLinks(new[] { NetworkInterfaceType.MobileBroadbandGsm });
                 try
                 {
+                    Settle();
                     var clip = Queue(server, "slow/clip.mp4", "Clip");
                     await Task.Delay(500);
                     Assert.Equal(DownloadStatus.Pending, Row(clip).Status);
@@ -285,6 +306,7 @@ namespace Elravex.Tests
                 finally
                 {
                     DeviceNetworkInformation.SimulateLinks(null);
+                    AppSetting.Instance.IsRestrictWebWhenNoWifi = false;
                 }
             }
         }

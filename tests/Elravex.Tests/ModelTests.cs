@@ -164,6 +164,7 @@ namespace Elravex.Tests
             var jpeg = new byte[2];
             entry.ImageStream.Read(jpeg, 0, 2);
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, jpeg);
+            TestEnvironment.WaitUntil(() => VideoFile.DataBaseOperation.GetVideoFileByFullName(watched.FullName).PlayTime == watched.PlayTime, "the play time stored");
 
             DataManager.ClearHistory();
             Assert.Empty(DataManager.GetHistoryList());

@@ -120,6 +120,7 @@ namespace Elravex.Tests
             {
                 SignIn(new Calls());
 
+                TestEnvironment.WaitUntil(() => StoredAccount().UserAvatar == servers.Pages.Address + "/weibo/avatar.png", "the user's details stored");
                 var stored = StoredAccount();
                 Assert.True(stored.IsAuthorized);
                 Assert.Equal(new[] { "2100000001", "LanreLin", servers.Pages.Address + "/weibo/avatar.png" }, new[] { stored.UserId, stored.UserNickName, stored.UserAvatar });
