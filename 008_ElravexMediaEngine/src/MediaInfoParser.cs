@@ -64,6 +64,7 @@ namespace Elravex.MediaEngine
         private object syncQueueObj = new object();
         private List<Thread> mWorkThreads = new List<Thread>();
         bool mJobRunning = true;
+        private Task mControl = Task.CompletedTask;
 
         public MediaInfoParser()
         {
@@ -76,7 +77,7 @@ namespace Elravex.MediaEngine
         /// </summary>
         public void Start()
         {
-            Task.Run(() =>
+            Control(() =>
             {
                 if (_isRunning) return;
                 _isRunning = true;
@@ -101,7 +102,7 @@ namespace Elravex.MediaEngine
         /// </summary>
         public void Stop()
         {
-            Task.Run(() =>
+            Control(() =>
             {
                 if (!_isRunning) return;
                 mJobRunning = false;
@@ -116,6 +117,16 @@ namespace Elravex.MediaEngine
                 }
                 _isRunning = false;
             });
+        }
+
+        /// <summary>
+        /// Start and Stop run on pool tasks one after another, in the order they were called, so a
+        /// Start called after a Stop finds the workers stopped and starts them again.
+        /// </summary>
+        private void Control(Action action)
+        {
+            lock (syncQueueObj)
+                mControl = mControl.ContinueWith(_ => action(), TaskScheduler.Default);
         }
 
         /// <summary>
