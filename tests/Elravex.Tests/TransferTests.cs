@@ -73,6 +73,8 @@ namespace Elravex.Tests
             raw.Headers.Add("X-File-Name", Uri.EscapeDataString("big video.mp4"));
             Assert.Equal(Success, await (await _client.SendAsync(raw)).Content.ReadAsStringAsync());
             Assert.Equal(video, File.ReadAllBytes(Path.Combine(_media, "big video.mp4")));
+            // The phone logs an upload as done after it has answered it.
+            TestEnvironment.WaitUntil(() => Log() == "big video.mp4 Done", "the first upload to end");
 
             var song = Encoding.UTF8.GetBytes("a new song");
             var form = new MultipartFormDataContent();
