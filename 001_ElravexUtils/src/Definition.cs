@@ -18,7 +18,10 @@ namespace Elravex.Utils
 
         Percent = SeekByPercent,
         Rate = SeekByPercent,
-        ByRateAuto = SeekByPercent
+        ByRateAuto = SeekByPercent,
+
+        Precent = SeekByPercent,
+        Second = SeekBySeconds
     }
 
     public enum AppTheme

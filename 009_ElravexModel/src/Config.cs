@@ -1,5 +1,6 @@
 using Elravex.Utils;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Elravex.Model
 {
@@ -46,6 +47,15 @@ namespace Elravex.Model
                 return defaultValue;
             }
             return list[0].Value;
+        }
+
+        /// <summary>
+        /// The setting's value as T (a string or a number), read as above.
+        /// </summary>
+        public static T GetConfig<T>(string name, T defaultValue)
+        {
+            string value = GetConfig(name, defaultValue == null ? null : System.Convert.ToString(defaultValue, CultureInfo.InvariantCulture));
+            return value == null ? defaultValue : (T)System.Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using Elravex.Utils.Statistic;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 
 namespace Elravex.LanreLin

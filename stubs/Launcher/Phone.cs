@@ -202,8 +202,18 @@ namespace Elravex.Launcher
             box.Text = space < 0 ? "" : args.Substring(space + 1);
         }
 
+        /// <summary>
+        /// A pick in a list; while a chooser waits, the file picked in it.
+        /// </summary>
         void Pick(string args)
         {
+            if (Platform.TaskHost.Chooser != null)
+            {
+                if (!File.Exists(args))
+                    throw new CommandException("no file " + args);
+                Platform.TaskHost.Choose(Path.GetFullPath(args));
+                return;
+            }
             int item;
             var target = Find(args, out item);
             if (item < 0)
@@ -252,8 +262,8 @@ namespace Elravex.Launcher
         }
 
         /// <summary>
-        /// The back key: it answers a message box or closes a dialog, menu or picker; otherwise
-        /// the page hears it, and on the first page it closes the app.
+        /// The back key: it answers a message box or closes a dialog, chooser, menu or picker;
+        /// otherwise the page hears it, and on the first page it closes the app.
         /// </summary>
         void Back()
         {
@@ -265,6 +275,11 @@ namespace Elravex.Launcher
             if (_dialog != null)
             {
                 Dismiss(CustomMessageBoxResult.None);
+                return;
+            }
+            if (Platform.TaskHost.Chooser != null)
+            {
+                OnUi(() => Platform.TaskHost.Choose(null));
                 return;
             }
             bool stays = true;

@@ -59,4 +59,37 @@ namespace Elravex.Utils.Converter
             throw new NotImplementedException();
         }
     }
+
+    /// <summary>
+    /// Shows the seek-rate panel while the player seeks by percent; the bound value only tells
+    /// when to look again.
+    /// </summary>
+    public class SeekRatePanelVisableConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return AppSetting.Instance.SeekType == SeekPolicy.SeekByPercent ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+    /// <summary>
+    /// Shows the seek-step panel while the player seeks by seconds.
+    /// </summary>
+    public class SeekStepPanelVisableConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return AppSetting.Instance.SeekType == SeekPolicy.SeekBySeconds ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
 }

@@ -20,5 +20,7 @@ namespace Elravex.Common
 
         NonContinue = None,
         ContinueMedia = OnlyVideo,
+
+        VideoAndMusic = Both,
     }
 }

@@ -108,7 +108,7 @@ namespace Elravex.LanreLin.ViewModels
             set
             {
                 AppSetting.Instance.IsPinchGestureEnable = value;
-                NotifyPropertyChanged("PinchGestureEnable");
+                NotifyPropertyChanged("EnablePinchGesture");
             }
         }
         /// <summary>
