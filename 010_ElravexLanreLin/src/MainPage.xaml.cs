@@ -738,7 +738,7 @@ namespace Elravex.LanreLin
                         navigateUri = "/TransferPage.xaml";
                         break;
                     case "Settings":
-                        navigateUri = "/SettingPage.xaml";
+                        navigateUri = "/SettingPage2.xaml";
                         break;
                     case "MarkAndRecommend":
                         navigateUri = null;

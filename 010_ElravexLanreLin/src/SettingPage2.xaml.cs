@@ -2,7 +2,6 @@ namespace Elravex.LanreLin
 {
     using Microsoft.CSharp.RuntimeBinder;
     using Microsoft.Phone.Controls;
-    using Microsoft.Phone.Controls.Primitives;
     using Microsoft.Phone.Shell;
     using Microsoft.Phone.Tasks;
     using Elravex.Model.Data;
@@ -126,7 +125,7 @@ namespace Elravex.LanreLin
         /// <summary>
         /// Runs after the view model's EnablePassword has already flipped. Turning it on opens the
         /// setup popup; turning it off asks for the current PIN first. If either popup ends without
-        /// UserDismissed, the switch is pushed back to its earlier state.
+        /// Ok, the switch is pushed back to its earlier state.
         /// </summary>
         private void mViewModel_PasswordEnableChanged(object sender, RoutedEventArgs e)
         {
@@ -141,10 +140,9 @@ namespace Elravex.LanreLin
                 if (handler == null)
                 {
                     handler = delegate (object s, PopUpEventArgs<string, PopUpResult> arg) {
-                        // UserDismissed counts as success here; any other result turns the lock
-                        // off and resets the view model so the switch and the stored setting
-                        // agree.
-                        if (arg.PopUpResult == PopUpResult.UserDismissed)
+                        // Ok counts as success here; any other result turns the lock off and
+                        // resets the view model so the switch and the stored setting agree.
+                        if (arg.PopUpResult == PopUpResult.Ok)
                         {
                             AppSetting.Instance.PasswordEnable = true;
                         }
@@ -170,7 +168,7 @@ namespace Elravex.LanreLin
                     handler2 = delegate (object s, PopUpEventArgs<string, PopUpResult> arg) {
                         // Only a correct PIN clears the stored flag; on any other result the view
                         // model is set back to enabled, so the lock stays on.
-                        if (arg.PopUpResult == PopUpResult.UserDismissed)
+                        if (arg.PopUpResult == PopUpResult.Ok)
                         {
                             AppSetting.Instance.PasswordEnable = false;
                         }

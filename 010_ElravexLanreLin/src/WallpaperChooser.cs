@@ -5,7 +5,6 @@ using Microsoft.Phone.Controls;
 using Elravex.LanreLin.Resources;
 using Elravex.LanreLin.ViewModels;
 using Elravex.Model;
-using Elravex.Ui.Controls;
 using Elravex.Utils;
 using System.IO;
 

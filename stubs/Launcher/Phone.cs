@@ -504,15 +504,16 @@ namespace Elravex.Launcher
         }
 
         /// <summary>
-        /// An element of the page (or of an open picker or menu) by its name, else by the text
-        /// it shows.
+        /// An element of the page (or of an open picker or menu, or of a popup over it) by its
+        /// name, else by the text it shows, the popup's first.
         /// </summary>
         UIElement Find(string name)
         {
             var page = _frame.Content as FrameworkElement;
+            var shown = Screen.PopUps().SelectMany(Screen.Shown).Concat(Screen.Shown(page)).ToList();
             var found = page == null ? null : page.FindName(name) as UIElement;
-            return found ?? Screen.Shown(page).FirstOrDefault(e => (e as FrameworkElement)?.Name == name)
-                ?? Screen.Shown(page).FirstOrDefault(e => Describe(e) != null && Matches(Describe(e), name))
+            return found ?? shown.FirstOrDefault(e => (e as FrameworkElement)?.Name == name)
+                ?? shown.FirstOrDefault(e => Describe(e) != null && Matches(Describe(e), name))
                 ?? throw new CommandException("nothing on the page is called or shows \"" + name + "\"");
         }
 

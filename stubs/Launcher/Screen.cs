@@ -1,12 +1,13 @@
 // Part of the launcher: the phone's screen as text — the page's address, what its elements show
 // (named ones by name), each list's items as their templates show them, the selected pivot or
-// panorama item, open pickers and context menus, and the app bar.
+// panorama item, open pickers and context menus, popups over the page, and the app bar.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 
@@ -21,6 +22,8 @@ namespace Elravex.Launcher
             var page = frame.Content as UIElement;
             if (page != null)
                 Walk(page, 1, text);
+            foreach (var popup in PopUps())
+                Walk(popup, 1, text);
             foreach (var menu in Shown(page).Select(ContextMenuService.GetContextMenu).Where(m => m != null && m.IsOpen))
                 text.AppendLine("  context menu: " + string.Join(" | ", menu.Items.OfType<MenuItem>().Select(i => ItemText(i.Header))));
             var phonePage = frame.Content as PhoneApplicationPage;
@@ -89,7 +92,8 @@ namespace Elravex.Launcher
                 return (check.IsChecked == true ? "checked" : "unchecked") + Quoted(check.Content);
             var picker = element as ListPicker;
             if (picker != null)
-                return "picker" + (picker.IsOpen ? " (open)" : "") + ", picked: " + ItemText(picker.SelectedItem);
+                return "picker" + (picker.IsOpen ? " (open)" : "") + ", picked: "
+                    + ItemText(picker.SelectedIndex >= 0 ? picker.Containers[picker.SelectedIndex] : null);
             var selector = element as Selector;
             if (selector is Pivot || selector is Panorama)
             {
@@ -148,6 +152,14 @@ namespace Elravex.Launcher
             if (list is ItemsControl)
                 return ((ItemsControl)list).Containers.Select(ItemText).ToList();
             return null;
+        }
+
+        /// <summary>
+        /// The popups open over the page (not those inside it), the latest on top.
+        /// </summary>
+        internal static IEnumerable<UIElement> PopUps()
+        {
+            return VisualTreeHelper.GetOpenPopups().Where(p => p.Parent == null).Reverse();
         }
 
         /// <summary>

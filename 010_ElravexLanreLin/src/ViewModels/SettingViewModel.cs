@@ -876,6 +876,8 @@ namespace Elravex.LanreLin.ViewModels
             //加入系统语言
             lanList.Add(SubLanguage.CurrentSubLan);
             SubTilteLanSets.Add(SubLanguage.CurrentSubLan.Name);
+            // The lists are new: the view reads them, and its picks in them, again.
+            NotifyPropertyChanged(string.Empty);
             //加入解码插件支持语言
             IList<SubLanguage> nativeSupportList = null;
             // Querying the decoder runs off the UI thread. The bound collections are changed only

@@ -1,6 +1,6 @@
 // Stand-in for the phone's Start screen tiles (Microsoft.Phone.Shell: ShellTile and its data):
-// the app's own tile, then each tile the app pins, for as long as the phone runs; the launcher
-// lists them.
+// the app's own tile, then each tile the app pins, for as long as the phone runs, each with the
+// data it was last given; the launcher lists them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,6 +18,18 @@ namespace Microsoft.Phone.Shell
         public string BackTitle { get; set; }
         public string BackContent { get; set; }
         public Uri BackBackgroundImage { get; set; }
+    }
+
+    public class FlipTileData : ShellTileData
+    {
+        public Uri BackgroundImage { get; set; }
+        public string BackTitle { get; set; }
+        public string BackContent { get; set; }
+        public Uri BackBackgroundImage { get; set; }
+        public string WideBackContent { get; set; }
+        public Uri SmallBackgroundImage { get; set; }
+        public Uri WideBackgroundImage { get; set; }
+        public Uri WideBackBackgroundImage { get; set; }
     }
 
     public sealed class ShellTile
@@ -41,6 +53,11 @@ namespace Microsoft.Phone.Shell
         public Uri NavigationUri { get; private set; }
 
         internal ShellTileData Data { get; private set; }
+
+        public void Update(ShellTileData data)
+        {
+            Data = data;
+        }
 
         /// <summary>
         /// Pins a tile that starts the app at the address; a second tile for one address is

@@ -11,6 +11,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace Microsoft.Phone.Controls
 {
@@ -328,6 +329,15 @@ namespace Microsoft.Phone.Controls
         {
             IsOpen = false;
             base.OnSelectionChanged(e);
+        }
+
+        /// <summary>
+        /// The picker selects its first item by itself only while no binding gives its selection.
+        /// </summary>
+        protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
+        {
+            SelectsFirstItem = !BindingOperations.IsBound(this, "SelectedIndex") && !BindingOperations.IsBound(this, "SelectedItem");
+            base.OnItemsChanged(e);
         }
 
         protected override DependencyObject GetContainerForItemOverride()

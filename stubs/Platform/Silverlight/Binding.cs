@@ -105,6 +105,15 @@ namespace System.Windows.Data
         }
 
         /// <summary>
+        /// Whether a binding gives the target's property its value.
+        /// </summary>
+        internal static bool IsBound(DependencyObject target, string name)
+        {
+            Dictionary<string, BindingExpression> expressions;
+            return _bindings.TryGetValue(target, out expressions) && expressions.ContainsKey(name);
+        }
+
+        /// <summary>
         /// The target's bindings read their source again, if it changed.
         /// </summary>
         internal static void Refresh(DependencyObject target)

@@ -224,6 +224,11 @@ namespace System.Windows.Controls.Primitives
     [Markup.ContentProperty("Child")]
     public class Popup : FrameworkElement
     {
+        /// <summary>
+        /// The popups open now, in the order they opened.
+        /// </summary>
+        internal static readonly Collections.Generic.List<Popup> Open = new Collections.Generic.List<Popup>();
+
         UIElement _child;
         bool _isOpen;
 
@@ -250,6 +255,13 @@ namespace System.Windows.Controls.Primitives
                 if (_isOpen == value)
                     return;
                 _isOpen = value;
+                lock (Open)
+                {
+                    if (value)
+                        Open.Add(this);
+                    else
+                        Open.Remove(this);
+                }
                 var child = _child as FrameworkElement;
                 if (child != null)
                     child.SetLive(value);

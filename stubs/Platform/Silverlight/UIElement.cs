@@ -525,6 +525,12 @@ namespace System.Windows.Media
             var element = reference as FrameworkElement;
             return element == null ? null : element.Parent;
         }
+
+        public static Collections.Generic.IEnumerable<Controls.Primitives.Popup> GetOpenPopups()
+        {
+            lock (Controls.Primitives.Popup.Open)
+                return Controls.Primitives.Popup.Open.ToArray();
+        }
     }
 }
 
