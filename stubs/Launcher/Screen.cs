@@ -8,6 +8,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 
@@ -57,8 +58,9 @@ namespace Elravex.Launcher
             if (IsList(element))
             {
                 var items = Items(element);
+                int selected = element is Selector ? ((Selector)element).SelectedIndex : -1;
                 for (int i = 0; i < items.Count; i++)
-                    text.Append(' ', depth * 2).AppendLine("[" + i + "] " + items[i]);
+                    text.Append(' ', depth * 2).AppendLine((i == selected ? "*[" : "[") + i + "] " + items[i]);
                 return;
             }
             var selector = element as Selector;
@@ -104,7 +106,17 @@ namespace Elravex.Launcher
             var content = element as ContentControl;
             if (content != null && content.Content is string)
                 return "[" + content.Content + "]";
-            return null;
+            return ImageText(element);
+        }
+
+        /// <summary>
+        /// An image shows its picture, named by its address.
+        /// </summary>
+        static string ImageText(UIElement element)
+        {
+            var image = element as Image;
+            var bitmap = image == null ? null : image.Source as BitmapImage;
+            return bitmap == null || bitmap.UriSource == null ? null : "image " + bitmap.UriSource.OriginalString;
         }
 
         static string Quoted(object content)
@@ -204,6 +216,8 @@ namespace Elravex.Launcher
             var textBox = element as TextBox;
             if (textBox != null)
                 texts.Add(textBox.Text);
+            if (ImageText(element) != null)
+                texts.Add(ImageText(element));
             var content = element as ContentControl;
             if (content != null && content.Content != null && !(content.Content is UIElement))
                 texts.Add(content.Content.ToString());
