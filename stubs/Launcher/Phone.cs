@@ -243,8 +243,18 @@ namespace Elravex.Launcher
             box.Text = box.MaxLength > 0 && text.Length > box.MaxLength ? text.Substring(0, box.MaxLength) : text;
         }
 
+        /// <summary>
+        /// A pick in a list; while a chooser waits, the file picked in it.
+        /// </summary>
         void Pick(string args)
         {
+            if (Platform.TaskHost.Chooser != null)
+            {
+                if (!File.Exists(args))
+                    throw new CommandException("no file " + args);
+                Platform.TaskHost.Choose(Path.GetFullPath(args));
+                return;
+            }
             int item;
             var target = Find(args, out item);
             if (item < 0)
@@ -293,8 +303,8 @@ namespace Elravex.Launcher
         }
 
         /// <summary>
-        /// The back key: it answers a message box or closes a dialog, menu or picker; otherwise
-        /// the page hears it, and on the first page it closes the app.
+        /// The back key: it answers a message box or closes a dialog, chooser, menu or picker;
+        /// otherwise the page hears it, and on the first page it closes the app.
         /// </summary>
         void Back()
         {
@@ -306,6 +316,11 @@ namespace Elravex.Launcher
             if (_dialog != null)
             {
                 Dismiss(CustomMessageBoxResult.None);
+                return;
+            }
+            if (Platform.TaskHost.Chooser != null)
+            {
+                OnUi(() => Platform.TaskHost.Choose(null));
                 return;
             }
             bool stays = true;
