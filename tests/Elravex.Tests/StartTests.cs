@@ -24,12 +24,18 @@ namespace Elravex.Tests
     public class StartTests
     {
         /// <summary>
-        /// Starts the app as the launcher does and runs the commands; gives the screen at the start
-        /// and after each command, and leaves the phone's hooks and the test's application as
-        /// they were.
+        /// Starts the app as the launcher does, on the trial's first day unless told another, and
+        /// runs the commands; gives the screen at the start and after each command, and leaves the
+        /// phone's hooks and the test's application as they were.
         /// </summary>
         static string[] Start(params string[] commands)
         {
+            return Start(DateTime.Now, commands);
+        }
+
+        static string[] Start(DateTime firstUse, params string[] commands)
+        {
+            AppSetting.Instance.FirstUseTime = firstUse;
             var hooks = (Platform.DialogHost.MessageBox, Platform.DialogHost.CustomMessageBoxShown, Platform.DialogHost.Toast,
                 Platform.TaskHost.TaskShown, UmengSDK.UmengAnalytics.Reported, MediaPlayerLoader.StateManager, MediaPlayerLoader.PasswordChecker);
             var output = new StringWriter();
@@ -192,13 +198,11 @@ namespace Elravex.Tests
         [InlineData(8, false, null)]
         public void TheTrialWarnsInItsLastDaysAndEndsTheAppAfterThem(int daysUsed, bool trial, string message)
         {
-            var firstUse = AppSetting.Instance.FirstUseTime;
             AppSetting.Instance.TrialDayLong = 7;
-            AppSetting.Instance.FirstUseTime = DateTime.Now.AddDays(-daysUsed).AddHours(-1);
             Guide.SimulateTrialMode = trial;
             try
             {
-                var steps = Start("wait 1", "answer " + AppResources.CancelName, "quit");
+                var steps = Start(DateTime.Now.AddDays(-daysUsed).AddHours(-1), "wait 1", "answer " + AppResources.CancelName, "quit");
 
                 string expected = message == null ? null : string.Format(AppResources.ResourceManager.GetString(message), 0);
                 Assert.Equal(message != null, (steps[0] + steps[1]).Contains("message box: "));
@@ -209,7 +213,6 @@ namespace Elravex.Tests
             finally
             {
                 Guide.SimulateTrialMode = null;
-                AppSetting.Instance.FirstUseTime = firstUse;
             }
         }
     }
