@@ -87,6 +87,16 @@ namespace Elravex.Utils
             set { setConfig("VideoParserScriptUrl", value); }
         }
 
+        /// <summary>
+        /// The web video sites' list that the site picker downloads; stored, so the servers'
+        /// start (stubs/Servers) or a test points it at its own host.
+        /// </summary>
+        public string SiteListUrl
+        {
+            get { return getConfig("SiteListUrl", "http://api.resportal.example/json/resource_sites.json"); }
+            set { setConfig("SiteListUrl", value); }
+        }
+
         #region Weibo Open API addresses (a run that serves the API itself points these at its server)
         public string WeiboApiUrl
         {

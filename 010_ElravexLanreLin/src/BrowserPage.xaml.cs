@@ -322,13 +322,6 @@ namespace Elravex.LanreLin
 				
 			}
 			else {
-				// The parser is created on the first real navigation and set to null when the page
-				// is left by the back key, so it is never attached to the browser twice.
-				if (_parser == null) {
-					_parser = new VideoUrlParserBrowser(WeBBrowser);
-					_parser.VideoUrlParseFailed += Parser_VideoUrlParseFailed;
-					_parser.VideoUrlParseSuccess += Parser_VideoUrlParseSuccess;
-				}
 				WebAddressBar.WebStatus = WebStatus.CanStop;
 				UpdateDownloadBtnState(AppBarState.HideAllButton);
 				// Only the first Navigating after the page is shown or returned to, while the
@@ -548,12 +541,13 @@ namespace Elravex.LanreLin
                                               switch (e1.Result)
                                               {
                                                   case CustomMessageBoxResult.LeftButton:
-                                                      // The title is read when the dialog is dismissed,
-                                                      // not from the text boxes, so any edits the user
-                                                      // made in the dialog are not saved.
-                                                      if (string.IsNullOrEmpty(Item.Title))
+                                                      // The name and address are read from the text
+                                                      // boxes, so the user's edits are saved.
+                                                      string title = textBoxTitle.Text;
+                                                      url = textBoxUrl.Text;
+                                                      if (string.IsNullOrEmpty(title))
                                                       {
-                                                          Item.Title = CurrentUri.Host;
+                                                          title = CurrentUri.Host;
                                                       }
                                                       Deployment.Current.Dispatcher.BeginInvoke(() =>
                                                                                                 {
@@ -572,9 +566,7 @@ namespace Elravex.LanreLin
                                                                                                                         {
                                                                                                                             Name
                                                                                                                                 =
-                                                                                                                                Item
-                                                                                                                                .
-                                                                                                                                Title
+                                                                                                                                title
                                                                                                                                 ,
                                                                                                                             Url
                                                                                                                                 =
@@ -668,6 +660,15 @@ namespace Elravex.LanreLin
             // Entering the page, whether new or by back navigation, re-arms the state, so the next
             // Navigating updates the address text.
             CurrentState = BrowserState.ReadyForNavigate;
+            // The parser is created before the page's first navigation, so it sees that navigation
+            // start, and set to null when the page is left by the back key, so it is never attached
+            // to the browser twice.
+            if (_parser == null)
+            {
+                _parser = new VideoUrlParserBrowser(WeBBrowser);
+                _parser.VideoUrlParseFailed += Parser_VideoUrlParseFailed;
+                _parser.VideoUrlParseSuccess += Parser_VideoUrlParseSuccess;
+            }
             if (e.NavigationMode == NavigationMode.New)
             {
                 if ((NavigationContext.QueryString.Keys.Contains("url")))

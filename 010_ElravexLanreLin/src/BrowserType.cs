@@ -13,5 +13,7 @@ namespace Elravex.LanreLin
         /// 网盘
         /// </summary>
         WangPan=1,
+
+        Normal=Default,
     }
 }

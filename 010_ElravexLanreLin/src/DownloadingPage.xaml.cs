@@ -3,7 +3,6 @@ using Microsoft.Phone.Shell;
 using Elravex.Download;
 using Elravex.MediaEngine;
 using Elravex.MediaEngine.Common;
-using Elravex.MediaEngine.Extensions;
 using Elravex.MediaEngine.Interface;
 using Elravex.MediaEngine.Primitives;
 using Elravex.Model;
@@ -12,7 +11,6 @@ using Elravex.LanreLin.Extensions;
 using Elravex.LanreLin.Resources;
 using Elravex.LanreLin.ViewModels;
 using Elravex.Social.Weibo;
-using Elravex.Statistic;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -271,11 +269,11 @@ namespace Elravex.LanreLin
         {
             if (this.CurrentLongList == null)
                 return;
-            // Every item in the current list is reset, not just the selected ones. The resets run
-            // one at a time.
-            if (this.CurrentLongList.ItemsSource != null && this.CurrentLongList.ItemsSource.Count > 0)
+            // The selected items of the current list are reset, from a copy, as a reset may take an
+            // item out of the list. The resets run one at a time.
+            if (this.CurrentLongList.SelectedItems.Count > 0)
             {
-                foreach (var item in this.CurrentLongList.ItemsSource)
+                foreach (var item in this.CurrentLongList.SelectedItems.Cast<object>().ToList())
                 {
                     var d = item as Downloading;
                     if (d == null)

@@ -385,11 +385,18 @@ __media_url();";
         }
 
         /// <summary>
-        /// The browser is only dropped here. Its event handlers stay attached to this instance.
+        /// Lets go of the browser, and of its events, so a browser that lives on stops calling here.
         /// </summary>
         public void Close()
         {
             this.Reset();
+            if (_browser != null)
+            {
+                _browser.Navigating -= WBBrowser_Navigating;
+                _browser.Navigated -= WBBrowser_Navigated;
+                _browser.NavigationFailed -= WBBrowser_NavigationFailed;
+                _browser.ScriptNotify -= WBBrowser_ScriptNotify;
+            }
             this._browser = null;
         }
     }

@@ -14,6 +14,7 @@ namespace Elravex.Servers
         {
             await using (var videoParser = await VideoParserHost.StartAsync(WeiboServer.PagesFolder))
             await using (var weibo = await WeiboServer.StartAsync(videoParser.Address))
+            await using (var siteList = await SiteListServer.StartAsync())
             {
                 AppSetting.Instance.VideoParserScriptUrl = videoParser.ScriptUrl;
                 Console.WriteLine("video parser helper host: " + videoParser.ScriptUrl);
@@ -21,6 +22,8 @@ namespace Elravex.Servers
                 AppSetting.Instance.WeiboUploadApiUrl = weibo.UploadApiUrl;
                 AppSetting.Instance.WeiboOAuthUrl = weibo.OAuthUrl;
                 Console.WriteLine("Weibo Open API: " + weibo.ApiUrl + ", " + weibo.UploadApiUrl + ", " + weibo.OAuthUrl);
+                AppSetting.Instance.SiteListUrl = siteList.ListUrl;
+                Console.WriteLine("web video sites' list: " + siteList.ListUrl);
 
                 Console.WriteLine("The phone's settings point at these servers. Ctrl+C stops them.");
                 var stopped = new TaskCompletionSource();

@@ -16,7 +16,6 @@ namespace Elravex.LanreLin.ViewModels {
     using Elravex.LanreLin.Resources;
     using Elravex.Model;
     using Elravex.Social.Weibo.Model;
-    using Elravex.Statistic;
     using Elravex.Utils;
 
     using Newtonsoft.Json.Linq;
@@ -29,9 +28,10 @@ namespace Elravex.LanreLin.ViewModels {
     public class AddWebResSitePageViewModel : INotifyPropertyChanged {
         /// <summary>
         /// Placeholders in order: app type, app version, culture display name, device name, OS
-        /// version. The constructor fills them in this same order.
+        /// version, the list's address (AppSetting.SiteListUrl). The constructor fills them in this
+        /// same order.
         /// </summary>
-        private const string ResSiteUrl = "http://api.resportal.example/json/resource_sites.json?app={0}&v={1}&cult={2}&d={3}&os={4}";
+        private const string ResSiteUrl = "{5}?app={0}&v={1}&cult={2}&d={3}&os={4}";
 
         private const string AppType = "wp_pro";
 
@@ -64,8 +64,8 @@ namespace Elravex.LanreLin.ViewModels {
 
         /// <summary>
         /// Static, so it is shared by every instance. It starts true, so the first load in a
-        /// process always downloads. This class only ever sets it to false, after a successful
-        /// write.
+        /// process always downloads. This class only ever sets it to false, once a download has
+        /// ended with a cache file on disk.
         /// </summary>
         public static bool IsFileOutOfDate = true;
 
@@ -122,7 +122,8 @@ namespace Elravex.LanreLin.ViewModels {
                 AppManifest.Version,
                 CultureInfo.CurrentCulture.DisplayName,
                 DeviceExtendedProperties.GetValue("DeviceName"),
-                Environment.OSVersion);
+                Environment.OSVersion,
+                AppSetting.Instance.SiteListUrl);
 
             _webJsonFilePath = Path.Combine(ResWebSiteFolder, WebJsonFile);
             _userWebJsonFilePath = Path.Combine(ResWebSiteFolder, UserWebJsonFile);
@@ -331,26 +332,29 @@ namespace Elravex.LanreLin.ViewModels {
                                 var webClient = new System.Net.WebClient();
                                 webClient.DownloadStringCompleted += (s, e) => {
                                     try {
-                                        // e.Result throws when the request failed. The catch lets
-                                        // the handler go on, so _isDownloading is still reset.
+                                        // e.Result throws when the request failed, before the
+                                        // cache is touched, so a failed download keeps the cache
+                                        // of an earlier run. The catch lets the handler go on, so
+                                        // _isDownloading is still reset.
+                                        string result = e.Result;
                                         if (File.Exists(_webJsonFilePath)) {
                                             File.Delete(_webJsonFilePath);
                                         }
 
                                         using (var writer = new StreamWriter(_webJsonFilePath, false, Encoding.UTF8)) {
-                                            writer.Write(e.Result);
+                                            writer.Write(result);
                                             writer.Close();
-                                            // Set only after the write, so the reload below reads
-                                            // the cache instead of downloading again.
-                                            IsFileOutOfDate = false;
                                         }
                                     }
                                     catch {
                                     }
 
                                     if (File.Exists(_webJsonFilePath)) {
-                                        // The reload is queued on the dispatcher. It therefore
-                                        // runs after _isDownloading is cleared below.
+                                        // Fresh or kept, the cache is read by the reload instead
+                                        // of downloading again. The reload is queued on the
+                                        // dispatcher. It therefore runs after _isDownloading is
+                                        // cleared below.
+                                        IsFileOutOfDate = false;
                                         InitiAsync();
                                     }
 
@@ -443,8 +447,8 @@ namespace Elravex.LanreLin.ViewModels {
                 foreach (JToken jsResSite in jsonResArray) {
                     int id;
                     dynamic jsId = jsResSite["id"];
-                    // A missing or non-numeric id becomes 0.
-                    int.TryParse(jsId != null ? jsId.Value : "0", out id);
+                    // A missing or non-numeric id becomes 0; a numeric one is read as its text.
+                    int.TryParse(jsId != null ? jsId.ToString() : "0", out id);
                     dynamic type = jsResSite["type"];
                     dynamic name = jsResSite["name"];
                     dynamic url = jsResSite["url"];

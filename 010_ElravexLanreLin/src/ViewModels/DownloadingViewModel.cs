@@ -103,7 +103,7 @@ namespace Elravex.LanreLin.ViewModels
                     {
                         updateItem = Downloading.DatabaseOperation.GetDownloading(notificaiton.TargetId);
                         if (updateItem != null)
-                            this.DownloadingList.Add(updateItem);
+                            this.AllDownloadList.Add(updateItem);
                     }
                     // UpdateDownloading returns true only when the status changed. That is the
                     // only case where the item moves between the pending and finished lists.

@@ -1,6 +1,7 @@
 // Stand-in for the phone's browser control (Microsoft.Phone.Controls.WebBrowser), over AngleSharp
-// and AngleSharp.Js: a page is fetched and its scripts run off the UI thread, on one script thread
-// that every browser shares; the control's events are raised on the UI dispatcher.
+// and AngleSharp.Js: a page is fetched (a relative address: a page of the app's install folder) and
+// its scripts run off the UI thread, on one script thread that every browser shares; the control's
+// events are raised on the UI dispatcher. The pages shown before are kept for going back.
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -44,8 +45,10 @@ namespace Microsoft.Phone.Controls
         static readonly HttpClient Http = new HttpClient();
 
         int _navigation;
+        int _backNavigation;
         IDocument _document;
         Uri _source;
+        readonly System.Collections.Generic.List<Uri> _back = new System.Collections.Generic.List<Uri>();
 
         public event EventHandler<NavigatingEventArgs> Navigating;
         public event EventHandler<NavigationEventArgs> Navigated;
@@ -72,6 +75,22 @@ namespace Microsoft.Phone.Controls
             Navigate(uri, null, null);
         }
 
+        public bool CanGoBack
+        {
+            get { return _back.Count > 0; }
+        }
+
+        /// <summary>
+        /// Navigates to the page shown before the current one, which is not kept for going back.
+        /// </summary>
+        public void GoBack()
+        {
+            var uri = _back[_back.Count - 1];
+            _back.RemoveAt(_back.Count - 1);
+            Navigate(uri);
+            _backNavigation = _navigation;
+        }
+
         /// <summary>
         /// Raises Navigating on the UI thread; unless a handler cancels it or a later navigation
         /// takes its place, the page is fetched (posted when postData is given, with the
@@ -95,47 +114,62 @@ namespace Microsoft.Phone.Controls
             IDocument document;
             try
             {
-                var request = new HttpRequestMessage(postData == null ? HttpMethod.Get : HttpMethod.Post, uri);
-                if (postData != null)
-                    request.Content = new ByteArrayContent(postData);
-                foreach (var line in (additionalHeaders ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                {
-                    int colon = line.IndexOf(':');
-                    if (colon > 0 && !request.Headers.TryAddWithoutValidation(line.Substring(0, colon), line.Substring(colon + 1).Trim()) && request.Content != null)
-                        request.Content.Headers.TryAddWithoutValidation(line.Substring(0, colon), line.Substring(colon + 1).Trim());
-                }
-                using (var response = await Http.SendAsync(request))
-                {
-                    response.EnsureSuccessStatusCode();
-                    var content = new MemoryStream(await response.Content.ReadAsByteArrayAsync());
-                    var config = Configuration.Default
-                        .WithDefaultLoader(new AngleSharp.Io.LoaderOptions { IsResourceLoadingEnabled = true })
-                        .WithEventLoop(ScriptThread);
-                    var context = BrowsingContext.New(IsScriptEnabled ? config.WithJs() : config);
-                    var scripting = context.GetService<JsScriptingService>();
-                    if (scripting != null)
-                        scripting.External["external"] = new External(this, navigation);
-                    document = await context.OpenAsync(r => r.Content(content, true)
-                        .Address(response.RequestMessage.RequestUri.AbsoluteUri)
-                        .Status(response.StatusCode)
-                        .Header("Content-Type", response.Content.Headers.ContentType == null ? "text/html" : response.Content.Headers.ContentType.ToString()));
-                }
+                document = uri.IsAbsoluteUri ? await FetchAsync(uri, postData, additionalHeaders, navigation)
+                    : await Open(File.OpenRead(Path.Combine(AppContext.BaseDirectory, uri.OriginalString.TrimStart('/'))), null, System.Net.HttpStatusCode.OK, "text/html", navigation);
             }
             catch (Exception ex)
             {
                 Raise(navigation, () => NavigationFailed?.Invoke(this, new NavigationFailedEventArgs(uri, ex)));
                 return;
             }
-            var reached = new Uri(document.Url);
+            var reached = uri.IsAbsoluteUri ? new Uri(document.Url) : uri;
             Raise(navigation, () =>
             {
                 _document = document;
+                if (_source != null && navigation != _backNavigation)
+                    _back.Add(_source);
                 _source = reached;
                 if (Navigated != null)
                     Navigated(this, new NavigationEventArgs(reached));
             });
             await document.WaitUntilAvailable();
             Raise(navigation, () => LoadCompleted?.Invoke(this, new NavigationEventArgs(reached)));
+        }
+
+        async Task<IDocument> FetchAsync(Uri uri, byte[] postData, string additionalHeaders, int navigation)
+        {
+            var request = new HttpRequestMessage(postData == null ? HttpMethod.Get : HttpMethod.Post, uri);
+            if (postData != null)
+                request.Content = new ByteArrayContent(postData);
+            foreach (var line in (additionalHeaders ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                int colon = line.IndexOf(':');
+                if (colon > 0 && !request.Headers.TryAddWithoutValidation(line.Substring(0, colon), line.Substring(colon + 1).Trim()) && request.Content != null)
+                    request.Content.Headers.TryAddWithoutValidation(line.Substring(0, colon), line.Substring(colon + 1).Trim());
+            }
+            using (var response = await Http.SendAsync(request))
+            {
+                response.EnsureSuccessStatusCode();
+                var content = new MemoryStream(await response.Content.ReadAsByteArrayAsync());
+                return await Open(content, response.RequestMessage.RequestUri.AbsoluteUri, response.StatusCode,
+                    response.Content.Headers.ContentType == null ? "text/html" : response.Content.Headers.ContentType.ToString(), navigation);
+            }
+        }
+
+        /// <summary>
+        /// Loads a page's content as a document of its address (none for a page of the app),
+        /// running its scripts when they are enabled.
+        /// </summary>
+        Task<IDocument> Open(Stream content, string address, System.Net.HttpStatusCode status, string contentType, int navigation)
+        {
+            var config = Configuration.Default
+                .WithDefaultLoader(new AngleSharp.Io.LoaderOptions { IsResourceLoadingEnabled = true })
+                .WithEventLoop(ScriptThread);
+            var context = BrowsingContext.New(IsScriptEnabled ? config.WithJs() : config);
+            var scripting = context.GetService<JsScriptingService>();
+            if (scripting != null)
+                scripting.External["external"] = new External(this, navigation);
+            return context.OpenAsync(r => (address == null ? r.Content(content, true) : r.Content(content, true).Address(address)).Status(status).Header("Content-Type", contentType));
         }
 
         /// <summary>
