@@ -523,11 +523,13 @@ namespace Elravex.LanreLin
         public void CleanCookieStore() {
             try
             {
-                // Cookies are keyed by the referrer URL of each completed download.
+                // Cookies are kept under the host of each video's address, as the browser stores
+                // them for its download; those of completed downloads are removed.
                 var downloadings = Downloading.DatabaseOperation.GetDownloading().Where(d=>d.Status == DownloadStatus.Completed).ToList();
                 var isClean = false;
                 foreach (var item in downloadings) {
-                    if (CookieStore.Remove(item.ReferrerUrl)) {
+                    Uri videoUri;
+                    if (Uri.TryCreate(item.VideoUrl, UriKind.Absolute, out videoUri) && CookieStore.Remove(videoUri.Host)) {
                         isClean = true;
                     }
                 }

@@ -108,8 +108,8 @@ namespace Elravex.LanreLin
         bool? _currentBarEnable;
         void Init()
         {
-            // All bindings in the XAML, such as AllVideos, AllVideoCount, NearbyDevices and
-            // WebResList, resolve against this shared view model.
+            // The bindings in the XAML, such as AllVideos, AllVideoCount and AllUpnpDevices,
+            // resolve against this shared view model; the web video menu is the sites' own.
             DataContext = App.ViewModel;
 
             SetAppBarButton(MainAppBarType.Index);

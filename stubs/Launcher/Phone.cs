@@ -199,6 +199,7 @@ namespace Elravex.Launcher
             var box = Find(space < 0 ? args : args.Substring(0, space)) as TextBox;
             if (box == null)
                 throw new CommandException("no text box " + args);
+            box.Focus();
             box.Text = space < 0 ? "" : args.Substring(space + 1);
         }
 

@@ -1,8 +1,9 @@
 // Stand-in for the phone SDK's markup compiler. For each .xaml with an x:Class whose class is in
 // the build, it generates what the SDK generated: one field per x:Name, typed by its element, and
 // InitializeComponent(), which loads the XAML (Application.LoadComponent) and then finds each field
-// by name. A class that already has an InitializeComponent is left alone, and so is a field the
-// class already declares. Names inside templates belong to the template and get no field.
+// by name; the root element's type is the class's base when the code names none. A class that
+// already has an InitializeComponent is left alone, and so is a field the class already declares.
+// Names inside templates belong to the template and get no field.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -64,7 +65,10 @@ namespace Xaml
             code.AppendLine("#pragma warning disable 1591");
             code.AppendLine("namespace " + type.ContainingNamespace.ToDisplayString());
             code.AppendLine("{");
-            code.AppendLine("    partial class " + type.Name);
+            // The root element is the class's base, as the SDK's generated part declared it, unless
+            // the code declares one.
+            var rootType = type.BaseType.SpecialType == SpecialType.System_Object ? Resolve(compilation, root.Name) : null;
+            code.AppendLine("    partial class " + type.Name + (rootType == null ? "" : " : " + rootType.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat)));
             code.AppendLine("    {");
             foreach (var field in fields)
                 code.AppendLine("        internal " + field.Value + " " + field.Key + ";");

@@ -311,7 +311,7 @@ namespace Elravex.LanreLin.ViewModels
                 updateItem.Status = progress.State;
                 updateItem.Speed = progress.Speed;
                 updateItem.Duration = progress.Duration;
-                updateItem.FileSize = progress.FileSize;
+                updateItem.FileSize = (long)progress.FileSize;
                 updateItem.Progress = progress.Progress;
 
             }

@@ -248,23 +248,17 @@ namespace Elravex.LanreLin.ViewModels
         public async Task LoadData(UpnpDeviceContent content)
         {
             //
-            // Init Data
-            // 
-            foreach (DeviceContent item in content.Child)
-            {
-                AllChild.Add(item);
-                AllChildGroup.Add(item);
-            }
-
-            //
-            // Dispatchn's DataContext
+            // Dispatchn's DataContext: the setter lists the children, and fetches them when there
+            // are none yet
             //          
+            bool fetched = content.Child.Count == 0;
             CurrentContent = content;
 
             //
-            // Load Content
+            // Load Content, unless the setter just did
             // 
-            await Task.Run(() => content.FetchChild());
+            if (!fetched)
+                await Task.Run(() => content.FetchChild());
         }
 
         public void RefreshContent()

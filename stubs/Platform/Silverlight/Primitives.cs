@@ -334,6 +334,8 @@ namespace System.Windows.Controls
 
         public int SelectionStart { get; set; }
 
+        public int SelectionLength { get; set; }
+
         /// <summary>
         /// How many characters the keyboard lets the user type; 0 for no limit.
         /// </summary>

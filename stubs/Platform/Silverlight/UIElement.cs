@@ -44,6 +44,7 @@ namespace System.Windows
         public event EventHandler<Input.ManipulationCompletedEventArgs> ManipulationCompleted;
         public event Input.KeyEventHandler KeyUp;
         public event RoutedEventHandler GotFocus;
+        public event RoutedEventHandler LostFocus;
         public event Input.MouseEventHandler MouseEnter;
         public event Input.MouseEventHandler MouseLeave;
 
@@ -74,6 +75,13 @@ namespace System.Windows
         /// A touch gesture on this element: its handlers hear it, then those of each element
         /// above it, until one marks it handled.
         /// </summary>
+        internal void RaiseFocus(bool got, RoutedEventArgs e)
+        {
+            var handler = got ? GotFocus : LostFocus;
+            if (handler != null)
+                handler(this, e);
+        }
+
         internal void RaiseGesture<T>(Func<UIElement, EventHandler<T>> handlers, T args) where T : RoutedEventArgs
         {
             if (args.OriginalSource == null)
@@ -444,11 +452,27 @@ namespace System.Windows.Controls
 
         public ControlTemplate Template { get; set; }
 
+        static Control _focused;
+
         /// <summary>
-        /// No keyboard here: focus is granted and changes nothing.
+        /// The control takes the focus (the keyboard's, for a text box) from the one that had it,
+        /// which hears LostFocus before this one hears GotFocus.
         /// </summary>
         public bool Focus()
         {
+            var old = _focused;
+            if (old == this)
+                return true;
+            _focused = this;
+            if (old != null)
+            {
+                var lost = new RoutedEventArgs { OriginalSource = old };
+                old.OnLostFocus(lost);
+                old.RaiseFocus(false, lost);
+            }
+            var got = new RoutedEventArgs { OriginalSource = this };
+            OnGotFocus(got);
+            RaiseFocus(true, got);
             return true;
         }
 

@@ -20,6 +20,11 @@ namespace Elravex.MediaEngine.Primitives
         BaiduPanWebview = CloudStorage,
         HeiPan = CloudStorage,
         TVBox = CloudStorage,
+        JS = Broadcast,
+        DEC = Browser,
+        WeiPan = CloudStorage,
+        Weipan = CloudStorage,
+        Autidetect = None,
 
         SOURCE_SUBTYPE_HTTP = Upnp
     }

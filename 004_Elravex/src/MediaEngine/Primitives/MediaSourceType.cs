@@ -13,6 +13,7 @@ namespace Elravex.MediaEngine.Primitives
 
         Local = File,
         Web = Url,
+        WEB = Url,
         Downloading_Video = Downloading,
         UriSource = File,
         Network = Url,
