@@ -2,6 +2,7 @@
 // close), what it shows over the app (message boxes, dialogs, toasts, tasks, tiles) and the user's
 // touches and keys, one command a line; after each, the screen as text.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -196,7 +197,9 @@ namespace Elravex.Launcher
         void Type(string args)
         {
             int space = args.IndexOf(' ');
-            var box = Find(space < 0 ? args : args.Substring(0, space)) as TextBox;
+            // A label names the box that follows it (a dialog's boxes have no names).
+            var target = Find(space < 0 ? args : args.Substring(0, space));
+            var box = target as TextBox ?? Shown().SkipWhile(e => e != target).OfType<TextBox>().FirstOrDefault();
             if (box == null)
                 throw new CommandException("no text box " + args);
             box.Focus();
@@ -439,6 +442,8 @@ namespace Elravex.Launcher
                 var dialog = _dialog;
                 if (dialog != null)
                     _out.WriteLine("  message box: " + dialog.Caption + ": " + dialog.Message + "  [" + Screen.ItemText(dialog.LeftButtonContent) + " | " + Screen.ItemText(dialog.RightButtonContent) + "]");
+                if (dialog != null && dialog.Content is UIElement)
+                    _out.Write(Screen.Render((UIElement)dialog.Content, 2));
                 _out.Flush();
             }
         }
@@ -490,15 +495,24 @@ namespace Elravex.Launcher
         }
 
         /// <summary>
-        /// An element of the page (or of an open picker or menu) by its name, else by the text
-        /// it shows.
+        /// What the user can touch: an open dialog's content, then the page's elements.
+        /// </summary>
+        IEnumerable<UIElement> Shown()
+        {
+            var dialog = _dialog;
+            return Screen.Shown(dialog?.Content as UIElement).Concat(Screen.Shown(_frame.Content as UIElement));
+        }
+
+        /// <summary>
+        /// An element of the page (or of an open picker, menu or dialog) by its name, else by the
+        /// text it shows.
         /// </summary>
         UIElement Find(string name)
         {
             var page = _frame.Content as FrameworkElement;
             var found = page == null ? null : page.FindName(name) as UIElement;
-            return found ?? Screen.Shown(page).FirstOrDefault(e => (e as FrameworkElement)?.Name == name)
-                ?? Screen.Shown(page).FirstOrDefault(e => Describe(e) != null && Matches(Describe(e), name))
+            return found ?? Shown().FirstOrDefault(e => (e as FrameworkElement)?.Name == name)
+                ?? Shown().FirstOrDefault(e => Describe(e) != null && Matches(Describe(e), name))
                 ?? throw new CommandException("nothing on the page is called or shows \"" + name + "\"");
         }
 

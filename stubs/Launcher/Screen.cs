@@ -31,6 +31,16 @@ namespace Elravex.Launcher
             return text.ToString();
         }
 
+        /// <summary>
+        /// What an element shown over the page (a dialog's content) shows, indented.
+        /// </summary>
+        internal static string Render(UIElement element, int depth)
+        {
+            var text = new StringBuilder();
+            Walk(element, depth, text);
+            return text.ToString();
+        }
+
         static string BarText(ApplicationBarMenuItem item)
         {
             return item.IsEnabled ? item.Text : "(" + item.Text + ")";

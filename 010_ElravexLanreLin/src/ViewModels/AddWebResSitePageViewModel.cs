@@ -64,8 +64,8 @@ namespace Elravex.LanreLin.ViewModels {
 
         /// <summary>
         /// Static, so it is shared by every instance. It starts true, so the first load in a
-        /// process always downloads. This class only ever sets it to false, once a download has
-        /// ended with a cache file on disk.
+        /// process always downloads. This class only ever sets it to false, after a successful
+        /// write.
         /// </summary>
         public static bool IsFileOutOfDate = true;
 
@@ -344,17 +344,19 @@ namespace Elravex.LanreLin.ViewModels {
                                         using (var writer = new StreamWriter(_webJsonFilePath, false, Encoding.UTF8)) {
                                             writer.Write(result);
                                             writer.Close();
+                                            // Set only after the write, so the reload below reads
+                                            // the cache instead of downloading again.
+                                            IsFileOutOfDate = false;
                                         }
                                     }
                                     catch {
                                     }
 
-                                    if (File.Exists(_webJsonFilePath)) {
-                                        // Fresh or kept, the cache is read by the reload instead
-                                        // of downloading again. The reload is queued on the
-                                        // dispatcher. It therefore runs after _isDownloading is
-                                        // cleared below.
-                                        IsFileOutOfDate = false;
+                                    // Only a fresh cache is reloaded; after a failed download the
+                                    // default list stays, and nothing is downloaded again.
+                                    if (!IsFileOutOfDate) {
+                                        // The reload is queued on the dispatcher. It therefore
+                                        // runs after _isDownloading is cleared below.
                                         InitiAsync();
                                     }
 

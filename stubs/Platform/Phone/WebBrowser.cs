@@ -1,7 +1,8 @@
 // Stand-in for the phone's browser control (Microsoft.Phone.Controls.WebBrowser), over AngleSharp
 // and AngleSharp.Js: a page is fetched (a relative address: a page of the app's install folder) and
 // its scripts run off the UI thread, on one script thread that every browser shares; the control's
-// events are raised on the UI dispatcher. The pages shown before are kept for going back.
+// events are raised on the UI dispatcher. The pages shown before are kept for going back (a page
+// loaded again is not one more).
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -126,7 +127,7 @@ namespace Microsoft.Phone.Controls
             Raise(navigation, () =>
             {
                 _document = document;
-                if (_source != null && navigation != _backNavigation)
+                if (_source != null && navigation != _backNavigation && _source != reached)
                     _back.Add(_source);
                 _source = reached;
                 if (Navigated != null)

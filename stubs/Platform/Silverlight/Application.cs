@@ -92,11 +92,12 @@ namespace System.Windows
 
         /// <summary>
         /// Splits "/Assembly;component/Path" or "/Path" into the assembly name (or null) and the
-        /// path inside the package.
+        /// path inside the package; a query ("?key=value") is no part of it.
         /// </summary>
         internal static string PackagePath(Uri uri, out string assemblyName)
         {
-            string path = Uri.UnescapeDataString(uri.OriginalString).Replace('\\', '/').TrimStart('/');
+            string path = uri.OriginalString.Split('?')[0];
+            path = Uri.UnescapeDataString(path).Replace('\\', '/').TrimStart('/');
             assemblyName = null;
             int component = path.IndexOf(";component/", StringComparison.OrdinalIgnoreCase);
             if (component >= 0)
