@@ -167,7 +167,8 @@ namespace Elravex.Launcher
             int item;
             var target = Find(args, out item);
             var touched = item < 0 ? target : Container(target, item);
-            var args2 = new GestureEventArgs();
+            // A hold clicks no button under the finger.
+            var args2 = new GestureEventArgs { Pressed = true };
             var leaf = Leaf(touched);
             leaf.RaiseGesture(UIElement.HoldOf, args2);
             if (args2.Handled)

@@ -54,9 +54,16 @@ namespace Microsoft.Phone.Controls
                 Click(this, new RoutedEventArgs { OriginalSource = this });
         }
 
+        /// <summary>
+        /// The menu is shown over the page, so a tap on its item goes no further up.
+        /// </summary>
         internal override void OnGesture(RoutedEventArgs e)
         {
-            if (e is GestureEventArgs && IsEnabled)
+            var tap = e as GestureEventArgs;
+            if (tap == null)
+                return;
+            tap.Handled = true;
+            if (IsEnabled)
                 OnClick();
         }
     }
