@@ -30,7 +30,7 @@ namespace Elravex.Tests
         /// Serves a folder, and under /slow/ its files in small pieces with pauses, answering a
         /// Range request from where it asks; each such request is kept as "name range".
         /// </summary>
-        sealed class FileServer : IAsyncDisposable
+        internal sealed class FileServer : IAsyncDisposable
         {
             public readonly string Folder = TestEnvironment.NewFolder();
             readonly List<string> _asked = new List<string>();

@@ -24,7 +24,7 @@ namespace Elravex.Tests
         /// Debian's minidlna, started on this machine's LAN interface and a free port, serving a
         /// folder; stopped by its pid.
         /// </summary>
-        sealed class MiniDlna : IDisposable
+        internal sealed class MiniDlna : IDisposable
         {
             internal readonly string Name = "Elravex test " + Guid.NewGuid().ToString("N").Substring(0, 8);
             readonly int _pid;
