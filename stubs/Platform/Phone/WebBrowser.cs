@@ -2,7 +2,7 @@
 // and AngleSharp.Js: a page is fetched (a relative address: a page of the app's install folder) and
 // its scripts run off the UI thread, on one script thread that every browser shares; the control's
 // events are raised on the UI dispatcher. The pages shown before are kept for going back (a page
-// loaded again is not one more).
+// loaded again is not one more); the cookies pages set are kept for the run, shared by every browser.
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -44,6 +44,7 @@ namespace Microsoft.Phone.Controls
     {
         static readonly IEventLoop ScriptThread = new JsEventLoop();
         static readonly HttpClient Http = new HttpClient();
+        static readonly AngleSharp.Io.MemoryCookieProvider Cookies = new AngleSharp.Io.MemoryCookieProvider();
 
         int _navigation;
         int _backNavigation;
@@ -163,7 +164,7 @@ namespace Microsoft.Phone.Controls
         /// </summary>
         Task<IDocument> Open(Stream content, string address, System.Net.HttpStatusCode status, string contentType, int navigation)
         {
-            var config = Configuration.Default
+            var config = Configuration.Default.With(Cookies)
                 .WithDefaultLoader(new AngleSharp.Io.LoaderOptions { IsResourceLoadingEnabled = true })
                 .WithEventLoop(ScriptThread);
             var context = BrowsingContext.New(IsScriptEnabled ? config.WithJs() : config);
