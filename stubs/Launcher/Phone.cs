@@ -20,7 +20,7 @@ namespace Elravex.Launcher
 {
     public sealed class Phone
     {
-        public const string Help = "tap NAME [ITEM], hold NAME ITEM, menu TEXT, drag NAME [ITEM] X Y DX DY, type NAME TEXT, pick NAME ITEM, bar TEXT, answer TEXT, back, open FILE, link URI, deactivate, activate, wait SECONDS, quit";
+        public const string Help = "tap NAME [ITEM], hold NAME ITEM, menu TEXT, drag NAME [ITEM] X Y DX DY, type [NAME] TEXT, pick NAME ITEM, bar TEXT, answer TEXT, back, open FILE, link URI, deactivate, activate, wait SECONDS, quit";
 
         /// <summary>
         /// A message box on the screen; the UI thread waits for its answer, as on the phone.
@@ -63,6 +63,7 @@ namespace Elravex.Launcher
             };
             Platform.DialogHost.Toast = text => { if (!string.IsNullOrEmpty(text)) Say("toast: " + text); };
             Platform.TaskHost.TaskShown = text => Say("task: " + text);
+            UmengSDK.UmengAnalytics.Reported = text => Say("statistics: " + text);
         }
 
         public bool IsClosed
@@ -162,6 +163,8 @@ namespace Elravex.Launcher
                 Touch(Container(target, item), UIElement.TapOf);
             if (multi == null || multi.IsSelectionEnabled)
                 Select(target, item);
+            if (target is ListPicker)
+                ((ListPicker)target).IsOpen = false;
         }
 
         /// <summary>
@@ -226,20 +229,36 @@ namespace Elravex.Launcher
             Platform.Touch.Drag(item < 0 ? target : Container(target, item), numbers[0], numbers[1], numbers[2], numbers[3]);
         }
 
+        /// <summary>
+        /// Types into a text box, which takes the focus: the one named (or after the label named),
+        /// or the message box's own when that is one. The keyboard stops at the box's MaxLength.
+        /// </summary>
         void Type(string args)
         {
             int space = args.IndexOf(' ');
+            var dialogBox = _dialog == null ? null : _dialog.Content as TextBox;
             // A label names the box that follows it (a dialog's boxes have no names).
-            var target = Find(space < 0 ? args : args.Substring(0, space));
+            var target = dialogBox ?? Find(space < 0 ? args : args.Substring(0, space));
             var box = target as TextBox ?? Screen.Shown(_dialog).Concat(Screen.Shown(_frame.Content as UIElement)).SkipWhile(e => e != target).OfType<TextBox>().FirstOrDefault();
             if (box == null)
                 throw new CommandException("no text box " + args);
+            string text = dialogBox != null ? args : space < 0 ? "" : args.Substring(space + 1);
             box.Focus();
-            box.Text = space < 0 ? "" : args.Substring(space + 1);
+            box.Text = box.MaxLength > 0 && text.Length > box.MaxLength ? text.Substring(0, box.MaxLength) : text;
         }
 
+        /// <summary>
+        /// A pick in a list; while a chooser waits, the file picked in it.
+        /// </summary>
         void Pick(string args)
         {
+            if (Platform.TaskHost.Chooser != null)
+            {
+                if (!File.Exists(args))
+                    throw new CommandException("no file " + args);
+                Platform.TaskHost.Choose(Path.GetFullPath(args));
+                return;
+            }
             int item;
             var target = Find(args, out item);
             if (item < 0)
@@ -288,8 +307,8 @@ namespace Elravex.Launcher
         }
 
         /// <summary>
-        /// The back key: it answers a message box or closes a dialog, menu or picker; otherwise
-        /// the page hears it, and on the first page it closes the app.
+        /// The back key: it answers a message box or closes a dialog, chooser, menu or picker;
+        /// otherwise the page hears it, and on the first page it closes the app.
         /// </summary>
         void Back()
         {
@@ -301,6 +320,11 @@ namespace Elravex.Launcher
             if (_dialog != null)
             {
                 Dismiss(CustomMessageBoxResult.None);
+                return;
+            }
+            if (Platform.TaskHost.Chooser != null)
+            {
+                OnUi(() => Platform.TaskHost.Choose(null));
                 return;
             }
             bool stays = true;
@@ -429,10 +453,7 @@ namespace Elravex.Launcher
         {
             CustomMessageBox dialog;
             lock (_gate)
-            {
                 dialog = _dialog;
-                _dialog = null;
-            }
             OnUi(() => dialog.Dismiss(result));
         }
 

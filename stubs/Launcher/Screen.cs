@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 
@@ -51,7 +52,7 @@ namespace Elravex.Launcher
         static void Walk(DependencyObject node, int depth, StringBuilder text)
         {
             var element = node as UIElement;
-            if (element == null || element.Visibility == Visibility.Collapsed)
+            if (element == null || IsHidden(element))
                 return;
             string line = Describe(element);
             var name = (element as FrameworkElement)?.Name;
@@ -66,8 +67,9 @@ namespace Elravex.Launcher
             if (IsList(element))
             {
                 var items = Items(element);
+                int selected = element is Selector ? ((Selector)element).SelectedIndex : -1;
                 for (int i = 0; i < items.Count; i++)
-                    text.Append(' ', depth * 2).AppendLine("[" + i + "] " + items[i]);
+                    text.Append(' ', depth * 2).AppendLine((i == selected ? "*[" : "[") + i + "] " + items[i]);
                 return;
             }
             var selector = element as Selector;
@@ -101,7 +103,8 @@ namespace Elravex.Launcher
                 return (check.IsChecked == true ? "checked" : "unchecked") + Quoted(check.Content);
             var picker = element as ListPicker;
             if (picker != null)
-                return "picker" + (picker.IsOpen ? " (open)" : "") + ", picked: " + ItemText(picker.SelectedItem);
+                return "picker" + (picker.IsOpen ? " (open)" : "") + ", picked: "
+                    + ItemText(picker.SelectedIndex >= 0 ? picker.Containers[picker.SelectedIndex] : null);
             var selector = element as Selector;
             if (selector is Pivot || selector is Panorama)
             {
@@ -112,7 +115,17 @@ namespace Elravex.Launcher
             var content = element as ContentControl;
             if (content != null && content.Content is string)
                 return "[" + content.Content + "]";
-            return null;
+            return ImageText(element);
+        }
+
+        /// <summary>
+        /// An image shows its picture, named by its address.
+        /// </summary>
+        static string ImageText(UIElement element)
+        {
+            var image = element as Image;
+            var bitmap = image == null ? null : image.Source as BitmapImage;
+            return bitmap == null || bitmap.UriSource == null ? null : "image " + bitmap.UriSource.OriginalString;
         }
 
         static string Quoted(object content)
@@ -168,7 +181,7 @@ namespace Elravex.Launcher
         /// </summary>
         internal static IEnumerable<UIElement> Shown(UIElement root)
         {
-            if (root == null || root.Visibility == Visibility.Collapsed)
+            if (root == null || IsHidden(root))
                 yield break;
             yield return root;
             var selector = root as Selector;
@@ -178,6 +191,14 @@ namespace Elravex.Launcher
                 foreach (var inner in Shown(child))
                     yield return inner;
             }
+        }
+
+        /// <summary>
+        /// Collapsed, unless it is an open picker: that shows its items on a page of their own.
+        /// </summary>
+        static bool IsHidden(UIElement element)
+        {
+            return element.Visibility == Visibility.Collapsed && !(element is ListPicker && ((ListPicker)element).IsOpen);
         }
 
         /// <summary>
@@ -204,6 +225,8 @@ namespace Elravex.Launcher
             var textBox = element as TextBox;
             if (textBox != null)
                 texts.Add(textBox.Text);
+            if (ImageText(element) != null)
+                texts.Add(ImageText(element));
             var content = element as ContentControl;
             if (content != null && content.Content != null && !(content.Content is UIElement))
                 texts.Add(content.Content.ToString());

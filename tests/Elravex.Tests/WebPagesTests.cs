@@ -158,7 +158,9 @@ namespace Elravex.Tests
                 page.WebAddressBar.TextBoxPageUrl.Text = url;
                 Touch.Tap(page.WebAddressBar.ButtonImage);
             });
-            TestEnvironment.WaitUntil(() => page.WeBBrowser.Source != null && page.WeBBrowser.Source.OriginalString == url, url);
+            // Loaded: a tap while a page loads stops it instead of going.
+            TestEnvironment.WaitUntil(() => page.WeBBrowser.Source != null && page.WeBBrowser.Source.OriginalString == url
+                && page.WebAddressBar.WebStatus == Elravex.LanreLin.Controls.WebStatus.Normal, url);
         }
 
         [Fact]

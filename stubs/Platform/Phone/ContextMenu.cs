@@ -37,6 +37,16 @@ namespace Microsoft.Phone.Controls
         {
             IsOpen = true;
         }
+
+        /// <summary>
+        /// The menu lies over the page, not inside its owner: a tap on it goes no further.
+        /// </summary>
+        internal override void OnGesture(RoutedEventArgs e)
+        {
+            var tap = e as GestureEventArgs;
+            if (tap != null)
+                tap.Handled = true;
+        }
     }
 
     public class MenuItem : ContentControl
@@ -54,16 +64,9 @@ namespace Microsoft.Phone.Controls
                 Click(this, new RoutedEventArgs { OriginalSource = this });
         }
 
-        /// <summary>
-        /// The menu is shown over the page, so a tap on its item goes no further up.
-        /// </summary>
         internal override void OnGesture(RoutedEventArgs e)
         {
-            var tap = e as GestureEventArgs;
-            if (tap == null)
-                return;
-            tap.Handled = true;
-            if (IsEnabled)
+            if (e is GestureEventArgs && IsEnabled)
                 OnClick();
         }
     }
