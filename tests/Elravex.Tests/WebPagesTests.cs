@@ -152,13 +152,14 @@ namespace Elravex.Tests
 
         static void Browse(BrowserPage page, string url)
         {
+            // A tap while a page loads stops it instead of going: the page shown is loaded first.
+            TestEnvironment.WaitUntil(() => page.WebAddressBar.WebStatus == Elravex.LanreLin.Controls.WebStatus.Normal, "the page shown loaded");
             TestEnvironment.OnUi(() =>
             {
                 page.WebAddressBar.TextBoxPageUrl.Focus();
                 page.WebAddressBar.TextBoxPageUrl.Text = url;
                 Touch.Tap(page.WebAddressBar.ButtonImage);
             });
-            // Loaded: a tap while a page loads stops it instead of going.
             TestEnvironment.WaitUntil(() => page.WeBBrowser.Source != null && page.WeBBrowser.Source.OriginalString == url
                 && page.WebAddressBar.WebStatus == Elravex.LanreLin.Controls.WebStatus.Normal, url);
         }
