@@ -23,6 +23,9 @@ namespace Elravex.Launcher
             var phone = new Phone(Console.Out);
             phone.Launch(CreateApp, new Uri("/" + startPage, UriKind.Relative));
             phone.Run(Console.In);
+            // The phone ends the app's process when the app closes, with the threads left running
+            // in it (the browser's script thread is not a background one).
+            Environment.Exit(0);
             return 0;
         }
 
