@@ -32,7 +32,7 @@ namespace Elravex.Tests
         /// Serves a folder, and under /slow/ its files in small pieces with pauses, answering a
         /// Range request from where it asks; each such request is kept as "name range".
         /// </summary>
-        sealed class FileServer : IAsyncDisposable
+        internal sealed class FileServer : IAsyncDisposable
         {
             public readonly string Folder = TestEnvironment.NewFolder();
             readonly List<string> _asked = new List<string>();
@@ -290,6 +290,7 @@ namespace Elravex.Tests
             await using (var server = await FileServer.StartAsync())
             {
                 Clip(server.Folder, "clip.mp4", 1000);
+                bool restrict = AppSetting.Instance.IsRestrictWebWhenNoWifi;
                 AppSetting.Instance.IsRestrictWebWhenNoWifi = true;
                 DeviceNetworkInformation.SimulateLinks(new[] { NetworkInterfaceType.MobileBroadbandGsm });
                 try
@@ -306,7 +307,7 @@ namespace Elravex.Tests
                 finally
                 {
                     DeviceNetworkInformation.SimulateLinks(null);
-                    AppSetting.Instance.IsRestrictWebWhenNoWifi = false;
+                    AppSetting.Instance.IsRestrictWebWhenNoWifi = restrict;
                 }
             }
         }
