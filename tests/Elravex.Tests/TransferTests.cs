@@ -6,8 +6,12 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using System.Windows;
+using Elravex.LanreLin;
 using Elravex.LanreLin.ViewModels;
+using Elravex.Model.Data;
 using Elravex.Utils;
+using Microsoft.Phone.Controls;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -91,6 +95,33 @@ namespace Elravex.Tests
             Assert.Equal(new[] { "keep.mp4" }, Names(sub["files"]));
 
             TestEnvironment.WaitUntil(() => Log() == "song.mp3 Done, big video.mp4 Done", "the uploads to end");
+        }
+
+        [Fact]
+        public async Task ThePageShowsTheAddressAndTheLogAndOnBackStopsAndScansTheUploads()
+        {
+            DataBaseHelper.checkDB();
+            DataManager.GetAllVideoFileList();
+            TestEnvironment.WaitUntil(() => !DataManager.IsFileScanning, "the previous scan");
+            var frame = TestEnvironment.OnUi(() =>
+            {
+                var f = new PhoneApplicationFrame();
+                Application.Current.RootVisual = f;
+                f.Navigate(new Uri("/LauncherTestPage.xaml", UriKind.Relative));
+                return f;
+            });
+            TestEnvironment.WaitUntil(() => frame.Content is LauncherTestPage, "the page before");
+            TestEnvironment.OnUi(() => frame.Navigate(new Uri("/TransferPage.xaml", UriKind.Relative)));
+            TestEnvironment.WaitUntil(() => frame.Content is TransferPage page && page.UrlText.Text.EndsWith(":" + AppSetting.Instance.HttpServerPort), "the page's address");
+            var shown = TestEnvironment.OnUi(() => (TransferPage)frame.Content);
+
+            Assert.Equal(HttpStatusCode.OK, (await Upload("page.mp4")).StatusCode);
+            TestEnvironment.WaitUntil(() => string.Join(", ", shown.LogList.ItemsSource.Cast<TransferItemViewModel>().Select(row => row.FileName + " " + row.State)) == "page.mp4 Done", "the page's log");
+
+            Assert.True(TestEnvironment.OnUi(() => frame.PressBackKey()));
+            TestEnvironment.WaitUntil(() => frame.Content is LauncherTestPage, "the page before");
+            await Assert.ThrowsAsync<HttpRequestException>(() => _client.GetAsync("/"));
+            TestEnvironment.WaitUntil(() => DataManager.GetAllVideoFileListForReadOnly().Any(v => v.FileName == "page.mp4"), "the upload in the library", 20);
         }
 
         [Fact]
