@@ -108,6 +108,15 @@ namespace Elravex.Utils
             get { return getConfig("WeiboOAuthUrl", "https://api.weibo.com/oauth2/"); }
             set { setConfig("WeiboOAuthUrl", value); }
         }
+
+        /// <summary>
+        /// The recommended accounts offered after binding (the player's own host).
+        /// </summary>
+        public string WeiboRecommendUrl
+        {
+            get { return getConfig("WeiboRecommendUrl", "http://api.player.example/json/recommend_videoweibo.json"); }
+            set { setConfig("WeiboRecommendUrl", value); }
+        }
         #endregion
 
         #region Versions

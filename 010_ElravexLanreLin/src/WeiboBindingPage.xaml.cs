@@ -91,7 +91,7 @@ namespace Elravex.LanreLin
         const int kLogInFailIdx = 3;
         const int kRecommandIdx = 4;
 
-        internal const string KRecommandURL = "http://api.player.example/json/recommend_videoweibo.json";
+        internal static string KRecommandURL { get { return AppSetting.Instance.WeiboRecommendUrl; } }
 
         /// <summary>
         /// 登录是否成功

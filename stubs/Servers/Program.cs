@@ -21,6 +21,8 @@ namespace Elravex.Servers
                 AppSetting.Instance.WeiboUploadApiUrl = weibo.UploadApiUrl;
                 AppSetting.Instance.WeiboOAuthUrl = weibo.OAuthUrl;
                 Console.WriteLine("Weibo Open API: " + weibo.ApiUrl + ", " + weibo.UploadApiUrl + ", " + weibo.OAuthUrl);
+                AppSetting.Instance.WeiboRecommendUrl = weibo.RecommendUrl;
+                Console.WriteLine("recommended Weibo accounts: " + weibo.RecommendUrl);
 
                 Console.WriteLine("The phone's settings point at these servers. Ctrl+C stops them.");
                 var stopped = new TaskCompletionSource();

@@ -4,6 +4,8 @@
 // tokens are kept in memory, seeded from weibo.json; posting, reposting, commenting, following,
 // favouriting and deleting change them. Links in a status's text become http://t.cn/ short links;
 // a link to the video pages' host (WeiboPages/, served by VideoParserHost) counts as a video.
+// It also serves the player's list of recommended accounts (api.player.example/json/
+// recommend_videoweibo.json): the seeded users named under "recommended", as they are now.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -107,6 +109,7 @@ namespace Elravex.Servers
         readonly Dictionary<string, long> _codes = new Dictionary<string, long>();
         readonly Dictionary<string, KeyValuePair<long, DateTimeOffset>> _tokens = new Dictionary<string, KeyValuePair<long, DateTimeOffset>>();
         readonly Dictionary<string, long> _refreshTokens = new Dictionary<string, long>();
+        readonly List<long> _recommended = new List<long>();
         readonly string _pagesAddress;
         long _nextStatusId = 3800000000000001;
         long _nextCommentId = 4100000000000001;
@@ -138,6 +141,11 @@ namespace Elravex.Servers
         public string UploadApiUrl { get { return Address + "/upload/2/"; } }
         public string OAuthUrl { get { return Address + "/oauth2/"; } }
 
+        /// <summary>
+        /// What AppSetting.WeiboRecommendUrl is set to.
+        /// </summary>
+        public string RecommendUrl { get { return Address + "/json/recommend_videoweibo.json"; } }
+
         WeiboServer(string pagesAddress)
         {
             _pagesAddress = pagesAddress.TrimEnd('/');
@@ -153,6 +161,7 @@ namespace Elravex.Servers
                 if (SignInUser == 0)
                     SignInUser = user.Id;
             }
+            _recommended.AddRange(seed.RootElement.GetProperty("recommended").EnumerateArray().Select(r => r.GetInt64()));
             var seeded = seed.RootElement.GetProperty("statuses").EnumerateArray().ToList();
             var start = DateTimeOffset.Now.AddHours(-seeded.Count);
             foreach (var s in seeded)
@@ -306,6 +315,15 @@ namespace Elravex.Servers
                 byte[] bytes;
                 lock (_gate)
                     return _pictures.TryGetValue(id, out bytes) ? Results.Bytes(bytes, "image/jpeg") : Results.NotFound();
+            });
+            _app.MapGet("/json/recommend_videoweibo.json", () =>
+            {
+                lock (_gate)
+                    return Results.Json(new Dictionary<string, object>
+                    {
+                        { "sina_recommend_user", _recommended.Select(id => _users[id]).Select(u => new Dictionary<string, object>
+                            { { "avatar", u.Avatar }, { "name", u.Name }, { "followers_count", _users.Values.Count(f => f.Following.Contains(u.Id)).ToString() } }).ToList() }
+                    });
             });
             _app.MapGet("/oauth2/authorize", (HttpContext ctx) =>
             {

@@ -1,8 +1,16 @@
 // Stand-in for the WeChat SDK (MicroMsg.sdk, assembly MicroMsgSDK); the WeChat app it hands
 // messages to is a host. Each request sent is kept in WeChatApp.Received, as WeChat would receive
 // it, for the launcher and tests to read. A message without its content is refused with
-// WXException.
+// WXException. WeChat then answers as on the phone: it opens a response file named for the app id
+// with the app (file association, /FileTypeAssociation?fileToken=…), and the app's page derived
+// from WXEntryBasePage hears it in On_SendMessageToWX_Response.
+using System;
 using System.Collections.Concurrent;
+using System.IO;
+using System.Windows;
+using System.Windows.Navigation;
+using Microsoft.Phone.Controls;
+using Windows.Phone.Storage.SharedAccess;
 
 namespace MicroMsg.sdk
 {
@@ -70,6 +78,36 @@ namespace MicroMsg.sdk
                     + Message.Description + "\", thumbnail of " + (Message.ThumbData == null ? 0 : Message.ThumbData.Length) + " bytes";
             }
         }
+
+        /// <summary>
+        /// WeChat's answer to a request sent.
+        /// </summary>
+        public class Resp
+        {
+            internal Resp()
+            {
+            }
+        }
+    }
+
+    /// <summary>
+    /// The app's page that WeChat's answer opens: a new visit whose file token names a response
+    /// of WeChat's is told to On_SendMessageToWX_Response.
+    /// </summary>
+    public class WXEntryBasePage : PhoneApplicationPage
+    {
+        protected override void OnNavigatedTo(NavigationEventArgs e)
+        {
+            base.OnNavigatedTo(e);
+            string token;
+            if (e.NavigationMode == NavigationMode.New && NavigationContext.QueryString.TryGetValue("fileToken", out token)
+                && WeChatApp.IsResponse(token))
+                On_SendMessageToWX_Response(new SendMessageToWX.Resp());
+        }
+
+        public virtual void On_SendMessageToWX_Response(SendMessageToWX.Resp response)
+        {
+        }
     }
 
     public interface IWXAPI
@@ -92,6 +130,8 @@ namespace MicroMsg.sdk
     {
         public static readonly ConcurrentQueue<SendMessageToWX.Req> Received = new ConcurrentQueue<SendMessageToWX.Req>();
 
+        static readonly ConcurrentDictionary<string, string> Responses = new ConcurrentDictionary<string, string>();
+
         readonly string _appId;
 
         internal WeChatApp(string appId)
@@ -104,6 +144,27 @@ namespace MicroMsg.sdk
             if (string.IsNullOrEmpty(_appId) || request.Message == null || !request.Message.HasContent)
                 throw new WXException("The message has no content.");
             Received.Enqueue(request);
+            Answer(request);
+        }
+
+        /// <summary>
+        /// Opens WeChat's response file, named for the app id, with the app running in the frame.
+        /// </summary>
+        void Answer(SendMessageToWX.Req request)
+        {
+            var frame = Application.Current == null ? null : Application.Current.RootVisual as PhoneApplicationFrame;
+            if (frame == null)
+                return;
+            string file = Path.Combine(Platform.PhoneStorage.Folder("WeChat"), "response" + (Responses.Count + 1) + "." + _appId);
+            File.WriteAllText(file, request.ToString());
+            string token = SharedStorageAccessManager.AddFile(file);
+            Responses[token] = file;
+            Deployment.Current.Dispatcher.BeginInvoke(() => frame.Navigate(new Uri("/FileTypeAssociation?fileToken=" + token, UriKind.Relative)));
+        }
+
+        internal static bool IsResponse(string token)
+        {
+            return Responses.ContainsKey(token);
         }
     }
 }
