@@ -166,6 +166,9 @@ namespace System.Windows.Data
         internal void Refresh(bool force)
         {
             var element = _target as FrameworkElement;
+            // A bound DataContext reads the one it would inherit.
+            if (element != null && _name == "DataContext")
+                element = element.Parent as FrameworkElement;
             object source = ParentBinding.Source ?? (element == null ? null : element.DataContext);
             if (!force && _evaluated && ReferenceEquals(source, _source))
                 return;
