@@ -1,4 +1,7 @@
 using System;
+using System.Windows;
+using System.Windows.Navigation;
+using Microsoft.Phone.Controls;
 using Microsoft.Phone.Tasks;
 using MicroMsg.sdk;
 
@@ -22,10 +25,17 @@ namespace Elravex.LanreLin
                 return;
             }
 
-            // With no history, opens the main page and removes this callback page from the back
-            // stack so Back does not return here.
+            // With no history, opens the main page and, once it is there, removes this callback
+            // page from the back stack so Back does not return here.
+            var frame = (PhoneApplicationFrame)Application.Current.RootVisual;
+            NavigatedEventHandler removeEntry = null;
+            removeEntry = (sender, e) =>
+            {
+                frame.Navigated -= removeEntry;
+                frame.RemoveBackEntry();
+            };
+            frame.Navigated += removeEntry;
             this.NavigationService.Navigate(new Uri("/MainPage.xaml", UriKind.Relative));
-            this.NavigationService.RemoveBackEntry();
         }
     }
 }

@@ -12,17 +12,14 @@ using System.Windows.Documents;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using Elravex.Model.Error;
 using Elravex.Social.Weibo;
 using Elravex.Social.Weibo.Base;
 using Elravex.Utils;
 using Elravex.Social.Weibo.View;
 using System.Runtime.Serialization;
-using Elravex.Social.Weibo.SinaWeibo;
 using Elravex.Social.Weibo.Model;
 using System.ComponentModel;
 using Elravex.Utils.Extensions;
-using Elravex.Utils.Json;
 using Elravex.Utils.Statistic;
 using System.Windows.Controls;
 using System.IO;
@@ -437,9 +434,11 @@ namespace Elravex.LanreLin
             int index = this.BindNav.SelectedIndex;
 
             // 2 and 4 are the success and recommend steps. From either of these, Back leaves the
-            // page, going to the main page when there is no back entry.
+            // page, going to the main page when there is no back entry; the default back is
+            // cancelled, as the page has navigated itself.
             if ((index == 2) || (index == 4))
             {
+                e.Cancel = true;
                 if (!this.NavigationService.CanGoBack)
                 {
                     base.NavigationService.Navigate(new Uri("/MainPage.xaml", UriKind.Relative));
@@ -466,8 +465,6 @@ namespace Elravex.LanreLin
                 }    
             }
 
-            // Back is never cancelled here, so the default back handling still runs after the
-            // steps above.
             base.OnBackKeyPress(e);
         }
 

@@ -309,13 +309,9 @@ namespace Elravex.LanreLin
                 {
                     BitmapImage image = new BitmapImage();
                     image.CreateOptions = BitmapCreateOptions.BackgroundCreation;
-                    using (IsolatedStorageFile iss = IsolatedStorageFile.GetUserStoreForApplication())
-                    {
-                        // The path passes File.Exists yet is opened from isolated storage, so it
-                        // must be valid in both.
-                        using (IsolatedStorageFileStream fs = iss.OpenFile(_shareContent.ImagePath, FileMode.Open, FileAccess.Read))
-                            image.SetSource(fs);
-                    }
+                    // The path File.Exists found (a thumbnail's is absolute) is opened as it is.
+                    using (FileStream fs = File.OpenRead(_shareContent.ImagePath))
+                        image.SetSource(fs);
                     SharedImage.Source = image;
                     SharedImage.Visibility = Visibility.Visible;
                     _hasImage = true;

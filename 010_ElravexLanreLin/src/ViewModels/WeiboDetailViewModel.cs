@@ -449,7 +449,6 @@ namespace Elravex.LanreLin.ViewModels
                     case DownloadOperation.Started:
                     case DownloadOperation.Canceled:
                     case DownloadOperation.Complete:
-                    case DownloadOperation.Failed:
                         await Task.Run(() =>
                         {
                             RefreshVideosTask();
@@ -550,12 +549,12 @@ namespace Elravex.LanreLin.ViewModels
 
         private void LoadRepostsTask()
         {
-            WeiboFactory.GetInstance(WeiboAccountType.UserNone).GetReposts(_repostPageIndex, this.Message.Id, this, CONTEXT_REPOST);
+            WeiboFactory.GetInstance(WeiboAccountType.Sina).GetReposts(_repostPageIndex, this.Message.Id, this, CONTEXT_REPOST);
         }
 
         private void LoadCommentsTask()
         {
-            WeiboFactory.GetInstance(WeiboAccountType.UserNone).GetComments(_commentPageIndex, this.Message.Id, this, CONTEXT_COMMENT);
+            WeiboFactory.GetInstance(WeiboAccountType.Sina).GetComments(_commentPageIndex, this.Message.Id, this, CONTEXT_COMMENT);
         }
 
         private int _repostCount = 0;

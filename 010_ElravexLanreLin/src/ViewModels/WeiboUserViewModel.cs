@@ -360,6 +360,11 @@ namespace Elravex.LanreLin.ViewModels
                 // The context 1 is CONTEXT_MESSAGES, so the result reaches the messages branch.
                 weibo.GetWeiboVideoMessages(_pageIndex, UInt64.Parse(User.Id), this, 1);
             }
+            else
+            {
+                // The user stays unknown: the page's loading ends as a failed one.
+                OnWeiboFailed(CONTEXT_MESSAGES);
+            }
         }
 
         private void GetUserFollowingList()

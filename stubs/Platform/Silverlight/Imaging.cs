@@ -58,6 +58,15 @@ namespace System.Windows.Media.Imaging
         }
     }
 
+    /// <summary>
+    /// When a bitmap is decoded: here always at once.
+    /// </summary>
+    public enum BitmapCreateOptions
+    {
+        None,
+        BackgroundCreation
+    }
+
     public class BitmapImage : BitmapSource
     {
         public BitmapImage()
@@ -70,6 +79,7 @@ namespace System.Windows.Media.Imaging
         }
 
         public Uri UriSource { get; set; }
+        public BitmapCreateOptions CreateOptions { get; set; }
     }
 
     public class WriteableBitmap : BitmapSource
