@@ -27,9 +27,10 @@ namespace Elravex.LanreLin
             string extension = fileName.Substring(last).ToLower();
             switch (extension)
             {
-                // This extension opens the start page without passing the token on.
+                // WeChat's response, in a file named for the app id, goes to the WeChat callback
+                // page with its token.
                 case "your_wechat_app_id":
-                    return new Uri("/MainPage.xaml", UriKind.Relative);
+                    return new Uri("/WeChatCallbackPage.xaml?fileToken=" + fileToken, UriKind.Relative);
                 default:
                     // Every other file type reaches the start page with its token in "assoc".
                     return new Uri("/MainPage.xaml?assoc=" + fileToken, UriKind.Relative);
