@@ -91,12 +91,15 @@ namespace System.Windows
         }
 
         /// <summary>
-        /// Splits "/Assembly;component/Path" or "/Path" into the assembly name (or null) and the
-        /// path inside the package.
+        /// Splits "/Assembly;component/Path" or "/Path" (its query left out) into the assembly name
+        /// (or null) and the path inside the package.
         /// </summary>
         internal static string PackagePath(Uri uri, out string assemblyName)
         {
-            string path = Uri.UnescapeDataString(uri.OriginalString).Replace('\\', '/').TrimStart('/');
+            string path = uri.OriginalString;
+            if (path.IndexOf('?') >= 0)
+                path = path.Substring(0, path.IndexOf('?'));
+            path = Uri.UnescapeDataString(path).Replace('\\', '/').TrimStart('/');
             assemblyName = null;
             int component = path.IndexOf(";component/", StringComparison.OrdinalIgnoreCase);
             if (component >= 0)
