@@ -8,7 +8,6 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Documents;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
@@ -243,7 +242,7 @@ namespace Elravex.LanreLin
                         string path = Windows.Storage.ApplicationData.Current.LocalFolder.Path;
                         // Share picture expected under the app's local folder. Post gets this path
                         // as given.
-                        string fullpath = System.IO.Path.Combine(path, "Web\\img\\lanrelin-share.jpg");
+                        string fullpath = System.IO.Path.Combine(path, "Web", "img", "lanrelin-share.jpg");
 
                         var Weibo = WeiboFactory.GetInstance(WeiboAccountType.Sina);
 

@@ -257,8 +257,9 @@ namespace Elravex.LanreLin.Controls
                     {
                         isChanged = true;
                         // The page URL is used as the source, or the short URL when the page URL
-                        // is empty.
-                        await ViewModels.DownloadingViewModel.Current.AddDownload(weiboVideo.VideoUrl, weiboVideo.Title, string.IsNullOrEmpty(weiboVideo.PageUrl) ? weiboVideo.ShortUrl : weiboVideo.PageUrl, MediaSourceSubType.WeiboVideo);
+                        // is empty. A video not parsed yet has no address and no title: the
+                        // download parses its page and takes both from there.
+                        await ViewModels.DownloadingViewModel.Current.AddDownload(weiboVideo.VideoUrl, weiboVideo.Title ?? string.Empty, string.IsNullOrEmpty(weiboVideo.PageUrl) ? weiboVideo.ShortUrl : weiboVideo.PageUrl, MediaSourceSubType.WeiboVideo);
                     }
                 }
                 if (isChanged)

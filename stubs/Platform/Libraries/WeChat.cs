@@ -1,9 +1,10 @@
 // Stand-in for the WeChat SDK (MicroMsg.sdk, assembly MicroMsgSDK); the WeChat app it hands
 // messages to is a host. Each request sent is kept in WeChatApp.Received, as WeChat would receive
-// it, for the launcher and tests to read. A message without its content is refused with
-// WXException. WeChat then answers as on the phone: it opens a response file named for the app id
-// with the app (file association, /FileTypeAssociation?fileToken=…), and the app's page derived
-// from WXEntryBasePage hears it in On_SendMessageToWX_Response.
+// it, for tests to read, and told as the WeChat app shown (the launcher prints it). A message
+// without its content is refused with WXException. WeChat then answers as on the phone: it opens
+// a response file named for the app id with the app (file association,
+// /FileTypeAssociation?fileToken=…), and the app's page derived from WXEntryBasePage hears it in
+// On_SendMessageToWX_Response.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -144,6 +145,7 @@ namespace MicroMsg.sdk
             if (string.IsNullOrEmpty(_appId) || request.Message == null || !request.Message.HasContent)
                 throw new WXException("The message has no content.");
             Received.Enqueue(request);
+            Platform.TaskHost.Show("WeChat " + request);
             Answer(request);
         }
 

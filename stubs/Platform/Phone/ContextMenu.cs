@@ -37,6 +37,16 @@ namespace Microsoft.Phone.Controls
         {
             IsOpen = true;
         }
+
+        /// <summary>
+        /// The menu shows in a popup over the page: a touch in it goes no further than the menu.
+        /// </summary>
+        internal override void OnGesture(RoutedEventArgs e)
+        {
+            var gesture = e as GestureEventArgs;
+            if (gesture != null)
+                gesture.Handled = true;
+        }
     }
 
     public class MenuItem : ContentControl

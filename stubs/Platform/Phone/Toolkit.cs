@@ -38,11 +38,27 @@ namespace Microsoft.Phone.Controls
         public object Header { get; set; }
     }
 
+    /// <summary>
+    /// Once shown, a pivot tells the item it opens on, if no change was told before.
+    /// </summary>
     public class Pivot : Selector
     {
+        bool _told;
+
         public Pivot()
         {
             SelectsFirstItem = true;
+            Loaded += (sender, e) =>
+            {
+                if (!_told && SelectedItem != null)
+                    OnSelectionChanged(new SelectionChangedEventArgs(new object[0], new[] { SelectedItem }));
+            };
+        }
+
+        protected override void OnSelectionChanged(SelectionChangedEventArgs e)
+        {
+            _told = true;
+            base.OnSelectionChanged(e);
         }
 
         public object Title { get; set; }

@@ -253,9 +253,11 @@ namespace System.Windows.Controls
             return entry;
         }
 
+        int _started;
+
         /// <summary>
         /// Asks the page being left and the Navigating handlers; when none cancels, the navigation
-        /// completes on the UI thread.
+        /// completes on the UI thread, unless another one has started meanwhile and replaces it.
         /// </summary>
         bool Start(Uri source, NavigationMode mode)
         {
@@ -268,7 +270,12 @@ namespace System.Windows.Controls
             if (args.Cancel)
                 return false;
             Source = source;
-            Dispatcher.BeginInvoke(() => Complete(source, mode));
+            int started = ++_started;
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (started == _started)
+                    Complete(source, mode);
+            });
             return true;
         }
 
