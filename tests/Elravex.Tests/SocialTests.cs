@@ -27,7 +27,7 @@ namespace Elravex.Tests
         /// The Weibo replacement and the video pages' host it links to, with the program pointed
         /// at them.
         /// </summary>
-        sealed class Servers : IAsyncDisposable
+        internal sealed class Servers : IAsyncDisposable
         {
             public VideoParserHost Pages;
             public WeiboServer Weibo;
@@ -41,6 +41,7 @@ namespace Elravex.Tests
                 AppSetting.Instance.WeiboApiUrl = servers.Weibo.ApiUrl;
                 AppSetting.Instance.WeiboUploadApiUrl = servers.Weibo.UploadApiUrl;
                 AppSetting.Instance.WeiboOAuthUrl = servers.Weibo.OAuthUrl;
+                AppSetting.Instance.WeiboRecommendUrl = servers.Weibo.RecommendUrl;
                 return servers;
             }
 

@@ -20,6 +20,7 @@ namespace Elravex.MediaEngine.Primitives
         BaiduPanWebview = CloudStorage,
         HeiPan = CloudStorage,
         TVBox = CloudStorage,
+        WeiboVideo = Weibo,
 
         SOURCE_SUBTYPE_HTTP = Upnp
     }
