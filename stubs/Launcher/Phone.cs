@@ -20,7 +20,7 @@ namespace Elravex.Launcher
 {
     public sealed class Phone
     {
-        public const string Help = "tap NAME [ITEM], hold NAME ITEM, menu TEXT, drag NAME [ITEM] X Y DX DY, type NAME TEXT, pick NAME ITEM, bar TEXT, answer TEXT, back, open FILE, link URI, deactivate, activate, wait SECONDS, quit";
+        public const string Help = "tap NAME [ITEM], hold NAME ITEM, menu TEXT, drag NAME [ITEM] X Y DX DY, type [NAME] TEXT, pick NAME ITEM, bar TEXT, answer TEXT, back, open FILE, link URI, deactivate, activate, wait SECONDS, quit";
 
         /// <summary>
         /// A message box on the screen; the UI thread waits for its answer, as on the phone.
@@ -63,6 +63,7 @@ namespace Elravex.Launcher
             };
             Platform.DialogHost.Toast = text => { if (!string.IsNullOrEmpty(text)) Say("toast: " + text); };
             Platform.TaskHost.TaskShown = text => Say("task: " + text);
+            UmengSDK.UmengAnalytics.Reported = text => Say("statistics: " + text);
         }
 
         public bool IsClosed
@@ -162,6 +163,8 @@ namespace Elravex.Launcher
                 Touch(Container(target, item), UIElement.TapOf);
             if (multi == null || multi.IsSelectionEnabled)
                 Select(target, item);
+            if (target is ListPicker)
+                ((ListPicker)target).IsOpen = false;
         }
 
         /// <summary>
@@ -225,17 +228,33 @@ namespace Elravex.Launcher
             Platform.Touch.Drag(item < 0 ? target : Container(target, item), numbers[0], numbers[1], numbers[2], numbers[3]);
         }
 
+        /// <summary>
+        /// Types into a text box: the one named, or the message box's own when that is one. The
+        /// keyboard stops at the box's MaxLength.
+        /// </summary>
         void Type(string args)
         {
             int space = args.IndexOf(' ');
-            var box = Find(space < 0 ? args : args.Substring(0, space)) as TextBox;
+            var dialogBox = _dialog == null ? null : _dialog.Content as TextBox;
+            var box = dialogBox ?? Find(space < 0 ? args : args.Substring(0, space)) as TextBox;
             if (box == null)
                 throw new CommandException("no text box " + args);
-            box.Text = space < 0 ? "" : args.Substring(space + 1);
+            string text = dialogBox != null ? args : space < 0 ? "" : args.Substring(space + 1);
+            box.Text = box.MaxLength > 0 && text.Length > box.MaxLength ? text.Substring(0, box.MaxLength) : text;
         }
 
+        /// <summary>
+        /// A pick in a list; while a chooser waits, the file picked in it.
+        /// </summary>
         void Pick(string args)
         {
+            if (Platform.TaskHost.Chooser != null)
+            {
+                if (!File.Exists(args))
+                    throw new CommandException("no file " + args);
+                Platform.TaskHost.Choose(Path.GetFullPath(args));
+                return;
+            }
             int item;
             var target = Find(args, out item);
             if (item < 0)
@@ -284,8 +303,8 @@ namespace Elravex.Launcher
         }
 
         /// <summary>
-        /// The back key: it answers a message box or closes a dialog, menu or picker; otherwise
-        /// the page hears it, and on the first page it closes the app.
+        /// The back key: it answers a message box or closes a dialog, chooser, menu or picker;
+        /// otherwise the page hears it, and on the first page it closes the app.
         /// </summary>
         void Back()
         {
@@ -297,6 +316,11 @@ namespace Elravex.Launcher
             if (_dialog != null)
             {
                 Dismiss(CustomMessageBoxResult.None);
+                return;
+            }
+            if (Platform.TaskHost.Chooser != null)
+            {
+                OnUi(() => Platform.TaskHost.Choose(null));
                 return;
             }
             bool stays = true;
@@ -425,10 +449,7 @@ namespace Elravex.Launcher
         {
             CustomMessageBox dialog;
             lock (_gate)
-            {
                 dialog = _dialog;
-                _dialog = null;
-            }
             OnUi(() => dialog.Dismiss(result));
         }
 

@@ -39,13 +39,13 @@ namespace Microsoft.Phone.Controls
         }
 
         /// <summary>
-        /// The menu shows in a popup over the page: a touch in it goes no further than the menu.
+        /// The menu lies over the page, not inside its owner: a tap on it goes no further.
         /// </summary>
         internal override void OnGesture(RoutedEventArgs e)
         {
-            var gesture = e as GestureEventArgs;
-            if (gesture != null)
-                gesture.Handled = true;
+            var tap = e as GestureEventArgs;
+            if (tap != null)
+                tap.Handled = true;
         }
     }
 

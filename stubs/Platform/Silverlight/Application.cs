@@ -91,14 +91,12 @@ namespace System.Windows
         }
 
         /// <summary>
-        /// Splits "/Assembly;component/Path" or "/Path" (its query left out) into the assembly name
-        /// (or null) and the path inside the package.
+        /// Splits "/Assembly;component/Path" or "/Path" into the assembly name (or null) and the
+        /// path inside the package; a query ("?key=value") is no part of it.
         /// </summary>
         internal static string PackagePath(Uri uri, out string assemblyName)
         {
-            string path = uri.OriginalString;
-            if (path.IndexOf('?') >= 0)
-                path = path.Substring(0, path.IndexOf('?'));
+            string path = uri.OriginalString.Split('?')[0];
             path = Uri.UnescapeDataString(path).Replace('\\', '/').TrimStart('/');
             assemblyName = null;
             int component = path.IndexOf(";component/", StringComparison.OrdinalIgnoreCase);
