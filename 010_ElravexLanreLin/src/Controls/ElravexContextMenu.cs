@@ -13,5 +13,10 @@ namespace Elravex.LanreLin.Controls
             Margin = new Thickness(position.X, position.Y, 0, 0);
             Open();
         }
+
+        public void Open(System.Windows.Input.GestureEventArgs e)
+        {
+            Open(e.GetPosition(Owner as UIElement));
+        }
     }
 }
