@@ -22,6 +22,8 @@ namespace Elravex.Servers
                 AppSetting.Instance.WeiboUploadApiUrl = weibo.UploadApiUrl;
                 AppSetting.Instance.WeiboOAuthUrl = weibo.OAuthUrl;
                 Console.WriteLine("Weibo Open API: " + weibo.ApiUrl + ", " + weibo.UploadApiUrl + ", " + weibo.OAuthUrl);
+                AppSetting.Instance.WeiboRecommendUrl = weibo.RecommendUrl;
+                Console.WriteLine("recommended Weibo accounts: " + weibo.RecommendUrl);
                 AppSetting.Instance.SiteListUrl = siteList.ListUrl;
                 Console.WriteLine("web video sites' list: " + siteList.ListUrl);
 

@@ -25,6 +25,7 @@ namespace Elravex.MediaEngine.Primitives
         WeiPan = CloudStorage,
         Weipan = CloudStorage,
         Autidetect = None,
+        WeiboVideo = Weibo,
 
         SOURCE_SUBTYPE_HTTP = Upnp
     }
