@@ -87,6 +87,16 @@ namespace Elravex.Utils
             set { setConfig("VideoParserScriptUrl", value); }
         }
 
+        /// <summary>
+        /// The web video sites' list that the site picker downloads; stored, so the servers'
+        /// start (stubs/Servers) or a test points it at its own host.
+        /// </summary>
+        public string SiteListUrl
+        {
+            get { return getConfig("SiteListUrl", "http://api.resportal.example/json/resource_sites.json"); }
+            set { setConfig("SiteListUrl", value); }
+        }
+
         #region Weibo Open API addresses (a run that serves the API itself points these at its server)
         public string WeiboApiUrl
         {
@@ -107,6 +117,15 @@ namespace Elravex.Utils
         {
             get { return getConfig("WeiboOAuthUrl", "https://api.weibo.com/oauth2/"); }
             set { setConfig("WeiboOAuthUrl", value); }
+        }
+
+        /// <summary>
+        /// The recommended accounts offered after binding (the player's own host).
+        /// </summary>
+        public string WeiboRecommendUrl
+        {
+            get { return getConfig("WeiboRecommendUrl", "http://api.player.example/json/recommend_videoweibo.json"); }
+            set { setConfig("WeiboRecommendUrl", value); }
         }
         #endregion
 

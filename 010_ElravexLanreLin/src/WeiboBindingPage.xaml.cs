@@ -8,21 +8,17 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Documents;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using Elravex.Model.Error;
 using Elravex.Social.Weibo;
 using Elravex.Social.Weibo.Base;
 using Elravex.Utils;
 using Elravex.Social.Weibo.View;
 using System.Runtime.Serialization;
-using Elravex.Social.Weibo.SinaWeibo;
 using Elravex.Social.Weibo.Model;
 using System.ComponentModel;
 using Elravex.Utils.Extensions;
-using Elravex.Utils.Json;
 using Elravex.Utils.Statistic;
 using System.Windows.Controls;
 using System.IO;
@@ -91,7 +87,7 @@ namespace Elravex.LanreLin
         const int kLogInFailIdx = 3;
         const int kRecommandIdx = 4;
 
-        internal const string KRecommandURL = "http://api.player.example/json/recommend_videoweibo.json";
+        internal static string KRecommandURL { get { return AppSetting.Instance.WeiboRecommendUrl; } }
 
         /// <summary>
         /// 登录是否成功
@@ -246,7 +242,7 @@ namespace Elravex.LanreLin
                         string path = Windows.Storage.ApplicationData.Current.LocalFolder.Path;
                         // Share picture expected under the app's local folder. Post gets this path
                         // as given.
-                        string fullpath = System.IO.Path.Combine(path, "Web\\img\\lanrelin-share.jpg");
+                        string fullpath = System.IO.Path.Combine(path, "Web", "img", "lanrelin-share.jpg");
 
                         var Weibo = WeiboFactory.GetInstance(WeiboAccountType.Sina);
 
@@ -437,9 +433,11 @@ namespace Elravex.LanreLin
             int index = this.BindNav.SelectedIndex;
 
             // 2 and 4 are the success and recommend steps. From either of these, Back leaves the
-            // page, going to the main page when there is no back entry.
+            // page, going to the main page when there is no back entry; the default back is
+            // cancelled, as the page has navigated itself.
             if ((index == 2) || (index == 4))
             {
+                e.Cancel = true;
                 if (!this.NavigationService.CanGoBack)
                 {
                     base.NavigationService.Navigate(new Uri("/MainPage.xaml", UriKind.Relative));
@@ -466,8 +464,6 @@ namespace Elravex.LanreLin
                 }    
             }
 
-            // Back is never cancelled here, so the default back handling still runs after the
-            // steps above.
             base.OnBackKeyPress(e);
         }
 

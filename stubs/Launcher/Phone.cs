@@ -176,7 +176,8 @@ namespace Elravex.Launcher
             int item;
             var target = Find(args, out item);
             var touched = item < 0 ? target : Container(target, item);
-            var args2 = new GestureEventArgs();
+            // A hold clicks no button under the finger.
+            var args2 = new GestureEventArgs { Pressed = true };
             var leaf = Leaf(touched);
             leaf.RaiseGesture(UIElement.HoldOf, args2);
             if (args2.Handled)
@@ -229,17 +230,20 @@ namespace Elravex.Launcher
         }
 
         /// <summary>
-        /// Types into a text box: the one named, or the message box's own when that is one. The
-        /// keyboard stops at the box's MaxLength.
+        /// Types into a text box, which takes the focus: the one named (or after the label named),
+        /// or the message box's own when that is one. The keyboard stops at the box's MaxLength.
         /// </summary>
         void Type(string args)
         {
             int space = args.IndexOf(' ');
             var dialogBox = _dialog == null ? null : _dialog.Content as TextBox;
-            var box = dialogBox ?? Find(space < 0 ? args : args.Substring(0, space)) as TextBox;
+            // A label names the box that follows it (a dialog's boxes have no names).
+            var target = dialogBox ?? Find(space < 0 ? args : args.Substring(0, space));
+            var box = target as TextBox ?? Screen.Shown(_dialog).Concat(Screen.Shown(_frame.Content as UIElement)).SkipWhile(e => e != target).OfType<TextBox>().FirstOrDefault();
             if (box == null)
                 throw new CommandException("no text box " + args);
             string text = dialogBox != null ? args : space < 0 ? "" : args.Substring(space + 1);
+            box.Focus();
             box.Text = box.MaxLength > 0 && text.Length > box.MaxLength ? text.Substring(0, box.MaxLength) : text;
         }
 

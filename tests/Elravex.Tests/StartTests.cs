@@ -181,7 +181,7 @@ namespace Elravex.Tests
             var page = new Uri("/FolderDetailPage.xaml?path=%2Fa", UriKind.Relative);
 
             Assert.Equal("/MainPage.xaml?assoc=" + video, mapper.MapUri(new Uri("/FileTypeAssociation?fileToken=" + video, UriKind.Relative)).OriginalString);
-            Assert.Equal("/MainPage.xaml", mapper.MapUri(new Uri("/FileTypeAssociation?fileToken=" + weChat, UriKind.Relative)).OriginalString);
+            Assert.Equal("/WeChatCallbackPage.xaml?fileToken=" + weChat, mapper.MapUri(new Uri("/FileTypeAssociation?fileToken=" + weChat, UriKind.Relative)).OriginalString);
             Assert.Equal("/MainPage.xaml", mapper.MapUri(new Uri("/Protocol?encodedLaunchUri=molipro%3Aplay%3Fid%3D1", UriKind.Relative)).OriginalString);
             Assert.Same(other, mapper.MapUri(other));
             Assert.Same(page, mapper.MapUri(page));

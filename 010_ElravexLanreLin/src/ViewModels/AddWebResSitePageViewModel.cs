@@ -16,7 +16,6 @@ namespace Elravex.LanreLin.ViewModels {
     using Elravex.LanreLin.Resources;
     using Elravex.Model;
     using Elravex.Social.Weibo.Model;
-    using Elravex.Statistic;
     using Elravex.Utils;
 
     using Newtonsoft.Json.Linq;
@@ -29,9 +28,10 @@ namespace Elravex.LanreLin.ViewModels {
     public class AddWebResSitePageViewModel : INotifyPropertyChanged {
         /// <summary>
         /// Placeholders in order: app type, app version, culture display name, device name, OS
-        /// version. The constructor fills them in this same order.
+        /// version, the list's address (AppSetting.SiteListUrl). The constructor fills them in this
+        /// same order.
         /// </summary>
-        private const string ResSiteUrl = "http://api.resportal.example/json/resource_sites.json?app={0}&v={1}&cult={2}&d={3}&os={4}";
+        private const string ResSiteUrl = "{5}?app={0}&v={1}&cult={2}&d={3}&os={4}";
 
         private const string AppType = "wp_pro";
 
@@ -122,7 +122,8 @@ namespace Elravex.LanreLin.ViewModels {
                 AppManifest.Version,
                 CultureInfo.CurrentCulture.DisplayName,
                 DeviceExtendedProperties.GetValue("DeviceName"),
-                Environment.OSVersion);
+                Environment.OSVersion,
+                AppSetting.Instance.SiteListUrl);
 
             _webJsonFilePath = Path.Combine(ResWebSiteFolder, WebJsonFile);
             _userWebJsonFilePath = Path.Combine(ResWebSiteFolder, UserWebJsonFile);
@@ -331,14 +332,17 @@ namespace Elravex.LanreLin.ViewModels {
                                 var webClient = new System.Net.WebClient();
                                 webClient.DownloadStringCompleted += (s, e) => {
                                     try {
-                                        // e.Result throws when the request failed. The catch lets
-                                        // the handler go on, so _isDownloading is still reset.
+                                        // e.Result throws when the request failed, before the
+                                        // cache is touched, so a failed download keeps the cache
+                                        // of an earlier run. The catch lets the handler go on, so
+                                        // _isDownloading is still reset.
+                                        string result = e.Result;
                                         if (File.Exists(_webJsonFilePath)) {
                                             File.Delete(_webJsonFilePath);
                                         }
 
                                         using (var writer = new StreamWriter(_webJsonFilePath, false, Encoding.UTF8)) {
-                                            writer.Write(e.Result);
+                                            writer.Write(result);
                                             writer.Close();
                                             // Set only after the write, so the reload below reads
                                             // the cache instead of downloading again.
@@ -348,7 +352,9 @@ namespace Elravex.LanreLin.ViewModels {
                                     catch {
                                     }
 
-                                    if (File.Exists(_webJsonFilePath)) {
+                                    // Only a fresh cache is reloaded; after a failed download the
+                                    // default list stays, and nothing is downloaded again.
+                                    if (!IsFileOutOfDate) {
                                         // The reload is queued on the dispatcher. It therefore
                                         // runs after _isDownloading is cleared below.
                                         InitiAsync();
@@ -443,8 +449,8 @@ namespace Elravex.LanreLin.ViewModels {
                 foreach (JToken jsResSite in jsonResArray) {
                     int id;
                     dynamic jsId = jsResSite["id"];
-                    // A missing or non-numeric id becomes 0.
-                    int.TryParse(jsId != null ? jsId.Value : "0", out id);
+                    // A missing or non-numeric id becomes 0; a numeric one is read as its text.
+                    int.TryParse(jsId != null ? jsId.ToString() : "0", out id);
                     dynamic type = jsResSite["type"];
                     dynamic name = jsResSite["name"];
                     dynamic url = jsResSite["url"];
