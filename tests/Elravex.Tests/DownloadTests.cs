@@ -290,6 +290,7 @@ namespace Elravex.Tests
             await using (var server = await FileServer.StartAsync())
             {
                 Clip(server.Folder, "clip.mp4", 1000);
+                bool restrict = AppSetting.Instance.IsRestrictWebWhenNoWifi;
                 AppSetting.Instance.IsRestrictWebWhenNoWifi = true;
                 DeviceNetworkInformation.SimulateLinks(new[] { NetworkInterfaceType.MobileBroadbandGsm });
                 try
@@ -306,7 +307,7 @@ namespace Elravex.Tests
                 finally
                 {
                     DeviceNetworkInformation.SimulateLinks(null);
-                    AppSetting.Instance.IsRestrictWebWhenNoWifi = false;
+                    AppSetting.Instance.IsRestrictWebWhenNoWifi = restrict;
                 }
             }
         }
