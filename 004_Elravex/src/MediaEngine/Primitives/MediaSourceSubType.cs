@@ -20,6 +20,12 @@ namespace Elravex.MediaEngine.Primitives
         BaiduPanWebview = CloudStorage,
         HeiPan = CloudStorage,
         TVBox = CloudStorage,
+        JS = Broadcast,
+        DEC = Browser,
+        WeiPan = CloudStorage,
+        Weipan = CloudStorage,
+        Autidetect = None,
+        WeiboVideo = Weibo,
 
         SOURCE_SUBTYPE_HTTP = Upnp
     }
