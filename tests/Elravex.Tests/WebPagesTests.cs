@@ -127,11 +127,19 @@ namespace Elravex.Tests
             return (UIElement)((ContentControl)list.ItemContainers[index]).Content;
         }
 
+        /// <summary>
+        /// What the player page plays; then the back key leaves it, so that it plays on into no
+        /// later test (its next item, from a server the test has stopped, would fail and ask).
+        /// </summary>
         static string PlayedSource(PhoneApplicationFrame frame)
         {
             var player = Shown<SimpleMediaPlayerPage>(frame);
             TestEnvironment.WaitUntil(() => player.DataContext is IMediaPlayerEngine && ((IMediaPlayerEngine)player.DataContext).CurrentState == PlayerState.Playing, "playing");
-            return TestEnvironment.OnUi(() => ((IMediaPlayerEngine)player.DataContext).CurrentMediaSource.Source.OriginalString);
+            var engine = TestEnvironment.OnUi(() => (IMediaPlayerEngine)player.DataContext);
+            string source = TestEnvironment.OnUi(() => engine.CurrentMediaSource.Source.OriginalString);
+            Assert.True(TestEnvironment.OnUi(() => frame.PressBackKey()));
+            TestEnvironment.WaitUntil(() => frame.Content != player && engine.CurrentState == PlayerState.Closed, "the player left");
+            return source;
         }
 
         /// <summary>
@@ -182,7 +190,6 @@ namespace Elravex.Tests
                 Assert.False(TestEnvironment.OnUi(() => Enabled(page, AppResources.MenuDownload)));
                 Click(page, AppResources.PlayName);
                 Assert.Equal(host.Address + "/clip.mp4", PlayedSource(frame));
-                TestEnvironment.OnUi(() => frame.PressBackKey());
                 Shown<BrowserPage>(frame);
 
                 Browse(page, plain);
