@@ -73,6 +73,9 @@ namespace Elravex.Tests
             MediaFiles.Wav(Directory.CreateDirectory(Path.Combine(media, "Songs")).FullName, "song.wav", 2);
             AppSetting.Instance.IsUpnpEnable = true;
             var manager = Singleton<UpnpManager>.Instance;
+            // A network change in an earlier test (links back) restarts the control point, and a
+            // running one does not search again: it starts here from stopped.
+            await manager.Stop();
             string ourUdn = manager.GetUDN();
             string name;
 

@@ -399,6 +399,7 @@ namespace Elravex.Tests
             MediaFiles.Mp4(films, "two.mp4", 4);
             AppSetting.Instance.IsUpnpEnable = true;
             var manager = Singleton<UpnpManager>.Instance;
+            await manager.Stop();
             using (var server = new ShareTests.MiniDlna(media))
             {
                 await manager.Start();
