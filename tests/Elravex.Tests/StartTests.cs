@@ -56,6 +56,9 @@ namespace Elravex.Tests
                 (Platform.DialogHost.MessageBox, Platform.DialogHost.CustomMessageBoxShown, Platform.DialogHost.Toast,
                     Platform.TaskHost.TaskShown, UmengSDK.UmengAnalytics.Reported, MediaPlayerLoader.StateManager, MediaPlayerLoader.PasswordChecker) = hooks;
                 TestEnvironment.OnUi(() => new System.Windows.Application());
+                // The app's launch deleted its temporary folder, which a new process on the phone
+                // makes again; here the run's FileManager goes on naming it.
+                Directory.CreateDirectory(Singleton<FileManager>.Instance.TempFolder);
             }
             return Regex.Split(output.ToString(), "^> ", RegexOptions.Multiline);
         }
