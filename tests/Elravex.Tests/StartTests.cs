@@ -39,6 +39,8 @@ namespace Elravex.Tests
             var hooks = (Platform.DialogHost.MessageBox, Platform.DialogHost.CustomMessageBoxShown, Platform.DialogHost.Toast,
                 Platform.TaskHost.TaskShown, UmengSDK.UmengAnalytics.Reported, MediaPlayerLoader.StateManager, MediaPlayerLoader.PasswordChecker);
             var output = new StringWriter();
+            string temp = Singleton<FileManager>.Instance.TempFolder;
+            Directory.CreateDirectory(temp);
             try
             {
                 var manifest = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "WMAppManifest.xml"));
@@ -56,9 +58,10 @@ namespace Elravex.Tests
                 (Platform.DialogHost.MessageBox, Platform.DialogHost.CustomMessageBoxShown, Platform.DialogHost.Toast,
                     Platform.TaskHost.TaskShown, UmengSDK.UmengAnalytics.Reported, MediaPlayerLoader.StateManager, MediaPlayerLoader.PasswordChecker) = hooks;
                 TestEnvironment.OnUi(() => new System.Windows.Application());
-                // The app's launch deleted its temporary folder, which a new process on the phone
-                // makes again; here the run's FileManager goes on naming it.
-                Directory.CreateDirectory(Singleton<FileManager>.Instance.TempFolder);
+                // The app's launch deletes its temporary folder half a second in, which a new
+                // process on the phone makes again; here the run's FileManager goes on naming it.
+                TestEnvironment.WaitUntil(() => !Directory.Exists(temp), "the launch's clean-up of the temporary folder");
+                Directory.CreateDirectory(temp);
             }
             return Regex.Split(output.ToString(), "^> ", RegexOptions.Multiline);
         }
