@@ -20,6 +20,7 @@ namespace Elravex.Tests
         public ModelTests()
         {
             DataBaseHelper.checkDB();
+            TestEnvironment.NewFolder();
         }
 
         static string Folder(string name)
