@@ -27,18 +27,14 @@ namespace Elravex.Utils
         public StorageFolder LocalFolder { get { return localFolder; } }
         public StorageFolder InstallFolder { get { return installFolder; } }
         public StorageFolder LocalCameraRoll { get { return KnownFolders.CameraRoll; } }
-        /// <summary>
-        /// This path is built by string concatenation, so LocalFolder.Path must not end with a
-        /// separator, or the result would contain a double backslash.
-        /// </summary>
-        public string TmpAudioPath { get { return LocalFolder.Path + @"\Shared\Media\" + "Start.wav"; } }
+        public string TmpAudioPath { get { return Path.Combine(LocalFolder.Path, "Shared", "Media", "Start.wav"); } }
         public string ShellContentFolder
         {
             get
             {
-                // The trailing backslash makes this value usable as a folder prefix when file
+                // The trailing separator makes this value usable as a folder prefix when file
                 // names are appended to it.
-                return Path.Combine(this.localFolder.Path, @"Shared\ShellContent\");
+                return Path.Combine(this.localFolder.Path, "Shared", "ShellContent") + Path.DirectorySeparatorChar;
             }
         }
         /// <summary>

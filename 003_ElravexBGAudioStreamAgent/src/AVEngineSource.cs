@@ -120,9 +120,10 @@ namespace Elravex.BGAudioStreamAgent
 
         protected override void SeekAsync(long seekToTime)
         {
-            // Kept because the engine event carries only a code and no position.
+            // Kept because the engine event carries only a code and no position. The engine
+            // takes microseconds, a tenth of the pipeline's 100-nanosecond ticks.
             _seekToTime = seekToTime;
-            _audioStream.Seek(seekToTime);
+            _audioStream.Seek(seekToTime / 10);
         }
 
         protected override void SwitchMediaStreamAsync(MediaStreamDescription mediaStreamDescription)

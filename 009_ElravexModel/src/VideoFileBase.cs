@@ -34,6 +34,7 @@ namespace Elravex.Model
         {
             AutoPlay = true;
             CanSeek = true;
+            SupportHardDecode = true;
         }
 
         protected void NotifyPropertyChanged(string propertyName)

@@ -176,6 +176,8 @@ namespace Elravex.Tests
             var engine = Open(list).Current;
             Assert.IsType<BGAudioEngine>(engine);
             TestEnvironment.WaitUntil(() => player.PlayerState == PlayState.Playing && player.Track.Tag == items[0].Source.LocalPath, "the first song");
+            TestEnvironment.OnUi(() => engine.seek(TimeSpan.FromSeconds(15)));
+            TestEnvironment.WaitUntil(() => player.Track.Tag == items[0].Source.LocalPath && player.Position > TimeSpan.FromSeconds(15.5), "the song playing on from the middle");
             TestEnvironment.WaitUntil(() => PlayListManager.PlayList != null && PlayListManager.PlayList.GetPlayCount() == 3, "the agent's list");
             player.SkipNext();
             TestEnvironment.WaitUntil(() => player.PlayerState == PlayState.Playing && player.Track.Tag == items[1].Source.LocalPath, "the next song");

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Elravex.LanreLin.Extensions;
+using Elravex.LanreLin.Resources;
 using Elravex.Model;
 using Elravex.Model.Data;
 using Elravex.Utils;
@@ -171,6 +173,32 @@ namespace Elravex.Tests
             Assert.Empty(DataManager.GetHistoryList());
             Assert.Equal(0, watched.PlayTime);
             Assert.Equal(0, VideoFile.DataBaseOperation.GetVideoFileByFullName(watched.FullName).PlayTime);
+        }
+
+        [Fact]
+        public void AFileIsPinnedToStartOnceForItsWholeAddress()
+        {
+            string folder = Folder("Pinned");
+            string picture = Path.Combine(folder, "picture.jpg");
+            File.WriteAllBytes(picture, new byte[] { 0xFF, 0xD8 });
+            var messages = new List<string>();
+            var shown = Platform.DialogHost.MessageBox;
+            Platform.DialogHost.MessageBox = (text, caption, button) => { messages.Add(text); return System.Windows.MessageBoxResult.OK; };
+            try
+            {
+                foreach (int id in new[] { 910, 91 })
+                {
+                    new VideoFile(MediaFiles.Mp4(folder, id + ".mp4", 5)) { Id = id, Thumbnail = picture }.PinToStart();
+                    TestEnvironment.WaitUntil(() => Microsoft.Phone.Shell.ShellTile.ActiveTiles.Any(t => t.NavigationUri.ToString() == "/MainPage.xaml?path=" + id), "the tile of " + id);
+                }
+                new VideoFile(Path.Combine(folder, "910.mp4")) { Id = 910, Thumbnail = picture }.PinToStart();
+                TestEnvironment.WaitUntil(() => messages.Count == 1, "the notice");
+            }
+            finally
+            {
+                Platform.DialogHost.MessageBox = shown;
+            }
+            Assert.Equal(new[] { AppResources.AlreadyPined }, messages);
         }
     }
 }

@@ -14,6 +14,7 @@ using Elravex.MediaEngine.Gesture;
 using Elravex.MediaEngine.Interface;
 using Elravex.MediaEngine.Menu;
 using Elravex.MediaEngine.Primitives;
+using Elravex.Model;
 using Elravex.Utils;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
@@ -267,8 +268,7 @@ namespace Elravex.Tests
         [Fact]
         public void TheScreenLocksAndUnlocksTheDecoderSwitchesAndDragsSeekSetVolumeAndBrightness()
         {
-            var items = Videos(TestEnvironment.NewFolder(), "one.mp4");
-            items[0].SupportHardDecode = true;
+            var items = new[] { new VideoFile(MediaFiles.Mp4(TestEnvironment.NewFolder(), "one.mp4", 60)) };
             PhoneApplicationFrame frame;
             var page = Open(new PlayList(items.Cast<IMediaSource>(), items[0]), out frame);
             WaitForPlaying(page, items[0]);
@@ -366,7 +366,9 @@ namespace Elravex.Tests
         public void AFileNeitherDecoderOpensShowsTheErrorOnceAndAnAc3TrackOffersTheStoreWhileTheLicenceStays()
         {
             string folder = TestEnvironment.NewFolder();
-            var gone = new MediaSource { Source = new Uri(Path.Combine(folder, "gone.mp4")), Caption = "gone.mp4", Decoder = DecoderType.Hardware };
+            string text = Path.Combine(folder, "broken.mp4");
+            File.WriteAllText(text, "Only text, with no video header.");
+            var broken = new MediaSource { Source = new Uri(text), Caption = "broken.mp4", Decoder = DecoderType.Hardware };
             var messages = new List<string>();
             var engines = new List<IMediaPlayerEngine>();
             PhoneApplicationFrame frame = null;
@@ -393,14 +395,14 @@ namespace Elravex.Tests
                     return f;
                 });
                 TestEnvironment.WaitUntil(() => frame.Content != null, "the first page");
-                TestEnvironment.OnUi(() => MediaPlayerLoader.loadPlayer(frame.NavigationService, new PlayList(gone)));
+                TestEnvironment.OnUi(() => MediaPlayerLoader.loadPlayer(frame.NavigationService, new PlayList(broken)));
                 TestEnvironment.WaitUntil(() => messages.Count == 1 && !(frame.Content is SimpleMediaPlayerPage), "the error and the page before");
                 System.Threading.Thread.Sleep(300);
             });
             Assert.Equal(new[] { Utility.GetResourcesString("PlayErrorMsg") }, messages);
             Assert.Equal(new[] { typeof(MediaElementPlayerEngine), typeof(AVPlayerEngine) }, engines.Select(e => e.GetType()));
-            Assert.Equal(DecoderType.Software, gone.Decoder);
-            Assert.False(gone.SupportHardDecode);
+            Assert.Equal(DecoderType.Software, broken.Decoder);
+            Assert.False(broken.SupportHardDecode);
 
             var ac3 = new MediaSource { Source = new Uri(MediaFiles.Mp4(folder, "ac3.mp4", 60, "ac-3")), Caption = "ac3.mp4" };
             TaskHost.Shown.Clear();

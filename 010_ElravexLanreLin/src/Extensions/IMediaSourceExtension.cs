@@ -205,9 +205,9 @@ namespace Elravex.LanreLin.Extensions
                     tileData.BackContent = source.Caption;
                     tileData.BackBackgroundImage = null;
 
-                    // Duplicates are found by substring match on the navigation URI. An existing
-                    // tile triggers a notice instead of a second tile.
-                    ShellTile tile2 = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString().Contains(navString.ToString()));
+                    // Duplicates are found by the whole navigation URI. An existing tile triggers
+                    // a notice instead of a second tile.
+                    ShellTile tile2 = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString() == navString.ToString());
                     if (tile2 == null)
                     {
                         ShellTile.Create(new Uri(navString.ToString(), UriKind.Relative), tileData);

@@ -13,6 +13,9 @@ namespace Elravex.AVEngine
     {
         const int HttpHeadBytes = 256 * 1024;
         static readonly string[] AudioExtensions = { "mp3", "mp2", "mpa", "wav", "wma", "aac", "m4a", "flac", "ogg", "oga", "ape", "amr", "ac3", "mka", "ra", "mid" };
+        // The containers read here: a whole file of one of these types without a valid header
+        // fails to open (the head of a longer http resource may lack an MP4's moov).
+        static readonly string[] ContainerExtensions = { "mp4", "m4v", "mov", "wav", "mp3", "mp2", "mpa" };
         static readonly int[,] Bitrates =
         {
             { 32, 64, 96, 128, 160, 192, 224, 256, 288, 320, 352, 384, 416, 448 },
@@ -53,7 +56,8 @@ namespace Elravex.AVEngine
 
         /// <summary>
         /// Reads a local file, or GETs the head of an http(s) URL with the given header lines
-        /// ("Name: value\r\n"). Throws when the file can't be read or the request fails.
+        /// ("Name: value\r\n"). Throws when the file can't be read, the request fails, or a
+        /// container read here has no valid header.
         /// </summary>
         public static MediaProbe Read(string path, string headers)
         {
@@ -127,6 +131,8 @@ namespace Elravex.AVEngine
                 if (ReadMp3(s, total, p))
                     return p;
             }
+            if ((p.Format == "mp4" || Array.IndexOf(ContainerExtensions, ext) >= 0) && s.Length >= total)
+                throw new InvalidDataException("Not a valid " + ext + " file: " + name);
             p.HasVideo = Array.IndexOf(AudioExtensions, ext) < 0;
             p.HasAudio = true;
             return p;
