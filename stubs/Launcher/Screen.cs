@@ -1,12 +1,14 @@
 // Part of the launcher: the phone's screen as text — the page's address, what its elements show
 // (named ones by name), each list's items as their templates show them, the selected pivot or
-// panorama item, open pickers, popups and context menus, and the app bar.
+// panorama item (a panorama with its background picture), open pickers, popups and context
+// menus, and the app bar.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
@@ -110,7 +112,11 @@ namespace Elravex.Launcher
             {
                 string title = ItemText(selector is Pivot ? ((Pivot)selector).Title : ((Panorama)selector).Title);
                 var headers = selector.Items.Select((item, i) => (i == selector.SelectedIndex ? "*" : "") + "[" + i + "] " + ItemText(Header(item)));
-                return (selector is Pivot ? "pivot" : "panorama") + (title.Length > 0 ? " " + title : "") + ": " + string.Join(" | ", headers);
+                // A panorama names its background picture.
+                var brush = selector is Panorama ? ((Panorama)selector).Background as ImageBrush : null;
+                var background = brush == null ? null : brush.ImageSource as BitmapImage;
+                return (selector is Pivot ? "pivot" : "panorama") + (title.Length > 0 ? " " + title : "")
+                    + (background == null || background.UriSource == null ? "" : " (background " + background.UriSource.OriginalString + ")") + ": " + string.Join(" | ", headers);
             }
             var content = element as ContentControl;
             if (content != null && content.Content is string)

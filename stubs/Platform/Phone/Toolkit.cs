@@ -23,6 +23,7 @@ namespace Microsoft.Phone.Controls
         }
 
         public object Title { get; set; }
+        public System.Windows.Media.Brush Background { get; set; }
 
         /// <summary>
         /// The item the panorama opens on: it becomes the selected one.

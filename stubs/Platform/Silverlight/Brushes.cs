@@ -40,4 +40,12 @@ namespace System.Windows.Media
 
         public Color Color { get; set; }
     }
+
+    /// <summary>
+    /// Paints with a picture (a panorama's background).
+    /// </summary>
+    public class ImageBrush : Brush
+    {
+        public ImageSource ImageSource { get; set; }
+    }
 }
