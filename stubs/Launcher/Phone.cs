@@ -12,6 +12,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Xml.Linq;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Windows.Phone.Storage.SharedAccess;
@@ -138,7 +139,7 @@ namespace Elravex.Launcher
                 case "answer": Answer(rest); break;
                 case "back": Back(); break;
                 case "open": Open(rest); break;
-                case "link": OnUi(() => _frame.Navigate(new Uri("/Protocol?encodedLaunchUri=" + Uri.EscapeDataString(rest), UriKind.Relative))); break;
+                case "link": Link(rest); break;
                 case "deactivate": Deactivate(); break;
                 case "activate": Activate(); break;
                 case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, CultureInfo.InvariantCulture))); break;
@@ -348,14 +349,37 @@ namespace Elravex.Launcher
 
         /// <summary>
         /// A file opened with the app from outside: handed over, the app is started with its
-        /// token, as the phone does.
+        /// token, as the phone does, if the app's manifest declares its type.
         /// </summary>
         void Open(string file)
         {
             if (!File.Exists(file))
                 throw new CommandException("no file " + file);
+            if (!Declares("FileType", Path.GetExtension(file)))
+                throw new CommandException("no app on the phone takes " + Path.GetFileName(file));
             string token = SharedStorageAccessManager.AddFile(file);
             OnUi(() => _frame.Navigate(new Uri("/FileTypeAssociation?fileToken=" + token, UriKind.Relative)));
+        }
+
+        /// <summary>
+        /// A link followed from outside: the app is started with it if the app's manifest
+        /// declares its scheme.
+        /// </summary>
+        void Link(string uri)
+        {
+            int colon = uri.IndexOf(':');
+            if (colon <= 0 || !Declares("Protocol", uri.Substring(0, colon)))
+                throw new CommandException("no app on the phone takes the link " + uri);
+            OnUi(() => _frame.Navigate(new Uri("/Protocol?encodedLaunchUri=" + Uri.EscapeDataString(uri), UriKind.Relative)));
+        }
+
+        /// <summary>
+        /// Whether the app's manifest declares the file type (".mp4") or the link's scheme.
+        /// </summary>
+        static bool Declares(string kind, string name)
+        {
+            var manifest = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "WMAppManifest.xml"));
+            return manifest.Descendants(kind).Any(e => string.Equals(kind == "Protocol" ? (string)e.Attribute("Name") : e.Value, name, StringComparison.OrdinalIgnoreCase));
         }
 
         #endregion
