@@ -1,6 +1,6 @@
 // Part of the launcher: the phone around the running app — its life (launch, deactivate, activate,
-// close), what it shows over the app (message boxes, dialogs, toasts, tasks, tiles) and the user's
-// touches and keys, one command a line; after each, the screen as text.
+// close), what it shows over the app (message boxes, dialogs, toasts, tasks, tiles, the Media Hub)
+// and the user's touches and keys, one command a line; after each, the screen as text.
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -12,7 +12,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Xml.Linq;
+using Microsoft.Devices;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Windows.Phone.Storage.SharedAccess;
@@ -49,6 +51,7 @@ namespace Elravex.Launcher
         CustomMessageBox _dialog;
         ContextMenu _menu;
         int _tilesShown = 1;
+        int _playsShown;
         bool _deactivated;
         bool _closed;
 
@@ -511,6 +514,16 @@ namespace Elravex.Launcher
             var tiles = ShellTile.ActiveTiles.ToList();
             for (; _tilesShown < tiles.Count; _tilesShown++)
                 Say("tile pinned: " + tiles[_tilesShown].NavigationUri.OriginalString + " \"" + tiles[_tilesShown].Data?.Title + "\"");
+            MediaHistoryItem[] plays;
+            lock (MediaHistory.Instance.RecentPlays)
+                plays = MediaHistory.Instance.RecentPlays.AsEnumerable().Reverse().ToArray();
+            for (; _playsShown < plays.Length; _playsShown++)
+            {
+                // Decoding closes the stream it reads: a copy of the hub's picture is read.
+                var picture = new BitmapImage();
+                picture.SetSource(new MemoryStream(((MemoryStream)plays[_playsShown].ImageStream).ToArray()));
+                Say("media hub: recently played \"" + plays[_playsShown].Title + "\", picture " + picture.PixelWidth + "x" + picture.PixelHeight);
+            }
             var dialog = _dialog;
             string dialogContent = "";
             if (dialog != null && _box == null)
