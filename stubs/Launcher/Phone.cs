@@ -1,6 +1,6 @@
 // Part of the launcher: the phone around the running app — its life (launch, deactivate, activate,
-// close), what it shows over the app (message boxes, dialogs, toasts, tasks, tiles) and the user's
-// touches and keys, one command a line; after each, the screen as text.
+// close), what it shows over the app (message boxes, dialogs, toasts, tasks, tiles, the Media Hub)
+// and the user's touches and keys, one command a line; after each, the screen as text.
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -12,6 +12,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Xml.Linq;
+using Microsoft.Devices;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Windows.Phone.Storage.SharedAccess;
@@ -48,6 +51,7 @@ namespace Elravex.Launcher
         CustomMessageBox _dialog;
         ContextMenu _menu;
         int _tilesShown = 1;
+        int _playsShown;
         bool _deactivated;
         bool _closed;
 
@@ -138,7 +142,7 @@ namespace Elravex.Launcher
                 case "answer": Answer(rest); break;
                 case "back": Back(); break;
                 case "open": Open(rest); break;
-                case "link": OnUi(() => _frame.Navigate(new Uri("/Protocol?encodedLaunchUri=" + Uri.EscapeDataString(rest), UriKind.Relative))); break;
+                case "link": Link(rest); break;
                 case "deactivate": Deactivate(); break;
                 case "activate": Activate(); break;
                 case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, CultureInfo.InvariantCulture))); break;
@@ -348,14 +352,37 @@ namespace Elravex.Launcher
 
         /// <summary>
         /// A file opened with the app from outside: handed over, the app is started with its
-        /// token, as the phone does.
+        /// token, as the phone does, if the app's manifest declares its type.
         /// </summary>
         void Open(string file)
         {
             if (!File.Exists(file))
                 throw new CommandException("no file " + file);
+            if (!Declares("FileType", Path.GetExtension(file)))
+                throw new CommandException("no app on the phone takes " + Path.GetFileName(file));
             string token = SharedStorageAccessManager.AddFile(file);
             OnUi(() => _frame.Navigate(new Uri("/FileTypeAssociation?fileToken=" + token, UriKind.Relative)));
+        }
+
+        /// <summary>
+        /// A link followed from outside: the app is started with it if the app's manifest
+        /// declares its scheme.
+        /// </summary>
+        void Link(string uri)
+        {
+            int colon = uri.IndexOf(':');
+            if (colon <= 0 || !Declares("Protocol", uri.Substring(0, colon)))
+                throw new CommandException("no app on the phone takes the link " + uri);
+            OnUi(() => _frame.Navigate(new Uri("/Protocol?encodedLaunchUri=" + Uri.EscapeDataString(uri), UriKind.Relative)));
+        }
+
+        /// <summary>
+        /// Whether the app's manifest declares the file type (".mp4") or the link's scheme.
+        /// </summary>
+        static bool Declares(string kind, string name)
+        {
+            var manifest = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "WMAppManifest.xml"));
+            return manifest.Descendants(kind).Any(e => string.Equals(kind == "Protocol" ? (string)e.Attribute("Name") : e.Value, name, StringComparison.OrdinalIgnoreCase));
         }
 
         #endregion
@@ -487,6 +514,16 @@ namespace Elravex.Launcher
             var tiles = ShellTile.ActiveTiles.ToList();
             for (; _tilesShown < tiles.Count; _tilesShown++)
                 Say("tile pinned: " + tiles[_tilesShown].NavigationUri.OriginalString + " \"" + tiles[_tilesShown].Data?.Title + "\"");
+            MediaHistoryItem[] plays;
+            lock (MediaHistory.Instance.RecentPlays)
+                plays = MediaHistory.Instance.RecentPlays.AsEnumerable().Reverse().ToArray();
+            for (; _playsShown < plays.Length; _playsShown++)
+            {
+                // Decoding closes the stream it reads: a copy of the hub's picture is read.
+                var picture = new BitmapImage();
+                picture.SetSource(new MemoryStream(((MemoryStream)plays[_playsShown].ImageStream).ToArray()));
+                Say("media hub: recently played \"" + plays[_playsShown].Title + "\", picture " + picture.PixelWidth + "x" + picture.PixelHeight);
+            }
             var dialog = _dialog;
             string dialogContent = "";
             if (dialog != null && _box == null)
