@@ -35,6 +35,7 @@ namespace Elravex.Tests
         public void SettingsOfEachKindAreReadBackAfterTheAppRestarts()
         {
             var firstUse = new DateTime(2026, 1, 2, 3, 4, 5);
+            var trialStart = AppSetting.Instance.FirstUseTime;
             AppSetting.Instance.PlayHistoryMode = PlayingHistoryMode.OnlyVideo;
             AppSetting.Instance.FirstUseTime = firstUse;
             AppSetting.Instance.SeekRate = SeekRateCollection.TwentyPercent;
@@ -43,15 +44,25 @@ namespace Elravex.Tests
             AppSetting.Instance.FolderDetailIndexsSet("/videos/a", 2);
             AppSetting.Instance.setOnlineConfig("SHARE_BROADCAST", "{0}");
 
-            IsolatedStorageSettings.Reload();
+            try
+            {
+                IsolatedStorageSettings.Reload();
 
-            Assert.Equal(PlayingHistoryMode.OnlyVideo, AppSetting.Instance.PlayHistoryMode);
-            Assert.Equal(firstUse, AppSetting.Instance.FirstUseTime);
-            Assert.Equal(SeekRateCollection.TwentyPercent, AppSetting.Instance.SeekRate);
-            Assert.Equal(new Size(160, 120), AppSetting.Instance.MaxThumbnailSize);
-            Assert.False(AppSetting.Instance.IsUpnpEnable);
-            Assert.Equal(2, AppSetting.Instance.FolderDetailIndexsGet("/videos/a"));
-            Assert.Equal("{0}", AppSetting.Instance.getOnlineConfig<string>("SHARE_BROADCAST", null));
+                Assert.Equal(PlayingHistoryMode.OnlyVideo, AppSetting.Instance.PlayHistoryMode);
+                Assert.Equal(firstUse, AppSetting.Instance.FirstUseTime);
+                Assert.Equal(SeekRateCollection.TwentyPercent, AppSetting.Instance.SeekRate);
+                Assert.Equal(new Size(160, 120), AppSetting.Instance.MaxThumbnailSize);
+                Assert.False(AppSetting.Instance.IsUpnpEnable);
+                Assert.Equal(2, AppSetting.Instance.FolderDetailIndexsGet("/videos/a"));
+                Assert.Equal("{0}", AppSetting.Instance.getOnlineConfig<string>("SHARE_BROADCAST", null));
+            }
+            finally
+            {
+                // A first use months back ends the trial: the main page of a later test then shows
+                // a dialog that nobody answers, and while it is open the player ignores next and
+                // previous (the player page tests waited in vain).
+                AppSetting.Instance.FirstUseTime = trialStart;
+            }
         }
 
         [Fact]
