@@ -35,6 +35,7 @@ namespace Elravex.Tests
 
         static string[] Start(DateTime firstUse, params string[] commands)
         {
+            var trialStart = AppSetting.Instance.FirstUseTime;
             AppSetting.Instance.FirstUseTime = firstUse;
             var hooks = (Platform.DialogHost.MessageBox, Platform.DialogHost.CustomMessageBoxShown, Platform.DialogHost.Toast,
                 Platform.TaskHost.TaskShown, UmengSDK.UmengAnalytics.Reported, MediaPlayerLoader.StateManager, MediaPlayerLoader.PasswordChecker);
@@ -58,6 +59,7 @@ namespace Elravex.Tests
                 (Platform.DialogHost.MessageBox, Platform.DialogHost.CustomMessageBoxShown, Platform.DialogHost.Toast,
                     Platform.TaskHost.TaskShown, UmengSDK.UmengAnalytics.Reported, MediaPlayerLoader.StateManager, MediaPlayerLoader.PasswordChecker) = hooks;
                 TestEnvironment.OnUi(() => new System.Windows.Application());
+                AppSetting.Instance.FirstUseTime = trialStart;
                 // The app's launch deletes its temporary folder half a second in, which a new
                 // process on the phone makes again; here the run's FileManager goes on naming it.
                 TestEnvironment.WaitUntil(() => !Directory.Exists(temp), "the launch's clean-up of the temporary folder");
