@@ -22,7 +22,7 @@ namespace Elravex.Tests
         public ModelTests()
         {
             DataBaseHelper.checkDB();
-            TestEnvironment.NewFolder();
+            TestEnvironment.MakeTempFolder();
         }
 
         static string Folder(string name)

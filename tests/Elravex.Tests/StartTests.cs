@@ -26,7 +26,7 @@ namespace Elravex.Tests
         /// <summary>
         /// Starts the app as the launcher does, on the trial's first day unless told another, and
         /// runs the commands; gives the screen at the start and after each command, and leaves the
-        /// phone's hooks and the test's application as they were.
+        /// phone's hooks, the first use and the test's application as they were.
         /// </summary>
         static string[] Start(params string[] commands)
         {
@@ -35,13 +35,11 @@ namespace Elravex.Tests
 
         static string[] Start(DateTime firstUse, params string[] commands)
         {
-            var trialStart = AppSetting.Instance.FirstUseTime;
-            AppSetting.Instance.FirstUseTime = firstUse;
             var hooks = (Platform.DialogHost.MessageBox, Platform.DialogHost.CustomMessageBoxShown, Platform.DialogHost.Toast,
-                Platform.TaskHost.TaskShown, UmengSDK.UmengAnalytics.Reported, MediaPlayerLoader.StateManager, MediaPlayerLoader.PasswordChecker);
+                Platform.TaskHost.TaskShown, UmengSDK.UmengAnalytics.Reported, MediaPlayerLoader.StateManager, MediaPlayerLoader.PasswordChecker, AppSetting.Instance.FirstUseTime);
+            AppSetting.Instance.FirstUseTime = firstUse;
             var output = new StringWriter();
-            string temp = Singleton<FileManager>.Instance.TempFolder;
-            Directory.CreateDirectory(temp);
+            TestEnvironment.MakeTempFolder();
             try
             {
                 var manifest = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "WMAppManifest.xml"));
@@ -57,13 +55,12 @@ namespace Elravex.Tests
             finally
             {
                 (Platform.DialogHost.MessageBox, Platform.DialogHost.CustomMessageBoxShown, Platform.DialogHost.Toast,
-                    Platform.TaskHost.TaskShown, UmengSDK.UmengAnalytics.Reported, MediaPlayerLoader.StateManager, MediaPlayerLoader.PasswordChecker) = hooks;
+                    Platform.TaskHost.TaskShown, UmengSDK.UmengAnalytics.Reported, MediaPlayerLoader.StateManager, MediaPlayerLoader.PasswordChecker, AppSetting.Instance.FirstUseTime) = hooks;
                 TestEnvironment.OnUi(() => new System.Windows.Application());
-                AppSetting.Instance.FirstUseTime = trialStart;
-                // The app's launch deletes its temporary folder half a second in, which a new
-                // process on the phone makes again; here the run's FileManager goes on naming it.
-                TestEnvironment.WaitUntil(() => !Directory.Exists(temp), "the launch's clean-up of the temporary folder");
-                Directory.CreateDirectory(temp);
+                // The app's launch deletes its temporary folder half a second in; it is made again
+                // once that clean-up has run.
+                TestEnvironment.WaitUntil(() => !Directory.Exists(Singleton<FileManager>.Instance.TempFolder), "the launch's clean-up of the temporary folder");
+                TestEnvironment.MakeTempFolder();
             }
             return Regex.Split(output.ToString(), "^> ", RegexOptions.Multiline);
         }

@@ -65,10 +65,17 @@ namespace Elravex.Tests
         {
             string folder = Path.Combine(Environment.GetEnvironmentVariable("PHONE_ROOT"), "work", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            // An app launched by an earlier test (StartTests) deleted the phone's temporary folder,
-            // which the run's one FileManager goes on naming; on the phone a new process makes it.
-            Directory.CreateDirectory(Singleton<FileManager>.Instance.TempFolder);
+            MakeTempFolder();
             return folder;
+        }
+
+        /// <summary>
+        /// An app launched by an earlier test (StartTests) deleted the phone's temporary folder,
+        /// which the run's one FileManager goes on naming; on the phone a new process makes it.
+        /// </summary>
+        internal static void MakeTempFolder()
+        {
+            Directory.CreateDirectory(Singleton<FileManager>.Instance.TempFolder);
         }
     }
 }
