@@ -1,6 +1,7 @@
 // Part of the launcher: the phone around the running app — its life (launch, deactivate, activate,
-// close), what it shows over the app (message boxes, dialogs, toasts, tasks, tiles, the Media Hub)
-// and the user's touches and keys, one command a line; after each, the screen as text.
+// relaunch from a tile or the Media Hub, close), what it shows over the app (message boxes,
+// dialogs, toasts, tasks, tiles, the Media Hub) and the user's touches and keys, one command a
+// line; after each, the screen as text.
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -23,7 +24,7 @@ namespace Elravex.Launcher
 {
     public sealed class Phone
     {
-        public const string Help = "tap NAME [ITEM], hold NAME ITEM, menu TEXT, drag NAME [ITEM] X Y DX DY, type [NAME] TEXT, pick NAME ITEM, bar TEXT, answer TEXT, back, open FILE, link URI, deactivate, activate, wait SECONDS, quit";
+        public const string Help = "tap NAME [ITEM], hold NAME ITEM, menu TEXT, drag NAME [ITEM] X Y DX DY, type [NAME] TEXT, pick NAME ITEM, bar TEXT, answer TEXT, back, open FILE, link URI, deactivate, activate, tile N, hub N, wait SECONDS, quit";
 
         /// <summary>
         /// A message box on the screen; the UI thread waits for its answer, as on the phone.
@@ -50,6 +51,7 @@ namespace Elravex.Launcher
         Box _box;
         CustomMessageBox _dialog;
         ContextMenu _menu;
+        Uri _startPage;
         int _tilesShown = 1;
         int _playsShown;
         bool _deactivated;
@@ -84,6 +86,7 @@ namespace Elravex.Launcher
             OnUi(() =>
             {
                 _frame = createApp();
+                _startPage = startPage;
                 Application.Current.Terminated += (sender, e) => Closed("the app ended itself");
                 PhoneApplicationService.Current.RaiseLaunching();
                 _frame.Navigate(startPage);
@@ -128,8 +131,10 @@ namespace Elravex.Launcher
             string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
             if (_box != null && command != "answer" && command != "back")
                 throw new CommandException("a message box waits for its answer");
-            if (_deactivated && command != "activate" && command != "wait" && command != "quit")
+            if (_deactivated && command != "activate" && command != "tile" && command != "hub" && command != "wait" && command != "quit")
                 throw new CommandException("the app is in the background: activate it first");
+            if (!_deactivated && (command == "tile" || command == "hub"))
+                throw new CommandException("the app is in front: Start and the Media Hub are behind it (deactivate first)");
             switch (command)
             {
                 case "tap": OnUi(() => Tap(rest)); break;
@@ -145,6 +150,8 @@ namespace Elravex.Launcher
                 case "link": Link(rest); break;
                 case "deactivate": Deactivate(); break;
                 case "activate": Activate(); break;
+                case "tile": Relaunch(Tile(rest)); break;
+                case "hub": Relaunch(HubEntry(rest)); break;
                 case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, CultureInfo.InvariantCulture))); break;
                 case "quit": Close(); break;
                 default: throw new CommandException("no such command; commands: " + Help);
@@ -421,6 +428,48 @@ namespace Elravex.Launcher
             });
         }
 
+        /// <summary>
+        /// The Nth tile on Start, numbered as listed; 0, the app's own, starts its start page.
+        /// </summary>
+        Uri Tile(string number)
+        {
+            var tiles = ShellTile.ActiveTiles.ToList();
+            int n;
+            if (!int.TryParse(number, out n) || n < 0 || n >= tiles.Count)
+                throw new CommandException("no tile " + number + " on Start");
+            return n == 0 ? _startPage : tiles[n].NavigationUri;
+        }
+
+        /// <summary>
+        /// The Nth recently played entry of the Media Hub, newest first: it starts the app's start
+        /// page with the entry's context as its query.
+        /// </summary>
+        Uri HubEntry(string number)
+        {
+            MediaHistoryItem[] plays;
+            lock (MediaHistory.Instance.RecentPlays)
+                plays = MediaHistory.Instance.RecentPlays.ToArray();
+            int n;
+            if (!int.TryParse(number, out n) || n < 0 || n >= plays.Length)
+                throw new CommandException("no entry " + number + " in the Media Hub");
+            var query = plays[n].PlayerContext.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value));
+            return new Uri(_startPage.OriginalString + "?" + string.Join("&", query), UriKind.Relative);
+        }
+
+        /// <summary>
+        /// The user starts the app from Start or the Media Hub while it is in the background: its
+        /// kept instance is told it is activated, then the phone relaunches it at the address.
+        /// </summary>
+        void Relaunch(Uri address)
+        {
+            _deactivated = false;
+            OnUi(() =>
+            {
+                PhoneApplicationService.Current.RaiseActivated(true);
+                _frame.Relaunch(address);
+            });
+        }
+
         void Close()
         {
             OnUi(() => PhoneApplicationService.Current.RaiseClosing());
@@ -513,7 +562,7 @@ namespace Elravex.Launcher
                 screen = "(the app is in the background)" + Environment.NewLine;
             var tiles = ShellTile.ActiveTiles.ToList();
             for (; _tilesShown < tiles.Count; _tilesShown++)
-                Say("tile pinned: " + tiles[_tilesShown].NavigationUri.OriginalString + " \"" + tiles[_tilesShown].Data?.Title + "\"");
+                Say("tile " + _tilesShown + " pinned: " + tiles[_tilesShown].NavigationUri.OriginalString + " \"" + tiles[_tilesShown].Data?.Title + "\"");
             MediaHistoryItem[] plays;
             lock (MediaHistory.Instance.RecentPlays)
                 plays = MediaHistory.Instance.RecentPlays.AsEnumerable().Reverse().ToArray();
@@ -522,7 +571,7 @@ namespace Elravex.Launcher
                 // Decoding closes the stream it reads: a copy of the hub's picture is read.
                 var picture = new BitmapImage();
                 picture.SetSource(new MemoryStream(((MemoryStream)plays[_playsShown].ImageStream).ToArray()));
-                Say("media hub: recently played \"" + plays[_playsShown].Title + "\", picture " + picture.PixelWidth + "x" + picture.PixelHeight);
+                Say("media hub " + (plays.Length - 1 - _playsShown) + ": recently played \"" + plays[_playsShown].Title + "\", picture " + picture.PixelWidth + "x" + picture.PixelHeight);
             }
             var dialog = _dialog;
             string dialogContent = "";

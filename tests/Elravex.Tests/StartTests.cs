@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -10,6 +11,7 @@ using Elravex.MediaEngine;
 using Elravex.Model;
 using Elravex.Utils;
 using Elravex.Utils.Security;
+using Microsoft.Phone.Shell;
 using Microsoft.Xna.Framework.GamerServices;
 using Windows.Phone.Storage.SharedAccess;
 using Xunit;
@@ -35,6 +37,15 @@ namespace Elravex.Tests
 
         static string[] Start(DateTime firstUse, params string[] commands)
         {
+            return Start(firstUse, commands.AsEnumerable());
+        }
+
+        /// <summary>
+        /// The commands are typed one by one, as the launcher asks for each: what the test does
+        /// between two of them happens there.
+        /// </summary>
+        static string[] Start(DateTime firstUse, IEnumerable<string> commands)
+        {
             var hooks = (Platform.DialogHost.MessageBox, Platform.DialogHost.CustomMessageBoxShown, Platform.DialogHost.Toast,
                 Platform.TaskHost.TaskShown, UmengSDK.UmengAnalytics.Reported, MediaPlayerLoader.StateManager, MediaPlayerLoader.PasswordChecker, AppSetting.Instance.FirstUseTime);
             AppSetting.Instance.FirstUseTime = firstUse;
@@ -50,7 +61,7 @@ namespace Elravex.Tests
                     new App();
                     return App.RootFrame;
                 }, new Uri("/" + startPage, UriKind.Relative));
-                phone.Run(new StringReader(string.Join("\n", commands) + "\n"));
+                phone.Run(new Typist(commands));
             }
             finally
             {
@@ -63,6 +74,21 @@ namespace Elravex.Tests
                 TestEnvironment.MakeTempFolder();
             }
             return Regex.Split(output.ToString(), "^> ", RegexOptions.Multiline);
+        }
+
+        sealed class Typist : TextReader
+        {
+            readonly IEnumerator<string> _lines;
+
+            public Typist(IEnumerable<string> lines)
+            {
+                _lines = lines.GetEnumerator();
+            }
+
+            public override string ReadLine()
+            {
+                return _lines.MoveNext() ? _lines.Current : null;
+            }
         }
 
         static string MediaFolder(string name)
@@ -159,6 +185,41 @@ namespace Elravex.Tests
             {
                 AppSetting.Instance.PasswordEnable = false;
             }
+        }
+
+        /// <summary>
+        /// The tile relaunches the kept app: within half a minute of leaving, the page shown stays;
+        /// after it, the main page opens the pinned item and the pages before are dropped.
+        /// </summary>
+        [Fact]
+        public void APinnedTileOpensItsItemInTheKeptAppAfterHalfAMinuteAwayAndSoonerKeepsThePageShown()
+        {
+            string folder = MediaFolder("Tile");
+            string name = Path.GetFileName(folder);
+            MediaFiles.Mp4(folder, name + ".mp4", 47);
+
+            IEnumerable<string> Commands()
+            {
+                foreach (string command in new[] { "wait 2", "pick MainPanorama 3", "tap LongListMultiSelectorAllFolders " + name,
+                    "hold AllVideosSelector " + name + ".mp4", "menu pin to start", "deactivate" })
+                    yield return command;
+                string tile = "tile " + (ShellTile.ActiveTiles.Count() - 1);
+                yield return tile;
+                yield return "deactivate";
+                AppSetting.Instance.setConfig("DeactivateTime", DateTimeOffset.Now.AddSeconds(-31));
+                yield return tile;
+                yield return "back";
+                yield return "quit";
+            }
+
+            var steps = Start(DateTime.Now, Commands());
+
+            Assert.Contains("pinned: /MainPage.xaml?path=", steps[5]);
+            Assert.Contains("page /FolderDetailPage.xaml", steps[7]);
+            Assert.Contains("page /Elravex.MediaEngine;component/SimpleMediaPlayerPage.xaml", steps[9]);
+            Assert.Contains("RightText: \"00:00:47\"", steps[9]);
+            Assert.Contains("page /MainPage.xaml?path=", steps[10]);
+            Assert.Empty(TestEnvironment.OnUi(() => App.RootFrame.BackStack));
         }
 
         [Fact]

@@ -338,16 +338,30 @@ namespace System.Windows.Controls
         }
 
         /// <summary>
-        /// The user comes back to the app: its page is shown again, as after going back to it.
+        /// The user comes back to the app: its page is shown again, as after going back to it (or,
+        /// for a relaunch, after a Reset).
         /// </summary>
-        internal void Activate()
+        internal void Activate(NavigationMode mode = NavigationMode.Back)
         {
-            var args = new NavigationEventArgs(CurrentSource, Content, NavigationMode.Back);
+            var args = new NavigationEventArgs(CurrentSource, Content, mode);
             if (Navigated != null)
                 Navigated(NavigationService, args);
             var page = Content as Page;
             if (page != null)
                 page.NavigatedTo(args);
+        }
+
+        /// <summary>
+        /// The phone starts the kept app again at the address (a tile, a Media Hub entry): the page
+        /// shown hears a Reset navigation, kept with nothing pushed, then the address is navigated
+        /// to as New, which the Navigating handlers may cancel.
+        /// </summary>
+        internal void Relaunch(Uri source)
+        {
+            if (Navigating != null)
+                Navigating(NavigationService, new NavigatingCancelEventArgs(CurrentSource, NavigationMode.Reset));
+            Activate(NavigationMode.Reset);
+            Navigate(source);
         }
 
         /// <summary>
