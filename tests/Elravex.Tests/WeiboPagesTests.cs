@@ -138,12 +138,14 @@ namespace Elravex.Tests
             await using (var servers = await StartServers())
             {
                 var screens = Use("/WeiboBindingPage.xaml",
-                    "wait 1", "tap NotifyFriendChk", "tap SuccessNext", "wait 1", "tap RecommandBtn", "wait 2");
+                    "wait 1", "tap NotifyFriendChk", "tap SuccessNext", "wait 1", "tap RecommandBtn", "wait 2", "bar refresh", "wait 2");
 
                 Assert.Contains("NotifyFriendChk: unchecked", screens[1]);
                 Assert.Contains("[0] (x) TravelFilms" + Environment.NewLine + "      [1] (x) OpenCourses" + Environment.NewLine + "      [2] (x) MusicVideos", screens[4]);
                 Assert.Contains("page /WeiboHomePage.xaml", screens[5]);
-                Assert.Contains("Desert road", screens[6]);
+                // The page leaves without waiting for the follows, so its first timeline may come
+                // before them; the refresh comes after.
+                Assert.Contains("Desert road", screens[8]);
                 var first = MyStatuses(servers)[0];
                 Assert.Contains("LanreLin WP", (string)first["text"]);
                 Assert.NotNull(first["thumbnail_pic"]);

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Threading;
 
 namespace Microsoft.Phone.Controls
 {
@@ -95,7 +96,7 @@ namespace Microsoft.Phone.Controls
     /// What the two long lists share here (the phone's have no common base): the source, its
     /// items (the groups' items, when grouped) built from the ItemTemplate, and the list footer.
     /// The footer is realized each time the list goes from empty to filled, as when the user
-    /// first scrolls to its end.
+    /// first scrolls to its end: at the layout pass, a frame after the items last changed.
     /// </summary>
     public abstract class LongListBase : Control
     {
@@ -109,6 +110,7 @@ namespace Microsoft.Phone.Controls
         readonly List<INotifyCollectionChanged> _watched = new List<INotifyCollectionChanged>();
         FrameworkElement _footer;
         DataTemplate _footerTemplate;
+        DispatcherTimer _layout;
 
         protected LongListBase()
         {
@@ -212,8 +214,21 @@ namespace Microsoft.Phone.Controls
             bool wasEmpty = _items.Items.Count == 0;
             _items.ItemsSource = shown;
             OnItemsShown();
-            if (wasEmpty && shown.Count > 0 && _footer != null && ItemRealized != null)
-                ItemRealized(this, new ItemRealizationEventArgs(LongListSelectorItemKind.ListFooter));
+            if ((wasEmpty || (_layout != null && _layout.IsEnabled)) && shown.Count > 0 && _footer != null && ItemRealized != null)
+            {
+                if (_layout == null)
+                {
+                    _layout = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
+                    _layout.Tick += (sender, e) =>
+                    {
+                        _layout.Stop();
+                        if (_items.Items.Count > 0 && ItemRealized != null)
+                            ItemRealized(this, new ItemRealizationEventArgs(LongListSelectorItemKind.ListFooter));
+                    };
+                }
+                _layout.Stop();
+                _layout.Start();
+            }
         }
 
         void Watch(object collection)
