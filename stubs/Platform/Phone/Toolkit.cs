@@ -110,11 +110,17 @@ namespace Microsoft.Phone.Controls
         readonly List<INotifyCollectionChanged> _watched = new List<INotifyCollectionChanged>();
         FrameworkElement _footer;
         DataTemplate _footerTemplate;
-        DispatcherTimer _layout;
+        readonly DispatcherTimer _layout = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
 
         protected LongListBase()
         {
             Adopt(_items);
+            _layout.Tick += (sender, e) =>
+            {
+                _layout.Stop();
+                if (_items.Items.Count > 0 && ItemRealized != null)
+                    ItemRealized(this, new ItemRealizationEventArgs(LongListSelectorItemKind.ListFooter));
+            };
         }
 
         public IList ItemsSource
@@ -214,18 +220,8 @@ namespace Microsoft.Phone.Controls
             bool wasEmpty = _items.Items.Count == 0;
             _items.ItemsSource = shown;
             OnItemsShown();
-            if ((wasEmpty || (_layout != null && _layout.IsEnabled)) && shown.Count > 0 && _footer != null && ItemRealized != null)
+            if ((wasEmpty || _layout.IsEnabled) && shown.Count > 0 && _footer != null && ItemRealized != null)
             {
-                if (_layout == null)
-                {
-                    _layout = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
-                    _layout.Tick += (sender, e) =>
-                    {
-                        _layout.Stop();
-                        if (_items.Items.Count > 0 && ItemRealized != null)
-                            ItemRealized(this, new ItemRealizationEventArgs(LongListSelectorItemKind.ListFooter));
-                    };
-                }
                 _layout.Stop();
                 _layout.Start();
             }
