@@ -2364,11 +2364,15 @@ namespace Elravex.MediaEngine
             RightText.Text = engineMgr.Current.CurrentDuration.ToString("hh\\:mm\\:ss");
             seekHandler.Duration = engineMgr.Current.CurrentDuration;
             // The stored volume and brightness are applied again after duration is known. This is
-            // posted so the engine has finished its own handling of the event first.
+            // posted so the engine has finished its own handling of the event first, and applied
+            // only while an engine is still open: leaving the page first closes it.
             Dispatcher.BeginInvoke(() =>
             {
-                engineMgr.Current.Volume = MediaPlayerLoader.CurrentVolume;
-                engineMgr.Current.Brightness = MediaPlayerLoader.CurrentBrightness;
+                if (engineMgr.Current != null)
+                {
+                    engineMgr.Current.Volume = MediaPlayerLoader.CurrentVolume;
+                    engineMgr.Current.Brightness = MediaPlayerLoader.CurrentBrightness;
+                }
             });
         }
 
