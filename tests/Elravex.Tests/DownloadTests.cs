@@ -220,6 +220,9 @@ namespace Elravex.Tests
         public async Task APausedDownloadGoesOnWhereItStoppedAndOneIsDownloadedAgainAndOneDeleted()
         {
             var notices = new Notices();
+            // As on the downloads page: the parser that runs from the app's launch writes a
+            // finished row back whole, and Small is downloaded again once that write is done.
+            Singleton<MediaInfoParser>.Instance.Start();
             await using (var server = await FileServer.StartAsync())
             {
                 byte[] big = Clip(server.Folder, "big.mp4", 500000);
@@ -233,6 +236,7 @@ namespace Elravex.Tests
                 WaitFor(slow, DownloadStatus.Stopped);
 
                 WaitFor(small, DownloadStatus.Downloaded);
+                TestEnvironment.WaitUntil(() => Row(small).MediaInfo != null, "Small's media info stored");
                 DownloadHelper.Instance.Redownload(small.Id.Value);
                 TestEnvironment.WaitUntil(() => server.Asked().Count(r => r == "small.mp4 ") == 2, "Small asked for again");
                 WaitFor(small, DownloadStatus.Downloaded);

@@ -268,6 +268,9 @@ namespace Elravex.Tests
         {
             foreach (var left in Downloading.DatabaseOperation.GetDownloading())
                 DownloadHelper.Instance.Cancel(left.Id.Value);
+            // The media parser runs from the app's launch on; it writes a finished download's row
+            // back whole, so the first is downloaded again only once that write is done.
+            Singleton<MediaInfoParser>.Instance.Start();
             await using (var server = await DownloadTests.FileServer.StartAsync())
             {
                 foreach (string name in new[] { "first.mp4", "second.mp4", "third.mp4" })
@@ -300,6 +303,7 @@ namespace Elravex.Tests
                 TestEnvironment.WaitUntil(() => row("slow/first.mp4").Status == DownloadStatus.Downloaded, "the first downloaded", 30);
                 Assert.True(server.Asked().Any(a => a.StartsWith("first.mp4 bytes=") && !a.StartsWith("first.mp4 bytes=0")), string.Join(", ", server.Asked()));
 
+                TestEnvironment.WaitUntil(() => row("slow/first.mp4").MediaInfo != null, "the first's media info stored");
                 TestEnvironment.OnUi(() => page.DownloadPivot.SelectedIndex = 1);
                 TestEnvironment.WaitUntil(() => Items(page.DownloadedSelector).Count == 2, "the two downloaded");
                 Click(page, AppResources.EditName);
