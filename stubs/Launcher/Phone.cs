@@ -446,14 +446,21 @@ namespace Elravex.Launcher
         /// </summary>
         Uri HubEntry(string number)
         {
-            MediaHistoryItem[] plays;
-            lock (MediaHistory.Instance.RecentPlays)
-                plays = MediaHistory.Instance.RecentPlays.ToArray();
+            var plays = RecentPlays();
             int n;
             if (!int.TryParse(number, out n) || n < 0 || n >= plays.Length)
                 throw new CommandException("no entry " + number + " in the Media Hub");
             var query = plays[n].PlayerContext.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value));
             return new Uri(_startPage.OriginalString + "?" + string.Join("&", query), UriKind.Relative);
+        }
+
+        /// <summary>
+        /// The Media Hub's recently played entries, newest first, as the app has written them.
+        /// </summary>
+        static MediaHistoryItem[] RecentPlays()
+        {
+            lock (MediaHistory.Instance.RecentPlays)
+                return MediaHistory.Instance.RecentPlays.ToArray();
         }
 
         /// <summary>
@@ -563,9 +570,7 @@ namespace Elravex.Launcher
             var tiles = ShellTile.ActiveTiles.ToList();
             for (; _tilesShown < tiles.Count; _tilesShown++)
                 Say("tile " + _tilesShown + " pinned: " + tiles[_tilesShown].NavigationUri.OriginalString + " \"" + tiles[_tilesShown].Data?.Title + "\"");
-            MediaHistoryItem[] plays;
-            lock (MediaHistory.Instance.RecentPlays)
-                plays = MediaHistory.Instance.RecentPlays.AsEnumerable().Reverse().ToArray();
+            var plays = RecentPlays().AsEnumerable().Reverse().ToArray();
             for (; _playsShown < plays.Length; _playsShown++)
             {
                 // Decoding closes the stream it reads: a copy of the hub's picture is read.
