@@ -32,8 +32,9 @@ namespace Elravex.Utils
 
         /// <summary>
         /// Runs each version step after oldVersion up to newVersion. For example, old 2 and new 5
-        /// runs steps 3, 4 and 5. Every statement swallows its own error, so a step rerun against
-        /// an already upgraded file does nothing harmful. A failed step still counts as done.
+        /// runs steps 3, 4 and 5. Every statement ignores the error a rerun gives, so a step rerun
+        /// against an already upgraded file does nothing harmful. Apart from the added columns, a
+        /// failed step still counts as done.
         /// </summary>
         protected override void Upgrade(int oldVersion, int newVersion)
         {
@@ -53,7 +54,11 @@ namespace Elravex.Utils
                                 // ignores it.
                                 ExecuteNonQuery("alter table VideoFile add column IsMusic BOOLEAN DEFAULT '0' NOT NULL");
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                if (ex.Message.IndexOf("duplicate column", StringComparison.OrdinalIgnoreCase) < 0)
+                                    throw;
+                            }
                             break;
                         #endregion
 
@@ -63,7 +68,11 @@ namespace Elravex.Utils
                             {
                                 ExecuteNonQuery("alter table VideoFile add column AudioTrackInfo TEXT NULL");
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                if (ex.Message.IndexOf("duplicate column", StringComparison.OrdinalIgnoreCase) < 0)
+                                    throw;
+                            }
                             break;
                         #endregion
 
