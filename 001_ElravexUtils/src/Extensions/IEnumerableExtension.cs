@@ -180,8 +180,14 @@ namespace Elravex.Utils.Extensions
 
             dispatcher.BeginInvoke(() =>
             {
-                action.Invoke();
-                wait.Set();
+                try
+                {
+                    action.Invoke();
+                }
+                finally
+                {
+                    wait.Set();
+                }
             });
 
             wait.WaitOne();
