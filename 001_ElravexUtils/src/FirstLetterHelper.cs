@@ -142,7 +142,7 @@ namespace Elravex.Utils
                     {
                         returnStr = "w";
                     }
-                    else if (TrueCode >= 52980 && TrueCode <= 53640)
+                    else if (TrueCode >= 52980 && TrueCode <= 53688)
                     {
                         returnStr = "x";
                     }
@@ -199,7 +199,7 @@ namespace Elravex.Utils
             if (TrueCode >= 51446 && TrueCode <= 52217) return 's';
             if (TrueCode >= 52218 && TrueCode <= 52697) return 't';
             if (TrueCode >= 52698 && TrueCode <= 52979) return 'w';
-            if (TrueCode >= 52980 && TrueCode <= 53640) return 'x';
+            if (TrueCode >= 52980 && TrueCode <= 53688) return 'x';
             if (TrueCode >= 53689 && TrueCode <= 54480) return 'y';
             if (TrueCode >= 54481 && TrueCode <= 55289) return 'z';
 

@@ -76,6 +76,13 @@ namespace Elravex.Tests
         }
 
         [Fact]
+        public void ChineseTextTakesThePinyinInitialOfItsFirstCharacter()
+        {
+            Assert.Equal('x', FirstLetterHelper.GetFirstLetter("雪山"));
+            Assert.Equal('x', FirstLetterHelper.GetCharSpellCode('学'));
+        }
+
+        [Fact]
         public void SubtitlesBesideAVideoAreFoundAndTheirCharsetDetected()
         {
             string folder = TestEnvironment.NewFolder();
