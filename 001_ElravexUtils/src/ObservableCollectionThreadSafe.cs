@@ -145,7 +145,10 @@ namespace Elravex.Utils
                     {
                         Dispatcher dispatcherObject = Deployment.Current.Dispatcher;
                         actionOnUIThread = () => handler(this, e);
-                        dispatcherObject.BeginInvoke(actionOnUIThread);
+                        if (dispatcherObject.CheckAccess())
+                            actionOnUIThread();
+                        else
+                            dispatcherObject.BeginInvoke(actionOnUIThread);
                     }
                 }
             }
@@ -226,11 +229,15 @@ namespace Elravex.Utils
                 {
                     var sortedItemList = sortedItems.ToList();
 
-                    foreach (var item in sortedItemList)
+                    for (int i = 0; i < sortedItemList.Count; i++)
                     {
+                        var item = sortedItemList[i];
                         try
                         {
-                            Move(IndexOf(item), sortedItemList.IndexOf(item));
+                            int oldIndex = i;
+                            while (!EqualityComparer<T>.Default.Equals(this[oldIndex], item))
+                                oldIndex++;
+                            Move(oldIndex, i);
                         }
                         catch (Exception)
                         {
