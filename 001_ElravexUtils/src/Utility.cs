@@ -518,6 +518,7 @@ namespace Elravex.Utils
                     BitmapImage logo = new BitmapImage();
                     using (MemoryStream imageWriteStream = new MemoryStream())
                     {
+                        imageStream.Position = 0;
                         logo.SetSource(imageStream);
                         var logoImage = new WriteableBitmap(logo);
                         // Orientation 0, JPEG quality 85.
