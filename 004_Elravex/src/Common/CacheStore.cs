@@ -213,7 +213,10 @@ namespace Elravex.Common
             {
                 // Returns a copied list, so later cache changes do not show in it. It can include
                 // values that have expired but not yet been swept.
-                return _cacheStore.Values.Select(p => p.Value).ToList();
+                lock (_storeLock)
+                {
+                    return _cacheStore.Values.Select(p => p.Value).ToList();
+                }
             }
         }
 
