@@ -83,6 +83,26 @@ namespace Elravex.Tests
         }
 
         [Fact]
+        public void AnObserverRemovedUnderANameLosesAllItsHandlersThereAndRemovedWhollyHearsNothing()
+        {
+            var center = new NotificationCenter();
+            var heard = new List<string>();
+            NotificationDelegate hear = (notification, cookie) => heard.Add(notification.Name);
+            foreach (var name in new[] { "first", "second", "second", "third" })
+                center.AddObserver(hear, name);
+
+            center.RemoveObserver(hear.Target, "second");
+            foreach (var name in new[] { "first", "second", "third" })
+                center.PostNotification(name, null);
+            Assert.Equal(new[] { "first", "third" }, heard);
+
+            center.RemoveObserver(hear.Target);
+            foreach (var name in new[] { "first", "second", "third" })
+                center.PostNotification(name, null);
+            Assert.Equal(new[] { "first", "third" }, heard);
+        }
+
+        [Fact]
         public void SubtitlesBesideAVideoAreFoundAndTheirCharsetDetected()
         {
             string folder = TestEnvironment.NewFolder();

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Threading;
 
 namespace Elravex.Common
 {
@@ -63,7 +64,7 @@ namespace Elravex.Common
             public bool OnEvent(Notification notify)
             {
                 var target = _targetReference.Target;
-                if (target != null)
+                if (target != null || _method.IsStatic)
                 {
                     // Rebuilds the delegate from the live target on every call.
                     // throwOnBindFailure: false makes a mismatched method yield null, and the
@@ -195,9 +196,8 @@ namespace Elravex.Common
                     var actions = mNotifyCollection[name];
                     if (actions != null && actions.Count > 0)
                     {
-                        // SingleOrDefault throws if the same target is registered twice under one
-                        // name.
-                        return actions.SingleOrDefault(h => h.Target == obj);
+                        // The first entry of this target under the name.
+                        return actions.FirstOrDefault(h => h.Target == obj);
                     }
                 }
                 return null;
@@ -287,8 +287,8 @@ namespace Elravex.Common
             {
                 throw new ArgumentNullException("Name");
             }
-            // Handlers run while this lock is held. The lock is reentrant, so a handler may post
-            // or subscribe on the same thread, while other threads wait.
+            // The lock is released while handlers run, so handlers and other threads may post
+            // or subscribe meanwhile.
             lock (_lockObj)
             {
                 //检查通知名称索引column是否存在切面集合
@@ -306,16 +306,24 @@ namespace Elravex.Common
                         // while it is being posted.
                         refs.AddRange(actions);
 
-                        for (int i = 0; i < refs.Count; i++)
+                        Monitor.Exit(_lockObj);
+                        try
                         {
-                            var action = refs[i];
-                            // An exception from a handler leaves this method, so later handlers
-                            // are not called and nothing is pruned for this post.
-                            bool result = action.OnEvent(notify);
-                            if (!result)
+                            for (int i = 0; i < refs.Count; i++)
                             {
-                                actionToRemoves.Add(action);
+                                var action = refs[i];
+                                // An exception from a handler leaves this method, so later handlers
+                                // are not called and nothing is pruned for this post.
+                                bool result = action.OnEvent(notify);
+                                if (!result)
+                                {
+                                    actionToRemoves.Add(action);
+                                }
                             }
+                        }
+                        finally
+                        {
+                            Monitor.Enter(_lockObj);
                         }
 
                         if (actionToRemoves.Count > 0)
@@ -370,14 +378,11 @@ namespace Elravex.Common
                 foreach (var action in mNotifyCollection.Values)
                 {
                     // 在切面中找到和observer一致的成员
-                    var handler = action.SingleOrDefault(h => h.Target == observer);
+                    var handler = action.FirstOrDefault(h => h.Target == observer);
                     // 如果找到，就移除
                     if (handler != null)
                     {
-                        action.Remove(handler);
-                        // Only the first matching entry is removed; entries under other names
-                        // stay.
-                        break;
+                        action.RemoveAll(h => h.Target == observer);
                     }
                 }
             }
@@ -403,9 +408,8 @@ namespace Elravex.Common
                     var actions = mNotifyCollection[name];
                     if (actions != null&&actions.Count>0)
                     {
-                        var handler = actions.SingleOrDefault(h => h.Target == observer);
-                        // A null handler (no match) makes Remove return false and change nothing.
-                        actions.Remove(handler);
+                        // With no match, RemoveAll changes nothing.
+                        actions.RemoveAll(h => h.Target == observer);
                     }
                 }
             }
