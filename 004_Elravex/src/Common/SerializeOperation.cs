@@ -278,6 +278,7 @@ namespace Elravex.Common
         public SerializeOperation()
         {
             _worker.DoWork += _worker_DoWork;
+            _worker.RunWorkerCompleted += _worker_RunWorkerCompleted;
             _worker.WorkerReportsProgress = false;
             _worker.WorkerSupportsCancellation = true;
             Id = GetHashCode();
@@ -343,9 +344,36 @@ namespace Elravex.Common
                 }
             }
 
-            // Commands still queued when cancellation stops the loop are discarded, with no
-            // callbacks.
-            _serializeQueue.Clear();
+            // Commands still queued when cancellation stops the loop are discarded and marked
+            // canceled, so awaited tasks end as canceled; no callbacks run.
+            IAsyncCommand[] dropped = null;
+            lock (_lockObj)
+            {
+                if (_worker.CancellationPending)
+                {
+                    dropped = _serializeQueue.ToArray();
+                    _serializeQueue.Clear();
+                }
+            }
+            if (dropped != null)
+            {
+                foreach (var item in dropped)
+                {
+                    item.Canceled = true;
+                }
+            }
+        }
+
+        // Restarts the worker for commands added while the previous run was ending
+        private void _worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            lock (_lockObj)
+            {
+                if (_serializeQueue.Count > 0 && !_worker.IsBusy)
+                {
+                    _worker.RunWorkerAsync();
+                }
+            }
         }
 
         /// <summary>
