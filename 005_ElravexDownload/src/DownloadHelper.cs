@@ -713,7 +713,7 @@ curDix.FailedCount++;
         }
 
         /// <summary>
-        /// Called on the UI dispatcher after a stall. It stops the transfer and drops it from the
+        /// Called on the work queue after a stall. It stops the transfer and drops it from the
         /// running set, then lets DownloadNext start it again, because the row is still marked
         /// Downloading.
         /// </summary>
@@ -842,8 +842,12 @@ curDix.FailedCount++;
                 }
                 else
                 {
-                    // The code does not check for null before using the result of GetDownloading.
+                    // The record may be gone if the item was cancelled or deleted in the meantime.
                     downloading = Downloading.DatabaseOperation.GetDownloading(downloadingId);
+                    if (downloading == null)
+                    {
+                        return;
+                    }
                     var tempdownloadfolder = Downloading.GetM3u8Folder(downloadingId);
                     if (FileManager.isFolderExists(tempdownloadfolder))
                     {
@@ -999,10 +1003,11 @@ curDix.FailedCount++;
 
         /// <summary>
         /// Runs every CHECKINTERVAL ms through _workQueue, which serialises it with the other
-        /// queued actions. It does not take _dataLock.
+        /// queued actions. It also takes _dataLock.
         /// </summary>
         public void CheckStatus()
         {
+            lock (_dataLock)
             if (CacheManager != null && CacheManager.IsOpen())
             {
                 if (_currentDownloadingArray != null && _currentDownloadingArray.Count > 0)
@@ -1215,16 +1220,19 @@ curDix.FailedCount++;
                                         stateDic["sameSpeedCount"] = 0;
                                         
                                         // The restart waits FAILEDRETRYMOD (100) ms on a pool
-                                        // thread, then runs Reset on the UI dispatcher rather than
-                                        // on the work queue. Reset changes the same collections
-                                        // this loop is walking.
+                                        // thread, then runs Reset on the work queue under
+                                        // _dataLock. Reset changes the same collections this
+                                        // loop is walking.
                                         Action backAction = () =>
                                         {
                                             Thread.Sleep(FAILEDRETRYMOD);
-                                            Deployment.Current.Dispatcher.BeginInvoke(() =>
+                                            _workQueue.DispatchAction(() =>
                                             {
-                                                Reset(downloading.Id);
-                                            });
+                                                lock (_dataLock)
+                                                {
+                                                    Reset(downloading.Id);
+                                                }
+                                            }, null, null);
                                         };
                                         Task.Run(backAction);
                                     }
