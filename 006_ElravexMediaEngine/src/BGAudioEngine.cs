@@ -146,8 +146,8 @@ namespace Elravex.MediaEngine
             else
                 Singleton<Log>.Instance.WriteLog("-- BGAudioEngine {0} state changed {1}", GetHashCode(), bgPlayer.PlayerState);
 
-            PlayState s1 = s.CurrentPlayState;
-            PlayState s2 = s.IntermediatePlayState;
+            PlayState s1 = s != null ? s.CurrentPlayState : bgPlayer.PlayerState;
+            PlayState s2 = s != null ? s.IntermediatePlayState : s1;
 
 
             // The intermediate state is handled before the switch on the current state. Buffering,
