@@ -52,8 +52,8 @@ namespace Elravex.MediaEngine.Controls
         protected virtual void onDisplayTypeChanged(DisplayType oldValue, DisplayType newValue)
         {
             // Progress shows the clipped bar and hides the text; any other value does the reverse.
-            // Both parts are null until a template is applied, so a change made earlier has no
-            // effect on them.
+            // Both parts are null until a template is applied, so a change made earlier is
+            // applied to them when the template is applied.
             if (DisplayType.Progress == newValue)
             {
                 if(null != this.BatteryProgressBar)
@@ -187,6 +187,7 @@ namespace Elravex.MediaEngine.Controls
                 // refreshed whenever the bar is resized.
                 this.BatteryProgressBar.SizeChanged += BatteryProgressBar_SizeChanged;
                 this.BatteryIndicator = this.GetTemplateChild("BatteryIndicator") as TextBlock;
+                this.onDisplayTypeChanged(this.Display, this.Display);
             }
         }
 
