@@ -229,7 +229,7 @@ namespace Elravex.MediaEngine.Controls
         }
 
         /// <summary>
-        /// Same rotation, scale and centre as the given transform but zero translation, so it maps
+        /// Same rotation and scale as the given transform but zero centre and translation, so it maps
         /// direction only.
         /// </summary>
         private GeneralTransform GetTransformNoTranslation(CompositeTransform transform)
@@ -239,8 +239,8 @@ namespace Elravex.MediaEngine.Controls
                 Rotation = transform.Rotation,
                 ScaleX = transform.ScaleX,
                 ScaleY = transform.ScaleY,
-                CenterX = transform.CenterX,
-                CenterY = transform.CenterY,
+                CenterX = 0,
+                CenterY = 0,
                 TranslateX = 0,
                 TranslateY = 0
             };
