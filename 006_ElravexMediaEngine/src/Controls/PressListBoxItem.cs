@@ -89,14 +89,15 @@ namespace Elravex.MediaEngine.Controls
 
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
+            bool handledBefore = e.Handled;
             base.OnMouseLeftButtonDown(e);
 
-            if (e.Handled)
+            if (handledBefore)
             {
                 return;
             }
 
-            // Skipped when a base handler already handled the press, so the item is not marked
+            // Skipped when an earlier handler already handled the press, so the item is not marked
             // pressed for a tap it did not own.
             IsPressed = true;
         }
