@@ -94,9 +94,10 @@ namespace Elravex.MediaEngine.Controls
 
         public override void OnApplyTemplate()
         {
-            // The changed callback never runs for the default value, so the state for the default
-            // mode, Uniform, is set here, without transitions.
-            this.GoToVisualState(Stretch.Uniform.ToString(), false);
+            // The changed callback never runs for the default value, and a change made before the
+            // template exists has no states to go to, so the state for the current mode is set
+            // here, without transitions.
+            this.GoToVisualState(StretchSource.ToString(), false);
             base.OnApplyTemplate();
         }
 
