@@ -1888,8 +1888,13 @@ namespace Elravex.MediaEngine
                     NavigationService.GoBack();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Instance.WriteLog("-- player page open error {0}", ex);
+                if (NavigationService.CanGoBack)
+                {
+                    NavigationService.GoBack();
+                }
             }
 
             var rootFrame = Application.Current.RootVisual as PhoneApplicationFrame;

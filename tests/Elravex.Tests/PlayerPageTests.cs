@@ -135,6 +135,23 @@ namespace Elravex.Tests
         }
 
         [Fact]
+        public void ComingBackToThePlayerWhoseListTheAppLostWhileAwayGoesBackToThePageBefore()
+        {
+            var items = Videos(TestEnvironment.NewFolder(), "clip.mp4");
+            PhoneApplicationFrame frame;
+            var page = Open(new PlayList(items.Cast<IMediaSource>(), items[0]), out frame);
+            WaitForPlaying(page, items[0]);
+            Assert.True(AppSetting.Instance.PlayBGEnable);
+
+            // The user leaves the app from the player and comes back (a Back navigation to it);
+            // meanwhile the app's memory, which held the list, was let go.
+            TestEnvironment.OnUi(() => frame.Deactivate());
+            MediaPlayerLoader.PlayObject = null;
+            TestEnvironment.OnUi(() => frame.Activate());
+            TestEnvironment.WaitUntil(() => frame.Content is MediaHubImage && !frame.CanGoBack, "the page before the player");
+        }
+
+        [Fact]
         public void TheMainMenuPausesWhileOpenAndItsMenusPickTheItemThePlayStyleAndTheSubtitle()
         {
             string folder = TestEnvironment.NewFolder();
