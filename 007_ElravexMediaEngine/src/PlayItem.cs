@@ -332,6 +332,7 @@ namespace Elravex.MediaEngine
             PlayPosition = source.PlayPosition;
             PlayTime = source.PlayTime;
             SupportHardDecode = source.SupportHardDecode;
+            CanSeek = source.CanSeek;
             Duration = source.Duration;
             Caption = source.Caption;
             // This assignment has no effect; the start position comes from the copied Duration and
