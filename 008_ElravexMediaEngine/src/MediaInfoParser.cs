@@ -278,7 +278,7 @@ namespace Elravex.MediaEngine
                         else
                             ret = nativeParser.Open();
 
-                        // When opening fails, no event is raised and the job is dropped silently.
+                        // When opening fails, the error event is raised for the job.
                         if (ret == true)
                         {
                             job.Source.Duration = nativeParser.GetDuration();
@@ -307,6 +307,10 @@ namespace Elravex.MediaEngine
                                 nativeParser.CloseDownload();
                             else
                                 nativeParser.Close();
+                        }
+                        else
+                        {
+                            job.RaiseErrorEvent(this, new IOException("Unable to open media source: " + path));
                         }
                     }
                 }
