@@ -614,6 +614,8 @@ namespace Elravex.Model.Data
                 // _isFileScanning going back to false and by the callback.
                 Task scanningTask = new Task(async() =>
                 {
+                    try
+                    {
                     List<VideoFile> newVideos = new List<VideoFile>();
                     List<VideoFile> deleteVideos = new List<VideoFile>();
                     List<VideoFolder> newFolders = new List<VideoFolder>();
@@ -672,9 +674,16 @@ namespace Elravex.Model.Data
                         action();
                     }
                     // Cleared only after every step, including the callback, has run. If anything
-                    // above throws, the flag stays set and later scans are skipped.
+                    // above throws, the catch below restarts the parser and clears the flag.
                     _isFileScanning = false;
                     Log.LogValue = "end Scanning:" + ((DateTime.Now.Ticks - _startTime) / 10000);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.LogValue = ex.Message;
+                        Singleton<MediaInfoParser>.Instance.Start();
+                        _isFileScanning = false;
+                    }
                 });
                 scanningTask.Start();
 
