@@ -76,7 +76,7 @@ namespace Elravex.Model
                     }
 
                     // IndexOf returns -1 for a missing name. Such items are skipped.
-                    if (groupIndex >= 0 && groupIndex < groupDictionary.Count)
+                    if (groupIndex >= 0 && groupIndex < sortedLocaleGroupingList.Count)
                     {
                         var key = sortedLocaleGroupingList[groupIndex];
                         groupDictionary[key].Add(t);
@@ -164,7 +164,8 @@ namespace Elravex.Model
             {
                 foreach (var itemGroup in this.Where(itemGroup => itemGroup.Key == key))
                 {
-                    sortList.Add(key, itemGroup);
+                    if (!sortList.ContainsKey(key))
+                        sortList.Add(key, itemGroup);
                     break;
                 }
             }
