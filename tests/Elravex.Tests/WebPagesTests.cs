@@ -202,6 +202,20 @@ namespace Elravex.Tests
                 Tap(() => page.WebAddressBar.ButtonImage);
                 TestEnvironment.WaitUntil(() => !Enabled(page, AppResources.PlayName), "the page reloading");
                 TestEnvironment.WaitUntil(() => Enabled(page, AppResources.PlayName), "the video found again");
+
+                // An address ended with the keyboard's Enter, which closes the keyboard (the box
+                // loses the focus): the bar keeps the address (what a refresh loads).
+                TestEnvironment.WaitUntil(() => page.WebAddressBar.WebStatus == Elravex.LanreLin.Controls.WebStatus.Normal, "the page loaded");
+                Assert.Equal(plain, TestEnvironment.OnUi(() =>
+                {
+                    var box = page.WebAddressBar.TextBoxPageUrl;
+                    box.Focus();
+                    box.Text = plain;
+                    var keyUp = (System.Windows.Input.KeyEventHandler)typeof(UIElement).GetField("KeyUp", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box);
+                    keyUp(box, new System.Windows.Input.KeyEventArgs { Key = System.Windows.Input.Key.Enter });
+                    return page.WebAddressBar.Uri?.OriginalString;
+                }));
+                TestEnvironment.WaitUntil(() => page.WeBBrowser.Source.OriginalString == plain && page.WebAddressBar.WebStatus == Elravex.LanreLin.Controls.WebStatus.Normal, "the entered page");
             }
         }
 

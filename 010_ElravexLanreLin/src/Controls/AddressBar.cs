@@ -276,7 +276,8 @@ namespace Elravex.LanreLin.Controls
                 //当为空时显示的文本
                 if (string.IsNullOrEmpty(_textValue))
                 {
-                    _pageUrl = "http://";
+                    if (string.IsNullOrEmpty(_pageUrl))
+                        _pageUrl = "http://";
                     return _isFocus ? _pageUrl : AppResources.InputWebAddressName;
                 }
 
