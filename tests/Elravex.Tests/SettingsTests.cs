@@ -166,8 +166,13 @@ namespace Elravex.Tests
         {
             var page = OpenSettings();
             Tap(page.PasswordSetup);
-            Keys(PopUp<PinPickerSetup>(), "1234");
-            Keys(PopUp<PinPickerSetup>(), "1234");
+            var setup = PopUp<PinPickerSetup>();
+            Keys(setup, "123");
+            Keys(setup, "4");
+            // A del tapped while the entry completes, half a second after its fourth digit, is ignored.
+            Tap(TestEnvironment.OnUi(() => Button(setup, "del")));
+            TestEnvironment.WaitUntil(() => setup.PasswordMasks.All(m => m.Visibility == Visibility.Collapsed), "the first entry");
+            Keys(setup, "1234");
             Assert.True(AppSetting.Instance.PasswordEnable);
             Assert.Empty(VisualTreeHelper.GetOpenPopups());
 

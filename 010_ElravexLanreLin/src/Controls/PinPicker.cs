@@ -184,6 +184,8 @@ namespace Elravex.LanreLin.Controls
         /// </summary>
         protected readonly Stack<int> _inputStack = new Stack<int>();
 
+        private bool _completionPending;
+
         private void OnInputPin(int number)
         {
             // Taps are ignored while the completion delay is pending.
@@ -197,6 +199,7 @@ namespace Elravex.LanreLin.Controls
             {
                 // A background thread waits so that the fourth dot is shown before the result is
                 // handled, and the UI thread is never blocked.
+                _completionPending = true;
                 new Thread(InputComplete).Start();
             }
         }
@@ -206,7 +209,11 @@ namespace Elravex.LanreLin.Controls
             Thread.Sleep(500);
             // Completion sets dependency properties and touches the UI, so it must run back on the
             // dispatcher thread.
-            this.Dispatcher.BeginInvoke(OnInputComplete);
+            this.Dispatcher.BeginInvoke(() =>
+            {
+                _completionPending = false;
+                OnInputComplete();
+            });
         }
 
         protected virtual void OnInputComplete()
@@ -229,6 +236,10 @@ namespace Elravex.LanreLin.Controls
         /// </summary>
         private void OnBackSpace()
         {
+            if (_completionPending)
+            {
+                return;
+            }
             if (_inputStack.Count > 0)
             {
                 _inputStack.Pop();
