@@ -51,7 +51,7 @@ namespace Elravex.LanreLin
                 if (str2.Contains("/ListPickerPage.xaml"))
                 {
                     base.NavigationService.RemoveBackEntry();
-                    this._successNavTo = base.NavigationService.BackStack.ToArray<JournalEntry>()[1].Source;
+                    this._successNavTo = base.NavigationService.BackStack.ToArray<JournalEntry>()[0].Source;
                     Singleton<Log>.Instance.WriteLog("-- app pwd the back page is listPicker, we need nav to {0}", new object[] { this._successNavTo });
                 }
             }
