@@ -73,9 +73,9 @@ namespace Elravex.LanreLin
         protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
-            // The view model is built only on a fresh navigation. Coming back reuses it and only
-            // registers for changes again.
-            if (e.NavigationMode == System.Windows.Navigation.NavigationMode.New)
+            // The view model is built on a fresh navigation or when the page was recreated. Coming
+            // back otherwise reuses it and only registers for changes again.
+            if (e.NavigationMode == System.Windows.Navigation.NavigationMode.New || _viewModel == null)
             {
                 var allvideos = true;
                 // The indexer throws if "allvideos" is absent. TryParse writes false for any value
