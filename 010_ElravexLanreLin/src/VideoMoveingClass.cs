@@ -66,7 +66,11 @@ namespace Elravex.LanreLin
                 _picker.Items.Add(border);
             }
 
-            // Throws if no folder is editable, since index 0 then does not exist.
+            // Nothing is shown if no folder is editable, since index 0 then does not exist.
+            if (_picker.Items.Count == 0)
+            {
+                return;
+            }
             TextBlock label = ((_picker.Items[currentindex] as Border).Child as TextBlock);
             SetItemText(label);
             _picker.SelectedIndex = currentindex;
