@@ -340,6 +340,36 @@ namespace Elravex.Tests
             }
         }
 
+        [Fact]
+        public void TheBookmarksAndHistoryToldOfAChangeAfterTheirLastListenerLeftThrowNothing()
+        {
+            Exception thrown = null;
+            EventHandler<ApplicationUnhandledExceptionEventArgs> seen = (s, e) => thrown = e.ExceptionObject;
+            TestEnvironment.OnUi(() => Application.Current.UnhandledException += seen);
+            try
+            {
+                TestEnvironment.OnUi(() =>
+                {
+                    var history = new BrowserHistoryViewModel();
+                    var config = new BrowserConfigViewModel();
+                    System.ComponentModel.PropertyChangedEventHandler listener = (s, e) => { };
+                    history.PropertyChanged += listener;
+                    config.PropertyChanged += listener;
+                    // Each change is told later, on the dispatcher, when no one listens any more.
+                    history.DataBaseOperationCount = 1;
+                    config.DataBaseOperationCount = 1;
+                    history.PropertyChanged -= listener;
+                    config.PropertyChanged -= listener;
+                });
+                TestEnvironment.OnUi(() => { });
+                Assert.Null(thrown);
+            }
+            finally
+            {
+                TestEnvironment.OnUi(() => Application.Current.UnhandledException -= seen);
+            }
+        }
+
         static AddWebResSitePageViewModel Sites(string listUrl)
         {
             AppSetting.Instance.SiteListUrl = listUrl;

@@ -230,7 +230,9 @@ namespace Elravex.LanreLin.ViewModels
                 // work ends.
                 Deployment.Current.Dispatcher.BeginInvoke(delegate()
                 {
-                    PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+                    PropertyChangedEventHandler handler = PropertyChanged;
+                    if (null != handler)
+                        handler(this, new PropertyChangedEventArgs(propertyName));
                 });
             }
         }
