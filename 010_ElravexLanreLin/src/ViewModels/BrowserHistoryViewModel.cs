@@ -163,7 +163,11 @@ namespace Elravex.LanreLin.ViewModels
                 // Handlers run later, in the order raised, on the dispatcher.
                 Deployment.Current.Dispatcher.BeginInvoke(delegate()
                 {
-                    PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+                    PropertyChangedEventHandler handler = PropertyChanged;
+                    if (null != handler)
+                    {
+                        handler(this, new PropertyChangedEventArgs(propertyName));
+                    }
                 });
             }
         }
