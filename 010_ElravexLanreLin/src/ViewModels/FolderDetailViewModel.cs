@@ -251,9 +251,10 @@ namespace Elravex.LanreLin.ViewModels
 
             if (e.Action == NotifyCollectionChangedAction.Replace || e.Action == NotifyCollectionChangedAction.Reset)
             {
-                // A rebuild runs only when the event carries both old and new items. It refills
+                // A rebuild runs for a Reset, or for a Replace that carries both old and new items. It refills
                 // from the loaded folder query, not from the event's items.
-                if ((e.NewItems != null) && (e.OldItems != null))
+                if (_allVideosInFoder != null &&
+                    (e.Action == NotifyCollectionChangedAction.Reset || ((e.NewItems != null) && (e.OldItems != null))))
                 {
                     _allMusic.Clear();
                     _allVideosInFoder.Where(v => v.IsMusic).ToListWithMulitTask(Deployment.Current.Dispatcher, _allMusic, KTaskNum,
@@ -312,7 +313,8 @@ namespace Elravex.LanreLin.ViewModels
 
             if (e.Action == NotifyCollectionChangedAction.Replace || e.Action == NotifyCollectionChangedAction.Reset)
             {
-                if ((e.NewItems != null) && (e.OldItems != null))
+                if (_allVideosInFoder != null &&
+                    (e.Action == NotifyCollectionChangedAction.Reset || ((e.NewItems != null) && (e.OldItems != null))))
                 {
                     _allVideos.Clear();
                     _allVideosInFoder.Where(v => !v.IsMusic).ToListWithMulitTask(Deployment.Current.Dispatcher, _allVideos, KTaskNum,
