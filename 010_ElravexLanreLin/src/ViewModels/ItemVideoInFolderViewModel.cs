@@ -50,6 +50,7 @@ namespace Elravex.LanreLin.ViewModels
                 {
                     _path = value;
                     LoadData(_path);
+                    NotifyPropertyChanged("VideoCount");
                 }
                 else
                 {
