@@ -660,8 +660,8 @@ namespace Elravex.LanreLin.ViewModels
             get
             {
                 // Gives the position of the first case-insensitive path match. With no match it
-                // returns AllVideoFolder.Count, one past the end. Example: with 3 folders and no
-                // match the result is 3.
+                // returns -1, no folder selected, so the stored root is kept. Example: with 3
+                // folders and no match the result is -1.
                 string path = AppSetting.Instance.WebMediaRoot;
                 int index = 0;
                 foreach (VideoFolder f in AllVideoFolder)
@@ -672,7 +672,7 @@ namespace Elravex.LanreLin.ViewModels
                     }
                     index++;
                 }
-                return index;
+                return index < AllVideoFolder.Count ? index : -1;
             }
             set
             {
