@@ -301,6 +301,11 @@ namespace Elravex.Tests
             screens = Use("/WeiboSharePage.xaml?text=Hello", "wait 1", "bar send", "wait 1");
             Assert.Contains("toast: Sending failed", After(screens, "bar send"));
 
+            // An account known only by its nickname has no posts of its own to ask for.
+            WeiboFactory.GetInstance(WeiboAccountType.Sina).Account.User.Id = null;
+            Use("/WeiboHomePage.xaml", f => frame = f, "wait 1", "pick WeiboPivot 1", "wait 1");
+            Assert.False(loading());
+
             WeiboFactory.GetInstance(WeiboAccountType.Sina).UnBind();
             screens = Use("/WeiboBindingPage.xaml", "wait 2");
             Assert.Contains("BindNav: pivot: [0]  | *[1]  | [2]", screens[1]);

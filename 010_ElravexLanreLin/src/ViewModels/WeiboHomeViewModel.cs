@@ -186,6 +186,15 @@ namespace Elravex.LanreLin.ViewModels
             }
 
 
+            // An account without a decimal id cannot list its own posts, so the feed is marked
+            // as ended.
+            ulong userId;
+            if (!ulong.TryParse(User.Id, out userId))
+            {
+                HasMineMore = false;
+                return;
+            }
+
             _isMineLoaded = true;
             _isMineLoading = true;
             OnLoadingChanged(true);
@@ -193,9 +202,7 @@ namespace Elravex.LanreLin.ViewModels
             await Task.Run(() =>
             {
                 var weibo = WeiboFactory.GetInstance(WeiboAccountType.Sina);
-                // User.Id must be a decimal number here, because ulong.Parse throws on null or
-                // non-numeric text.
-                weibo.GetWeiboVideoMessages(_minePageIndex, ulong.Parse(User.Id), this, 1);
+                weibo.GetWeiboVideoMessages(_minePageIndex, userId, this, 1);
             });
         }
 
