@@ -82,7 +82,8 @@ namespace Elravex.Share.Upnp
             if (_isStarting) return;
             Log.Instance.WriteLog("-- upnp manager is staring ...");
             _isStarting = true;
-
+            try
+            {
             string ip = UpnpConfig.DeviceIP;
             // With no device IP, nothing starts, but the flag is still cleared below.
             if (ip != null && !ControlPoint.IsServerRunning)
@@ -105,8 +106,11 @@ namespace Elravex.Share.Upnp
 
                 NotifyPropertyChanged("ControlPointRunning");
             }
-
-            _isStarting = false;
+            }
+            finally
+            {
+                _isStarting = false;
+            }
 
             return;
         }
@@ -118,11 +122,17 @@ namespace Elravex.Share.Upnp
         public async Task Stop()
         {
             _isStarting = true;
-            await Task.Run(() =>
+            try
             {
-                ControlPoint.Stop();
-            });
-            _isStarting = false;
+                await Task.Run(() =>
+                {
+                    ControlPoint.Stop();
+                });
+            }
+            finally
+            {
+                _isStarting = false;
+            }
 
             NotifyPropertyChanged("ControlPointRunning");
             Log.Instance.WriteLog("-- upnp manager is stoped.");
