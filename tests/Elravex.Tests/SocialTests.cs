@@ -124,6 +124,8 @@ namespace Elravex.Tests
                 TestEnvironment.WaitUntil(() => StoredAccount().UserAvatar == servers.Pages.Address + "/weibo/avatar.png", "the user's details stored");
                 var stored = StoredAccount();
                 Assert.True(stored.IsAuthorized);
+                // The server's token lasts 30 days (expires_in in seconds), so it is not due within a week.
+                Assert.False(stored.IsToBeExpired);
                 Assert.Equal(new[] { "2100000001", "LanreLin", servers.Pages.Address + "/weibo/avatar.png" }, new[] { stored.UserId, stored.UserNickName, stored.UserAvatar });
 
                 WeiboFactory.GetInstance(WeiboAccountType.Sina).UnBind();

@@ -53,7 +53,7 @@ namespace Elravex.Social.Weibo.View
                 long expiresIn;
                 // If the expiry string does not parse, the token is given 90 days, which is
                 // 7,776,000,000 ms.
-                if (!long.TryParse(response.expriesIn, out expiresIn)) { expiresIn = 90 * 24 * 60 * 60 * 1000L; }
+                if (!long.TryParse(response.expriesIn, out expiresIn)) { expiresIn = 90 * 24 * 60 * 60 * 1000L; } else { expiresIn *= 1000L; }
                 // Expiry is stored as an absolute time in milliseconds since year 1, e.g. the
                 // current ms count plus 7,776,000,000 for the default.
                 account.SetToken(response.accesssToken, response.refleshToken, (expiresIn + (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond)));
