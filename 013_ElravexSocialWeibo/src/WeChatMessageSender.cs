@@ -61,8 +61,8 @@ namespace Elravex.Social.Weibo
 
             int scene = (int)reqType;
 
-            // webImgUrl is checked above but never put on the message, so only ImageData is sent.
-            var imgMessage = new WXImageMessage() { Title = title, Description = desc, ThumbData = thumData, ImageData = imageData };
+            // Whichever of imageData or webImgUrl was given is put on the message.
+            var imgMessage = new WXImageMessage() { Title = title, Description = desc, ThumbData = thumData, ImageData = imageData, ImageUrl = webImgUrl };
             try
             {
                 SendMessageToWX.Req req1 = new SendMessageToWX.Req(imgMessage, scene);

@@ -51,9 +51,10 @@ namespace MicroMsg.sdk
     public class WXImageMessage : WXBaseMessage
     {
         public byte[] ImageData { get; set; }
+        public string ImageUrl { get; set; }
 
-        internal override string Content { get { return "image of " + ImageData.Length + " bytes"; } }
-        internal override bool HasContent { get { return ImageData != null && ImageData.Length > 0; } }
+        internal override string Content { get { return ImageData != null ? "image of " + ImageData.Length + " bytes" : "image at " + ImageUrl; } }
+        internal override bool HasContent { get { return (ImageData != null && ImageData.Length > 0) || !string.IsNullOrEmpty(ImageUrl); } }
     }
 
     public static class SendMessageToWX
