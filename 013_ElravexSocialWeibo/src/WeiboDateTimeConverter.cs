@@ -37,16 +37,15 @@ namespace Elravex.Social.Weibo
             if (value is DateTime)
             {
                 DateTime time = (DateTime)value;
-                // Written in UTC, so zzz yields the local machine's offset beside a UTC time and
-                // reading it back shifts it.
-                s = time.ToUniversalTime().ToString("ddd MMM dd HH:mm:ss zzz yyyy");
+                // Written in UTC; zzz of a UTC time gives +00:00.
+                s = time.ToUniversalTime().ToString("ddd MMM dd HH:mm:ss zzz yyyy", CultureInfo.InvariantCulture);
             }
             else
             {
                 // Any value other than DateTime is cast to DateTimeOffset and throws if it is
                 // neither.
                 DateTimeOffset time = (DateTimeOffset)value;
-                s = time.ToUniversalTime().ToString("ddd MMM dd HH:mm:ss zzz yyyy");
+                s = time.ToUniversalTime().ToString("ddd MMM dd HH:mm:ss zzz yyyy", CultureInfo.InvariantCulture);
             }
             writer.WriteValue(s);
         }
