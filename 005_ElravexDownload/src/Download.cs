@@ -80,7 +80,7 @@ namespace Elravex.Download
                     // gets only the id, so the record must already hold the new values.
                     d.VideoUrl = videoUrl;
                     d.FileName = title;
-                    d.FailedCount = 100;
+                    d.FailedCount = DownloadHelper.FAILEDRETRYMOD;
                     Downloading.DatabaseOperation.Update(d);
 
                     Singleton<DownloadHelper>.Instance.Redownload(d.Id.Value);

@@ -522,7 +522,7 @@ namespace Elravex.Download
                 Downloading downloading = null;
                 //获取一个可下载的任务
                 string strSql = string.Format("select * from Downloading where Status={0} and (FailedCount % {1})<{2} and length(VideoUrl)>0 order by IndexNum,Priority,Id limit 1",
-                    (int)DownloadStatus.Failed, 100, 3);
+                    (int)DownloadStatus.Failed, DownloadHelper.FAILEDRETRYMOD, DownloadHelper.MAXRETRYCOUNT);
                 DataBaseHelper objDataBase = DataBaseHelper.InstanceMainDb;
                 try
                 {
@@ -563,7 +563,7 @@ namespace Elravex.Download
                     // FailedCount 105 is picked here. A task at 10 to 99, or at 110, is never
                     // chosen by any pass.
                     strSql = string.Format("select * from Downloading where Status={0} and (FailedCount % {1})>={2} and (FailedCount %{1})<10 and length(VideoUrl)>0 order by IndexNum,Priority,Id limit 1",
-                       (int)DownloadStatus.Failed, 100, 3);
+                       (int)DownloadStatus.Failed, DownloadHelper.FAILEDRETRYMOD, DownloadHelper.MAXRETRYCOUNT);
                     try
                     {
                         List<Downloading> listDownload = objDataBase.Query<Downloading>(strSql);

@@ -285,7 +285,7 @@ namespace  Elravex.MediaEngine
             get
             {
                 int index = GetNextIndex();
-                if (index != -1)
+                if (index != kNaNIndex)
                 {
                     return _list[index];
                 }
@@ -301,7 +301,7 @@ namespace  Elravex.MediaEngine
             get
             {
                 int index = GetPreviousIndex();
-                if (index != -1)
+                if (index != kNaNIndex)
                 {
                     return _list[index];
                 }

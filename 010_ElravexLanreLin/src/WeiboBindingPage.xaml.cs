@@ -432,10 +432,10 @@ namespace Elravex.LanreLin
         {
             int index = this.BindNav.SelectedIndex;
 
-            // 2 and 4 are the success and recommend steps. From either of these, Back leaves the
-            // page, going to the main page when there is no back entry; the default back is
-            // cancelled, as the page has navigated itself.
-            if ((index == 2) || (index == 4))
+            // From the success and recommend steps, Back leaves the page, going to the main page
+            // when there is no back entry; the default back is cancelled, as the page has
+            // navigated itself.
+            if ((index == kLogInSuccessIdx) || (index == kRecommandIdx))
             {
                 e.Cancel = true;
                 if (!this.NavigationService.CanGoBack)

@@ -179,9 +179,8 @@ namespace Elravex.LanreLin
 
         protected override void OnBackKeyPress(System.ComponentModel.CancelEventArgs e)
         {
-            // The literal 1 here is Index_Video. Back first leaves selection mode instead of
-            // leaving the page.
-            if (WeiboPivot.SelectedIndex == 1 && WeiboVideoList.IsSelectionEnabled)
+            // On the video item, Back first leaves selection mode instead of leaving the page.
+            if (WeiboPivot.SelectedIndex == Index_Video && WeiboVideoList.IsSelectionEnabled)
             {
                 e.Cancel = true;
                 WeiboVideoList.IsSelectionEnabled = false;

@@ -111,10 +111,9 @@ namespace Elravex.LanreLin.Controls
                                 break;
                             }
 
-                            // The detail page's pivot indexes are fixed here and below: 1 is
-                            // videos, 2 is comments and 3 is reposts. Reordering its items changes
-                            // which tab these buttons open.
-                            pivot.SelectedIndex = 3;
+                            // The detail page's pivot indexes are its Index_ constants, here and
+                            // below. Reordering its items changes which tab these buttons open.
+                            pivot.SelectedIndex = WeiboDetailPage.Index_Repost;
                         }
                         break;
                     case TAG_COMMENT:
@@ -134,7 +133,7 @@ namespace Elravex.LanreLin.Controls
                             var pivot = this.GetParentByType<Microsoft.Phone.Controls.Pivot>();
                             if (pivot != null)
                             {
-                                pivot.SelectedIndex = 2;
+                                pivot.SelectedIndex = WeiboDetailPage.Index_Comment;
                             }
                         }
                         break;
@@ -178,7 +177,7 @@ namespace Elravex.LanreLin.Controls
                 var pivot = this.GetParentByType<Microsoft.Phone.Controls.Pivot>();
                 if (pivot != null)
                 {
-                    pivot.SelectedIndex = 1;
+                    pivot.SelectedIndex = WeiboDetailPage.Index_Video;
                 }
             }
             else
@@ -187,7 +186,7 @@ namespace Elravex.LanreLin.Controls
                 if (weiboMessage != null)
                 {
                     ViewModels.WeiboDetailViewModel.CurrentWeiboMessage = weiboMessage;
-                    (Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame).Navigate(new Uri("/WeiboDetailPage.xaml?id=" + weiboMessage.Id.ToString() + "&index=" + 1, UriKind.Relative));
+                    (Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame).Navigate(new Uri("/WeiboDetailPage.xaml?id=" + weiboMessage.Id.ToString() + "&index=" + WeiboDetailPage.Index_Video, UriKind.Relative));
                 }
             }
         }

@@ -99,7 +99,7 @@ namespace Elravex.LanreLin.ViewModels
                         
                         shouldUpdateViewModels = false;
                     }
-                    else if (notificaiton.TargetId != -1)
+                    else if (notificaiton.TargetId != DownloadNotification.kUnknownId)
                     {
                         updateItem = Downloading.DatabaseOperation.GetDownloading(notificaiton.TargetId);
                         if (updateItem != null)
@@ -120,9 +120,9 @@ namespace Elravex.LanreLin.ViewModels
                     break;
                 case DownloadOperation.Add:
                     Downloading downloading = null;
-                    // A TargetId of -1 means no id was given, so the newest record is fetched
-                    // instead.
-                    if (notificaiton.TargetId != -1)
+                    // A TargetId of kUnknownId means no id was given, so the newest record is
+                    // fetched instead.
+                    if (notificaiton.TargetId != DownloadNotification.kUnknownId)
                         downloading = Downloading.DatabaseOperation.GetDownloading(notificaiton.TargetId);
                     else
                         downloading = Downloading.DatabaseOperation.GetNewDownloading();
@@ -133,9 +133,9 @@ namespace Elravex.LanreLin.ViewModels
                         this.AllDownloadList.Add(downloading);
                     break;
                 case DownloadOperation.Delete:
-                    // A Delete notice with TargetId -1 names no single item, so the whole set is
-                    // reloaded from the database.
-                    if (notificaiton.TargetId == -1)
+                    // A Delete notice with TargetId kUnknownId names no single item, so the whole
+                    // set is reloaded from the database.
+                    if (notificaiton.TargetId == DownloadNotification.kUnknownId)
                     {
                         await ReLoadData(null);
                     }

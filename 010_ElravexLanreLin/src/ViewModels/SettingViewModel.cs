@@ -476,25 +476,25 @@ namespace Elravex.LanreLin.ViewModels
                 float rate = AppSetting.Instance.SeekRate;
 
                 // Exact float equality works only because the setter stores exactly these
-                // literals. Any other stored rate makes the getter throw. Example: 0.05f gives
+                // values. Any other stored rate makes the getter throw. Example: 0.05f gives
                 // index 2.
-                if (rate == 0.01f)
+                if (rate == SeekRateCollection.OnePercent)
                 {
                     return 0;
                 }
-                else if (rate == 0.02f)
+                else if (rate == SeekRateCollection.TwoPercent)
                 {
                     return 1;
                 }
-                else if (rate == 0.05f)
+                else if (rate == SeekRateCollection.FivePercent)
                 {
                     return 2;
                 }
-                else if (rate == 0.1f)
+                else if (rate == SeekRateCollection.TenPercent)
                 {
                     return 3;
                 }
-                else if (rate == 0.2f)
+                else if (rate == SeekRateCollection.TwentyPercent)
                 {
                     return 4;
                 }
@@ -513,23 +513,23 @@ namespace Elravex.LanreLin.ViewModels
 
                 if (item.Equals("1%"))
                 {
-                    AppSetting.Instance.SeekRate = 0.01f;
+                    AppSetting.Instance.SeekRate = SeekRateCollection.OnePercent;
                 }
                 else if (item.Equals("2%"))
                 {
-                    AppSetting.Instance.SeekRate = 0.02f;
+                    AppSetting.Instance.SeekRate = SeekRateCollection.TwoPercent;
                 }
                 else if (item.Equals("5%"))
                 {
-                    AppSetting.Instance.SeekRate = 0.05f;
+                    AppSetting.Instance.SeekRate = SeekRateCollection.FivePercent;
                 }
                 else if (item.Equals("10%"))
                 {
-                    AppSetting.Instance.SeekRate = 0.1f;
+                    AppSetting.Instance.SeekRate = SeekRateCollection.TenPercent;
                 }
                 else if (item.Equals("20%"))
                 {
-                    AppSetting.Instance.SeekRate = 0.2f;
+                    AppSetting.Instance.SeekRate = SeekRateCollection.TwentyPercent;
                 }
 
                 NotifyPropertyChanged("CurrentSeekRate");
@@ -553,13 +553,13 @@ namespace Elravex.LanreLin.ViewModels
                 // throws.
                 switch (step)
                 {
-                    case 5:
+                    case SeekStepCollection.FiveSecond:
                         return 0;
-                    case 10:
+                    case SeekStepCollection.TenSecond:
                         return 1;
-                    case 30:
+                    case SeekStepCollection.ThirtySecond:
                         return 2;
-                    case 60:
+                    case SeekStepCollection.SixtySecond:
                         return 3;
                     default:
                         throw new ArgumentException("SeekPolicy to string");
@@ -577,20 +577,20 @@ namespace Elravex.LanreLin.ViewModels
                 //Same as enum name
                 if (item.Equals(AppResources.FiveSecond))
                 {
-                    AppSetting.Instance.SeekStep = 5;
+                    AppSetting.Instance.SeekStep = SeekStepCollection.FiveSecond;
                 }
                 else if (item.Equals(AppResources.TenSecond))
                 {
-                    AppSetting.Instance.SeekStep = 10;
+                    AppSetting.Instance.SeekStep = SeekStepCollection.TenSecond;
                 }
                 else if (item.Equals(AppResources.ThirtySecond))
                 {
-                    AppSetting.Instance.SeekStep = 30;
+                    AppSetting.Instance.SeekStep = SeekStepCollection.ThirtySecond;
 
                 }
                 else if (item.Equals(AppResources.SixtySecond))
                 {
-                    AppSetting.Instance.SeekStep = 60;
+                    AppSetting.Instance.SeekStep = SeekStepCollection.SixtySecond;
                 }
                 NotifyPropertyChanged("CurrentSeekStep");
             }

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
+using Elravex.HttpServer;
 using Elravex.LanreLin.transfer;
 using Elravex.Utils;
 
@@ -44,7 +45,7 @@ namespace Elravex.LanreLin.ViewModels
                 {
                     return Visibility.Collapsed;
                 }
-                else if ((int)WebServer.ServerStatus >= 2)
+                else if (WebServer.ServerStatus >= WebServerStatus.Started)
                 {
                     if (CurrentStatus == TransferStatus.TRS_INPROGRESS || CurrentStatus == TransferStatus.TRS_BEGIN)
                     {
@@ -70,7 +71,7 @@ namespace Elravex.LanreLin.ViewModels
                 {
                     return _progressInfoVisibility;
                 }
-                else if ((int)WebServer.ServerStatus >= 2)
+                else if (WebServer.ServerStatus >= WebServerStatus.Started)
                 {
                     if (CurrentStatus == TransferStatus.TRS_INPROGRESS || CurrentStatus == TransferStatus.TRS_BEGIN)
                     {

@@ -357,8 +357,7 @@ namespace Elravex.LanreLin.ViewModels
             if(!String.IsNullOrEmpty(User.Id))
             {
                 var weibo = WeiboFactory.GetInstance(WeiboAccountType.Sina);
-                // The context 1 is CONTEXT_MESSAGES, so the result reaches the messages branch.
-                weibo.GetWeiboVideoMessages(_pageIndex, UInt64.Parse(User.Id), this, 1);
+                weibo.GetWeiboVideoMessages(_pageIndex, UInt64.Parse(User.Id), this, CONTEXT_MESSAGES);
             }
             else
             {
