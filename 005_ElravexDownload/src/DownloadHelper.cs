@@ -1157,7 +1157,7 @@ curDix.FailedCount++;
                                     downloading.Progress = progress;
                                     if (duration > 0)
                                     {
-                                        downloading.Duration = (double) duration;
+                                        downloading.Duration = duration;
                                     }
                                     downloading.FileSize = (long) fileSize;
 

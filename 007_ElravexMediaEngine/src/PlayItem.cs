@@ -240,7 +240,7 @@ namespace Elravex.MediaEngine
         /// </summary>
         public static readonly DependencyProperty LastPlayedPositionProperty =
            DependencyProperty.Register("LastPlayedPosition", typeof(double), typeof(PlayItem),
-           new PropertyMetadata((double)0.0,OnLastPlayedPositionChanged)
+           new PropertyMetadata(0.0,OnLastPlayedPositionChanged)
             );
 
         private static void OnLastPlayedPositionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -288,7 +288,7 @@ namespace Elravex.LanreLin
                             // back stack as well. Only this first navigation after the Reset is
                             // cancelled.
                             e.Cancel = true;
-                            ((PhoneApplicationFrame)RootFrame).Navigated -= new NavigatedEventHandler(ClearBackStackAfterReset);
+                            RootFrame.Navigated -= new NavigatedEventHandler(ClearBackStackAfterReset);
                         }
                     }
                 }

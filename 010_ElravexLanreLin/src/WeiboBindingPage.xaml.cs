@@ -176,7 +176,7 @@ namespace Elravex.LanreLin
                 this.LayoutRoot.Visibility = Visibility.Visible;
                 //添加绑定
                 var weiboControl = new SinaAuthControl();
-                (BindingContent as PivotItem).Content = weiboControl;
+                BindingContent.Content = weiboControl;
 
                 // Bind reports back through OnBindCompleted, because this page is passed as the
                 // callback.
@@ -194,7 +194,7 @@ namespace Elravex.LanreLin
             // Runs on every arrival, not just the first. It marks every loaded user as selected,
             // so the follow list starts fully checked. On a new visit this happens only after the
             // recommended list has finished loading.
-            foreach (var item in this.RecommandListSelector.ItemsSource as IList)
+            foreach (var item in this.RecommandListSelector.ItemsSource)
             {
                 this.RecommandListSelector.SelectedItems.Add(item);
             }
@@ -264,7 +264,7 @@ namespace Elravex.LanreLin
             // no one and does not leave the page.
             if (this.RecommandListSelector.SelectedItems.Count == 0)
             {
-                foreach (var recommandUser in this.RecommandListSelector.ItemsSource as IList)
+                foreach (var recommandUser in this.RecommandListSelector.ItemsSource)
                 {
                     this.RecommandListSelector.SelectedItems.Add(recommandUser);
                 }

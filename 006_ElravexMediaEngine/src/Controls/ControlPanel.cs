@@ -74,7 +74,7 @@ namespace Elravex.MediaEngine.Controls
 
             if (_lockStateChanged != null)
             {
-                _lockStateChanged((object)this, new RoutedEventArgs());
+                _lockStateChanged(this, new RoutedEventArgs());
             }
         }
 

@@ -214,7 +214,7 @@ namespace Elravex.LanreLin.ViewModels {
         public async Task LoadDataAsync() {
             // The returned task completes once the loading is queued on the dispatcher, not when
             // the lists are loaded.
-            await Task.Run((Action)LoadDataInternel);
+            await Task.Run(LoadDataInternel);
         }
         void _allFolders_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e) {
             NotifyPropertyChanged("AllFoldersCount");

@@ -49,13 +49,13 @@ namespace Elravex.LanreLin.ViewModels
             var dispatcher = Deployment.Current.Dispatcher;
             if (LoadingEventHandler != null)
             {
-                dispatcher.BeginInvoke((Action)(() =>
+                dispatcher.BeginInvoke(() =>
                 {
                     if (LoadingEventHandler != null)
                     {
                         LoadingEventHandler(loading);
                     }
-                }));
+                });
             }
         }
 
@@ -299,11 +299,11 @@ namespace Elravex.LanreLin.ViewModels
             if (handler != null)
             {
                 var dispatcher = Deployment.Current.Dispatcher;
-                dispatcher.BeginInvoke((Action)(() =>
+                dispatcher.BeginInvoke(() =>
                 {
                     handler(this,
                         new PropertyChangedEventArgs(propertyName));
-                }));
+                });
             }
         }
 

@@ -137,7 +137,7 @@ namespace Elravex.LanreLin.transfer
             {
                 // Only the first host name whose adapter reports interface type 71 is used; if
                 // none matches, ServerUrl keeps its previous value.
-                if (item.IPInformation.NetworkAdapter.IanaInterfaceType == (uint)71)
+                if (item.IPInformation.NetworkAdapter.IanaInterfaceType == 71)
                 {
                     serverUrl_ = "http://" + item.CanonicalName + ":" + m_server_port;
                     Singleton<Log>.Instance.WriteLog("get server url {0}", serverUrl_);

@@ -411,7 +411,7 @@ namespace Elravex.LanreLin.transfer
             }
 
             var fileLen = (uint)(request.ContentLength - headLen - 1 - tailLen);
-            args.FileLen =(uint)fileLen;
+            args.FileLen = fileLen;
             var fs = new FileSystem.NativeFileSystem();
 
 
@@ -606,7 +606,7 @@ namespace Elravex.LanreLin.transfer
             if (isFinish && TransferEvent != null)
             {
                 args.ex = null;
-                args.TransferSize = (uint)fileLen;
+                args.TransferSize = fileLen;
                 args.Progress = 1.0f;
                 args.status = TransferStatus.TRS_SUCCESS;
                 TransferEvent(args);
