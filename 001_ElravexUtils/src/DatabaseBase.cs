@@ -107,10 +107,7 @@ namespace Elravex.Utils
             if (null == query)
                 throw new System.ArgumentException("Query string cant't be null");
 
-            List<T> list = new List<T>();
-            // The list created above is replaced by the query result.
-            list = DatabaseConn.Query<T>(query, args);
-            return list;
+            return DatabaseConn.Query<T>(query, args);
         }
 
         protected bool EnableWAL()

@@ -40,7 +40,7 @@ namespace Elravex.Model
         public static string GetConfig(string name, string defaultValue)
         {
             DataBaseHelper db = DataBaseHelper.InstanceMainDb;
-            List<Config> list = db.Query<Config>(CmdQueryConfig, new object[] { name });
+            List<Config> list = db.Query<Config>(CmdQueryConfig, name);
             if (list == null || list.Count == 0)
             {
                 SetConfig(name, defaultValue);
@@ -64,7 +64,7 @@ namespace Elravex.Model
         public static void SetConfig(string name, string value)
         {
             DataBaseHelper db = DataBaseHelper.InstanceMainDb;
-            List<Config> list = db.Query<Config>(CmdQueryConfig, new object[] { name });
+            List<Config> list = db.Query<Config>(CmdQueryConfig, name);
             if (list == null || list.Count == 0)
             {
                 db.Insert(new Config { Name = name, Value = value });

@@ -129,31 +129,24 @@ namespace Elravex.LanreLin
         /// </summary>
         private void mViewModel_PasswordEnableChanged(object sender, RoutedEventArgs e)
         {
-            EventHandler<PopUpEventArgs<string, PopUpResult>> handler = null;
-            EventHandler<PopUpEventArgs<string, PopUpResult>> handler2 = null;
             if (this.mViewModel.EnablePassword)
             {
                 // A new popup is created on every change, so each Completed handler is attached
                 // once to a fresh instance and never fires twice.
                 this._setup = new Controls.PinPickerSetup();
-                PinPickerSetup setup1 = this._setup;
-                if (handler == null)
-                {
-                    handler = delegate (object s, PopUpEventArgs<string, PopUpResult> arg) {
-                        // Ok counts as success here; any other result turns the lock off and
-                        // resets the view model so the switch and the stored setting agree.
-                        if (arg.PopUpResult == PopUpResult.Ok)
-                        {
-                            AppSetting.Instance.PasswordEnable = true;
-                        }
-                        else
-                        {
-                            AppSetting.Instance.PasswordEnable = false;
-                            this.mViewModel.SetPasswordEnable(false);
-                        }
-                    };
-                }
-                setup1.Completed += handler;
+                this._setup.Completed += delegate (object s, PopUpEventArgs<string, PopUpResult> arg) {
+                    // Ok counts as success here; any other result turns the lock off and resets
+                    // the view model so the switch and the stored setting agree.
+                    if (arg.PopUpResult == PopUpResult.Ok)
+                    {
+                        AppSetting.Instance.PasswordEnable = true;
+                    }
+                    else
+                    {
+                        AppSetting.Instance.PasswordEnable = false;
+                        this.mViewModel.SetPasswordEnable(false);
+                    }
+                };
                 this._setup.Show();
             }
             else
@@ -162,23 +155,18 @@ namespace Elravex.LanreLin
                 // IsUsedForChangePWD is also set by the start screen when it checks the PIN, so
                 // the same input mode serves both places.
                 this._input.IsUsedForChangePWD = true;
-                PinPickerInput input1 = this._input;
-                if (handler2 == null)
-                {
-                    handler2 = delegate (object s, PopUpEventArgs<string, PopUpResult> arg) {
-                        // Only a correct PIN clears the stored flag; on any other result the view
-                        // model is set back to enabled, so the lock stays on.
-                        if (arg.PopUpResult == PopUpResult.Ok)
-                        {
-                            AppSetting.Instance.PasswordEnable = false;
-                        }
-                        else
-                        {
-                            this.mViewModel.SetPasswordEnable(true);
-                        }
-                    };
-                }
-                input1.Completed += handler2;
+                this._input.Completed += delegate (object s, PopUpEventArgs<string, PopUpResult> arg) {
+                    // Only a correct PIN clears the stored flag; on any other result the view
+                    // model is set back to enabled, so the lock stays on.
+                    if (arg.PopUpResult == PopUpResult.Ok)
+                    {
+                        AppSetting.Instance.PasswordEnable = false;
+                    }
+                    else
+                    {
+                        this.mViewModel.SetPasswordEnable(true);
+                    }
+                };
                 this._input.Show();
             }
         }
@@ -326,12 +314,10 @@ namespace Elravex.LanreLin
             ShellTile activeTiles = ShellTile.ActiveTiles.First<ShellTile>();
             if (activeTiles != null)
             {
-                ShellTileData   data;
                 FlipTileData flipTile;
-                bool? isChecked = this.TileSwitch.IsChecked;
                 // Only an explicit false picks the colour images; true and null both pick the
                 // plain images.
-                if (!isChecked.GetValueOrDefault() && isChecked.HasValue)
+                if (this.TileSwitch.IsChecked == false)
                 {
 
                     flipTile = new FlipTileData();
@@ -362,8 +348,7 @@ namespace Elravex.LanreLin
                     flipTile.WideBackBackgroundImage = null;
                     
                 }
-                data = flipTile;
-                activeTiles.Update(data);
+                activeTiles.Update(flipTile);
             }
         }
 

@@ -39,7 +39,7 @@ namespace Elravex.LanreLin
             if (base.NavigationContext.QueryString.ContainsKey("navto"))
             {
                 string uriString = base.NavigationContext.QueryString["navto"];
-                Singleton<Log>.Instance.WriteLog("-- get navto page {0}", new object[] { uriString });
+                Singleton<Log>.Instance.WriteLog("-- get navto page {0}", uriString);
                 this._successNavTo = new Uri(uriString, UriKind.Relative);
             }
             // If the latest back entry is the toolkit's ListPickerPage, that entry is removed and
@@ -52,7 +52,7 @@ namespace Elravex.LanreLin
                 {
                     base.NavigationService.RemoveBackEntry();
                     this._successNavTo = base.NavigationService.BackStack.ToArray<JournalEntry>()[0].Source;
-                    Singleton<Log>.Instance.WriteLog("-- app pwd the back page is listPicker, we need nav to {0}", new object[] { this._successNavTo });
+                    Singleton<Log>.Instance.WriteLog("-- app pwd the back page is listPicker, we need nav to {0}", this._successNavTo);
                 }
             }
             this.PasswordPicker.Visibility = Visibility.Visible;

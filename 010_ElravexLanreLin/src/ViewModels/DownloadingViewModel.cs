@@ -259,7 +259,7 @@ namespace Elravex.LanreLin.ViewModels
             // check.
             if (!Reachability.IsNetworkConnect())
             {
-                var messageBoxResult = MessageBox.Show(Reachability.IsCellularConnect() ? AppResources.NetworkAlertWWANOff : AppResources.NetworkAlertNotConnected);
+                MessageBox.Show(Reachability.IsCellularConnect() ? AppResources.NetworkAlertWWANOff : AppResources.NetworkAlertNotConnected);
                 return true;
             }
             if (!DownloadHelper.Instance.HaveFreeSpace())
@@ -268,7 +268,7 @@ namespace Elravex.LanreLin.ViewModels
                 // MinCacheStoreSize is cast to an index into sizeArr, so only values 0 to 3 are
                 // valid. For example, a value of 1 shows "500MB". Any other value throws
                 // IndexOutOfRangeException.
-                var messageBoxResult = MessageBox.Show(String.Format(AppResources.CacheStoreNoSpace, sizeArr[(int)AppSetting.Instance.MinCacheStoreSize]));
+                MessageBox.Show(String.Format(AppResources.CacheStoreNoSpace, sizeArr[(int)AppSetting.Instance.MinCacheStoreSize]));
                 return true;
             }
             return false;
