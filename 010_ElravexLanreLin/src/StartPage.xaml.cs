@@ -87,7 +87,7 @@ namespace Elravex.LanreLin
             App.PassowrdIsChecking = false;
             if ((e.PopUpResult == PopUpResult.Cancelled) || (e.PopUpResult == PopUpResult.NoResponse))
             {
-                global::Elravex.Utils.ApplicationExtension.Quit(Application.Current);
+                ApplicationExtension.Quit(Application.Current);
             }
         }
 
@@ -97,7 +97,7 @@ namespace Elravex.LanreLin
             // Without a lock, normal back handling goes on.
             if (AppSetting.Instance.PasswordEnable)
             {
-                global::Elravex.Utils.ApplicationExtension.Quit(Application.Current);
+                ApplicationExtension.Quit(Application.Current);
             }
             else
             {

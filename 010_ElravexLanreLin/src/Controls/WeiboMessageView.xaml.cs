@@ -164,7 +164,7 @@ namespace Elravex.LanreLin.Controls
             {
                 // The player is loaded through the hosting page's NavigationService, so without an
                 // AppBasePage ancestor nothing plays.
-                global::Elravex.MediaEngine.MediaPlayerLoader.loadPlayer(page.NavigationService, weiboVideo.ToMediaSource());
+                MediaPlayerLoader.loadPlayer(page.NavigationService, weiboVideo.ToMediaSource());
             }
         }
 
