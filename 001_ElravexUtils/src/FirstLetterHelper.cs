@@ -58,9 +58,9 @@ namespace Elravex.Utils
                 if (ByteVar.Length == 2)
                 {
                     //通过MSDN你将会看到资料是按unicode显示，并非真正的区位码
-                    int n1 = ByteVar[0];
-                    int n2 = ByteVar[1];
-                    long TrueCode = n1 * 256 + n2;
+                    int highByte = ByteVar[0];
+                    int lowByte = ByteVar[1];
+                    long TrueCode = highByte * 256 + lowByte;
                     returnStr = string.Empty;
                     if (TrueCode >= 45217 && TrueCode <= 45252)
                     {
@@ -175,10 +175,10 @@ namespace Elravex.Utils
             var bytes = dBCS.GetBytes(word.ToString());
             if (bytes.Length == 1)
                 return word;
-            int n1 = bytes[0];
-            int n2 = bytes[1];
+            int highByte = bytes[0];
+            int lowByte = bytes[1];
             long TrueCode;
-            TrueCode = n1 * 256 + n2;
+            TrueCode = highByte * 256 + lowByte;
             if (TrueCode >= 45217 && TrueCode <= 45252) return 'a';
             if (TrueCode >= 45253 && TrueCode <= 45760) return 'b';
             if (TrueCode >= 45761 && TrueCode <= 46317) return 'c';

@@ -264,18 +264,18 @@ namespace Elravex.Download
                 return false;
             }
 
-            bool flag = true;
+            bool inserted = true;
             lock (_dataLock)
             {
-                flag = Downloading.DatabaseOperation.Insert(downloading);
+                inserted = Downloading.DatabaseOperation.Insert(downloading);
             }
 
-            if (flag)
+            if (inserted)
             {
                 NotifyDownloadChanged(null, DownloadOperation.Add);
             }
 
-            return flag;
+            return inserted;
         }
 
         public bool Queue(string videoUrl, string name, string referrerUrl, MediaSourceSubType type)
@@ -287,7 +287,7 @@ namespace Elravex.Download
                 return false;
             }
 
-            bool flag = false;
+            bool queued = false;
             lock (_dataLock)
             {
                 // Duplicates are detected by VideoUrl only. When videoUrl is empty, the lookup
@@ -325,7 +325,7 @@ namespace Elravex.Download
                         }
                     }
 
-                    flag = true;
+                    queued = true;
 
                     NotifyDownloadChanged(null, DownloadOperation.Add);
                     // A download is started straight away only when a slot is free.
@@ -336,7 +336,7 @@ namespace Elravex.Download
                 }
             }
 
-            return flag;
+            return queued;
         }
 
         public void UpdatePriority(int downloadingId, int priority)
@@ -754,22 +754,22 @@ curDix.FailedCount++;
         /// </summary>
         public bool HasDownloading()
         {
-            bool flag = false;
+            bool found = false;
             List<Downloading> downloadings = Downloading.DatabaseOperation.GetDownloading(DownloadStatus.Downloading);
             if (downloadings != null && downloadings.Count > 0)
             {
-                flag = true;
+                found = true;
             }
             else
             {
                 Downloading downloading = Downloading.DatabaseOperation.GetNextDownloading();
                 if (downloading != null)
                 {
-                    flag = true;
+                    found = true;
                 }
             }
 
-            return flag;
+            return found;
         }
 
         public void Redownload(int downloadingId)

@@ -146,26 +146,26 @@ namespace Elravex.MediaEngine
             else
                 Singleton<Log>.Instance.WriteLog("-- BGAudioEngine {0} state changed {1}", GetHashCode(), bgPlayer.PlayerState);
 
-            PlayState s1 = s != null ? s.CurrentPlayState : bgPlayer.PlayerState;
-            PlayState s2 = s != null ? s.IntermediatePlayState : s1;
+            PlayState currentState = s != null ? s.CurrentPlayState : bgPlayer.PlayerState;
+            PlayState intermediateState = s != null ? s.IntermediatePlayState : currentState;
 
 
             // The intermediate state is handled before the switch on the current state. Buffering,
             // opened and ended work therefore runs ahead of the playing, paused, stopped, shutdown
             // or error handling for the same event.
-            if (s2 == PlayState.BufferingStarted)
+            if (intermediateState == PlayState.BufferingStarted)
             {
                 _bgPlayer_BufferingProgressChanged(sender, true);
             }
-            else if (s2 == PlayState.BufferingStopped)
+            else if (intermediateState == PlayState.BufferingStopped)
             {
                 _bgPlayer_BufferingProgressChanged(sender, false);
             }
-            else if (s2 == PlayState.TrackReady)
+            else if (intermediateState == PlayState.TrackReady)
             {
                 _bgPlayer_MediaOpened(sender, e);
             }
-            else if (s2 == PlayState.TrackEnded)
+            else if (intermediateState == PlayState.TrackEnded)
             {
                 AudioTrack track = BackgroundAudioPlayer.Instance.Track;
                 if (track != null && track.Source != null)
@@ -174,7 +174,7 @@ namespace Elravex.MediaEngine
                 _bgPlayer_MediaEnded(sender, e);
             }
 
-            switch (s1)
+            switch (currentState)
             {
                 case PlayState.Playing:
                     {

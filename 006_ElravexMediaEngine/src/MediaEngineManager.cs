@@ -208,11 +208,11 @@ namespace Elravex.MediaEngine
                             // The last radio button is always "no subtitle" and starts checked.
                             // The dismiss handler depends on it being last, and maps it to an
                             // empty Sub.
-                            var r2 = new RadioButton();
-                            r2.GroupName = "sub";
-                            r2.Content = Utility.GetResourcesString("WithoutSubtitle");
-                            r2.IsChecked = true;
-                            panel.Children.Add(r2);
+                            var withoutSubtitleButton = new RadioButton();
+                            withoutSubtitleButton.GroupName = "sub";
+                            withoutSubtitleButton.Content = Utility.GetResourcesString("WithoutSubtitle");
+                            withoutSubtitleButton.IsChecked = true;
+                            panel.Children.Add(withoutSubtitleButton);
 
                             sv.Content = panel;
                             sv.SetValue(Grid.RowProperty, 1);

@@ -311,8 +311,8 @@ namespace Elravex.LanreLin
         {
             // The first active tile is the app's primary tile. First() throws when the collection
             // is empty, so the null check below never fires for an empty collection.
-            ShellTile activeTiles = ShellTile.ActiveTiles.First<ShellTile>();
-            if (activeTiles != null)
+            ShellTile primaryTile = ShellTile.ActiveTiles.First<ShellTile>();
+            if (primaryTile != null)
             {
                 FlipTileData flipTile;
                 // Only an explicit false picks the colour images; true and null both pick the
@@ -348,7 +348,7 @@ namespace Elravex.LanreLin
                     flipTile.WideBackBackgroundImage = null;
                     
                 }
-                activeTiles.Update(flipTile);
+                primaryTile.Update(flipTile);
             }
         }
 

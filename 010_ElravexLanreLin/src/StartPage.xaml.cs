@@ -47,8 +47,8 @@ namespace Elravex.LanreLin
             // the removal.
             if ((base.NavigationService.BackStack != null) && (base.NavigationService.BackStack.ToArray<JournalEntry>().Length > 1))
             {
-                string str2 = base.NavigationService.BackStack.ToArray<JournalEntry>()[0].Source.OriginalString;
-                if (str2.Contains("/ListPickerPage.xaml"))
+                string latestBackSource = base.NavigationService.BackStack.ToArray<JournalEntry>()[0].Source.OriginalString;
+                if (latestBackSource.Contains("/ListPickerPage.xaml"))
                 {
                     base.NavigationService.RemoveBackEntry();
                     this._successNavTo = base.NavigationService.BackStack.ToArray<JournalEntry>()[0].Source;

@@ -161,10 +161,10 @@ namespace Elravex.MediaEngine.Controls
                     double width = this.BatteryProgressBar.ActualWidth;
                     // Clip width is the share of charge applied to the bar, e.g. a width of 60 at
                     // 45% gives 60 * 45 / 100 = 27 visible pixels.
-                    var v1 = width * this.Value / this.Maximum;
+                    var clipWidth = width * this.Value / this.Maximum;
                     this.BatteryProgressBar.Clip = new RectangleGeometry
                     {
-                        Rect = new Rect(0, 0, v1, this.BatteryProgressBar.ActualHeight)
+                        Rect = new Rect(0, 0, clipWidth, this.BatteryProgressBar.ActualHeight)
                     };
                 }
                 if (null != this.BatteryIndicator)

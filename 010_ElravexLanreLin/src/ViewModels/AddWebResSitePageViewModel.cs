@@ -308,7 +308,7 @@ namespace Elravex.LanreLin.ViewModels {
                         string json;
                         #region 获取ResWebsiteJson
 
-                        string json2 = null;
+                        string userJson = null;
                         // The cache is used only after a successful write in this process. Until
                         // then the default list is shown while a download runs.
                         if (File.Exists(_webJsonFilePath) && !IsFileOutOfDate) {
@@ -374,11 +374,11 @@ namespace Elravex.LanreLin.ViewModels {
 
                         #region 获取用户保存的Json
 
-                        // With no saved file, json2 stays null and nothing is preselected.
+                        // With no saved file, userJson stays null and nothing is preselected.
                         if (File.Exists(_userWebJsonFilePath)) {
                             try {
                                 using (StreamReader userWebJson = File.OpenText(_userWebJsonFilePath)) {
-                                    json2 = userWebJson.ReadToEnd();
+                                    userJson = userWebJson.ReadToEnd();
                                     userWebJson.Close();
                                 }
                             }
@@ -399,8 +399,8 @@ namespace Elravex.LanreLin.ViewModels {
                         }
 
                         var list = ParseSiteResList(json);
-                        // A null or empty json2 yields an empty list.
-                        IEnumerable<WebResSite> seletedList = ParseSiteResList(json2);
+                        // A null or empty userJson yields an empty list.
+                        IEnumerable<WebResSite> seletedList = ParseSiteResList(userJson);
 
                         // Assigning WebResSiteList raises no change notification. Clearing and
                         // refilling the existing collection lets bindings see the refresh.

@@ -177,28 +177,29 @@ namespace Elravex.LanreLin.transfer
                 long bytesRemaining = contentLen;
                 while (bytesRemaining > 0)
                 {
-                    SocketAsyncEventArgs args2 = new SocketAsyncEventArgs();
+                    SocketAsyncEventArgs receiveArgs = new SocketAsyncEventArgs();
                     // asyn sock read.
 
                     byte[] bodyBytes = new byte[2 * 1024 * 1024];
-                    args2.SetBuffer(bodyBytes, 0, (int)Math.Min(bodyBytes.Length, bytesRemaining));
-                    args2.Completed += (sender, completedArgs)=>
+                    receiveArgs.SetBuffer(bodyBytes, 0, (int)Math.Min(bodyBytes.Length, bytesRemaining));
+                    receiveArgs.Completed += (sender, completedArgs)=>
                         {
-                            args2 = completedArgs;
+                            receiveArgs = completedArgs;
                             wait.Set();
                         };
 
-                    // A receive that completes at once (false) has its data in args2 already.
-                    if (sock.ReceiveAsync(args2))
+                    // A receive that completes at once (false) has its data in receiveArgs
+                    // already.
+                    if (sock.ReceiveAsync(receiveArgs))
                     {
                         // Waits for the data, looking every SocketTimeOut for a cancel.
                         while (!wait.WaitOne(SocketTimeOut) && _transferItem.Contains(filePath))
                         {
                         }
                     }
-                    localFs.Write(args2.Buffer, 0, args2.BytesTransferred);
+                    localFs.Write(receiveArgs.Buffer, 0, receiveArgs.BytesTransferred);
 
-                    bytesRemaining -= args2.BytesTransferred;
+                    bytesRemaining -= receiveArgs.BytesTransferred;
                     wait.Reset();
 
                     if (!_transferItem.Contains(filePath))
@@ -237,7 +238,7 @@ namespace Elravex.LanreLin.transfer
                         break;
                     }
 
-                    var step = (uint)args2.BytesTransferred;
+                    var step = (uint)receiveArgs.BytesTransferred;
 
 
                     args.TransferSize += step;
@@ -453,28 +454,29 @@ namespace Elravex.LanreLin.transfer
                 long bytesRemaining = fileLen;
                 while (bytesRemaining > 0)
                 {
-                    SocketAsyncEventArgs args2 = new SocketAsyncEventArgs();
+                    SocketAsyncEventArgs receiveArgs = new SocketAsyncEventArgs();
                     // asyn sock read.
 
                     byte[] bodyBytes = new byte[2 * 1024 * 1024];
-                    args2.SetBuffer(bodyBytes, 0, (int)Math.Min(bodyBytes.Length, bytesRemaining));
-                    args2.Completed += (sender, completedArgs) =>
+                    receiveArgs.SetBuffer(bodyBytes, 0, (int)Math.Min(bodyBytes.Length, bytesRemaining));
+                    receiveArgs.Completed += (sender, completedArgs) =>
                     {
-                        args2 = completedArgs;
+                        receiveArgs = completedArgs;
                         wait.Set();
                     };
 
-                    // A receive that completes at once (false) has its data in args2 already.
-                    if (sock.ReceiveAsync(args2))
+                    // A receive that completes at once (false) has its data in receiveArgs
+                    // already.
+                    if (sock.ReceiveAsync(receiveArgs))
                     {
                         // Waits for the data, looking every SocketTimeOut for a cancel.
                         while (!wait.WaitOne(SocketTimeOut) && _transferItem.Contains(filePath))
                         {
                         }
                     }
-                    localFs.Write(args2.Buffer, 0, args2.BytesTransferred);
+                    localFs.Write(receiveArgs.Buffer, 0, receiveArgs.BytesTransferred);
 
-                    bytesRemaining -= args2.BytesTransferred;
+                    bytesRemaining -= receiveArgs.BytesTransferred;
                     wait.Reset();
 
                     if (!_transferItem.Contains(filePath))
@@ -513,7 +515,7 @@ namespace Elravex.LanreLin.transfer
                         break;
                     }
 
-                    var step = (uint)args2.BytesTransferred;
+                    var step = (uint)receiveArgs.BytesTransferred;
 
 
                     args.TransferSize += step;
@@ -633,17 +635,17 @@ namespace Elravex.LanreLin.transfer
             EventWaitHandle wait = new EventWaitHandle(false, EventResetMode.AutoReset);
             SocketAsyncEventArgs args = new SocketAsyncEventArgs();
             args.SetBuffer(buffer, 0, len);
-            args.Completed += (sender, args2) =>
+            args.Completed += (sender, completedArgs) =>
             {
-                args = args2;
+                args = completedArgs;
                 wait.Set();
 
                 return;
             };
             if (sock.ReceiveAsync(args))
             {
-                Boolean b = wait.WaitOne(SocketTimeOut);
-                if (b)
+                Boolean received = wait.WaitOne(SocketTimeOut);
+                if (received)
                 {
                     result = args.BytesTransferred;
                 }

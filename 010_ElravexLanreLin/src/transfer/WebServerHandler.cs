@@ -190,7 +190,7 @@ namespace Elravex.LanreLin.transfer
                 reset.WaitOne();
                 SocketAsyncEventArgs eventarg = new SocketAsyncEventArgs();
                 eventarg.SetBuffer(totalFileData, 0, totalFileData.Length);
-                eventarg.Completed += delegate(object sender, SocketAsyncEventArgs args2)
+                eventarg.Completed += delegate(object sender, SocketAsyncEventArgs completedArgs)
                 {
                     reset.Set();
 
@@ -198,8 +198,8 @@ namespace Elravex.LanreLin.transfer
                
               // A false return means the send finished synchronously and Completed will not be
               // raised, so the event is set here instead.
-              bool r=  sock.SendAsync(eventarg);
-              if (r == false)
+              bool sendPending = sock.SendAsync(eventarg);
+              if (sendPending == false)
               {
                   reset.Set();
               }
