@@ -378,12 +378,8 @@ namespace Elravex.Common
                 foreach (var action in mNotifyCollection.Values)
                 {
                     // 在切面中找到和observer一致的成员
-                    var handler = action.FirstOrDefault(h => h.Target == observer);
                     // 如果找到，就移除
-                    if (handler != null)
-                    {
-                        action.RemoveAll(h => h.Target == observer);
-                    }
+                    action.RemoveAll(h => h.Target == observer);
                 }
             }
         }
