@@ -628,9 +628,8 @@ namespace Elravex.LanreLin
             
             // Strips every browser-related page off the top of the back stack so that a single
             // GoBack leaves the browser entirely. The loop ends at the first entry that is not one
-            // of these pages; if the stack holds nothing but such pages, indexing the empty list
-            // throws.
-            while (true)
+            // of these pages, or when the stack holds no entry left.
+            while (NavigationService.CanGoBack)
             {
                 string url = NavigationService.BackStack.ToList()[0].Source.OriginalString;
                 if (url.Contains("/BrowserHistory.xaml")

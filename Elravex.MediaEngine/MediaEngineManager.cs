@@ -449,11 +449,18 @@ namespace Elravex.MediaEngine
         /// <param name="source"></param>
         public void ChangeEngineBySource(IMediaSource source)
         {
-            // Background music keeps the single shared background engine. Other items reuse the
-            // current engine when its type already fits, so a new engine is only created on a type
-            // change. As in CreateEngineBySource, any decoder other than MediaElement gets
-            // AVPlayerEngine.
-            if (source.IsMusic && AppSetting.Instance.PlayBGEnable)
+            // As in CreateEngineBySource, net radio always gets AVPlayerEngine, and background
+            // music keeps the single shared background engine. Other items reuse the current
+            // engine when its type already fits, so a new engine is only created on a type
+            // change; any decoder other than MediaElement gets AVPlayerEngine.
+            if (source.SourceType == MediaSourceType.NetRadio)
+            {
+                if (!(Current is AVPlayerEngine))
+                {
+                    Current = new AVPlayerEngine();
+                }
+            }
+            else if (source.IsMusic && AppSetting.Instance.PlayBGEnable)
             {
                 if (!(Current is BGAudioEngine))
                 {

@@ -269,7 +269,12 @@ namespace  Elravex.MediaEngine
 
         public void Remove(IMediaSource item)
         {
+            int index = _list.IndexOf(item);
             _list.Remove(item);
+            if (index >= 0 && index < _currentPos)
+            {
+                _currentPos--;
+            }
         }
 
         public void Clear()

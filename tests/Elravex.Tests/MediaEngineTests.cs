@@ -97,6 +97,13 @@ namespace Elravex.Tests
             WaitForPlaying(manager.Current, items[0]);
             TestEnvironment.OnUi(manager.PlayPreview);
             Assert.Same(items[0], manager.Current.CurrentMediaSource);
+
+            // Net radio is stepped onto in the AV engine, whatever its decoder says.
+            items[1].SourceType = MediaSourceType.NetRadio;
+            items[1].Decoder = DecoderType.MediaElement;
+            TestEnvironment.OnUi(manager.PlayNext);
+            WaitForPlaying(manager.Current, items[1]);
+            Assert.Same(engine, manager.Current);
         }
 
         [Fact]
@@ -235,6 +242,11 @@ namespace Elravex.Tests
             Assert.Same(items[2], step(PlayListStyle.Sequence, 0, l => l.GetNextMusic()));
             Assert.Same(items[0], step(PlayListStyle.Circle, 2, l => l.GetNextMusic()));
             Assert.Null(step(PlayListStyle.Repeat, 1, l => l.GetNextMusic()));
+
+            // An item removed before the current one leaves the current item current.
+            list.CurrentPos = 2;
+            list.Remove(items[0]);
+            Assert.Same(items[2], list.CurrentItem);
 
             var videos = new PlayList(Items(new[] { "/m/x.mp4", "/m/y.mp4" }).Cast<IMediaSource>(), null) { CurrentStyle = PlayListStyle.Circle };
             Assert.Null(videos.GetNextMusic());

@@ -271,6 +271,18 @@ namespace Elravex.Tests
                 TestEnvironment.WaitUntil(() => Items(list).Count > 0, "the history listed");
                 Assert.Single(TestEnvironment.OnUi(() => Items(list)), url);
 
+                // The page opened from the history quits with only the browser's pages below it:
+                // they are taken off, and the page stays.
+                Tap(() => ItemOf(list, 0));
+                var opened = Shown<BrowserPage>(frame, history);
+                Click(opened, AppResources.ExitWebBrowser);
+                Assert.False(TestEnvironment.OnUi(() => frame.CanGoBack));
+                Assert.Same(opened, TestEnvironment.OnUi(() => frame.Content));
+                Click(opened, AppResources.WebHistoryName);
+                history = Shown<BrowserHistory>(frame);
+                list = TestEnvironment.OnUi(() => (LongListSelector)((Grid)history.FindName("ContentPanel")).Children[0]);
+                TestEnvironment.WaitUntil(() => Items(list).Count > 0, "the history listed again");
+
                 AnswerDialog(() => Bar(history, AppResources.ClearWebHistoryName).PerformClick(), dialog => { });
                 TestEnvironment.WaitUntil(() => Items(list).Count == 0, "the history cleared");
                 Assert.False(TestEnvironment.OnUi(() => Enabled(history, AppResources.ClearWebHistoryName)));
